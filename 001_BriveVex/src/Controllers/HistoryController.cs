@@ -1,0 +1,241 @@
+using System;
+using System.Web.Http;
+using BriveVex.Models;
+using System.Linq;
+using BRASALIX.Models;
+using BriveVex.Controllers.Base;
+
+namespace BriveVex.Controllers
+{
+    public class HistoryController : BaseApiController
+    {
+        [Route("api/history")]
+        [HttpGet]
+        public IHttpActionResult Get()
+        {
+            try
+            {
+                HistoryViewModel VM = null;
+
+                VM = new HistoryViewModel(CurrentUser.id, CurrentUser.StoreDefault.Value, Franchise.id, ActiveProducts);
+
+
+                return Ok(Response.OnSuccess(VM));
+            }
+            catch (Exception ex)
+            {
+                return Ok(Response.OnFailure(ex.Message));
+            }
+        }
+
+        [Route("api/history/AddFavorite")]
+        [HttpPost]
+        public IHttpActionResult AddFavorite(string Name, long orderId)
+        {
+            try
+            {
+                OrderHistory OH = Uow.Instance.RepoOf<OrderHistory>()
+                    .GetById(orderId);
+
+                if (OH != null)
+                {
+                    OH.IsFavorite = true;
+                    OH.FavoriteName = Name;
+                    Uow.Instance.RepoOf<OrderHistory>().Update(OH, true);
+                    return Ok(Response.OnSuccess(OH));
+                }
+                else
+                    return Ok(Response.OnNotFound("Order Not Found"));
+            }
+            catch (Exception ex)
+            {
+                return Ok(Response.OnFailure(ex.Message));
+            }
+        }
+
+        [Route("api/history/SetFavoriteDefault")]
+        [HttpPost]
+        public IHttpActionResult SetFavoriteDefault(long id)
+        {
+            try
+            {
+                var SBOR = Uow.Instance.RepoOf<OrderHistory>().GetAll()
+                    .Where(o => o.id == id).FirstOrDefault();
+
+                if (SBOR != null)
+                {
+                    SBOR.IsFavoriteDefault = true;
+                    Uow.Instance.RepoOf<OrderHistory>().Update(SBOR, false);
+                    Uow.Instance.Commit();
+                    return Ok(Response.OnSuccess(SBOR));
+                }
+                else
+                    return Ok(Response.OnNotFound("Order Not Found"));
+            }
+            catch (Exception ex)
+            {
+                return Ok(Response.OnFailure(ex.Message));
+            }
+        }
+
+        [Route("api/history/DelFavorite")]
+        [HttpPost]
+        public IHttpActionResult DelFavorite(int id)
+        {
+            try
+            {
+                OrderHistory OH = Uow.Instance.RepoOf<OrderHistory>()
+                    .GetById(id);
+
+                if (OH != null)
+                {
+                    OH.IsFavorite = false;
+                    OH.FavoriteName = "";
+                    OH.IsFavoriteDefault = false;
+                    Uow.Instance.RepoOf<OrderHistory>().Update(OH, true);
+                    Uow.Instance.Commit();
+                    return Ok(Response.OnSuccess(OH));
+                }
+                else
+                    return Ok(Response.OnNotFound("Order Not Found"));
+            }
+            catch (Exception ex)
+            {
+                return Ok(Response.OnFailure(ex.Message));
+            }
+        }
+
+        [Route("api/history/ReOrder")]
+        [HttpPost]
+        public IHttpActionResult ReOrder(int id, string store="", int ordertypeid = 0)
+        {
+            try
+            {
+                var SBOR = Uow.Instance.RepoOf<OrderHistory>()
+                    .Get(o => o.id == id, null, "").FirstOrDefault();
+
+                if (SBOR != null)
+                {
+
+                    Guid StoreIdForThisReorder = SBOR.StoreId;
+                    if (!string.IsNullOrEmpty(store))
+                    {
+                        StoreIdForThisReorder = Guid.Parse(store);
+                    }
+
+                    if (CurrentStore.id != StoreIdForThisReorder)
+                    {
+                        return Ok(Response.OnFailure("Please Select You Store"));
+                    }
+
+                    if (ordertypeid == 0)
+                        ordertypeid = Convert.ToInt32(SBOR.OrderTypeId);
+
+                    if(CurrentUser.OrderTypeId!=ordertypeid)
+                    {
+                        CurrentUser.OrderTypeId = (int)ordertypeid;
+                        SaveIfAuthUser(CurrentUser);
+                    }
+                    var vm = new OrderHistoryViewModel(SBOR, ActiveProducts);
+                    foreach (var item in vm.OrderItems)
+                    {
+                        if (item != null && item.Plu!=814)
+                        {
+                            var fnd = 0;
+                            var rnd = 0;
+                            foreach (var subItem in item.TotalItems)
+                            {
+                                
+                                var prod = ActiveProducts.Where(p => p.Categories.Contains(item.Category) && p.SubCategory == subItem.Name &&
+                          (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
+
+                                if (prod == null)
+                                {
+                                    prod = ActiveProducts.Where(p => p.Categories.Contains(item.Category) && p.name == subItem.Name &&
+                                  (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
+                                }
+
+                                if (prod == null)
+                                {
+                                    prod = ActiveProducts.Where(p => p.Categories.Contains(item.Category) && p.name == item.Name &&
+                                  (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
+                                }
+
+                                if (prod != null)
+                                {
+                                    item.SPPlu = prod.plu;
+                                    break;
+                                }
+                                else
+                                {
+                                    if (subItem.Plu == 817)
+                                    {
+                                        foreach (var lsubItem in subItem.Items)
+                                        {
+                                            prod = ActiveProducts.Where(p => p.Categories.Contains(item.Category) && (p.description == lsubItem.Name || p.name == lsubItem.Name) &&
+                                     (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
+                                                if (prod != null)
+                                                {
+                                                    lsubItem.SPPlu = fnd = prod.plu;
+                                                }
+                                        }
+                                    }
+
+                                    if (subItem.Plu == 818)
+                                    {
+                                        foreach (var rsubItem in subItem.Items)
+                                        {
+                                            prod = ActiveProducts.Where(p => p.Categories.Contains(item.Category) && (p.description == rsubItem.Name || p.name == rsubItem.Name) &&
+                                     (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
+                                                if (prod != null)
+                                                {
+                                                    rsubItem.SPPlu = rnd = prod.plu;
+                                                }
+                                        }
+                                    }
+                                }
+                            }
+                            item.SetStore(SBOR.StoreId, false);
+                            var pizzaVm = new OrderBuilderViewModel(item.Category, ActiveProducts, item, true);
+                            if (rnd != 0 && fnd != 0 && rnd == fnd)
+                            {
+                                
+                                    pizzaVm.SPPlu = fnd;
+                                    pizzaVm.LSPPlu = fnd;
+                                    pizzaVm.RSPPlu = rnd;
+                                
+                            }
+                            var cartItem = pizzaVm.ToItem(CurrentUser.StoreDefault.Value);
+                            cartItem.SetStore(theCart.Store.id, true, CurrentUser.OrderTypeId);
+
+                            if (cartItem.SoldPrice>0)
+                            {
+                                 if (pizzaVm.ItemId != Guid.Empty)
+                                    {
+                                        theCart.Update(cartItem, this.CurrentStore.MaxCoupons);
+                                    }
+                                    else
+                                    {
+                                        theCart.AddToCart(cartItem, false, this.CurrentStore.MaxCoupons);
+                                    }
+                            }
+                        }
+                    }
+
+                    if (vm.OrderItems.Any())
+                    {
+                        return Ok(Response.OnSuccess("Order Complete"));
+                    }
+                    else
+                        return Ok(Response.OnFailure("Order not Found"));
+                }
+                else
+                    return Ok(Response.OnFailure("Order not Found"));
+            }
+            catch (Exception ex)
+            {
+                return Ok(Response.OnFailure(ex.Message));
+            }
+        }
+    }
+}
