@@ -19,6 +19,7 @@ namespace BriveVex
             SqlServerTypes.Utilities.LoadNativeAssemblies(Server.MapPath(@"~/bin"));
             AreaRegistration.RegisterAllAreas();
             GlobalConfiguration.Configure(WebApiConfig.Register);
+            SwaggerConfig.Register();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
 
             var formatters = GlobalConfiguration.Configuration.Formatters;

@@ -1,4 +1,3 @@
-using BRASALIX.Data.Services;
 using BRASALIX.Models;
 using BRASALIX.Utility;
 using BRASALIX.Utility.Payment;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data.Entity;
-using System.Data.SqlClient;
+using SqlParameter = System.Data.SQLite.SQLiteParameter;
 using System.Linq;
 using System.Web;
 using System.Collections.Specialized;

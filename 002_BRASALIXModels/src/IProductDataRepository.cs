@@ -1,4 +1,3 @@
-using BRASALIX.Models.EntityFrameworkModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using CacheManager.Core;
 
 namespace BRASALIX.Models
 {

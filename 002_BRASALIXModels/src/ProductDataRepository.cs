@@ -33,7 +33,7 @@ namespace BRASALIX.Models
         public virtual IQueryable<T> GetByStoreAndPluRange(Guid storeId, int plu1, int plu2, bool includeOnlineActive = true)
         {
             // Both bounds are inclusive; when plu1 is greater than plu2 nothing matches.
-            return base.GetByStore(storeId, includeOnlineActive: includeOnlineActive).Where(p => p.plu >= plu1 && p.plu <= plu2);
+            return base.GetByStore(storeId, IncludeOnlineActive: includeOnlineActive).Where(p => p.plu >= plu1 && p.plu <= plu2);
         }
 
         public virtual IQueryable<T> GetByStoreAndPlu(Store store, int plu)
@@ -43,7 +43,7 @@ namespace BRASALIX.Models
 
         public virtual IQueryable<T> GetByStoreAndPluRange(Store store, int plu1, int plu2, bool includeOnlineActive = true)
         {
-            return base.GetByStore(store, includeOnlineActive: includeOnlineActive).Where(p => p.plu >= plu1 && p.plu <= plu2);
+            return base.GetByStore(store, IncludeOnlineActive: includeOnlineActive).Where(p => p.plu >= plu1 && p.plu <= plu2);
         }
 
         public IQueryable<T> GetByStoresAndPluRange(List<Guid> storeList, int? plu1, int? plu2, bool? includeGroupMaster = false, bool? includeMaster = false, bool? includeDeactived = false)

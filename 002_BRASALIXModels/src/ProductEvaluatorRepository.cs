@@ -1,4 +1,3 @@
-using CacheManager.Core;
 using System;
 using System.Data.Entity;
 using System.Linq;

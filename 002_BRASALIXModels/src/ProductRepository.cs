@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
-using CacheManager.Core;
 using BRASALIX.Models.Filter;
 
 #endregion

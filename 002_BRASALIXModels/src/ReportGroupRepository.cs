@@ -1,7 +1,6 @@
 using System.Data.Entity;
 using System.Linq;
 using System;
-using CacheManager.Core;
 using System.Collections.Generic;
 
 namespace BRASALIX.Models

@@ -378,6 +378,29 @@ namespace BRASALIX.Utility.Payment
         }
 
         /// <summary>
+        /// The gateway has no partial reversal, so this voids the whole transaction and amount is
+        /// not sent. Failures come back in Error, as in the Heartland service.
+        /// </summary>
+        public TransactionResponse PaymentReverse(decimal amount, string tranid, string token = "")
+        {
+            try
+            {
+                return PaymentVoid(tranid, token);
+            }
+            catch (Exception e)
+            {
+                return new TransactionResponse { Error = "Reverse: " + e.Message };
+            }
+        }
+
+        /// <summary>
+        /// Intentionally empty. This service takes no extra settings.
+        /// </summary>
+        public void SetAdditionalData(Dictionary<string, string> additionalData)
+        {
+        }
+
+        /// <summary>
         /// Maps gateway card brand names to short codes; unknown or null brands give an empty
         /// string.
         /// </summary>

@@ -412,5 +412,12 @@ namespace BRASALIX.Utility.Payment
 
             return giftTransactionResponse;
         }
+
+        /// <summary>
+        /// Intentionally empty. This service takes no extra settings.
+        /// </summary>
+        public void SetAdditionalData(System.Collections.Generic.Dictionary<string, string> additionalData)
+        {
+        }
     }
 }

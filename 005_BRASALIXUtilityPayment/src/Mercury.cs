@@ -399,7 +399,7 @@ namespace BRASALIX.Utility.Payment
                 try
                 {
                     // A new COM client instance is created for each attempt.
-                    var client = (DSICLIENTXLib.DSICLientX)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("E01EB3B5-F615-11D5-9EC5-0003B3008F24")));
+                    var client = new DSICLIENTXLib.DSICLientX();
                     if (trans.IpPort == null)
                         trans.IpPort = "9000";  //Default port
                     trans.IpAddress = url;

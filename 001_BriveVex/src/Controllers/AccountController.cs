@@ -12,7 +12,6 @@ using BriveVex.Filters;
 using BriveVex.Helpers;
 using BriveVex.Mailers;
 using BriveVex.Models;
-using BriveVex.Models.DAL;
 using BriveVex.ViewModels;
 using Microsoft.AspNet.Identity;
 using BRASALIX.Models;
@@ -541,7 +540,7 @@ namespace BriveVex.Controllers
                     token = ShortGuid.NewGuid();
                     // Generate user reset token
                     user.PasswordResetToken = token;
-                    user.PasswordResetTokenExpirationDate = DateTimeOffset.UtcNow.AddHours(24);
+                    user.PasswordResetTokenExpirationDate = DateTime.UtcNow.AddHours(24);
                     await UserManager.Instance.UpdateAsync(user);
                     try
                     {
@@ -582,7 +581,7 @@ namespace BriveVex.Controllers
                 var UDB = new ApplicationDbContext();
                 if (token != null && NewPassword == ConfirmPassword && NewPassword != null)
                 {
-                    var user = UDB.Users.SingleOrDefault(u => u.PasswordResetToken == token && u.PasswordResetTokenExpirationDate > DateTimeOffset.UtcNow);
+                    var user = UDB.Users.SingleOrDefault(u => u.PasswordResetToken == token && u.PasswordResetTokenExpirationDate > DateTime.UtcNow);
 
                     if (user != null)
                     {
@@ -590,7 +589,7 @@ namespace BriveVex.Controllers
 
                         await UserManager.Instance.AddPasswordAsync(user.Id, NewPassword);
                         var users = UserManager.Instance.FindById(user.Id);
-                        users.PasswordResetTokenExpirationDate = DateTimeOffset.UtcNow;
+                        users.PasswordResetTokenExpirationDate = DateTime.UtcNow;
                         users.PasswordResetToken = null;
                         users.IsLockedOut = false;
                         users.FailedPasswordAttemptCount = 0;

@@ -138,7 +138,7 @@ namespace BriveVex.Controllers
                 {
                     if(viewmodel.Header != null)
                     {
-                        Uow.Instance.RepoOf<FormScreenHeader>().Add(viewmodel.Header, autoCommit: true);
+                        Uow.Instance.RepoOf<FormScreenHeader>().Add(viewmodel.Header, ImmediatedCommit: true);
                     }
                     if(viewmodel.Body != null)
                     {
@@ -146,7 +146,7 @@ namespace BriveVex.Controllers
                         {
                             item.HeaderId = viewmodel.Header.Id;
                             item.Text = item.Text ?? "";
-                            Uow.Instance.RepoOf<FormScreenBody>().Add(item, autoCommit: true);
+                            Uow.Instance.RepoOf<FormScreenBody>().Add(item, ImmediatedCommit: true);
                         }
                     }
                     return Ok();
@@ -218,16 +218,16 @@ namespace BriveVex.Controllers
                 List<FormScreenBody> GetBody = Uow.Instance.RepoOf<FormScreenBody>().GetAll().Where(s => s.HeaderId == GetHeader.Id).ToList();
                 foreach (FormScreenBody body in GetBody)
                 {
-                    Uow.Instance.RepoOf<FormScreenBody>().Delete(body, autoCommit: true);
+                    Uow.Instance.RepoOf<FormScreenBody>().Delete(body, ImmediatedCommit: true);
                 }
                 viewmodel.Header.Id = GetHeader.Id;
-                Uow.Instance.RepoOf<FormScreenHeader>().Update(viewmodel.Header, autoCommit: true);
+                Uow.Instance.RepoOf<FormScreenHeader>().Update(viewmodel.Header, ImmediatedCommit: true);
 
                 foreach(var item in viewmodel.Body)
                 {
                     item.HeaderId = viewmodel.Header.Id;
                     item.Text = item.Text ?? "";
-                    Uow.Instance.RepoOf<FormScreenBody>().Add(item, autoCommit: true);
+                    Uow.Instance.RepoOf<FormScreenBody>().Add(item, ImmediatedCommit: true);
                 }
 
                 return Ok();

@@ -1,10 +1,6 @@
 using BriveVex.Controllers.Base;
 using BriveVex.Models;
-using BriveVex.Models.Validation;
 using BRASALIX.Models;
-using BRASALIX.Models.Msi;
-using BRASALIX.Models.Specifications;
-using BRASALIX.Utilities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

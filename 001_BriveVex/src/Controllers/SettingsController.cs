@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using BRASALIX.Models;
 using BRASALIX.Models.EntityModel;
 using System.Resources;
@@ -454,7 +453,7 @@ namespace BriveVex.Controllers
                 {
                     return Ok(Response.OnSuccess(Franchise));
                 }
-                return Ok(Response.OnNotFound());
+                return Ok(Response.OnNotFound("No Franchises Found"));
 
             }
             catch (Exception ex)

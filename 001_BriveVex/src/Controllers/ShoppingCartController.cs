@@ -3,14 +3,13 @@ using BRASALIX.Models;
 using BRASALIX.Models.EntityModel.EmailMarketing;
 using BRASALIX.Models.Common;
 using BRASALIX.Utility;
-using BRASALIX.Utility.Payment.Square.Model;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Web.Http;
-using System.Web.Mvc;
+using SelectList = System.Web.Mvc.SelectList;
 using BriveVex.Controllers.Base;
 using BRASALIX.Models.EntityModel;
 using System.ComponentModel.DataAnnotations;
@@ -354,7 +353,7 @@ namespace BriveVex.Controllers
                 }
                 theCart.ReEvaluateCoupon(null, 0);
                 theCart.Save();
-                CartViewModel model = new CartViewModel(theCart);
+                CartViewModel model = new CartViewModel(theCart, PromoCode);
                 int count = ModelState.Values.SelectMany(v => v.Errors).Count();
 
                 if (DealId > 0)
@@ -416,7 +415,7 @@ namespace BriveVex.Controllers
             try
             {
                 theCart.RemoveCoupon(new Guid(id));
-                var model = new CartViewModel(theCart);
+                var model = new CartViewModel(theCart, null);
                 return Ok(Response.OnSuccess(theCart));
 
             }
@@ -696,7 +695,7 @@ namespace BriveVex.Controllers
                     }
                     else
                     {
-                        theCart.AddToCart(newItem, maxcoupons: CurrentStore.MaxCoupons);
+                        theCart.AddToCart(newItem, maxCoupons: CurrentStore.MaxCoupons);
                     }
 
 

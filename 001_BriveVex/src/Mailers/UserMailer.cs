@@ -1,5 +1,4 @@
 using BriveVex.Models;
-using BRASALIX.Data;
 using BRASALIX.Models;
 using Mvc.Mailer;
 using System;
@@ -37,14 +36,14 @@ namespace BriveVex.Mailers
             ViewBag.UserName = userName;
             return Populate(x =>
             {
-                // Only PasswordReset and Register set a subject. Any other template leaves it
-                // unset.
+                // Only PasswordReset and AccountConfirmation set a subject. Any other template
+                // leaves it unset.
                 if (template == EmailTemplate.PasswordReset)
                 {
                     x.Subject = ResourceManager.Instance["Resource"]["PasswordResetEmailSubject"];
                 }
 
-                if (template == EmailTemplate.Register)
+                if (template == EmailTemplate.AccountConfirmation)
                 {
                     x.Subject = ResourceManager.Instance["Resource"]["AccountConfirmationEmailSubject"];
                 }
@@ -98,7 +97,7 @@ namespace BriveVex.Mailers
                     x.Subject = ResourceManager.Instance["Resource"]["PasswordResetEmailSubject"];
                 }
 
-                if (template == EmailTemplate.Register)
+                if (template == EmailTemplate.AccountConfirmation)
                 {
                     x.Subject = ResourceManager.Instance["Resource"]["AccountConfirmationEmailSubject"];
                 }

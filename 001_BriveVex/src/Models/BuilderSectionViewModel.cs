@@ -1,4 +1,3 @@
-using BRASALIX.Data;
 using BRASALIX.Models;
 using BRASALIX.Utility;
 using System;

@@ -1,4 +1,3 @@
-using BRASALIX.Interface;
 using BRASALIX.Models;
 using System;
 using System.Collections.Concurrent;

@@ -170,7 +170,7 @@ namespace BriveVex.Models
                 Category = Product.Categories[0];
             }
 
-            Calorie = ProductCalorieModel.GetCalorieCount(Product, StoreId, getdefaultmodcal: true);
+            Calorie = ProductCalorieModel.GetCalorieCount(Product, StoreId, isSP: true);
 
             //Set it for modifiers and specialty as well
             Product baseP = Product;

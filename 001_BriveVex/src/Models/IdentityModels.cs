@@ -36,7 +36,7 @@ namespace BriveVex.Models
         public DateTime? FailedPasswordAttemptWindowStart { get; set; }
 
         public string PasswordResetToken { get; set; }
-        public DateTimeOffset? PasswordResetTokenExpirationDate { get; set; }
+        public DateTime? PasswordResetTokenExpirationDate { get; set; }
 
         /// <summary>
         /// The authentication type must match the cookie middleware's type, or the sign-in cookie

@@ -1,6 +1,4 @@
 using Foolproof;
-using BRASALIX.CashManagement.Utility;
-using BRASALIX.Interface;
 using BRASALIX.Models;
 using BRASALIX.Utility.Payment;
 using System;

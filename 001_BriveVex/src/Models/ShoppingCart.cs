@@ -2197,7 +2197,7 @@ namespace BriveVex.Models
                         GiftTransactionResponse giftCardBalanceResponse = GiftCardPaymentConnectService.GetBalance(p.CardNo, p.PIN, this.Store.HeartLandPrivateKey);
                         SaveCCLog(p, giftCardBalanceResponse.ToXml<GiftTransactionResponse>(), giftCardBalanceResponse.RawResponse, giftCardBalanceResponse.RawRequest, giftCardBalanceResponse.RawRequestDateTime, giftCardBalanceResponse.RawResponseDateTime);
 
-                        if (giftCardBalanceResponse.Status != ResponseStatus.Failure)
+                        if (giftCardBalanceResponse.Status == ResponseStatus.Approved)
                         {
                             if (giftCardBalanceResponse.BalanceAmount < p.Amount)
                             {
@@ -2208,7 +2208,7 @@ namespace BriveVex.Models
                                 GiftTransactionResponse giftCardChargeResponse = GiftCardPaymentConnectService.Charge(p.CardNo, p.PIN, this.Store.HeartLandPrivateKey, p.Amount, "USD");
                                 SaveCCLog(p, giftCardChargeResponse.ToXml<GiftTransactionResponse>(), giftCardChargeResponse.RawResponse, giftCardChargeResponse.RawRequest, giftCardChargeResponse.RawRequestDateTime, giftCardChargeResponse.RawResponseDateTime);
 
-                                if (giftCardChargeResponse.Status != ResponseStatus.Failure)
+                                if (giftCardChargeResponse.Status == ResponseStatus.Approved)
                                 {
                                     this.SaveGiftCardResponseInPayment(giftCardChargeResponse);
                                 }

@@ -1,5 +1,4 @@
 using BRASALIX.Models;
-using BRASALIX.Views.Specialty;
 using System;
 using System.Data.Entity;
 using System.Collections.Generic;

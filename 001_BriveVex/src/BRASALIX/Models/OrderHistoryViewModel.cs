@@ -5,7 +5,6 @@ using System.Linq;
 using BriveVex;
 using BriveVex.Models;
 using BRASALIX.Web.Utility;
-using BRASALIX.Data;
 
 namespace BRASALIX.Models
 {

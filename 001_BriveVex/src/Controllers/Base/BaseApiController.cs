@@ -441,7 +441,7 @@ namespace BriveVex.Controllers.Base
         /// Picks the error-text set by the store's online credit processor id. A missing store or
         /// id gives 0, which falls through to the hosted payment texts.
         /// </summary>
-        protected Dictionary<string, StringDictionary> LoadPaymentResources(Guid StoreId)
+        internal Dictionary<string, StringDictionary> LoadPaymentResources(Guid StoreId)
         {
             Dictionary<string, StringDictionary> resource = new Dictionary<string, StringDictionary>();
 
@@ -477,7 +477,7 @@ namespace BriveVex.Controllers.Base
         /// then try to get resource from database, 
         /// </summary>
         /// <returns></returns>
-        protected Dictionary<string, StringDictionary> LoadResources(Guid FranchiseId)
+        internal Dictionary<string, StringDictionary> LoadResources(Guid FranchiseId)
         {
             string ResourceTitle = "Resource";
             Dictionary<string, StringDictionary> resource = new Dictionary<string, StringDictionary>();

@@ -1,0 +1,10 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BRASALIX.Models
+{
+    public class ContactData
+    {
+        [Key]
+        public int id { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace BRASALIX.Models
+{
+    public interface IAddressDataRepository<T> where T : class, IAddressData
+    {
+    }
+}

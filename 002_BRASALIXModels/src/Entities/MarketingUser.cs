@@ -1,0 +1,10 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BRASALIX.Models
+{
+    public class MarketingUser
+    {
+        [Key]
+        public int id { get; set; }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Configuration;
+using System.Reflection;
+using System.Data.SQLite;
+using System.IO;
+using System.Net.Http;
+using System.Web;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Hosting;
+using Newtonsoft.Json;
+
+namespace BriveVex.Tests
+{
+    /// <summary>
+    /// A fresh SQLite database made from App_Data/BRASALIX.sql for each test, the BRASALIXEntities
+    /// connection pointed at it through |DataDirectory|, and a current HttpContext for Uow.Instance.
+    /// </summary>
+    public class TestDb : IDisposable
+    {
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "brasalix-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// Under Mono the first HttpContext swaps in the web configuration system, which finds no
+        /// web application here; the test's own App.config is put back.
+        /// </summary>
+        static TestDb()
+        {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var original = configSystem.GetValue(null);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+            configSystem.SetValue(null, original);
+        }
+
+        public TestDb()
+        {
+            Directory.CreateDirectory(Folder);
+            Directory.CreateDirectory(Path.Combine(Folder, "mail"));
+            AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
+            var schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRASALIX.sql"));
+            Execute(schema);
+            NewRequest();
+        }
+
+        /// <summary>
+        /// Starts a new request: a new HttpContext, so the next Uow.Instance is a new unit of work.
+        /// </summary>
+        public void NewRequest()
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+        }
+
+        /// <summary>
+        /// Runs SQL against the test database; values go in as @p0, @p1, ...
+        /// </summary>
+        public int Execute(string sql, params object[] values)
+        {
+            return Run(sql, values, command => command.ExecuteNonQuery());
+        }
+
+        public object Scalar(string sql, params object[] values)
+        {
+            return Run(sql, values, command => command.ExecuteScalar());
+        }
+
+        private TResult Run<TResult>(string sql, object[] values, Func<SQLiteCommand, TResult> run)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(Folder, "BRASALIX.db") + ";BinaryGUID=False"))
+            {
+                connection.Open();
+                using (var command = new SQLiteCommand(sql, connection))
+                {
+                    for (int i = 0; i < values.Length; i++)
+                        command.Parameters.AddWithValue("@p" + i, values[i] is Guid ? values[i].ToString() : values[i]);
+                    return run(command);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Prepares a controller as Web API does, with the UserInfo query naming the caller.
+        /// </summary>
+        public T Controller<T>(T controller, HttpMethod method, string pathAndQuery, object userInfo = null) where T : ApiController
+        {
+            var url = "http://localhost/" + pathAndQuery;
+            if (userInfo != null)
+                url += (url.Contains("?") ? "&" : "?") + "UserInfo=" + Uri.EscapeDataString(JsonConvert.SerializeObject(userInfo));
+            var config = new HttpConfiguration();
+            controller.Request = new HttpRequestMessage(method, url);
+            controller.Request.Properties[HttpPropertyKeys.HttpConfigurationKey] = config;
+            controller.Configuration = config;
+            controller.ControllerContext = new HttpControllerContext { Configuration = config, Request = controller.Request };
+            return controller;
+        }
+
+        public void Dispose()
+        {
+            HttpContext.Current = null;
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
