@@ -16,7 +16,7 @@ trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$run"' EXIT
 trap 'exit 0' INT TERM
 
 node "$root/stubs/geocoder/server.js" 5081 &
-MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:9081 /printlog=false &
+MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:$((port + 1001)) /printlog=false &
 cat > "$run/nginx.conf" <<CONF
 daemon off;
 pid $run/nginx.pid;
@@ -33,7 +33,7 @@ http {
       include /etc/nginx/fastcgi_params;
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
       fastcgi_param PATH_INFO "";
-      fastcgi_pass 127.0.0.1:9081;
+      fastcgi_pass 127.0.0.1:$((port + 1001));
     }
     root $web;
   }

@@ -65,19 +65,25 @@ namespace Mvc.Mailer
 
         /// <summary>
         /// Sends with a new SmtpClient set from Web.config's mailSettings, which Mono's SmtpClient does not read
-        /// itself; a relative pickup directory is taken from the application root.
+        /// itself; a relative pickup directory is taken from the application root. Runs on the calling thread: under
+        /// Mono an awaiting caller would otherwise go on without its HttpContext.
         /// </summary>
-        public virtual Task SendAsync() => Task.Run(() =>
+        public virtual Task SendAsync()
         {
-            var settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
-            using (var client = new SmtpClient(settings.Network.Host, settings.Network.Port) { DeliveryMethod = settings.DeliveryMethod, EnableSsl = settings.Network.EnableSsl })
+            var send = new Task(() =>
             {
-                if (settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
-                    client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
-                if (!string.IsNullOrEmpty(settings.Network.UserName))
-                    client.Credentials = new NetworkCredential(settings.Network.UserName, settings.Network.Password);
-                client.Send(this);
-            }
-        });
+                var settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                using (var client = new SmtpClient(settings.Network.Host, settings.Network.Port) { DeliveryMethod = settings.DeliveryMethod, EnableSsl = settings.Network.EnableSsl })
+                {
+                    if (settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                        client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation);
+                    if (!string.IsNullOrEmpty(settings.Network.UserName))
+                        client.Credentials = new NetworkCredential(settings.Network.UserName, settings.Network.Password);
+                    client.Send(this);
+                }
+            });
+            send.RunSynchronously();
+            return send;
+        }
     }
 }

@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Linq;
+using System.Runtime.Caching;
+using BRASALIX.Models;
 using System.Reflection;
 using System.Data.SQLite;
 using System.IO;
@@ -22,14 +28,47 @@ namespace BriveVex.Tests
 
         /// <summary>
         /// Under Mono the first HttpContext swaps in the web configuration system, which finds no
-        /// web application here; the test's own App.config is put back.
+        /// web application here; the test's own App.config is put back. The application paths let
+        /// System.Web make cookies outside a web host.
         /// </summary>
         static TestDb()
         {
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
             var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
             var original = configSystem.GetValue(null);
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
             configSystem.SetValue(null, original);
+            StartGeocoder();
+        }
+
+        /// <summary>
+        /// Starts the geocoder stand-in on the port the settings name, unless it already runs; it
+        /// ends with the test process.
+        /// </summary>
+        private static void StartGeocoder()
+        {
+            if (GeocoderListens())
+                return;
+            var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "stubs", "geocoder", "server.js")))
+                root = root.Parent;
+            Process.Start(new ProcessStartInfo("node", "server.js 5081 " + Process.GetCurrentProcess().Id) { WorkingDirectory = Path.Combine(root.FullName, "stubs", "geocoder"), UseShellExecute = false });
+            for (int i = 0; i < 50 && !GeocoderListens(); i++)
+                System.Threading.Thread.Sleep(100);
+        }
+
+        private static bool GeocoderListens()
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", 5081).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public TestDb()
@@ -39,7 +78,19 @@ namespace BriveVex.Tests
             AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
             var schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRASALIX.sql"));
             Execute(schema);
+            ClearCaches();
             NewRequest();
+        }
+
+        /// <summary>
+        /// Empties the in-process caches, which outlive a test's database.
+        /// </summary>
+        private static void ClearCaches()
+        {
+            var tables = (IDictionary<string, MemoryCache>)typeof(SqlDependancyCacheProvider).GetField("caches", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (var cache in tables.Values.Concat(new[] { MemoryCache.Default }))
+                foreach (var entry in cache.ToList())
+                    cache.Remove(entry.Key);
         }
 
         /// <summary>

@@ -121,7 +121,7 @@ namespace BriveVex.Controllers
                     {
                         userProfile.FranchiseId = Franchise.id;
                         userProfile.StoreDefault = theCart?.Store?.id ?? AppSettings.MasterStoreID;
-                        Uow.Instance.RepoOf<UserProfile>().Update(userProfile);                       
+                        Uow.Instance.RepoOf<UserProfile>().Update(userProfile, true);                       
                     }
                     userProfile.OrderTypeId = theCart.OrderTypeId;
                     var shoppingCart = theCart;
@@ -187,7 +187,7 @@ namespace BriveVex.Controllers
                 if (userProfile != null)
                 {
                     userProfile.EmailConfirmed = true;
-                    Uow.Instance.RepoOf<UserProfile>().Update(userProfile);
+                    Uow.Instance.RepoOf<UserProfile>().Update(userProfile, true);
                     var myObj = new {messege = "Email Confirmation Succeed",Success = ResourceManager.Instance["Resource"]["EmailConfirmationSucceedMessage"] };
                     return Ok(Response.OnSuccess(myObj));
                 }
@@ -236,9 +236,10 @@ namespace BriveVex.Controllers
                 else
                 {
                     // User did not have a password so they need to add one rather than change it
+                    var Response = this.Response;
                     if (ModelState.IsValid)
                     {
-                        IdentityResult result = await UserManager.Instance.AddPasswordAsync(User.Identity.GetUserId(), model.NewPassword);
+                        IdentityResult result = await UserManager.Instance.AddPasswordAsync(userId, model.NewPassword);
 
                         if (result.Succeeded)
                         {
@@ -303,7 +304,7 @@ namespace BriveVex.Controllers
 
                     try
                     {
-                        Uow.Instance.RepoOf<UserProfile>().Add(userProfile);
+                        Uow.Instance.RepoOf<UserProfile>().Add(userProfile, true);
 
                         await new UserMailer()
                             .AccountEmail(EmailTemplate.AccountConfirmation, userProfile.FullName, userProfile.Email,
@@ -393,7 +394,7 @@ namespace BriveVex.Controllers
                             }
                             else
                             {
-                                Uow.Instance.RepoOf<Phone>().Add(user.Phone);
+                                Uow.Instance.RepoOf<Phone>().Add(user.Phone, true);
                             }
                             user.PhoneDefault = user.Phone.id;
                         }
@@ -413,7 +414,7 @@ namespace BriveVex.Controllers
                             else
                             {
                                 
-                                Uow.Instance.RepoOf<Address>().Add(user.Address);
+                                Uow.Instance.RepoOf<Address>().Add(user.Address, true);
                             }
 
                             user.AddressDefault = user.Address.id;
@@ -421,7 +422,7 @@ namespace BriveVex.Controllers
                        
                         identityUser.UserName = user.Email;
                         await UserManager.Instance.UpdateAsync(identityUser);
-                        Uow.Instance.RepoOf<UserProfile>().Update(user);
+                        Uow.Instance.RepoOf<UserProfile>().Update(user, true);
                         if (CurrentUser.id == user.id)
                         {
                             user.OrderTypeId = CurrentUser.OrderTypeId;
@@ -456,7 +457,7 @@ namespace BriveVex.Controllers
                                     newUser.Phone = user.Phone;
                                     newUser.Phone.UserId = newUser.id;
                                 }
-                                Uow.Instance.RepoOf<UserProfile>().Update(newUser);
+                                Uow.Instance.RepoOf<UserProfile>().Update(newUser, true);
                             }
                             user = newUser;
                         }

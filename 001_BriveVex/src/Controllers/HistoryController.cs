@@ -208,7 +208,7 @@ namespace BriveVex.Controllers
                             var cartItem = pizzaVm.ToItem(CurrentUser.StoreDefault.Value);
                             cartItem.SetStore(theCart.Store.id, true, CurrentUser.OrderTypeId);
 
-                            if (cartItem.SoldPrice>0)
+                            if (cartItem.UnitPrice>0)
                             {
                                  if (pizzaVm.ItemId != Guid.Empty)
                                     {

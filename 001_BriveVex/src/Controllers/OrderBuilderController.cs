@@ -131,13 +131,6 @@ namespace BriveVex.Controllers
 
                             dealItem.SubCategorySelection = dealItem.SubCategorySelection;
                         }
-
-                        if (order.ItemId != Guid.Empty)
-                            theCart.Update(newItem, CurrentStore.MaxCoupons);
-                        else
-                            theCart.AddToCart(newItem, dealBuilder, CurrentStore.MaxCoupons);
-
-                        theCart.Save();
                     }
                 }
                 if (order.ItemId != Guid.Empty)

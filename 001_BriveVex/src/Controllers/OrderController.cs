@@ -268,19 +268,19 @@ namespace BriveVex.Controllers
                         }
                     }
 
-                    await FirebaseNotification.NotficationtoUser(orderId, base.CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
+                    await FirebaseNotification.NotficationtoUser(orderId, CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
 
                     var data = new
                     {
                         OrderId = orderId,
                         OrderViewModel = model,
-                        ShoppinCart = base.theCart
+                        ShoppinCart = theCart
                     };
 
                     return Ok(Response.OnSuccess(data));
                 }
-                else if (base.theCart.Payments.Any(p => p.Error != null)) {
-                    string ResponseMessage = string.Join(", ", base.theCart.Payments.Select(s => s.Error).ToList());
+                else if (theCart.Payments.Any(p => p.Error != null)) {
+                    string ResponseMessage = string.Join(", ", theCart.Payments.Select(s => s.Error).ToList());
                     return Ok(Response.OnFailure(ResponseMessage));
                 }
 
@@ -540,21 +540,21 @@ namespace BriveVex.Controllers
                         }
                     }
 
-                   await FirebaseNotification.NotficationtoUser(orderId, base.CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
+                   await FirebaseNotification.NotficationtoUser(orderId, CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
                     var data = new
                     {
                         OrderId = orderId,
                         OrderViewModel = model,
-                        ShoppinCart = base.theCart
+                        ShoppinCart = theCart
 
                     };
 
                     return Ok(Response.OnSuccess(data)); ;
 
                 }
-                else if (base.theCart.Payments.Any(p => p.Error != null))
+                else if (theCart.Payments.Any(p => p.Error != null))
                 {
-                    string ResponseMessage = string.Join(", ", base.theCart.Payments.Select(s => s.Error).ToList());
+                    string ResponseMessage = string.Join(", ", theCart.Payments.Select(s => s.Error).ToList());
 
                     return Ok(Response.OnFailure(ResponseMessage));
                 }
@@ -794,6 +794,9 @@ namespace BriveVex.Controllers
                     {
                         ModelState.Clear();
                         ModelState.AddModelError(string.Empty, "Delivery must satisfy Min Order amount: " + theCart.MinOrder.ToString("c"));
+                    }
+                    if (serviceTimeWarning != null || ModelState.ContainsKey(string.Empty))
+                    {
                         var error = string.Join("; ", ModelState.Values.SelectMany(x => x.Errors).Select(x => x.ErrorMessage));
                         return Ok(Response.OnNotFound(error));
                     }
@@ -1080,10 +1083,10 @@ namespace BriveVex.Controllers
                         item.CardType = "amex.png";
                         break;
                     case CardTypes._Discover:
-                        item.CardType = "dinner.png";
+                        item.CardType = "discover.png";
                         break;
                     case CardTypes._DinersClub:
-                        item.CardType = "discover.png";
+                        item.CardType = "dinner.png";
                         break;
                     case CardTypes._MasterCard:
                         item.CardType = "master.png";

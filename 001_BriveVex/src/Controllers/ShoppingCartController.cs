@@ -926,7 +926,7 @@ namespace BriveVex.Controllers
                 {
                     bool IsMaxOrderExceedTime = IsMaxOrderExceed(currendDate.AddMinutes(-10));
 
-                    if (date.Add(timeSpan) >= OpenNow.Start.Add(serviceTimeSpan) && currendDate >= serverTime.Add(serviceTimeSpan)
+                    if (currendDate >= OpenNow.Start.Add(serviceTimeSpan) && currendDate >= serverTime.Add(serviceTimeSpan)
                         && !IsMaxOrderExceedTime)
                     {
                         if (currendDate.Date == date.Date)
@@ -950,7 +950,7 @@ namespace BriveVex.Controllers
                 times.Add(new ServiceTimeItem
                 {
                     id = "",
-                    text = string.Format("Closed", date.ToShortDateString())
+                    text = string.Format("Closed {0}", date.ToShortDateString())
                 });
             }
             if (block.Any())

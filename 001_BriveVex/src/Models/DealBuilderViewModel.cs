@@ -198,10 +198,8 @@ namespace BriveVex.Models
                         }
                         else
                         {
-                            // With a ':' list, this part still carries the "*type~AO" tags, so
-                            // int.Parse here throws on that text.
-                            baseStr = kvp.Key.Split('_')[1].Split('-')[0];
-                            this.Items[dealItemCounnt].SPPlu = int.Parse(kvp.Key.Split('_')[1].Split('-')[0]);
+                            baseStr = splitStr[0].Split('*')[0];
+                            this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr);
                             cItems = splitStr[1].Split(':').Select(m => int.Parse(m)).ToList();
                         }
                     }

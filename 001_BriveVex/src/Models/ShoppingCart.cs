@@ -1907,13 +1907,13 @@ namespace BriveVex.Models
                 }
                 if (p.PaymentType == PaymentTypes.GiftCard && this.Store.OnlineGiftProcessor.IsHosted)
                 {
-                    var response = GiftCardPaymentConnectService.Void(long.Parse(p.Id.ToString()), p.PaymentToken);
+                    var response = GiftCardPaymentConnectService.Void(long.Parse(p.RecordNo), this.Store.HeartLandPrivateKey);
                     if (response.Error != null)
                     {
                         Trace.TraceError("GiftCardVoidSale Failed: " + response.Error + Environment.NewLine
                             + "Store:" + this.Store.StoreNumber + ", InvoiceNo:" + p.Id.ToString() + ", RecordNo: " + p.RecordNo + ", TranInfo: " + p.TranInfo);
                         //re-try
-                        response = GiftCardPaymentConnectService.Void(long.Parse(p.Id.ToString()), p.PaymentToken);
+                        response = GiftCardPaymentConnectService.Void(long.Parse(p.RecordNo), this.Store.HeartLandPrivateKey);
                         if (response != null)
                         {
                             Trace.TraceError("GiftCardVoidSale 2nd try Failed: " + response.Error + Environment.NewLine
@@ -2093,12 +2093,12 @@ namespace BriveVex.Models
             if (Payments.Count > 1)
             {
                 // Two card payments with the same card number are merged into the first. The first
-                // payment gets Total added to its current amount and the second entry is dropped.
+                // payment gets the second's amount added to its own and the second entry is dropped.
                 if (Payments.Where(s => s.PaymentType == PaymentTypes.CreditCard).Count() > 1)
                 {
                     if (Payments[0].CardNo == Payments[1].CardNo)
                     {
-                        Payments[0].Amount += Total;
+                        Payments[0].Amount += Payments[1].Amount;
                         Payments.RemoveAt(1);
                     }
                 }
@@ -2214,7 +2214,7 @@ namespace BriveVex.Models
                                 }
                                 else
                                 {
-                                    p.Error = ResourceManager.Instance["MercuryServiceErrorMessage"][giftCardChargeResponse.Error];
+                                    p.Error = ResourceManager.Instance["MercuryServiceErrorMessage"][giftCardChargeResponse.ErrorText];
                                     if (p.Error == null)
                                     {
                                         p.Error = giftCardChargeResponse.ErrorText;
@@ -2470,9 +2470,7 @@ namespace BriveVex.Models
                                 }
                             }
 
-                            // The response is written to the first payment in the list, which may
-                            // not be p when there are several payments.
-                            this.SaveResponseInPayment(transactionAuthResponse, cardType);
+                            this.SaveResponseInPayment(p, transactionAuthResponse, cardType);
                         }
                     }
                 }
@@ -2565,9 +2563,8 @@ namespace BriveVex.Models
         /// </summary>
         /// <param name="result"></param>
         /// <param name="cardType"></param>
-        private void SaveResponseInPayment(TransactionResponse result, CardTypes cardType)
+        private void SaveResponseInPayment(Payment p, TransactionResponse result, CardTypes cardType)
         {
-            Payment p = this.Payments.FirstOrDefault();
             if (p != null)
             {
                 // The amount actually authorized replaces the requested amount, so a partial
@@ -2805,14 +2802,14 @@ namespace BriveVex.Models
                     }
                     if (p.PaymentType == PaymentTypes.GiftCard)
                     {
-                        // Every media line gets the whole CartTotal rather than the payment's own
-                        // amount, so split payments each record the full total.
+                        // Each media line records its payment's amount; card lines that carry the
+                        // service fee on its own leave it out of Amount.
                         order.Medias.Add(new CheckMedia()
                         {
                             InvoiceId = p.Id,
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
-                            Amount = CartTotal,
+                            Amount = p.Amount,
                             MediaId = 2,
                             AcctLastFourDigit = p.CardNo,
                             Gratuity = p.Tip
@@ -2826,7 +2823,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             RecordNo = p.RecordNo,
-                            Amount = CartTotal,
+                            Amount = p.Amount,
                             MediaId = p.CardType.GetHashCode(),
                             AcctLastFourDigit = p.CardNo.Substring(0, 1) + "-" + p.CardNo.Substring(p.CardNo.Length - 4, 4),
                             Gratuity = p.Tip
@@ -2840,7 +2837,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             RecordNo = p.RecordNo,
-                            Amount = CartTotal,
+                            Amount = p.Amount - CalculateServiceFee,
                             MediaId = p.CardType.GetHashCode(),
                             AcctLastFourDigit = p.CardTypeFirstDigit.ToString() + "-" + p.CardNo,
                             Gratuity = p.Tip,
@@ -2856,7 +2853,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             RecordNo = p.RecordNo,
-                            Amount = CartTotal,
+                            Amount = p.Amount,
                             MediaId = p.CardType.GetHashCode(),
                             AcctLastFourDigit = p.CardTypeFirstDigit.ToString() + "-" + p.CardNo.Substring(p.CardNo.Length - 4, 4),
                             Gratuity = p.Tip
@@ -2870,7 +2867,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             RecordNo = p.RecordNo,
-                            Amount = CartTotal,
+                            Amount = p.Amount,
                             MediaId = p.CardType.GetHashCode(),
                             AcctLastFourDigit = p.CardTypeFirstDigit.ToString() + "-" + p.CardNo,
                             Gratuity = p.Tip
@@ -2884,7 +2881,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             RecordNo = p.RecordNo,
-                            Amount = CartTotal,
+                            Amount = p.Amount - CalculateServiceFee,
                             MediaId = p.CardType.GetHashCode(),
                             AcctLastFourDigit = p.CardTypeFirstDigit.ToString() + "-" + p.CardNo,
                             Gratuity = p.Tip,
@@ -2900,7 +2897,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             RecordNo = p.RecordNo,
-                            Amount = CartTotal,
+                            Amount = p.Amount,
                             MediaId = p.CardType.GetHashCode(),
                             AcctLastFourDigit = p.CardTypeFirstDigit.ToString() + "-" + p.CardNo,
                             Gratuity = p.Tip
@@ -3229,6 +3226,7 @@ namespace BriveVex.Models
         /// <summary>
         /// Whether a credit card service fee applies
         /// </summary>
+        [XmlIgnore]
         public bool ApplyServiceFee
         {
             get
@@ -3236,10 +3234,10 @@ namespace BriveVex.Models
                 if (this.Store != null)
                 {
                     // The fee applies only to stores with a positive CCServiceFee whose payment
-                    // method is "Clearent". The setter's value is never read by the getter.
+                    // method is "Clearent", and only once set for the payment.
                     if (this.Store.CCServiceFee > 0 && this.Store.PaymentMethod == "Clearent")
                     {
-                        return this.applyservicefee = true;
+                        return this.applyservicefee;
                     }
                 }
 

@@ -1,0 +1,201 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Results;
+using BriveVex.Controllers;
+using BriveVex.Filters;
+using BriveVex.Models;
+using BriveVex.ViewModels;
+using BRASALIX.Models;
+using Microsoft.AspNet.Identity;
+using BriveVex.Helpers;
+using Xunit;
+
+namespace BriveVex.Tests
+{
+    /// <summary>
+    /// Accounts. Mail views render only under the ASP.NET host, so here the mails fail after the
+    /// rows are written; what the mails carry is read from the rows.
+    /// </summary>
+    public class AccountTests
+    {
+        /// <summary>
+        /// A controller as Web API runs it: an anonymous principal and the resources filter.
+        /// </summary>
+        internal static T Ready<T>(TestDb db, T controller, object userInfo = null) where T : ApiController
+        {
+            db.NewRequest();
+            var c = db.Controller(controller, HttpMethod.Post, "api", userInfo ?? Seed.UserInfo());
+            c.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
+            c.ControllerContext.Controller = c;
+            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = c.ControllerContext });
+            return c;
+        }
+
+        internal static HttpResponseModel R(IHttpActionResult result) => ((OkNegotiatedContentResult<HttpResponseModel>)result).Content;
+
+        static object Get(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
+
+        static async Task<Guid> Register(TestDb db)
+        {
+            await Ready(db, new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "Secret1!", FirstName = "Bob", LastName = "Ray" });
+            return Guid.Parse((string)db.Scalar("SELECT Id FROM AspNetUsers WHERE UserName = 'bob@example.com'"));
+        }
+
+        static async Task<HttpResponseModel> SignIn(TestDb db, string password) =>
+            R(await Ready(db, new AccountController()).usertoken(new LoginViewModel { Email = "bob@example.com", Password = password }));
+
+        [Fact]
+        public async Task RegisterStoresTheUserAndItsProfile()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = await Register(db);
+                Assert.Equal("Bob", db.Scalar("SELECT FirstName FROM UserProfiles WHERE id = @p0 AND EmailConfirmed = 0", id));
+                Assert.Equal(404, R(await Ready(db, new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "x" })).StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task VerifyConfirmsTheMailedToken()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = await Register(db);
+                Assert.Equal(200, R(Ready(db, new AccountController()).RegisterConfirmation(ShortGuid.Encode(id.ToString()))).StatusCode);
+                Assert.Equal(true, db.Scalar("SELECT EmailConfirmed FROM UserProfiles WHERE id = @p0", id));
+            }
+        }
+
+        [Fact]
+        public async Task SignInReturnsATokenAndCarriesTheCartOver()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = await Register(db);
+                db.Execute("INSERT INTO Carts (Id, Data) VALUES (@p0, '<ShoppingCart><Items><CartItem><Qty>2</Qty><TaxRate1>0.08</TaxRate1><Name>Pizza</Name><SoldPrice>9.99</SoldPrice></CartItem></Items></ShoppingCart>')", Seed.UserId);
+                Assert.Equal(404, (await SignIn(db, "wrong")).StatusCode);
+                var token = (string)Get((await SignIn(db, "Secret1!")).Data, "Accesstoken");
+                Assert.IsType<OkResult>(Ready(db, new AccountController(), Seed.UserInfo(token: token)).CheckToken());
+                Assert.Equal(Seed.FranchiseId, db.Scalar("SELECT FranchiseId FROM UserProfiles WHERE id = @p0", id));
+                Assert.Equal(id.ToString(), db.Scalar("SELECT group_concat(Id) FROM Carts"));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task CheckTokenAcceptsOnlyTokensOfAProfile(bool profile)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = profile ? await Register(db) : Guid.NewGuid();
+                var result = Ready(db, new AccountController(), Seed.UserInfo(token: TokenManager.GenerateToken("bob@example.com", id.ToString()))).CheckToken();
+                Assert.Equal(profile, result is OkResult);
+            }
+        }
+
+        [Theory]
+        [InlineData(false, "Secret1!", PasswordVerificationResult.Success)]
+        [InlineData(false, "Secret2!", PasswordVerificationResult.Failed)]
+        [InlineData(true, "Secret1!", PasswordVerificationResult.SuccessRehashNeeded)]
+        [InlineData(true, "Secret2!", PasswordVerificationResult.Failed)]
+        public void PasswordHasherReadsIdentityAndOldSqlHashes(bool sql, string password, PasswordVerificationResult expected)
+        {
+            var hasher = new SQLPasswordHasher();
+            var salt = Encoding.ASCII.GetBytes("0123456789abcdef");
+            var hash = sql
+                ? Convert.ToBase64String(SHA1.Create().ComputeHash(salt.Concat(Encoding.Unicode.GetBytes("Secret1!")).ToArray())) + "|1|" + Convert.ToBase64String(salt)
+                : hasher.HashPassword("Secret1!");
+            Assert.Equal(expected, hasher.VerifyHashedPassword(hash, password));
+        }
+
+        [Fact]
+        public async Task GetUserProfileFindsTheCallersProfile()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = await Register(db);
+                Assert.Equal(400, R(Ready(db, new AccountController()).GetUserProfile()).StatusCode);
+                var user = (UserProfile)R(Ready(db, new AccountController(), new { UserId = id, Franchise = Seed.FranchiseId }).GetUserProfile()).Data;
+                Assert.Equal("Bob", user.FirstName);
+            }
+        }
+
+        [Fact]
+        public async Task EditProfileStoresPhoneAndAddressAsDefaults()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = await Register(db);
+                var user = new UserProfile { id = id, FranchiseId = Seed.FranchiseId, FirstName = "Bobby", Email = "bob@example.com", Phone = new Phone { AreaCode = "212", Number = "555-0101" }, Address = new Address { Street = "5 Penn Plaza", City = "New York", State = "NY", Zip = "10001", Country = "US" } };
+                Assert.Equal(200, R(await Ready(db, new AccountController()).EditProfile(user)).StatusCode);
+                Assert.Equal("Bobby 555-0101 5 Penn Plaza", db.Scalar("SELECT u.FirstName || ' ' || p.Number || ' ' || a.Street FROM UserProfiles u JOIN Phones p ON p.id = u.PhoneDefault AND p.UserId = u.id JOIN Addresses a ON a.id = u.AddressDefault AND a.UserId = u.id"));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task ChangePasswordChangesOrAddsIt(bool hasPassword)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = hasPassword ? await Register(db) : Guid.NewGuid();
+                if (!hasPassword)
+                    await UserManager.Instance.CreateAsync(new ApplicationUser { Id = id.ToString(), UserName = "bob@example.com" });
+                var result = R(await Ready(db, new AccountController()).ChangePassword(id.ToString(), new ChangePasswordViewModel { OldPassword = "Secret1!", NewPassword = "NewPass2" }));
+                Assert.Equal("Your password has been changed.", result.Data);
+                db.NewRequest();
+                Assert.NotNull(await UserManager.Instance.FindAsync("bob@example.com", "NewPass2"));
+            }
+        }
+
+        [Theory]
+        [InlineData("Reset3!", false, 200)]
+        [InlineData("Other4!", false, 404)]
+        [InlineData("Reset3!", true, 404)]
+        public async Task ResetPasswordTokenSetsANewPassword(string confirm, bool expired, int status)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                await Register(db);
+                await Ready(db, new AccountController()).ResetPassword(null, null, "bob@example.com");
+                if (expired)
+                    db.Execute("UPDATE AspNetUsers SET PasswordResetTokenExpirationDate = @p0", DateTime.UtcNow.AddHours(-1));
+                var token = (string)db.Scalar("SELECT PasswordResetToken FROM AspNetUsers");
+                Assert.Equal(status, R(await Ready(db, new AccountController()).PostResetPassword(token, null, "Reset3!", confirm)).StatusCode);
+                Assert.Equal(status, (await SignIn(db, "Reset3!")).StatusCode);
+            }
+        }
+
+        [Theory]
+        [InlineData(true, 200)]
+        [InlineData(false, 404)]
+        public async Task DaltaRiaAuthenicationNeedsARole(bool role, int status)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var id = await Register(db);
+                if (role)
+                    db.Execute("INSERT INTO AspNetRoles VALUES ('r1', 'Driver'); INSERT INTO AspNetUserRoles VALUES (@p0, 'r1')", id);
+                Assert.Equal(status, R(await Ready(db, new AccountController()).DaltaRiaAuthenication(new LoginViewModel { Email = "bob@example.com", Password = "Secret1!" })).StatusCode);
+            }
+        }
+    }
+}

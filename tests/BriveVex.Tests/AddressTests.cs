@@ -1,0 +1,72 @@
+using System;
+using BriveVex.Controllers;
+using BriveVex.Models;
+using BRASALIX.Models;
+using Xunit;
+using static BriveVex.Tests.AccountTests;
+
+namespace BriveVex.Tests
+{
+    /// <summary>
+    /// The address book; addresses are geocoded by the geocoder stand-in on 127.0.0.1:5081.
+    /// </summary>
+    public class AddressTests
+    {
+        static int AddAddress(TestDb db, string zip)
+        {
+            db.Execute("INSERT INTO Addresses (UserId, Type, Street, City, State, Zip, Country, NotActive, LastUpdatedOn, IsDefaultAddress) VALUES (@p0, 'Home', '9 Canal St', 'New York', 'NY', @p1, 'US', 0, '2026-01-01 00:00:00', 0)", Seed.UserId, zip);
+            return Convert.ToInt32(db.Scalar("SELECT MAX(id) FROM Addresses"));
+        }
+
+        [Theory]
+        [InlineData("10002", 1, 200, 1L)]
+        [InlineData(null, 1, 404, 0L)]
+        [InlineData(null, 2, 200, 0L)]
+        public void PostStoresTheAddressWithItsLocation(string zip, int orderType, int status, long located)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var address = new Address { Type = "Home", Street = "9 Canal St", City = "New York", State = "NY", Zip = zip };
+                Assert.Equal(status, R(Ready(db, new AddressController(), Seed.UserInfo(orderType)).Post(address)).StatusCode);
+                Assert.Equal(status == 200 ? 1L : 0L, db.Scalar("SELECT COUNT(*) FROM Addresses WHERE UserId = @p0", Seed.UserId));
+                Assert.Equal(located, db.Scalar("SELECT COUNT(*) FROM Addresses a JOIN AddressGeoDatas g ON g.AddressId = a.id WHERE a.UserId = @p0", Seed.UserId));
+            }
+        }
+
+        [Fact]
+        public void ListGetAndDeleteAnswerFromTheBook()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var kept = AddAddress(db, "10001");
+                var gone = AddAddress(db, "10002");
+                Assert.Equal(true, R(Ready(db, new AddressController()).Delete(gone)).Data);
+                Assert.Equal(false, R(Ready(db, new AddressController()).Delete(999)).Data);
+                Assert.Equal(new[] { kept }, ((System.Collections.Generic.List<Address>)R(Ready(db, new AddressController()).Get(Seed.UserId)).Data).ConvertAll(a => a.id));
+                Assert.Equal(kept, ((Address)R(Ready(db, new AddressController()).Get(kept)).Data).id);
+                Assert.Equal(404, R(Ready(db, new AddressController()).Get(999)).StatusCode);
+            }
+        }
+
+        [Theory]
+        [InlineData("10001", false, "33333333-3333-3333-3333-333333333333", null)]
+        [InlineData("10002", false, "33333333-3333-3333-3333-333333333333", "AddressFoundInDifferentStoreWarning")]
+        [InlineData("10002", true, "55555555-5555-5555-5555-555555555555", null)]
+        [InlineData(null, true, "33333333-3333-3333-3333-333333333333", "NoStoreFoundMessage")]
+        public void SelectPicksTheNearestStoreForDelivery(string zip, bool force, string store, string error)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                Seed.Store(db, Guid.Parse("55555555-5555-5555-5555-555555555555"), "200", "Downtown", 40.71578, -73.986);
+                var result = R(Ready(db, new AddressController(), Seed.UserInfo(1)).Select(AddAddress(db, zip), force));
+                Assert.Null(result.Error);
+                var vm = (AddressViewModel)result.Data;
+                Assert.Equal(error, vm.Error);
+                Assert.Equal(Guid.Parse(store), vm.Cart?.Store.id ?? vm.CurrentStore.id);
+            }
+        }
+    }
+}

@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Configuration.Internal;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.Caching;
+using System.Security.Principal;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Results;
+using BriveVex.Controllers;
+using BriveVex.Filters;
+using BriveVex.Models;
+using BRASALIX.Models;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BriveVex.Tests
+{
+    /// <summary>
+    /// Rows and calls shared by the checkout, payment and gift-card tests, which run one at a time
+    /// because the gateway stand-ins' Approve switch is process-wide.
+    /// </summary>
+    internal static class Shop
+    {
+        /// <summary>
+        /// Under Mono a cookie (the gift-card payment sets one) reads the web configuration, which
+        /// needs an application path; the test's App.config is put back, with GCStoreNumber set.
+        /// </summary>
+        static Shop()
+        {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var original = configSystem.GetValue(null);
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            new System.Web.HttpCookie("probe");
+            configSystem.SetValue(null, new GiftStoreSetting((IInternalConfigSystem)original));
+        }
+
+        class GiftStoreSetting : IInternalConfigSystem
+        {
+            readonly IInternalConfigSystem config;
+            readonly NameValueCollection appSettings;
+
+            public GiftStoreSetting(IInternalConfigSystem config)
+            {
+                this.config = config;
+                appSettings = new NameValueCollection((NameValueCollection)config.GetSection("appSettings")) { ["GCStoreNumber"] = "100" };
+            }
+
+            public object GetSection(string name) { return name == "appSettings" ? appSettings : config.GetSection(name); }
+            public void RefreshConfig(string name) { config.RefreshConfig(name); }
+            public bool SupportsUserConfig { get { return config.SupportsUserConfig; } }
+        }
+
+        /// <summary>
+        /// Seed's store 100 with cash allowed, delivery minimum 50, hosted Heartland processors for
+        /// cards (6) and gift cards (7), PLU 1001 at 12.50, the texts and media types an order
+        /// needs, and a profile for Seed's user.
+        /// </summary>
+        public static void Rows(TestDb db)
+        {
+            foreach (var entry in MemoryCache.Default.ToList())
+                MemoryCache.Default.Remove(entry.Key);
+            ((ConcurrentDictionary<string, MemoryCache>)typeof(SqlDependancyCacheProvider).GetField("caches", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            Seed.Franchise(db);
+            db.Execute("UPDATE Stores SET OnlineCreditProcessorId = 6, OnlineGiftProcessorId = 7, HeartLandPublicKey = 'pk', HeartLandPrivateKey = 'sk', OnlineGiftLogin = 'Allow' WHERE id = @p0", Seed.StoreId);
+            db.Execute("UPDATE StoreOrderTypeHours SET OnlineCreditCardOnly = 0, MinOrder = 50");
+            db.Execute("INSERT INTO PaymentProcessors (id, Name, ProcessorTypeName, IsHosted) VALUES (6, 'Heartland', 'BRASALIX.Utility.Payment.HeartlandPaymentService', 1), (7, 'Heartland', 'BRASALIX.Utility.Payment.HeartlandGiftCardPaymentService', 1)");
+            db.Execute("INSERT INTO PaymentProcessorResources (PaymentProcessorId, ResourceKey, ResourceValue) VALUES (6, 'CardDeclined', 'Card declined')");
+            db.Execute("INSERT INTO FranchiseResources (FranchiseId, ResourceKey, ResourceValue) VALUES (@p0, 'OrderConfirmationEmailSubject', 'Order at {0}'), (@p0, 'NotEnoughBalanceInCard', 'Balance {0}')", Seed.FranchiseId);
+            db.Execute("INSERT INTO UserProfiles (id, FranchiseId, FirstName, LastName, Email, OrderTypeId, StoreDefault) VALUES (@p0, @p1, 'Ann', 'Lee', 'ann@example.com', 2, @p2)", Seed.UserId, Seed.FranchiseId, Seed.StoreId);
+            db.Execute("INSERT INTO CheckSources (id) VALUES (3)");
+            db.Execute("INSERT INTO MediaTypes (id, Name) VALUES (2, 'Gift'), (3, 'Amex'), (4, 'Diners'), (5, 'Discover'), (6, 'MC'), (7, 'Visa')");
+            Product(db, 1001, "Pizza", 12.50m);
+        }
+
+        public static void Product(TestDb db, int plu, string category, decimal price, string subCategory = null, string size = null)
+        {
+            db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, Category, SubCategory, Size) VALUES (@p0, @p1, '2020-01-01', '2020-01-01', 1, 1, 'P' || @p1, @p2, @p3, @p4)", Seed.StoreId, plu, category, subCategory, size);
+            db.Execute("INSERT INTO ProductPrices (storeId, plu, active_on, created_on, active, priceLevel, price) VALUES (@p0, @p1, '2020-01-01', '2020-01-01', 1, 1, @p2)", Seed.StoreId, plu, price);
+        }
+
+        /// <summary>
+        /// Puts qty of PLU 1001 in Seed's user's cart.
+        /// </summary>
+        public static void Cart(TestDb db, int qty = 2, int orderTypeId = 2)
+        {
+            AppSettings.MasterStoreID = Seed.MasterStoreId;
+            new ShoppingCart(new UserProfile { id = Seed.UserId, FranchiseId = Seed.FranchiseId, StoreDefault = Seed.StoreId, OrderTypeId = orderTypeId }).AddToCart(new CartItem(1001) { Qty = qty });
+            db.NewRequest();
+        }
+
+        /// <summary>
+        /// A controller as Web API runs it: an anonymous caller, and the resources filter run.
+        /// </summary>
+        public static T Ready<T>(TestDb db, T controller, HttpMethod method, string path, object userInfo = null) where T : ApiController
+        {
+            db.NewRequest();
+            var c = db.Controller(controller, method, path, userInfo ?? Seed.UserInfo());
+            c.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
+            c.ControllerContext.Controller = c;
+            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = c.ControllerContext });
+            return c;
+        }
+
+        public static HttpResponseModel Answer(IHttpActionResult result)
+        {
+            return ((OkNegotiatedContentResult<HttpResponseModel>)result).Content;
+        }
+
+        public static JToken Json(IHttpActionResult result)
+        {
+            return JToken.FromObject(Answer(result).Data);
+        }
+
+        public static Payment Card(decimal amount = 0, string zip = "10001")
+        {
+            return new Payment { PaymentType = PaymentTypes.CreditCard, PaymentToken = "4111111111111111", CardNo = "4111111111111111", Zip = zip, Amount = amount };
+        }
+
+        public static CompleteOrderViewModel Order(params Payment[] payments)
+        {
+            return new CompleteOrderViewModel { Payments = payments.ToList(), Curbside = new CurbsideViewModel() };
+        }
+
+        public static HttpResponseModel CheckOut(TestDb db, CompleteOrderViewModel order, int orderTypeId = 2)
+        {
+            return Answer(Ready(db, new OrderController(), HttpMethod.Post, "api/Order/CheckOut", Seed.UserInfo(orderTypeId)).CheckOut(order).Result);
+        }
+
+        public static object Count(TestDb db, string table)
+        {
+            return db.Scalar("SELECT COUNT(*) FROM " + table);
+        }
+    }
+
+    [Collection("Payments")]
+    public class CheckoutTests
+    {
+        [Fact]
+        public void CheckOutPageOffersCardGiftAndCash()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                var data = Shop.Json(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/CheckOut").CheckOut());
+                Assert.Equal(25m, (decimal)data["Cart"]["Total"]);
+                Assert.Equal("CreditCard,GiftCard,Cash on Pickup", string.Join(",", data["CheckOut"]["PaymentTypes"].Select(o => o["text"])));
+            }
+        }
+
+        [Fact]
+        public void CashCheckOutStoresTheOrderAndEmptiesTheCart()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                var answer = Shop.CheckOut(db, Shop.Order(new Payment { PaymentType = PaymentTypes.Cash }));
+                Assert.Equal(200, answer.StatusCode);
+                Assert.Equal("25|1001x2|25|0", db.Scalar("SELECT c.Amount || '|' || i.ProductPLU || 'x' || i.Quantity || '|' || h.Amount || '|' || (SELECT COUNT(*) FROM Carts) FROM Checks c JOIN CheckItems i ON i.CheckId = c.id JOIN OrderHistories h ON h.CustomerId = c.CustomerId"));
+            }
+        }
+
+        [Fact]
+        public void DeclinedCardStoresNoOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                Assert.Contains("declined", Shop.CheckOut(db, Shop.Order(Shop.Card())).Error);
+                Assert.Equal(0L, Shop.Count(db, "Checks"));
+            }
+        }
+
+        [Theory]
+        [InlineData(0, 2, "Cart can't be empty")]
+        [InlineData(1, 1, "Delivery must satisfy Min Order amount")]
+        public void EmptyOrSmallCartsAreRefused(int qty, int orderTypeId, string error)
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                if (qty > 0)
+                    Shop.Cart(db, qty, orderTypeId);
+                Assert.StartsWith(error, Shop.CheckOut(db, Shop.Order(new Payment { PaymentType = PaymentTypes.Cash }), orderTypeId).Error);
+                Assert.Equal(0L, Shop.Count(db, "Checks"));
+            }
+        }
+
+        [Fact]
+        public void OrderHistoryAnswersTheCodesFixedOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                db.Execute("INSERT INTO Checks (id, StoreId, CustomerId, OrderTypeId, StatusId, StartTime) VALUES (73151994, @p0, @p1, 2, 1, '2026-01-01 12:00:00')", Seed.StoreId, Seed.UserId);
+                Assert.Equal(73151994L, ((List<OrderViewModel>)Shop.Answer(new OrderController().OrderHistory()).Data).Single().Order.id);
+            }
+        }
+
+        [Fact]
+        public void ContactlessListsOfferCarColoursAndCurbPlaces()
+        {
+            var lists = Shop.Json(new OrderController().BuildContactlessLists());
+            Assert.Equal("14 Black 5 Ex Trunk", lists["COcolorSelectList"].Count() + " " + lists["COcolorSelectList"][0]["Text"] + " " + lists["CurbLocationList"].Count() + " " + lists["CurbLocationList"][0]["Text"]);
+        }
+
+        [Theory]
+        [InlineData("Discover", "discover.png")]
+        [InlineData("Diner", "dinner.png")]
+        public void SavedCardsAreListedAndRemoved(string cardType, string image)
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                var id = Guid.NewGuid();
+                db.Execute("INSERT INTO UserPaymentTokens (id, UserId, StoreId, PaymentProcessorId, CardType, CardNumber, MultiToken) VALUES (@p0, @p1, @p2, 6, @p3, '1117', 'tok')", id, Seed.UserId, Seed.StoreId, cardType);
+                var card = ((List<UserPaymentToken>)Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/getUserCards").getUserCards()).Data).Single();
+                Assert.Equal(new[] { "******1117", image }, new[] { card.CardNumber, card.CardType });
+                Assert.Equal(200, Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Post, "api/Order/RemoveCard").RemoveCard(id)).StatusCode);
+                Assert.Empty((List<UserPaymentToken>)Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/getUserCards").getUserCards()).Data);
+            }
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Principal;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Results;
+using BriveVex.Controllers;
+using BriveVex.Filters;
+using BriveVex.Models;
+using Web.Utility;
+using Xunit;
+
+namespace BriveVex.Tests
+{
+    public class HistoryTests
+    {
+        static readonly Guid OtherStoreId = Guid.Parse("55555555-5555-5555-5555-555555555555");
+
+        /// <summary>
+        /// A controller as Web API runs it: an anonymous principal and the resources filter.
+        /// </summary>
+        internal static T Call<T>(TestDb db, T c, HttpMethod method, string path, object userInfo) where T : ApiController
+        {
+            db.Controller(c, method, path, userInfo);
+            c.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
+            c.ControllerContext.Controller = c;
+            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = c.ControllerContext });
+            return c;
+        }
+
+        internal static HttpResponseModel Res(IHttpActionResult r) => ((OkNegotiatedContentResult<HttpResponseModel>)r).Content;
+
+        /// <summary>
+        /// Cola (501, now 2.50) and Garlic Bread (502, now 4.00) at the store; the user's orders 1
+        /// (January, 2 colas at 1.99) and 2 (February, favourite), order 3 at another store of the
+        /// franchise and order 4 of another user.
+        /// </summary>
+        static TestDb Orders()
+        {
+            var db = new TestDb();
+            db.Execute("INSERT INTO Franchises (id, brandname, Active, MasterStoreId) VALUES (@p0, 'BriveVex', 1, @p1); INSERT INTO Stores (id, StoreNumber, FranchiseId, Active, OnlineActive, MaxCoupons) VALUES (@p1, '0', @p0, 1, 1, 5), (@p2, '100', @p0, 1, 1, 5), (@p3, '200', @p0, 1, 1, 5)", Seed.FranchiseId, Seed.MasterStoreId, Seed.StoreId, OtherStoreId);
+            db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, Category, tags) VALUES (@p0, 501, '2020-01-01', '2020-01-01', 1, 1, 'Cola', 'Drinks', 'Categories:Drinks'), (@p0, 502, '2020-01-01', '2020-01-01', 1, 1, 'Garlic Bread', 'Sides', 'Categories:Sides')", Seed.StoreId);
+            db.Execute("INSERT INTO ProductPrices (storeId, plu, active_on, created_on, active, priceLevel, price) VALUES (@p0, 501, '2020-01-01', '2020-01-01', 1, 1, 2.50), (@p0, 502, '2020-01-01', '2020-01-01', 1, 1, 4.00)", Seed.StoreId);
+            db.Execute("INSERT INTO OrderHistories (id, StoreId, CustomerId, OrderTypeId, SalesDate, IsFavorite, FavoriteName) VALUES (1, @p0, @p2, 2, '2026-01-01', NULL, NULL), (2, @p0, @p2, 2, '2026-02-01', 1, 'Usual'), (3, @p1, @p2, 2, '2026-03-01', NULL, NULL), (4, @p0, @p3, 2, '2026-04-01', NULL, NULL)", Seed.StoreId, OtherStoreId, Seed.UserId, Guid.NewGuid());
+            db.Execute("INSERT INTO OrderHistoryItems (id, ProductPLU, Quantity, SoldPrice, OrderHistory_id) VALUES (@p0, 501, 2, 1.99, 1), (@p1, 502, 1, 3.50, 2), (@p2, 501, 1, 1.99, 3)", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+            return db;
+        }
+
+        [Fact]
+        public void HistoryListsTheUsersOrdersNewestFirstWithItemsAndFavourites()
+        {
+            using (var db = Orders())
+            {
+                var vm = (HistoryViewModel)Res(Call(db, new HistoryController(), HttpMethod.Get, "api/history", Seed.UserInfo()).Get()).Data;
+                Assert.Equal(new long[] { 3, 2, 1 }, vm.HistoryOrders.Select(o => o.Order.id));
+                var item = vm.HistoryOrders[2].OrderItems.Single();
+                Assert.Equal(new object[] { 501, 2, 1.99m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
+                Assert.Equal(2, vm.HistoryFavoriteOrders.Single().Order.id);
+            }
+        }
+
+        [Fact]
+        public void FavouriteIsAddedMadeDefaultAndRemoved()
+        {
+            using (var db = Orders())
+            {
+                var c = new HistoryController();
+                Assert.Equal(200, Res(Call(db, c, HttpMethod.Post, "api/history/AddFavorite", null).AddFavorite("Friday", 1)).StatusCode);
+                Assert.Equal(200, Res(c.SetFavoriteDefault(1)).StatusCode);
+                Assert.Equal("1|Friday|1", db.Scalar("SELECT IsFavorite || '|' || FavoriteName || '|' || IsFavoriteDefault FROM OrderHistories WHERE id = 1"));
+                Assert.Equal(200, Res(c.DelFavorite(1)).StatusCode);
+                Assert.Equal("0||0", db.Scalar("SELECT IsFavorite || '|' || FavoriteName || '|' || IsFavoriteDefault FROM OrderHistories WHERE id = 1"));
+                Assert.Equal(404, Res(c.DelFavorite(99)).StatusCode);
+            }
+        }
+
+        [Fact]
+        public void ReOrderFillsTheCartWithTheOrdersItemsAtTodaysPrices()
+        {
+            using (var db = Orders())
+            {
+                var r = Res(Call(db, new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(1));
+                Assert.Equal("Order Complete", r.Data);
+                var item = ((string)db.Scalar("SELECT Data FROM Carts WHERE Id = @p0", Seed.UserId)).FromXml<ShoppingCart>().Items.Single();
+                Assert.Equal(new object[] { 501, 2, 5.00m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
+            }
+        }
+
+        [Theory]
+        [InlineData(3, "")]
+        [InlineData(1, "55555555-5555-5555-5555-555555555555")]
+        public void ReOrderRefusesAnotherStoresOrder(int id, string store)
+        {
+            using (var db = Orders())
+            {
+                Assert.Equal("Please Select You Store", Res(Call(db, new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(id, store)).Error);
+                Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM Carts"));
+            }
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Specialized;
+using BriveVex.Models;
+using BRASALIX.Utility.Payment;
+using SecureSubmit;
+using Web.Utility;
+using Xunit;
+
+namespace BriveVex.Tests
+{
+    /// <summary>
+    /// Orders paid through the Heartland stand-ins, switched to approve; each test uses its own
+    /// gift card number, whose balance the stand-in keeps in memory.
+    /// </summary>
+    [Collection("Payments")]
+    public class PaymentTests : IDisposable
+    {
+        public PaymentTests() { HpsStandIn.Approve = true; }
+        public void Dispose() { HpsStandIn.Approve = false; }
+
+        static Payment Gift(string card, decimal amount = 0)
+        {
+            new HeartlandGiftCardPaymentService().Load(card, 30, "sk");
+            return new Payment { PaymentType = PaymentTypes.GiftCard, CardNo = card, Amount = amount };
+        }
+
+        static decimal Balance(string card)
+        {
+            return new HeartlandGiftCardPaymentService().GetBalance(card, null, "sk").BalanceAmount;
+        }
+
+        static object Medias(TestDb db)
+        {
+            return db.Scalar("SELECT group_concat(MediaId || ':' || Amount || ':' || ifnull(ServiceFee, ''), ' ') FROM (SELECT * FROM CheckMedias ORDER BY MediaId)");
+        }
+
+        [Fact]
+        public void CardAndGiftCardCompleteAnOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                Assert.Equal(200, Shop.CheckOut(db, Shop.Order(Gift("7001000000000001", 10), Shop.Card(15))).StatusCode);
+                Assert.Equal("2:10: 7:15:0", Medias(db));
+                Assert.Equal(20m, Balance("7001000000000001"));
+            }
+        }
+
+        [Fact]
+        public void SplitPaymentsOnOneCardAreChargedOnce()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                Shop.CheckOut(db, Shop.Order(Shop.Card(10), Shop.Card(15)));
+                Assert.Equal("7:25:0", Medias(db));
+            }
+        }
+
+        [Fact]
+        public void GiftChargeIsVoidedWhenTheCardFails()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                var answer = Shop.CheckOut(db, Shop.Order(Gift("7001000000000002", 10), Shop.Card(15, zip: null)));
+                Assert.Contains("reversed", answer.Error);
+                Assert.Equal(new object[] { 0L, 30m }, new object[] { Shop.Count(db, "Checks"), Balance("7001000000000002") });
+            }
+        }
+
+        [Fact]
+        public void DeclinedGiftChargeStoresNoOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                var gift = Gift("7001000000000003");
+                HpsStandIn.Approve = false;
+                ResourceManager.Instance["MercuryServiceErrorMessage"] = new StringDictionary(); // the gift path's texts, processor 1's
+                Assert.Equal("Error: The card was declined.", Shop.CheckOut(db, Shop.Order(gift)).Error);
+                Assert.Equal(new object[] { 0L, 30m }, new object[] { Shop.Count(db, "Checks"), Balance("7001000000000003") });
+            }
+        }
+
+        [Theory]
+        [InlineData(PaymentTypes.GiftCard, "2:25:", 5)]
+        [InlineData(PaymentTypes.CreditCard, "7:25:2", 30)]
+        public void ServiceFeeIsChargedToCardsOnly(PaymentTypes type, string medias, decimal giftBalance)
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                db.Execute("UPDATE Stores SET PaymentMethod = 'Clearent', CCServiceFee = 2, IsFlatFee = 1");
+                Shop.Cart(db);
+                var card = "7001000000000004" + (int)type;
+                var gift = Gift(card);
+                HpsStandIn.Approve = false;
+                Shop.CheckOut(db, Shop.Order(Shop.Card()));
+                HpsStandIn.Approve = true;
+                Shop.CheckOut(db, Shop.Order(type == PaymentTypes.GiftCard ? gift : Shop.Card()));
+                Assert.Equal(medias, Medias(db));
+                Assert.Equal(giftBalance, Balance(card));
+            }
+        }
+    }
+}

@@ -1,0 +1,168 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Principal;
+using System.Web.Http;
+using System.Web.Http.Results;
+using BriveVex.Controllers;
+using BriveVex.Models;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BriveVex.Tests
+{
+    /// <summary>
+    /// Calls an action as Web API does (an anonymous caller) and reads its answer as JSON.
+    /// </summary>
+    internal static class Api
+    {
+        internal static T Ready<T>(TestDb db, T controller, string path, object userInfo = null) where T : ApiController
+        {
+            db.Controller(controller, HttpMethod.Get, path, userInfo);
+            controller.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
+            return controller;
+        }
+
+        internal static JToken Answer(IHttpActionResult result)
+        {
+            return JToken.FromObject(((OkNegotiatedContentResult<HttpResponseModel>)result).Content);
+        }
+
+        internal static object User(Guid storeId, int orderTypeId = 2, string token = null)
+        {
+            return new { UserId = Seed.UserId, Franchise = Seed.FranchiseId, StoreId = storeId, OrderTypeId = orderTypeId, Token = token };
+        }
+    }
+
+    public class StoreTests
+    {
+        readonly Guid Near = Guid.NewGuid(), Far = Guid.NewGuid();
+
+        /// <summary>
+        /// Near (about 2.5 miles from the seed store) is closed now for carry-out and has a closed
+        /// special day for dine-in; Far is about 80 miles away. Stores keep UTC (TimeZone 0).
+        /// </summary>
+        void Stores(TestDb db)
+        {
+            Seed.Franchise(db);
+            Seed.Store(db, Near, "2101", "Lower East", 40.71578, -73.986);
+            Seed.Store(db, Far, "2102", "Philadelphia", 39.9526, -75.1652);
+            var open = DateTime.UtcNow.TimeOfDay.Add(TimeSpan.FromHours(2));
+            db.Execute("UPDATE StoreOrderTypeHours SET SunOpen = @p1, MonOpen = @p1, TueOpen = @p1, WedOpen = @p1, ThuOpen = @p1, FriOpen = @p1, SatOpen = @p1, SunClose = @p2, MonClose = @p2, TueClose = @p2, WedClose = @p2, ThuClose = @p2, FriClose = @p2, SatClose = @p2 WHERE StoreId = @p0 AND OrderTypeId = 2",
+                Near, new TimeSpan(open.Hours, 0, 0).ToString(), new TimeSpan((open.Hours + 2) % 24, 0, 0).ToString());
+            db.Execute("INSERT INTO StoreSpecialHourReasons (Id, Name) VALUES (1, 'Holiday')");
+            db.Execute("INSERT INTO StoreSpecialHours (storeId, Date, OrderTypeId, Closed, ReasonId) VALUES (@p0, @p1, 4, 1, 1)", Near, DateTime.UtcNow.Date);
+        }
+
+        [Fact]
+        public void LocateListsTheStoresInTheRadiusNearestFirstWithTheStatusOfEachOrderType()
+        {
+            using (var db = new TestDb())
+            {
+                Stores(db);
+                var list = Api.Answer(Api.Ready(db, new StoreController(), "api/store/locate", Seed.UserInfo()).LocateStores(40.72, -73.987))["Data"]["List"];
+                Assert.Equal(new[] { Near, Seed.StoreId }, list.Select(s => (Guid)s["StoreId"]));
+                Assert.Equal(new[] { null, "StoreClosed", "Holiday" }, list[0]["ordertypes"].Select(o => (string)o["Status"]));
+                Assert.Equal(new string[] { null, null, null }, list[1]["ordertypes"].Select(o => (string)o["Status"]));
+            }
+        }
+
+        [Theory]
+        [InlineData("5 Grand St, New York, NY 10002", true)]
+        [InlineData("Nowhere", false)]
+        public void LocateByAddressSearchesAroundWhereTheGeocoderPutsIt(string addr, bool found)
+        {
+            using (var db = new TestDb())
+            {
+                Stores(db);
+                var list = Api.Answer(Api.Ready(db, new StoreController(), "api/store/locate", Seed.UserInfo()).LocateStores(addr: addr))["Data"]["List"];
+                Assert.Equal(found ? new[] { Near, Seed.StoreId } : new Guid[0], list.Select(s => (Guid)s["StoreId"]));
+            }
+        }
+
+        [Theory]
+        [InlineData("33333333-3333-3333-3333-333333333333")]
+        [InlineData("100")]
+        public void StoreAnswersByIdOrStoreNumber(string id)
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var store = Api.Answer(new StoreController().StoreById(id))["Data"]["List"][0];
+                Assert.Equal(new object[] { "100", "1 Main St, New York, NY 10001", 3 }, new object[] { (string)store["StoreNumber"], (string)store["Address"], store["storehours"].Count() });
+            }
+        }
+
+        [Fact]
+        public void AnUnknownStoreIsNotFound()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var unknown = Guid.NewGuid();
+                var c = Api.Ready(db, new StoreController(), "api/SelectStoreById", Seed.UserInfo());
+                Assert.Equal(new[] { 404, 404, 404 }, new[] { c.StoreById("999999"), c.SelectStoreById(unknown.ToString()), c.StoreHourWeekly(unknown) }.Select(r => (int)Api.Answer(r)["StatusCode"]));
+                Assert.Empty(Api.Answer(c.StoreOrderType("999999"))["Data"]);
+            }
+        }
+
+        [Fact]
+        public void SelectStoreAnswersTheStoreAndItsWeekAndSavesItForASignedInUser()
+        {
+            using (var db = new TestDb())
+            {
+                Stores(db);
+                db.Execute("INSERT INTO UserProfiles (id, FranchiseId, Email, StoreDefault) VALUES (@p0, @p1, 'ann@example.com', @p2)", Seed.UserId, Seed.FranchiseId, Seed.StoreId);
+                var token = TokenManager.GenerateToken("ann@example.com", Seed.UserId.ToString());
+                var data = Api.Answer(Api.Ready(db, new StoreController(), "api/SelectStoreById", Api.User(Seed.StoreId, 2, token)).SelectStoreById(Near.ToString()))["Data"];
+                Assert.Equal(new object[] { "2101", 21 }, new object[] { (string)data["List"][0]["StoreNumber"], data["StoreHours"].Count() });
+                Assert.Equal(Near, db.Scalar("SELECT StoreDefault FROM UserProfiles"));
+            }
+        }
+
+        [Fact]
+        public void StoreHourWeeklyStartsToday()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var list = Api.Answer(new StoreController().StoreHourWeekly(Seed.StoreId))["Data"]["List"];
+                Assert.Equal(21, list.Count());
+                Assert.Equal(new[] { DateTime.Today.DayOfWeek.ToString(), DateTime.Today.AddDays(1).DayOfWeek.ToString() }, list.Select(h => (string)h["Day"]).Distinct().Take(2));
+            }
+        }
+
+        [Fact]
+        public void StoreOrderTypesAreThoseWithHours()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                Seed.Store(db, Near, "2101", "Lower East", 40.71578, -73.986);
+                db.Execute("DELETE FROM StoreOrderTypeHours WHERE StoreId = @p0 AND OrderTypeId = 4", Near);
+                Assert.Equal(new[] { 1, 2 }, Api.Answer(new StoreController().StoreOrderType(Near.ToString()))["Data"].Select(o => (int)o["Id"]));
+            }
+        }
+
+        [Fact]
+        public void OrderTypesAreTheWebOnes()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                Assert.Equal(new[] { 1, 2 }, Api.Answer(new StoreController().GetOrderTypes())["Data"].Select(o => (int)o["Id"]));
+            }
+        }
+
+        [Fact]
+        public void TimingIsTheWeekOfTheUsersOrderType()
+        {
+            using (var db = new TestDb())
+            {
+                Stores(db);
+                var week = Api.Answer(Api.Ready(db, new StoreController(), "api/store/timing", Api.User(Near, 1)).StoreTimingByOrderId())["Data"];
+                Assert.Equal(Enumerable.Repeat(1, 7), week.Select(d => (int)d["OrderTypeId"]));
+            }
+        }
+    }
+}
