@@ -2,14 +2,11 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Http.Controllers;
 using System.Web.Http.Results;
 using BriveVex.Controllers;
-using BriveVex.Filters;
 using BriveVex.Models;
 using BriveVex.ViewModels;
 using BRASALIX.Models;
@@ -31,11 +28,7 @@ namespace BriveVex.Tests
         internal static T Ready<T>(TestDb db, T controller, object userInfo = null) where T : ApiController
         {
             db.NewRequest();
-            var c = db.Controller(controller, HttpMethod.Post, "api", userInfo ?? Seed.UserInfo());
-            c.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
-            c.ControllerContext.Controller = c;
-            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = c.ControllerContext });
-            return c;
+            return db.Controller(controller, HttpMethod.Post, "api", userInfo ?? Seed.UserInfo());
         }
 
         internal static HttpResponseModel R(IHttpActionResult result) => ((OkNegotiatedContentResult<HttpResponseModel>)result).Content;

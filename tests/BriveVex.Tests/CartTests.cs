@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
 using System.Web.Http;
-using System.Web.Http.Controllers;
 using System.Web.Http.Results;
 using System.Web.Mvc;
 using BRASALIX.Models.Common;
 using BriveVex.Controllers;
 using BriveVex.Controllers.Base;
-using BriveVex.Filters;
 using BriveVex.Models;
 using Xunit;
 
@@ -48,8 +46,7 @@ namespace BriveVex.Tests
         internal static HttpResponseModel Call<T>(TestDb db, T controller, Func<T, IHttpActionResult> action, string token = null) where T : BaseApiController
         {
             db.NewRequest();
-            Api.Ready(db, controller, "api", Tests.Seed.UserInfo(2, token)).ControllerContext.Controller = controller;
-            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = controller.ControllerContext });
+            Api.Ready(db, controller, "api", Tests.Seed.UserInfo(2, token));
             return ((OkNegotiatedContentResult<HttpResponseModel>)action(controller)).Content;
         }
 

@@ -1,19 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
-using System.Configuration.Internal;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
-using System.Runtime.Caching;
-using System.Security.Principal;
 using System.Web.Http;
-using System.Web.Http.Controllers;
 using System.Web.Http.Results;
 using BriveVex.Controllers;
-using BriveVex.Filters;
 using BriveVex.Models;
 using BRASALIX.Models;
 using Newtonsoft.Json.Linq;
@@ -28,45 +19,12 @@ namespace BriveVex.Tests
     internal static class Shop
     {
         /// <summary>
-        /// Under Mono a cookie (the gift-card payment sets one) reads the web configuration, which
-        /// needs an application path; the test's App.config is put back, with GCStoreNumber set.
-        /// </summary>
-        static Shop()
-        {
-            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            var original = configSystem.GetValue(null);
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            new System.Web.HttpCookie("probe");
-            configSystem.SetValue(null, new GiftStoreSetting((IInternalConfigSystem)original));
-        }
-
-        class GiftStoreSetting : IInternalConfigSystem
-        {
-            readonly IInternalConfigSystem config;
-            readonly NameValueCollection appSettings;
-
-            public GiftStoreSetting(IInternalConfigSystem config)
-            {
-                this.config = config;
-                appSettings = new NameValueCollection((NameValueCollection)config.GetSection("appSettings")) { ["GCStoreNumber"] = "100" };
-            }
-
-            public object GetSection(string name) { return name == "appSettings" ? appSettings : config.GetSection(name); }
-            public void RefreshConfig(string name) { config.RefreshConfig(name); }
-            public bool SupportsUserConfig { get { return config.SupportsUserConfig; } }
-        }
-
-        /// <summary>
         /// Seed's store 100 with cash allowed, delivery minimum 50, hosted Heartland processors for
         /// cards (6) and gift cards (7), PLU 1001 at 12.50, the texts and media types an order
         /// needs, and a profile for Seed's user.
         /// </summary>
         public static void Rows(TestDb db)
         {
-            foreach (var entry in MemoryCache.Default.ToList())
-                MemoryCache.Default.Remove(entry.Key);
-            ((ConcurrentDictionary<string, MemoryCache>)typeof(SqlDependancyCacheProvider).GetField("caches", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Seed.Franchise(db);
             db.Execute("UPDATE Stores SET OnlineCreditProcessorId = 6, OnlineGiftProcessorId = 7, HeartLandPublicKey = 'pk', HeartLandPrivateKey = 'sk', OnlineGiftLogin = 'Allow' WHERE id = @p0", Seed.StoreId);
             db.Execute("UPDATE StoreOrderTypeHours SET OnlineCreditCardOnly = 0, MinOrder = 50");
@@ -101,11 +59,7 @@ namespace BriveVex.Tests
         public static T Ready<T>(TestDb db, T controller, HttpMethod method, string path, object userInfo = null) where T : ApiController
         {
             db.NewRequest();
-            var c = db.Controller(controller, method, path, userInfo ?? Seed.UserInfo());
-            c.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
-            c.ControllerContext.Controller = c;
-            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = c.ControllerContext });
-            return c;
+            return db.Controller(controller, method, path, userInfo ?? Seed.UserInfo());
         }
 
         public static HttpResponseModel Answer(IHttpActionResult result)

@@ -35,7 +35,7 @@ namespace BriveVex.Tests
             return db;
         }
 
-        static SettingsController Settings(TestDb db, HttpMethod method = null) => Call(db, new SettingsController(), method ?? HttpMethod.Get, "api/driver", Seed.UserInfo(1));
+        static SettingsController Settings(TestDb db, HttpMethod method = null) => db.Controller(new SettingsController(), method ?? HttpMethod.Get, "api/driver", Seed.UserInfo(1));
 
         [Fact]
         public void DriverLocationIsStoredUpdatedAndReadBack()

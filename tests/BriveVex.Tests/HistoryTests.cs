@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Principal;
 using System.Web.Http;
-using System.Web.Http.Controllers;
 using System.Web.Http.Results;
 using BriveVex.Controllers;
-using BriveVex.Filters;
 using BriveVex.Models;
 using Web.Utility;
 using Xunit;
@@ -16,18 +13,6 @@ namespace BriveVex.Tests
     public class HistoryTests
     {
         static readonly Guid OtherStoreId = Guid.Parse("55555555-5555-5555-5555-555555555555");
-
-        /// <summary>
-        /// A controller as Web API runs it: an anonymous principal and the resources filter.
-        /// </summary>
-        internal static T Call<T>(TestDb db, T c, HttpMethod method, string path, object userInfo) where T : ApiController
-        {
-            db.Controller(c, method, path, userInfo);
-            c.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
-            c.ControllerContext.Controller = c;
-            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = c.ControllerContext });
-            return c;
-        }
 
         internal static HttpResponseModel Res(IHttpActionResult r) => ((OkNegotiatedContentResult<HttpResponseModel>)r).Content;
 
@@ -52,7 +37,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var vm = (HistoryViewModel)Res(Call(db, new HistoryController(), HttpMethod.Get, "api/history", Seed.UserInfo()).Get()).Data;
+                var vm = (HistoryViewModel)Res(db.Controller(new HistoryController(), HttpMethod.Get, "api/history", Seed.UserInfo()).Get()).Data;
                 Assert.Equal(new long[] { 3, 2, 1 }, vm.HistoryOrders.Select(o => o.Order.id));
                 var item = vm.HistoryOrders[2].OrderItems.Single();
                 Assert.Equal(new object[] { 501, 2, 1.99m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
@@ -66,7 +51,7 @@ namespace BriveVex.Tests
             using (var db = Orders())
             {
                 var c = new HistoryController();
-                Assert.Equal(200, Res(Call(db, c, HttpMethod.Post, "api/history/AddFavorite", null).AddFavorite("Friday", 1)).StatusCode);
+                Assert.Equal(200, Res(db.Controller(c, HttpMethod.Post, "api/history/AddFavorite", null).AddFavorite("Friday", 1)).StatusCode);
                 Assert.Equal(200, Res(c.SetFavoriteDefault(1)).StatusCode);
                 Assert.Equal("1|Friday|1", db.Scalar("SELECT IsFavorite || '|' || FavoriteName || '|' || IsFavoriteDefault FROM OrderHistories WHERE id = 1"));
                 Assert.Equal(200, Res(c.DelFavorite(1)).StatusCode);
@@ -80,7 +65,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var r = Res(Call(db, new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(1));
+                var r = Res(db.Controller(new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(1));
                 Assert.Equal("Order Complete", r.Data);
                 var item = ((string)db.Scalar("SELECT Data FROM Carts WHERE Id = @p0", Seed.UserId)).FromXml<ShoppingCart>().Items.Single();
                 Assert.Equal(new object[] { 501, 2, 5.00m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
@@ -94,7 +79,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                Assert.Equal("Please Select You Store", Res(Call(db, new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(id, store)).Error);
+                Assert.Equal("Please Select You Store", Res(db.Controller(new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(id, store)).Error);
                 Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM Carts"));
             }
         }

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Specialized;
 using BriveVex.Models;
 using BRASALIX.Utility.Payment;
 using SecureSubmit;
-using Web.Utility;
 using Xunit;
 
 namespace BriveVex.Tests
@@ -81,7 +79,6 @@ namespace BriveVex.Tests
                 Shop.Cart(db);
                 var gift = Gift("7001000000000003");
                 HpsStandIn.Approve = false;
-                ResourceManager.Instance["MercuryServiceErrorMessage"] = new StringDictionary(); // the gift path's texts, processor 1's
                 Assert.Equal("Error: The card was declined.", Shop.CheckOut(db, Shop.Order(gift)).Error);
                 Assert.Equal(new object[] { 0L, 30m }, new object[] { Shop.Count(db, "Checks"), Balance("7001000000000003") });
             }

@@ -1,9 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Security.Claims;
-using System.Web.Http.Controllers;
 using BriveVex.Controllers;
-using BriveVex.Filters;
 using BriveVex.Models;
 using Web.Utility;
 using Xunit;
@@ -35,9 +33,7 @@ namespace BriveVex.Tests
         static void Filter(TestDb db, object userInfo)
         {
             db.NewRequest();
-            var controller = db.Controller(new OrderController(), HttpMethod.Get, "api/Order/OrderTypes", userInfo);
-            controller.ControllerContext.Controller = controller;
-            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = controller.ControllerContext });
+            db.Controller(new OrderController(), HttpMethod.Get, "api/Order/OrderTypes", userInfo);
         }
 
         [Fact]

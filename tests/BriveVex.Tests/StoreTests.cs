@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Principal;
 using System.Web.Http;
 using System.Web.Http.Results;
 using BriveVex.Controllers;
@@ -18,9 +17,7 @@ namespace BriveVex.Tests
     {
         internal static T Ready<T>(TestDb db, T controller, string path, object userInfo = null) where T : ApiController
         {
-            db.Controller(controller, HttpMethod.Get, path, userInfo);
-            controller.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
-            return controller;
+            return db.Controller(controller, HttpMethod.Get, path, userInfo);
         }
 
         internal static JToken Answer(IHttpActionResult result)

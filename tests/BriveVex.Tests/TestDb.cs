@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.Caching;
 using BRASALIX.Models;
 using System.Reflection;
+using System.Security.Principal;
 using System.Data.SQLite;
 using System.IO;
 using System.Net.Http;
@@ -14,6 +15,7 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Controllers;
 using System.Web.Http.Hosting;
+using BriveVex.Filters;
 using Newtonsoft.Json;
 
 namespace BriveVex.Tests
@@ -129,7 +131,8 @@ namespace BriveVex.Tests
         }
 
         /// <summary>
-        /// Prepares a controller as Web API does, with the UserInfo query naming the caller.
+        /// Prepares a controller as Web API does: the UserInfo query naming the caller, an anonymous
+        /// principal, and the resources filter run before the action.
         /// </summary>
         public T Controller<T>(T controller, HttpMethod method, string pathAndQuery, object userInfo = null) where T : ApiController
         {
@@ -140,7 +143,9 @@ namespace BriveVex.Tests
             controller.Request = new HttpRequestMessage(method, url);
             controller.Request.Properties[HttpPropertyKeys.HttpConfigurationKey] = config;
             controller.Configuration = config;
-            controller.ControllerContext = new HttpControllerContext { Configuration = config, Request = controller.Request };
+            controller.ControllerContext = new HttpControllerContext { Configuration = config, Request = controller.Request, Controller = controller };
+            controller.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
+            new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = controller.ControllerContext });
             return controller;
         }
 

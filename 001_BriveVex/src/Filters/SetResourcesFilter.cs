@@ -13,8 +13,8 @@ namespace BriveVex.Filters
 {
     /// <summary>
     /// Before each action of a BaseApiController, puts the request's franchise texts ("Resource")
-    /// and its store's payment error texts into ResourceManager.Instance. Franchise and store come
-    /// from the UserInfo query parameter, else from the Brand and Store headers.
+    /// and its store's payment error texts (and Mercury's) into ResourceManager.Instance. Franchise
+    /// and store come from the UserInfo query parameter, else from the Brand and Store headers.
     /// </summary>
     public class SetResourcesFilter : ActionFilterAttribute
     {
@@ -41,6 +41,8 @@ namespace BriveVex.Filters
                 Set(controller.LoadResources(franchiseId));
             if (storeId != Guid.Empty)
                 Set(controller.LoadPaymentResources(storeId));
+            // The gift-card paths read Mercury's texts whatever the store's processor is.
+            Set(controller.LoadResources(1, "MercuryServiceErrorMessage"));
         }
 
         // Replaces whole tables, because ResourceManager.Load keeps tables already present.

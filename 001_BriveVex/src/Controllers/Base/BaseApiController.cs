@@ -519,7 +519,7 @@ namespace BriveVex.Controllers.Base
         /// <param name="PaymentProcessorId"></param>
         /// <param name="ResourceTitle"></param>
         /// <returns></returns>
-        protected Dictionary<string, StringDictionary> LoadResources(int PaymentProcessorId, string ResourceTitle)
+        internal Dictionary<string, StringDictionary> LoadResources(int PaymentProcessorId, string ResourceTitle)
         {
 
             Dictionary<string, StringDictionary> resource = new Dictionary<string, StringDictionary>();
