@@ -30,8 +30,9 @@ namespace BriveVex.Tests
 
         /// <summary>
         /// Under Mono the first HttpContext swaps in the web configuration system, which finds no
-        /// web application here; the test's own App.config is put back. The application paths let
-        /// System.Web make cookies outside a web host.
+        /// web application here; the test's own App.config is put back. The application paths, and a
+        /// first cookie made while the web configuration is in place, let System.Web make cookies
+        /// outside a web host.
         /// </summary>
         static TestDb()
         {
@@ -40,6 +41,7 @@ namespace BriveVex.Tests
             var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
             var original = configSystem.GetValue(null);
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+            new HttpCookie("");
             configSystem.SetValue(null, original);
             StartGeocoder();
         }
