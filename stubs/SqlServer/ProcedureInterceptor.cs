@@ -3,6 +3,7 @@
 // does the procedure's work on the SQLite tables instead. Registered in Web.config's <entityFramework><interceptors>.
 // The parameters must already be SQLiteParameters: EF adds them to the SQLite command before any interceptor runs.
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity.Infrastructure.Interception;
@@ -14,7 +15,8 @@ namespace SqlServer
     {
         /// <summary>
         /// The franchise's stores nearest first from centre {0}; a store is where its "Store" address's
-        /// AddressGeoData is, and one without it comes last. @ShowAll or a radius of 0 sets no limit.
+        /// AddressGeoData is, and one without it comes last. @ShowAll or a radius of 0 sets no limit; in the address
+        /// search a radius of 0 is the NearbyStoreSearchRadiusInMiles setting.
         /// </summary>
         private const string StoresNearby = "SELECT s.id FROM Stores s LEFT JOIN (SELECT a.StoreId, MIN(DistanceInMiles(c.Lat, c.Lng, g.Lat, g.Lng)) AS Miles"
             + " FROM ({0}) c, Addresses a JOIN AddressGeoDatas g ON g.AddressId = a.id WHERE a.Type = 'Store' AND a.UserId IS NULL GROUP BY a.StoreId) d"
@@ -42,6 +44,8 @@ namespace SqlServer
                     break;
                 case "pyri_GetStoresByAddress":
                     table.Columns.Add("id", typeof(Guid));
+                    if (Convert.ToInt32(command.Parameters["@Radius"].Value) == 0)
+                        command.Parameters["@Radius"].Value = int.Parse(ConfigurationManager.AppSettings["NearbyStoreSearchRadiusInMiles"]);
                     command.CommandText = string.Format(StoresNearby, "SELECT Lat, Lng FROM AddressGeoDatas WHERE AddressId = @AddressId");
                     break;
                 case "pyri_CreateUserCheckHistory":

@@ -55,6 +55,7 @@ namespace BriveVex.Tests
         [InlineData("10002", false, "33333333-3333-3333-3333-333333333333", "AddressFoundInDifferentStoreWarning")]
         [InlineData("10002", true, "55555555-5555-5555-5555-555555555555", null)]
         [InlineData(null, true, "33333333-3333-3333-3333-333333333333", "NoStoreFoundMessage")]
+        [InlineData("90012", true, "33333333-3333-3333-3333-333333333333", "NoStoreFoundMessage")]
         public void SelectPicksTheNearestStoreForDelivery(string zip, bool force, string store, string error)
         {
             using (var db = new TestDb())

@@ -94,17 +94,18 @@ namespace BriveVex.Tests
         }
 
         [Fact]
-        public void TableIsKeptAndEmptyCartDropsTheCart()
+        public void TableIsKeptAndEmptyCartDropsTheCartAndRedeemsItsSingleUseCode()
         {
             using (var db = new TestDb())
             {
                 Menu.Seed(db);
-                db.Execute("INSERT INTO StoreTables (StoreId, TableNumber, ShortName) VALUES (@p0, '5', 'T5')", Seed.StoreId);
-                Menu.Call(db, new ShoppingCartController(), c => c.AddSpecialty(0, 500));
+                db.Execute("INSERT INTO StoreTables (StoreId, TableNumber, ShortName) VALUES (@p0, '5', 'T5'); INSERT INTO OneTimeUsePromoCodes (StoreId, PromoCode, SingleUseCode) VALUES (@p0, 'TENOFF', 'ONCE1')", Seed.StoreId);
+                Menu.Call(db, new ShoppingCartController(), c => c.AddSpecialty(200, 101));
                 Menu.Call(db, new ShoppingCartController(), c => c.Table("5"));
-                Assert.Equal("5", Menu.Cart(db, new ShoppingCartController(), c => c.Get()).TableNumber);
-                Menu.Call(db, new ShoppingCartController(), c => c.EmptyCart());
-                Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM Carts"));
+                var cart = Menu.Cart(db, new ShoppingCartController(), c => c.Redeem("ONCE1"));
+                Assert.Equal("5 ONCE1", cart.TableNumber + " " + cart.Coupons.Single().SingleUseCode);
+                Assert.Equal(200, Menu.Call(db, new ShoppingCartController(), c => c.EmptyCart()).StatusCode);
+                Assert.Equal("0|1|" + Seed.UserId, db.Scalar("SELECT (SELECT COUNT(*) FROM Carts) || '|' || IsRedeem || '|' || CustomerId FROM OneTimeUsePromoCodes"));
             }
         }
 

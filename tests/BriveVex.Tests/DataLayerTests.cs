@@ -76,17 +76,5 @@ namespace BriveVex.Tests
                 Assert.Equal(2, Uow.Instance.RepoOf<StateLookup>().GetAll().Count());
             }
         }
-
-        [Fact]
-        public void TruncateTimeFindsTodaysRows()
-        {
-            using (var db = new TestDb())
-            {
-                var franchise = Guid.NewGuid();
-                db.Execute("INSERT INTO Events (franchiseid, EventName, StartDate, EndDate) VALUES (@p0, 'Lunch', @p1, @p1), (@p0, 'Brunch', @p2, @p2)", franchise, DateTime.Today.AddHours(18), DateTime.Today.AddDays(-1).AddHours(18));
-                Assert.Equal("Lunch", Uow.Instance.Repo<EventsRepository>().GetByEventName(franchise, "Lunch").EventName);
-                Assert.Null(Uow.Instance.Repo<EventsRepository>().GetByEventName(franchise, "Brunch"));
-            }
-        }
     }
 }

@@ -91,14 +91,14 @@ namespace BriveVex.Tests
         }
 
         [Fact]
-        public void AnUnknownStoreIsNotFound()
+        public void AnUnknownStoreAnswersAFailure()
         {
             using (var db = new TestDb())
             {
                 Seed.Franchise(db);
                 var unknown = Guid.NewGuid();
                 var c = Api.Ready(db, new StoreController(), "api/SelectStoreById", Seed.UserInfo());
-                Assert.Equal(new[] { 404, 404, 404 }, new[] { c.StoreById("999999"), c.SelectStoreById(unknown.ToString()), c.StoreHourWeekly(unknown) }.Select(r => (int)Api.Answer(r)["StatusCode"]));
+                Assert.Equal(new[] { 400, 400, 400 }, new[] { c.StoreById("999999"), c.SelectStoreById(unknown.ToString()), c.StoreHourWeekly(unknown) }.Select(r => (int)Api.Answer(r)["StatusCode"]));
                 Assert.Empty(Api.Answer(c.StoreOrderType("999999"))["Data"]);
             }
         }

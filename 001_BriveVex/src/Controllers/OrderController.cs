@@ -268,13 +268,13 @@ namespace BriveVex.Controllers
                         }
                     }
 
-                    await FirebaseNotification.NotficationtoUser(orderId, CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
+                    await FirebaseNotification.NotficationtoUser(orderId, base.CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
 
                     var data = new
                     {
                         OrderId = orderId,
                         OrderViewModel = model,
-                        ShoppinCart = theCart
+                        ShoppinCart = base.theCart
                     };
 
                     return Ok(Response.OnSuccess(data));
@@ -540,12 +540,12 @@ namespace BriveVex.Controllers
                         }
                     }
 
-                   await FirebaseNotification.NotficationtoUser(orderId, CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
+                   await FirebaseNotification.NotficationtoUser(orderId, base.CurrentUser.id.ToString(), FireBaseNotificationEnum.OrderConfirmation, Franchise.brandname.ToLower());
                     var data = new
                     {
                         OrderId = orderId,
                         OrderViewModel = model,
-                        ShoppinCart = theCart
+                        ShoppinCart = base.theCart
 
                     };
 

@@ -236,7 +236,6 @@ namespace BriveVex.Controllers
                 }
 
                 var store = Uow.Instance.RepoOf<Store>().GetById(id);
-                if (store == null) return Ok(Response.OnNotFound("Store not found."));
 
                 List<BRASALIX.Models.DayTimeRange> storeHourweekly = store.GetStoreHourWeeklyOrderTypeHours();
                 // A time zone of 0 is treated as -5 for formatting. The change is made on the
@@ -292,8 +291,8 @@ namespace BriveVex.Controllers
         }
 
         /// <summary>
-        /// Returns one store's details without changing the user's selection. An unknown id answers
-        /// not found.
+        /// Returns one store's details without changing the user's selection. An unknown id throws,
+        /// and the exception comes back as a failure message.
         /// </summary>
         [Route("api/store")]
         [HttpGet]
@@ -303,7 +302,6 @@ namespace BriveVex.Controllers
             {
                 List<object> StoreInfolist = new List<object>();
                 Store Store = Uow.Instance.RepoOf<Store>().GetById(StoreId);
-                if (Store == null) return Ok(Response.OnNotFound("Store not found."));
 
                 var storehoursToday = Store.GetStoreHoursForToday();
                 StoreInfolist.Add(
@@ -353,7 +351,6 @@ namespace BriveVex.Controllers
             {
                 List<object> StoreInfolist = new List<object>();
                 Store Store = Uow.Instance.RepoOf<Store>().GetById(StoreId);
-                if (Store == null) return Ok(Response.OnNotFound("Store not found."));
 
                 var storehoursToday = Store.GetStoreHoursForToday();
                 var storehoursWeekly = Store.GetStoreHoursWeekly();

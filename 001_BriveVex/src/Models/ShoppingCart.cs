@@ -1716,8 +1716,8 @@ namespace BriveVex.Models
             foreach (var coupon in pcoupons)
             {
 				// Single-use codes are marked redeemed by this owner before the cart is cleared.
-				// This uses the cached _store, which is null if Store was never read.
-				var code = Uow.Instance.RepoOf<OneTimeUsePromoCode>().Get(a => a.SingleUseCode.Equals(coupon.SingleUseCode) && a.StoreId == this._store.id && a.PromoCode.Equals(coupon.PromoCode)).FirstOrDefault();
+				// The Store property loads the store when it was not read yet.
+				var code = Uow.Instance.RepoOf<OneTimeUsePromoCode>().Get(a => a.SingleUseCode.Equals(coupon.SingleUseCode) && a.StoreId == this.Store.id && a.PromoCode.Equals(coupon.PromoCode)).FirstOrDefault();
 				if(code != null)
 				{
 					code.CustomerId = this.Owner.id;
