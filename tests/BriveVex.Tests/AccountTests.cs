@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Http;
 using System.Web.Http.Results;
 using BriveVex.Controllers;
 using BriveVex.Models;
@@ -13,6 +11,7 @@ using BRASALIX.Models;
 using Microsoft.AspNet.Identity;
 using BriveVex.Helpers;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -22,27 +21,16 @@ namespace BriveVex.Tests
     /// </summary>
     public class AccountTests
     {
-        /// <summary>
-        /// A controller as Web API runs it: an anonymous principal and the resources filter.
-        /// </summary>
-        internal static T Ready<T>(TestDb db, T controller, object userInfo = null) where T : ApiController
-        {
-            db.NewRequest();
-            return db.Controller(controller, HttpMethod.Post, "api", userInfo ?? Seed.UserInfo());
-        }
-
-        internal static HttpResponseModel R(IHttpActionResult result) => ((OkNegotiatedContentResult<HttpResponseModel>)result).Content;
-
         static object Get(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
 
         static async Task<Guid> Register(TestDb db)
         {
-            await Ready(db, new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "Secret1!", FirstName = "Bob", LastName = "Ray" });
+            await db.Ready(new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "Secret1!", FirstName = "Bob", LastName = "Ray" });
             return Guid.Parse((string)db.Scalar("SELECT Id FROM AspNetUsers WHERE UserName = 'bob@example.com'"));
         }
 
         static async Task<HttpResponseModel> SignIn(TestDb db, string password) =>
-            R(await Ready(db, new AccountController()).usertoken(new LoginViewModel { Email = "bob@example.com", Password = password }));
+            Answer(await db.Ready(new AccountController()).usertoken(new LoginViewModel { Email = "bob@example.com", Password = password }));
 
         [Fact]
         public async Task RegisterStoresTheUserAndItsProfile()
@@ -52,7 +40,7 @@ namespace BriveVex.Tests
                 Seed.Franchise(db);
                 var id = await Register(db);
                 Assert.Equal("Bob", db.Scalar("SELECT FirstName FROM UserProfiles WHERE id = @p0 AND EmailConfirmed = 0", id));
-                Assert.Equal(404, R(await Ready(db, new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "x" })).StatusCode);
+                Assert.Equal(404, Answer(await db.Ready(new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "x" })).StatusCode);
             }
         }
 
@@ -63,7 +51,7 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var id = await Register(db);
-                Assert.Equal(200, R(Ready(db, new AccountController()).RegisterConfirmation(ShortGuid.Encode(id.ToString()))).StatusCode);
+                Assert.Equal(200, Answer(db.Ready(new AccountController()).RegisterConfirmation(ShortGuid.Encode(id.ToString()))).StatusCode);
                 Assert.Equal(true, db.Scalar("SELECT EmailConfirmed FROM UserProfiles WHERE id = @p0", id));
             }
         }
@@ -78,7 +66,7 @@ namespace BriveVex.Tests
                 db.Execute("INSERT INTO Carts (Id, Data) VALUES (@p0, '<ShoppingCart><Items><CartItem><Qty>2</Qty><TaxRate1>0.08</TaxRate1><Name>Pizza</Name><SoldPrice>9.99</SoldPrice></CartItem></Items></ShoppingCart>')", Seed.UserId);
                 Assert.Equal(404, (await SignIn(db, "wrong")).StatusCode);
                 var token = (string)Get((await SignIn(db, "Secret1!")).Data, "Accesstoken");
-                Assert.IsType<OkResult>(Ready(db, new AccountController(), Seed.UserInfo(token: token)).CheckToken());
+                Assert.IsType<OkResult>(db.Ready(new AccountController(), Seed.UserInfo(token: token)).CheckToken());
                 Assert.Equal(Seed.FranchiseId, db.Scalar("SELECT FranchiseId FROM UserProfiles WHERE id = @p0", id));
                 Assert.Equal(id.ToString(), db.Scalar("SELECT group_concat(Id) FROM Carts"));
             }
@@ -93,7 +81,7 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var id = profile ? await Register(db) : Guid.NewGuid();
-                var result = Ready(db, new AccountController(), Seed.UserInfo(token: TokenManager.GenerateToken("bob@example.com", id.ToString()))).CheckToken();
+                var result = db.Ready(new AccountController(), Seed.UserInfo(token: TokenManager.GenerateToken("bob@example.com", id.ToString()))).CheckToken();
                 Assert.Equal(profile, result is OkResult);
             }
         }
@@ -120,8 +108,8 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var id = await Register(db);
-                Assert.Equal(400, R(Ready(db, new AccountController()).GetUserProfile()).StatusCode);
-                var user = (UserProfile)R(Ready(db, new AccountController(), new { UserId = id, Franchise = Seed.FranchiseId }).GetUserProfile()).Data;
+                Assert.Equal(400, Answer(db.Ready(new AccountController()).GetUserProfile()).StatusCode);
+                var user = (UserProfile)Answer(db.Ready(new AccountController(), new { UserId = id, Franchise = Seed.FranchiseId }).GetUserProfile()).Data;
                 Assert.Equal("Bob", user.FirstName);
             }
         }
@@ -134,7 +122,7 @@ namespace BriveVex.Tests
                 Seed.Franchise(db);
                 var id = await Register(db);
                 var user = new UserProfile { id = id, FranchiseId = Seed.FranchiseId, FirstName = "Bobby", Email = "bob@example.com", Phone = new Phone { AreaCode = "212", Number = "555-0101" }, Address = new Address { Street = "5 Penn Plaza", City = "New York", State = "NY", Zip = "10001", Country = "US" } };
-                Assert.Equal(200, R(await Ready(db, new AccountController()).EditProfile(user)).StatusCode);
+                Assert.Equal(200, Answer(await db.Ready(new AccountController()).EditProfile(user)).StatusCode);
                 Assert.Equal("Bobby 555-0101 5 Penn Plaza", db.Scalar("SELECT u.FirstName || ' ' || p.Number || ' ' || a.Street FROM UserProfiles u JOIN Phones p ON p.id = u.PhoneDefault AND p.UserId = u.id JOIN Addresses a ON a.id = u.AddressDefault AND a.UserId = u.id"));
             }
         }
@@ -150,7 +138,7 @@ namespace BriveVex.Tests
                 var id = hasPassword ? await Register(db) : Guid.NewGuid();
                 if (!hasPassword)
                     await UserManager.Instance.CreateAsync(new ApplicationUser { Id = id.ToString(), UserName = "bob@example.com" });
-                var result = R(await Ready(db, new AccountController()).ChangePassword(id.ToString(), new ChangePasswordViewModel { OldPassword = "Secret1!", NewPassword = "NewPass2" }));
+                var result = Answer(await db.Ready(new AccountController()).ChangePassword(id.ToString(), new ChangePasswordViewModel { OldPassword = "Secret1!", NewPassword = "NewPass2" }));
                 Assert.Equal("Your password has been changed.", result.Data);
                 db.NewRequest();
                 Assert.NotNull(await UserManager.Instance.FindAsync("bob@example.com", "NewPass2"));
@@ -167,11 +155,11 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 await Register(db);
-                await Ready(db, new AccountController()).ResetPassword(null, null, "bob@example.com");
+                await db.Ready(new AccountController()).ResetPassword(null, null, "bob@example.com");
                 if (expired)
                     db.Execute("UPDATE AspNetUsers SET PasswordResetTokenExpirationDate = @p0", DateTime.UtcNow.AddHours(-1));
                 var token = (string)db.Scalar("SELECT PasswordResetToken FROM AspNetUsers");
-                Assert.Equal(status, R(await Ready(db, new AccountController()).PostResetPassword(token, null, "Reset3!", confirm)).StatusCode);
+                Assert.Equal(status, Answer(await db.Ready(new AccountController()).PostResetPassword(token, null, "Reset3!", confirm)).StatusCode);
                 Assert.Equal(status, (await SignIn(db, "Reset3!")).StatusCode);
             }
         }
@@ -187,7 +175,7 @@ namespace BriveVex.Tests
                 var id = await Register(db);
                 if (role)
                     db.Execute("INSERT INTO AspNetRoles VALUES ('r1', 'Driver'); INSERT INTO AspNetUserRoles VALUES (@p0, 'r1')", id);
-                Assert.Equal(status, R(await Ready(db, new AccountController()).DaltaRiaAuthenication(new LoginViewModel { Email = "bob@example.com", Password = "Secret1!" })).StatusCode);
+                Assert.Equal(status, Answer(await db.Ready(new AccountController()).DaltaRiaAuthenication(new LoginViewModel { Email = "bob@example.com", Password = "Secret1!" })).StatusCode);
             }
         }
     }

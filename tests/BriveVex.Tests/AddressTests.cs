@@ -3,7 +3,7 @@ using BriveVex.Controllers;
 using BriveVex.Models;
 using BRASALIX.Models;
 using Xunit;
-using static BriveVex.Tests.AccountTests;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -28,7 +28,7 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var address = new Address { Type = "Home", Street = "9 Canal St", City = "New York", State = "NY", Zip = zip };
-                Assert.Equal(status, R(Ready(db, new AddressController(), Seed.UserInfo(orderType)).Post(address)).StatusCode);
+                Assert.Equal(status, Answer(db.Ready(new AddressController(), Seed.UserInfo(orderType)).Post(address)).StatusCode);
                 Assert.Equal(status == 200 ? 1L : 0L, db.Scalar("SELECT COUNT(*) FROM Addresses WHERE UserId = @p0", Seed.UserId));
                 Assert.Equal(located, db.Scalar("SELECT COUNT(*) FROM Addresses a JOIN AddressGeoDatas g ON g.AddressId = a.id WHERE a.UserId = @p0", Seed.UserId));
             }
@@ -42,11 +42,11 @@ namespace BriveVex.Tests
                 Seed.Franchise(db);
                 var kept = AddAddress(db, "10001");
                 var gone = AddAddress(db, "10002");
-                Assert.Equal(true, R(Ready(db, new AddressController()).Delete(gone)).Data);
-                Assert.Equal(false, R(Ready(db, new AddressController()).Delete(999)).Data);
-                Assert.Equal(new[] { kept }, ((System.Collections.Generic.List<Address>)R(Ready(db, new AddressController()).Get(Seed.UserId)).Data).ConvertAll(a => a.id));
-                Assert.Equal(kept, ((Address)R(Ready(db, new AddressController()).Get(kept)).Data).id);
-                Assert.Equal(404, R(Ready(db, new AddressController()).Get(999)).StatusCode);
+                Assert.Equal(true, Answer(db.Ready(new AddressController()).Delete(gone)).Data);
+                Assert.Equal(false, Answer(db.Ready(new AddressController()).Delete(999)).Data);
+                Assert.Equal(new[] { kept }, ((System.Collections.Generic.List<Address>)Answer(db.Ready(new AddressController()).Get(Seed.UserId)).Data).ConvertAll(a => a.id));
+                Assert.Equal(kept, ((Address)Answer(db.Ready(new AddressController()).Get(kept)).Data).id);
+                Assert.Equal(404, Answer(db.Ready(new AddressController()).Get(999)).StatusCode);
             }
         }
 
@@ -62,7 +62,7 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 Seed.Store(db, Guid.Parse("55555555-5555-5555-5555-555555555555"), "200", "Downtown", 40.71578, -73.986);
-                var result = R(Ready(db, new AddressController(), Seed.UserInfo(1)).Select(AddAddress(db, zip), force));
+                var result = Answer(db.Ready(new AddressController(), Seed.UserInfo(1)).Select(AddAddress(db, zip), force));
                 Assert.Null(result.Error);
                 var vm = (AddressViewModel)result.Data;
                 Assert.Equal(error, vm.Error);

@@ -1,13 +1,13 @@
 using System;
 using System.Linq;
 using System.Web.Http;
-using System.Web.Http.Results;
 using System.Web.Mvc;
 using BRASALIX.Models.Common;
 using BriveVex.Controllers;
 using BriveVex.Controllers.Base;
 using BriveVex.Models;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -45,9 +45,7 @@ namespace BriveVex.Tests
         /// </summary>
         internal static HttpResponseModel Call<T>(TestDb db, T controller, Func<T, IHttpActionResult> action, string token = null) where T : BaseApiController
         {
-            db.NewRequest();
-            Api.Ready(db, controller, "api", Tests.Seed.UserInfo(2, token));
-            return ((OkNegotiatedContentResult<HttpResponseModel>)action(controller)).Content;
+            return Answer(action(db.Ready(controller, Tests.Seed.UserInfo(2, token))));
         }
 
         internal static ShoppingCart Cart<T>(TestDb db, T controller, Func<T, IHttpActionResult> action, string token = null) where T : BaseApiController

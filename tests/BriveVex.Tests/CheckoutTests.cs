@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Web.Http;
-using System.Web.Http.Results;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using BRASALIX.Models;
-using Newtonsoft.Json.Linq;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -53,25 +50,6 @@ namespace BriveVex.Tests
             db.NewRequest();
         }
 
-        /// <summary>
-        /// A controller as Web API runs it: an anonymous caller, and the resources filter run.
-        /// </summary>
-        public static T Ready<T>(TestDb db, T controller, HttpMethod method, string path, object userInfo = null) where T : ApiController
-        {
-            db.NewRequest();
-            return db.Controller(controller, method, path, userInfo ?? Seed.UserInfo());
-        }
-
-        public static HttpResponseModel Answer(IHttpActionResult result)
-        {
-            return ((OkNegotiatedContentResult<HttpResponseModel>)result).Content;
-        }
-
-        public static JToken Json(IHttpActionResult result)
-        {
-            return JToken.FromObject(Answer(result).Data);
-        }
-
         public static Payment Card(decimal amount = 0, string zip = "10001")
         {
             return new Payment { PaymentType = PaymentTypes.CreditCard, PaymentToken = "4111111111111111", CardNo = "4111111111111111", Zip = zip, Amount = amount };
@@ -84,7 +62,7 @@ namespace BriveVex.Tests
 
         public static HttpResponseModel CheckOut(TestDb db, CompleteOrderViewModel order, int orderTypeId = 2)
         {
-            return Answer(Ready(db, new OrderController(), HttpMethod.Post, "api/Order/CheckOut", Seed.UserInfo(orderTypeId)).CheckOut(order).Result);
+            return Answer(db.Ready(new OrderController(), Seed.UserInfo(orderTypeId)).CheckOut(order).Result);
         }
 
         public static object Count(TestDb db, string table)
@@ -103,7 +81,7 @@ namespace BriveVex.Tests
             {
                 Shop.Rows(db);
                 Shop.Cart(db);
-                var data = Shop.Json(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/CheckOut").CheckOut());
+                var data = Json(db.Ready(new OrderController()).CheckOut());
                 Assert.Equal(25m, (decimal)data["Cart"]["Total"]);
                 Assert.Equal("CreditCard,GiftCard,Cash on Pickup", string.Join(",", data["CheckOut"]["PaymentTypes"].Select(o => o["text"])));
             }
@@ -156,14 +134,14 @@ namespace BriveVex.Tests
             {
                 Shop.Rows(db);
                 db.Execute("INSERT INTO Checks (id, StoreId, CustomerId, OrderTypeId, StatusId, StartTime) VALUES (73151994, @p0, @p1, 2, 1, '2026-01-01 12:00:00')", Seed.StoreId, Seed.UserId);
-                Assert.Equal(73151994L, ((List<OrderViewModel>)Shop.Answer(new OrderController().OrderHistory()).Data).Single().Order.id);
+                Assert.Equal(73151994L, ((List<OrderViewModel>)Answer(new OrderController().OrderHistory()).Data).Single().Order.id);
             }
         }
 
         [Fact]
         public void ContactlessListsOfferCarColoursAndCurbPlaces()
         {
-            var lists = Shop.Json(new OrderController().BuildContactlessLists());
+            var lists = Json(new OrderController().BuildContactlessLists());
             Assert.Equal("14 Black 5 Ex Trunk", lists["COcolorSelectList"].Count() + " " + lists["COcolorSelectList"][0]["Text"] + " " + lists["CurbLocationList"].Count() + " " + lists["CurbLocationList"][0]["Text"]);
         }
 
@@ -177,10 +155,10 @@ namespace BriveVex.Tests
                 Shop.Rows(db);
                 var id = Guid.NewGuid();
                 db.Execute("INSERT INTO UserPaymentTokens (id, UserId, StoreId, PaymentProcessorId, CardType, CardNumber, MultiToken) VALUES (@p0, @p1, @p2, 6, @p3, '1117', 'tok')", id, Seed.UserId, Seed.StoreId, cardType);
-                var card = ((List<UserPaymentToken>)Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/getUserCards").getUserCards()).Data).Single();
+                var card = ((List<UserPaymentToken>)Answer(db.Ready(new OrderController()).getUserCards()).Data).Single();
                 Assert.Equal(new[] { "******1117", image }, new[] { card.CardNumber, card.CardType });
-                Assert.Equal(200, Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Post, "api/Order/RemoveCard").RemoveCard(id)).StatusCode);
-                Assert.Empty((List<UserPaymentToken>)Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/getUserCards").getUserCards()).Data);
+                Assert.Equal(200, Answer(db.Ready(new OrderController()).RemoveCard(id)).StatusCode);
+                Assert.Empty((List<UserPaymentToken>)Answer(db.Ready(new OrderController()).getUserCards()).Data);
             }
         }
     }

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Web.Http.Results;
 using BRASALIX.Models.EntityModel;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using static BriveVex.Tests.HistoryTests;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -35,16 +34,16 @@ namespace BriveVex.Tests
             return db;
         }
 
-        static SettingsController Settings(TestDb db, HttpMethod method = null) => db.Controller(new SettingsController(), method ?? HttpMethod.Get, "api/driver", Seed.UserInfo(1));
+        static SettingsController Settings(TestDb db) => db.Ready(new SettingsController(), Seed.UserInfo(1));
 
         [Fact]
         public void DriverLocationIsStoredUpdatedAndReadBack()
         {
             using (var db = Orders())
             {
-                var c = Settings(db, HttpMethod.Post);
+                var c = Settings(db);
                 c.SaveDriverLocation(new DriverLocation { DriverId = Seed.UserId, Lat = 40.1, Lng = -73.1 });
-                Assert.Equal(200, Res(c.SaveDriverLocation(new DriverLocation { DriverId = Seed.UserId, Lat = 40.2, Lng = -73.2 })).StatusCode);
+                Assert.Equal(200, Answer(c.SaveDriverLocation(new DriverLocation { DriverId = Seed.UserId, Lat = 40.2, Lng = -73.2 })).StatusCode);
                 Assert.Equal(1L, db.Scalar("SELECT COUNT(*) FROM DriverLocations"));
                 Assert.Equal(40.2, ((OkNegotiatedContentResult<DriverLocation>)c.GetDriverLocation(Seed.UserId.ToString())).Content.Lat);
             }
@@ -55,10 +54,10 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var c = Settings(db, HttpMethod.Post);
+                var c = Settings(db);
                 foreach (var token in new[] { "tokA", "tokB" })
                     c.SaveFCmTokenDeviceInfo(new FCMTokenDevice { DeviceID = "dev-1", FCMToken = token, UserId = CustomerId });
-                Assert.Equal("tokB", ((List<FCMTokenDevice>)Res(c.GetFCMToken(CustomerId.ToString())).Data).Single().FCMToken);
+                Assert.Equal("tokB", ((List<FCMTokenDevice>)Answer(c.GetFCMToken(CustomerId.ToString())).Data).Single().FCMToken);
                 Assert.Equal(1L, db.Scalar("SELECT COUNT(*) FROM FCMTokenDevices"));
             }
         }
@@ -68,7 +67,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var data = JObject.FromObject(Res(Settings(db).GetDriverOrders()).Data);
+                var data = JObject.FromObject(Answer(Settings(db).GetDriverOrders()).Data);
                 Assert.Equal(new[] { "10" }, data["AcceptedOrders"].Select(o => (string)o["OrderId"]));
                 Assert.Equal(new[] { "11" }, data["DeliveryOrders"].Select(o => (string)o["OrderId"]));
                 Assert.Equal(24m, (decimal)data["AcceptedOrders"][0]["Amount"]);
@@ -80,7 +79,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var vm = (DriverOrderVM)Res(Settings(db).GetOrdersDetails(10)).Data;
+                var vm = (DriverOrderVM)Answer(Settings(db).GetOrdersDetails(10)).Data;
                 Assert.Equal(new object[] { "Visa: (****1234)", "21", "3", "24", true, 2.0, 2 }, new object[] { vm.MediaType, vm.OrderAmount, vm.TipAmount, vm.SubTotal, vm.IsDeliveryOrder, vm.DeliverFee, vm.ListofName.Count });
             }
         }
@@ -91,7 +90,7 @@ namespace BriveVex.Tests
             using (var db = Orders())
             {
                 db.Execute("INSERT INTO FCMTokenDevices (DeviceID, FCMToken, UserId, CreatedDate, LastActivatedDate) VALUES ('dev-1', 'tok', @p0, '2026-01-01', '2026-01-01')", CustomerId);
-                Assert.Equal(true, JObject.FromObject(Res(Settings(db, HttpMethod.Post).ChangeOrderStatus(10, 2).Result).Data)["status"]);
+                Assert.Equal(true, JObject.FromObject(Answer(Settings(db).ChangeOrderStatus(10, 2).Result).Data)["status"]);
                 Assert.Equal(2, db.Scalar("SELECT StatusId FROM Checks WHERE id = 10"));
             }
         }
@@ -102,7 +101,7 @@ namespace BriveVex.Tests
             using (var db = Orders())
             {
                 var file = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "Content/987654.png";
-                Assert.Equal(200, Res(Settings(db, HttpMethod.Post).SaveImagetoDrive(new SaveImageViewModel { OrderId = 987654, ImageArray = new byte[] { 137, 80, 78, 71 } })).StatusCode);
+                Assert.Equal(200, Answer(Settings(db).SaveImagetoDrive(new SaveImageViewModel { OrderId = 987654, ImageArray = new byte[] { 137, 80, 78, 71 } })).StatusCode);
                 Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(file));
                 File.Delete(file);
             }

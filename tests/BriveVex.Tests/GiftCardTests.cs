@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using BRASALIX.Utility.Payment;
 using SecureSubmit;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -46,7 +46,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Rows(db);
-                var gift = Shop.Json(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/GiftCard").GiftCard(""))["Cart"]["GiftCard"];
+                var gift = Json(db.Ready(new OrderController()).GiftCard(""))["Cart"]["GiftCard"];
                 Assert.Equal("4.95 25 50", gift["DeliveryCharges"] + " " + string.Join(" ", gift["GiftCardDenomination"].Select(d => d["Amount"])));
             }
         }
@@ -64,7 +64,7 @@ namespace BriveVex.Tests
                 HpsStandIn.Approve = approve;
                 var order = Guest(Shop.Order(Shop.Card()));
                 order.GiftViewModel = new GiftViewModel { Amount = 25, Quantity = 1, SoldPrice = 25, CardNumber = card };
-                var answer = Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Post, "api/Order/GiftCard").GiftCard(order, "", "", ChoiceId: choice).Result);
+                var answer = Answer(db.Ready(new OrderController()).GiftCard(order, "", "", ChoiceId: choice).Result);
                 Assert.Contains(approve ? "" : "declined", answer.Error ?? "");
                 var balance = new HeartlandGiftCardPaymentService().GetBalance(card, null, "sk").BalanceAmount;
                 Assert.Equal(checksSoldLockedBalance, db.Scalar("SELECT (SELECT COUNT(*) FROM Checks) || '|' || IsSold || '|' || IsLocked FROM GiftCards WHERE Id = 1") + "|" + balance);
@@ -77,7 +77,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Rows(db);
-                var merch = Shop.Json(Shop.Ready(db, new OrderController(), HttpMethod.Get, "api/Order/Merch?id=fair").Merch("fair"))["Cart"]["Merch"];
+                var merch = Json(db.Ready(new OrderController()).Merch("fair"))["Cart"]["Merch"];
                 Assert.Equal("Shirt 6001 20 M,L; Cap 6003 15 ; 07/04/2026", string.Join("; ", merch["MerchItems"].Select(i => i["Description"] + " " + i["Plu"] + " " + i["Price"] + " " + string.Join(",", i["SizeSelection"].Select(s => s["Text"])))) + "; " + merch["EventDates"][1]["Text"]);
             }
         }
@@ -90,7 +90,7 @@ namespace BriveVex.Tests
                 Rows(db);
                 var order = Guest(Shop.Order(Shop.Card()));
                 order.Merch = new BRASALIX.Models.MerchViewModel { EventId = 1, EventDate = "07/04/2026", MerchItems = new List<BRASALIX.Models.MerchItem> { new BRASALIX.Models.MerchItem { Plu = 6001, Qty = 2, Price = 20 } } };
-                Assert.Contains("declined", Shop.Answer(Shop.Ready(db, new OrderController(), HttpMethod.Post, "api/Order/Merch").Merch(order, "", "").Result).Error);
+                Assert.Contains("declined", Answer(db.Ready(new OrderController()).Merch(order, "", "").Result).Error);
                 Assert.Equal(0L, Shop.Count(db, "Checks"));
             }
         }
@@ -101,7 +101,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Rows(db);
-                Assert.Equal("22", Shop.Answer(new OrderController().GetMerchPriceByPluStore("6002")).Data);
+                Assert.Equal("22", Answer(new OrderController().GetMerchPriceByPluStore("6002")).Data);
             }
         }
 
@@ -111,7 +111,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Rows(db);
-                var times = (List<ShoppingCartController.ServiceTimeItem>)Shop.Answer(new OrderController().EventTimes(new DateTime(2026, 7, 4), 1)).Data;
+                var times = (List<ShoppingCartController.ServiceTimeItem>)Answer(new OrderController().EventTimes(new DateTime(2026, 7, 4), 1)).Data;
                 Assert.Equal(",10:00 AM,10:15 AM,10:30 AM,10:45 AM", string.Join(",", times.Select(t => t.id == "" ? "" : t.text)));
             }
         }

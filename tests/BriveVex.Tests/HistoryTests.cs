@@ -1,20 +1,16 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Web.Http;
-using System.Web.Http.Results;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using Web.Utility;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
     public class HistoryTests
     {
         static readonly Guid OtherStoreId = Guid.Parse("55555555-5555-5555-5555-555555555555");
-
-        internal static HttpResponseModel Res(IHttpActionResult r) => ((OkNegotiatedContentResult<HttpResponseModel>)r).Content;
 
         /// <summary>
         /// Cola (501, now 2.50) and Garlic Bread (502, now 4.00) at the store; the user's orders 1
@@ -37,7 +33,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var vm = (HistoryViewModel)Res(db.Controller(new HistoryController(), HttpMethod.Get, "api/history", Seed.UserInfo()).Get()).Data;
+                var vm = (HistoryViewModel)Answer(db.Ready(new HistoryController()).Get()).Data;
                 Assert.Equal(new long[] { 3, 2, 1 }, vm.HistoryOrders.Select(o => o.Order.id));
                 var item = vm.HistoryOrders[2].OrderItems.Single();
                 Assert.Equal(new object[] { 501, 2, 1.99m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
@@ -51,12 +47,12 @@ namespace BriveVex.Tests
             using (var db = Orders())
             {
                 var c = new HistoryController();
-                Assert.Equal(200, Res(db.Controller(c, HttpMethod.Post, "api/history/AddFavorite", null).AddFavorite("Friday", 1)).StatusCode);
-                Assert.Equal(200, Res(c.SetFavoriteDefault(1)).StatusCode);
+                Assert.Equal(200, Answer(db.Ready(c).AddFavorite("Friday", 1)).StatusCode);
+                Assert.Equal(200, Answer(c.SetFavoriteDefault(1)).StatusCode);
                 Assert.Equal("1|Friday|1", db.Scalar("SELECT IsFavorite || '|' || FavoriteName || '|' || IsFavoriteDefault FROM OrderHistories WHERE id = 1"));
-                Assert.Equal(200, Res(c.DelFavorite(1)).StatusCode);
+                Assert.Equal(200, Answer(c.DelFavorite(1)).StatusCode);
                 Assert.Equal("0||0", db.Scalar("SELECT IsFavorite || '|' || FavoriteName || '|' || IsFavoriteDefault FROM OrderHistories WHERE id = 1"));
-                Assert.Equal(404, Res(c.DelFavorite(99)).StatusCode);
+                Assert.Equal(404, Answer(c.DelFavorite(99)).StatusCode);
             }
         }
 
@@ -65,7 +61,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                var r = Res(db.Controller(new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(1));
+                var r = Answer(db.Ready(new HistoryController()).ReOrder(1));
                 Assert.Equal("Order Complete", r.Data);
                 var item = ((string)db.Scalar("SELECT Data FROM Carts WHERE Id = @p0", Seed.UserId)).FromXml<ShoppingCart>().Items.Single();
                 Assert.Equal(new object[] { 501, 2, 5.00m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
@@ -79,7 +75,7 @@ namespace BriveVex.Tests
         {
             using (var db = Orders())
             {
-                Assert.Equal("Please Select You Store", Res(db.Controller(new HistoryController(), HttpMethod.Post, "api/history/ReOrder", Seed.UserInfo()).ReOrder(id, store)).Error);
+                Assert.Equal("Please Select You Store", Answer(db.Ready(new HistoryController()).ReOrder(id, store)).Error);
                 Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM Carts"));
             }
         }

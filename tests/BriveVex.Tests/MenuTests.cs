@@ -3,6 +3,7 @@ using System.Linq;
 using BRASALIX.Models;
 using BriveVex.Controllers;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -36,7 +37,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Menus(db);
-                var list = Api.Answer(Api.Ready(db, new StoreMenuController(), "api/menu/categorylist", Api.User(store)).CategoryList())["Data"]["List"];
+                var list = Json(db.Ready(new StoreMenuController(), Seed.UserInfo(storeId: store)).CategoryList())["List"];
                 Assert.Equal(new[] { "Subs", "Wings" }, list.Select(c => (string)c["Link"]));
             }
         }
@@ -47,10 +48,10 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Menus(db);
-                var c = Api.Ready(db, new StoreMenuController(), "api/menu/items/Wings", Api.User(store, 1));
-                var items = Api.Answer(c.ItemByCategory("Wings"))["Data"]["List"][0]["Items"];
+                var c = db.Ready(new StoreMenuController(), Seed.UserInfo(1, storeId: store));
+                var items = Json(c.ItemByCategory("Wings"))["List"][0]["Items"];
                 Assert.Equal(new object[] { "Hot Wings", 7.99m, "6pc,12pc", "BBQ Wings", 8.49m, "6pc" }, items.SelectMany(i => new object[] { (string)i["Name"], (decimal)i["Price"], string.Join(",", i["SizeSelection"].Select(s => (string)s["Text"])) }));
-                Assert.Empty(Api.Answer(c.ItemByCategory("Salads"))["Data"]["List"]);
+                Assert.Empty(Json(c.ItemByCategory("Salads"))["List"]);
             }
         }
 
@@ -62,8 +63,8 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Menus(db);
-                var c = Api.Ready(db, new StoreMenuController(), "api/menu/" + menu, Api.User(store));
-                Assert.Equal(link, (string)Api.Answer(menu == "topmenu" ? c.TopMenus() : c.SiteMenus())["Data"]["List"].Single()["Link"]);
+                var c = db.Ready(new StoreMenuController(), Seed.UserInfo(storeId: store));
+                Assert.Equal(link, (string)Json(menu == "topmenu" ? c.TopMenus() : c.SiteMenus())["List"].Single()["Link"]);
             }
         }
 
@@ -75,7 +76,7 @@ namespace BriveVex.Tests
                 Menus(db);
                 db.Execute("INSERT INTO SmartCoupons (storeId, plu, active_on, created_on, promocode, coupon_start_date, coupon_end_date, available_online) VALUES (@p0, 9001, '2026-01-01', '2026-01-01', 'WG10', '2026-01-01', '2099-01-01', 1), (@p0, 9002, '2026-01-01', '2026-01-01', 'ZZ5', '2026-01-01', '2099-01-01', 1)", store);
                 db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, SubCategory, ImageUrl, tags) VALUES (@p0, 501, '2026-01-01', '2026-01-01', 1, 1, 'Wing Deal', 'WG Deals', '/wg.jpg', 'Categories:HotDeals')", store);
-                var deals = Api.Answer(Api.Ready(db, new StoreMenuController(), "api/menu/deals", Api.User(store)).Deals())["Data"]["Deals"];
+                var deals = Json(db.Ready(new StoreMenuController(), Seed.UserInfo(storeId: store)).Deals())["Deals"];
                 Assert.Equal(new[] { "WG10 /wg.jpg" }, deals.Select(d => d["Coupon"]["promocode"] + " " + d["ImageUrl"]));
             }
         }

@@ -1,20 +1,21 @@
 using System;
 using BriveVex.Models;
 using BRASALIX.Utility.Payment;
+using DSICLIENTXLib;
 using SecureSubmit;
 using Xunit;
 
 namespace BriveVex.Tests
 {
     /// <summary>
-    /// Orders paid through the Heartland stand-ins, switched to approve; each test uses its own
+    /// Orders paid through the Heartland (and one through the Mercury) stand-ins, switched to approve; each test uses its own
     /// gift card number, whose balance the stand-in keeps in memory.
     /// </summary>
     [Collection("Payments")]
     public class PaymentTests : IDisposable
     {
         public PaymentTests() { HpsStandIn.Approve = true; }
-        public void Dispose() { HpsStandIn.Approve = false; }
+        public void Dispose() { HpsStandIn.Approve = DSICLientX.Approve = false; }
 
         static Payment Gift(string card, decimal amount = 0)
         {
@@ -42,6 +43,22 @@ namespace BriveVex.Tests
                 Assert.Equal(200, Shop.CheckOut(db, Shop.Order(Gift("7001000000000001", 10), Shop.Card(15))).StatusCode);
                 Assert.Equal("2:10: 7:15:0", Medias(db));
                 Assert.Equal(20m, Balance("7001000000000001"));
+            }
+        }
+
+        [Fact]
+        public void MercuryCardCompletesAnOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                db.Execute("INSERT INTO PaymentProcessors (id, Name, ProcessorTypeName, IsHosted) VALUES (1, 'Mercury', 'BRASALIX.Utility.Payment.Mercury', 0); UPDATE Stores SET OnlineCreditProcessorId = 1, OnlineCreditMerchantId = '4321'");
+                Shop.Cart(db);
+                DSICLientX.Approve = true;
+                var card = Shop.Card();
+                card.CCV = "123";
+                Assert.Equal(200, Shop.CheckOut(db, Shop.Order(card)).StatusCode);
+                Assert.Equal("7:25:4-1111", db.Scalar("SELECT MediaId || ':' || Amount || ':' || AcctLastFourDigit FROM CheckMedias WHERE RecordNo LIKE 'R%'"));
             }
         }
 

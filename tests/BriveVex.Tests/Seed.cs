@@ -36,11 +36,11 @@ namespace BriveVex.Tests
         }
 
         /// <summary>
-        /// The UserInfo query value of a caller at the store.
+        /// The UserInfo query value of a caller at the store (or at storeId).
         /// </summary>
-        public static object UserInfo(int orderTypeId = 2, string token = null)
+        public static object UserInfo(int orderTypeId = 2, string token = null, Guid? storeId = null)
         {
-            return new { UserId, Franchise = FranchiseId, StoreId, OrderTypeId = orderTypeId, FirstName = "Ann", LastName = "Lee", Email = "ann@example.com", Token = token };
+            return new { UserId, Franchise = FranchiseId, StoreId = storeId ?? StoreId, OrderTypeId = orderTypeId, FirstName = "Ann", LastName = "Lee", Email = "ann@example.com", Token = token };
         }
     }
 }

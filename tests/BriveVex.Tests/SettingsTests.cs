@@ -8,6 +8,7 @@ using System.Web.Http.Results;
 using BRASALIX.Models;
 using BriveVex.Controllers;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
@@ -23,7 +24,7 @@ namespace BriveVex.Tests
                 Seed.Franchise(db);
                 db.Execute("INSERT INTO FranchiseSettings (FranchiseId, StoreId, SettingKey, SettingValue) VALUES (@p0, NULL, 'ShowCalories', 'false'), (@p0, NULL, 'Currency', 'USD'), (@p0, @p1, 'ShowCalories', 'true'), (@p0, @p2, 'Currency', 'EUR'), (@p3, NULL, 'Tips', 'on')",
                     Seed.FranchiseId, Seed.StoreId, Seed.MasterStoreId, OtherFranchise);
-                var settings = Api.Answer(Api.Ready(db, new SettingsController(), "api/settings", Seed.UserInfo()).Get())["Data"];
+                var settings = Json(db.Ready(new SettingsController()).Get());
                 Assert.Equal(new[] { "Currency=USD", "ShowCalories=true" }, settings.Select(s => s["SettingKey"] + "=" + s["SettingValue"]));
             }
         }
@@ -35,7 +36,7 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 db.Execute("INSERT INTO FranchiseResources (FranchiseId, ResourceKey, ResourceValue) VALUES (@p0, 'Calorie', 'Cal'), (@p1, 'Calorie', 'kcal')", Seed.FranchiseId, OtherFranchise);
-                Assert.Equal("Cal", (string)Api.Answer(Api.Ready(db, new SettingsController(), "api/GetResource", Seed.UserInfo()).GetResource())["Data"].Single()["ResourceValue"]);
+                Assert.Equal("Cal", (string)Json(db.Ready(new SettingsController()).GetResource()).Single()["ResourceValue"]);
             }
         }
 
@@ -85,8 +86,8 @@ namespace BriveVex.Tests
                 Seed.Franchise(db);
                 db.Execute("INSERT INTO Franchises (id, brandname, Active) VALUES (@p0, 'Closed', 0)", OtherFranchise);
                 new SqlDependancyCacheProvider("SQLCache", "P_Franchise").Invalidate("Franchise");
-                Assert.Equal(new[] { Seed.FranchiseId }, Api.Answer(new SettingsController().ActiveFranchises())["Data"].Select(f => (Guid)f["id"]));
-                Assert.Equal("BriveVex", (string)Api.Answer(Api.Ready(db, new AccountController(), "api/account/GetFranchise", Seed.UserInfo()).GetFranchise())["Data"]["brandname"]);
+                Assert.Equal(new[] { Seed.FranchiseId }, Json(new SettingsController().ActiveFranchises()).Select(f => (Guid)f["id"]));
+                Assert.Equal("BriveVex", (string)Json(db.Ready(new AccountController()).GetFranchise())["brandname"]);
             }
         }
     }

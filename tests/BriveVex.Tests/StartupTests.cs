@@ -1,5 +1,4 @@
 using System;
-using System.Net.Http;
 using System.Security.Claims;
 using BriveVex.Controllers;
 using BriveVex.Models;
@@ -21,19 +20,12 @@ namespace BriveVex.Tests
                 db.Execute("UPDATE Stores SET OnlineCreditProcessorId = 6 WHERE id = @p0", store);
                 db.Execute("INSERT INTO FranchiseResources (FranchiseId, ResourceKey, ResourceValue) VALUES (@p0, 'Welcome', 'Hello'), (@p1, 'Welcome', 'Hi there')", first, second);
                 db.Execute("INSERT INTO PaymentProcessorResources (PaymentProcessorId, ResourceKey, ResourceValue) VALUES (6, 'Declined', 'Card declined')");
-                Filter(db, new { Franchise = first, StoreId = store });
+                db.Ready(new OrderController(), new { Franchise = first, StoreId = store });
                 Assert.Equal("Hello", ResourceManager.Instance["Resource"]["Welcome"]);
                 Assert.Equal("Card declined", ResourceManager.Instance["HeartlandServiceErrorMessage"]["Declined"]);
-                Filter(db, new { Franchise = second });
+                db.Ready(new OrderController(), new { Franchise = second });
                 Assert.Equal("Hi there", ResourceManager.Instance["Resource"]["Welcome"]);
             }
-        }
-
-        // Runs the filter before an action of a BaseApiController, as Web API does.
-        static void Filter(TestDb db, object userInfo)
-        {
-            db.NewRequest();
-            db.Controller(new OrderController(), HttpMethod.Get, "api/Order/OrderTypes", userInfo);
         }
 
         [Fact]

@@ -1,36 +1,12 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Web.Http;
-using System.Web.Http.Results;
 using BriveVex.Controllers;
 using BriveVex.Models;
-using Newtonsoft.Json.Linq;
 using Xunit;
+using static BriveVex.Tests.TestDb;
 
 namespace BriveVex.Tests
 {
-    /// <summary>
-    /// Calls an action as Web API does (an anonymous caller) and reads its answer as JSON.
-    /// </summary>
-    internal static class Api
-    {
-        internal static T Ready<T>(TestDb db, T controller, string path, object userInfo = null) where T : ApiController
-        {
-            return db.Controller(controller, HttpMethod.Get, path, userInfo);
-        }
-
-        internal static JToken Answer(IHttpActionResult result)
-        {
-            return JToken.FromObject(((OkNegotiatedContentResult<HttpResponseModel>)result).Content);
-        }
-
-        internal static object User(Guid storeId, int orderTypeId = 2, string token = null)
-        {
-            return new { UserId = Seed.UserId, Franchise = Seed.FranchiseId, StoreId = storeId, OrderTypeId = orderTypeId, Token = token };
-        }
-    }
-
     public class StoreTests
     {
         readonly Guid Near = Guid.NewGuid(), Far = Guid.NewGuid();
@@ -57,7 +33,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Stores(db);
-                var list = Api.Answer(Api.Ready(db, new StoreController(), "api/store/locate", Seed.UserInfo()).LocateStores(40.72, -73.987))["Data"]["List"];
+                var list = Json(db.Ready(new StoreController()).LocateStores(40.72, -73.987))["List"];
                 Assert.Equal(new[] { Near, Seed.StoreId }, list.Select(s => (Guid)s["StoreId"]));
                 Assert.Equal(new[] { null, "StoreClosed", "Holiday" }, list[0]["ordertypes"].Select(o => (string)o["Status"]));
                 Assert.Equal(new string[] { null, null, null }, list[1]["ordertypes"].Select(o => (string)o["Status"]));
@@ -72,7 +48,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Stores(db);
-                var list = Api.Answer(Api.Ready(db, new StoreController(), "api/store/locate", Seed.UserInfo()).LocateStores(addr: addr))["Data"]["List"];
+                var list = Json(db.Ready(new StoreController()).LocateStores(addr: addr))["List"];
                 Assert.Equal(found ? new[] { Near, Seed.StoreId } : new Guid[0], list.Select(s => (Guid)s["StoreId"]));
             }
         }
@@ -85,7 +61,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Seed.Franchise(db);
-                var store = Api.Answer(new StoreController().StoreById(id))["Data"]["List"][0];
+                var store = Json(new StoreController().StoreById(id))["List"][0];
                 Assert.Equal(new object[] { "100", "1 Main St, New York, NY 10001", 3 }, new object[] { (string)store["StoreNumber"], (string)store["Address"], store["storehours"].Count() });
             }
         }
@@ -97,9 +73,9 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var unknown = Guid.NewGuid();
-                var c = Api.Ready(db, new StoreController(), "api/SelectStoreById", Seed.UserInfo());
-                Assert.Equal(new[] { 400, 400, 400 }, new[] { c.StoreById("999999"), c.SelectStoreById(unknown.ToString()), c.StoreHourWeekly(unknown) }.Select(r => (int)Api.Answer(r)["StatusCode"]));
-                Assert.Empty(Api.Answer(c.StoreOrderType("999999"))["Data"]);
+                var c = db.Ready(new StoreController());
+                Assert.Equal(new[] { 400, 400, 400 }, new[] { c.StoreById("999999"), c.SelectStoreById(unknown.ToString()), c.StoreHourWeekly(unknown) }.Select(r => Answer(r).StatusCode));
+                Assert.Empty(Json(c.StoreOrderType("999999")));
             }
         }
 
@@ -111,7 +87,7 @@ namespace BriveVex.Tests
                 Stores(db);
                 db.Execute("INSERT INTO UserProfiles (id, FranchiseId, Email, StoreDefault) VALUES (@p0, @p1, 'ann@example.com', @p2)", Seed.UserId, Seed.FranchiseId, Seed.StoreId);
                 var token = TokenManager.GenerateToken("ann@example.com", Seed.UserId.ToString());
-                var data = Api.Answer(Api.Ready(db, new StoreController(), "api/SelectStoreById", Api.User(Seed.StoreId, 2, token)).SelectStoreById(Near.ToString()))["Data"];
+                var data = Json(db.Ready(new StoreController(), Seed.UserInfo(token: token)).SelectStoreById(Near.ToString()));
                 Assert.Equal(new object[] { "2101", 21 }, new object[] { (string)data["List"][0]["StoreNumber"], data["StoreHours"].Count() });
                 Assert.Equal(Near, db.Scalar("SELECT StoreDefault FROM UserProfiles"));
             }
@@ -123,7 +99,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Seed.Franchise(db);
-                var list = Api.Answer(new StoreController().StoreHourWeekly(Seed.StoreId))["Data"]["List"];
+                var list = Json(new StoreController().StoreHourWeekly(Seed.StoreId))["List"];
                 Assert.Equal(21, list.Count());
                 Assert.Equal(new[] { DateTime.Today.DayOfWeek.ToString(), DateTime.Today.AddDays(1).DayOfWeek.ToString() }, list.Select(h => (string)h["Day"]).Distinct().Take(2));
             }
@@ -137,7 +113,7 @@ namespace BriveVex.Tests
                 Seed.Franchise(db);
                 Seed.Store(db, Near, "2101", "Lower East", 40.71578, -73.986);
                 db.Execute("DELETE FROM StoreOrderTypeHours WHERE StoreId = @p0 AND OrderTypeId = 4", Near);
-                Assert.Equal(new[] { 1, 2 }, Api.Answer(new StoreController().StoreOrderType(Near.ToString()))["Data"].Select(o => (int)o["Id"]));
+                Assert.Equal(new[] { 1, 2 }, Json(new StoreController().StoreOrderType(Near.ToString())).Select(o => (int)o["Id"]));
             }
         }
 
@@ -147,7 +123,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Seed.Franchise(db);
-                Assert.Equal(new[] { 1, 2 }, Api.Answer(new StoreController().GetOrderTypes())["Data"].Select(o => (int)o["Id"]));
+                Assert.Equal(new[] { 1, 2 }, Json(new StoreController().GetOrderTypes()).Select(o => (int)o["Id"]));
             }
         }
 
@@ -157,7 +133,7 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Stores(db);
-                var week = Api.Answer(Api.Ready(db, new StoreController(), "api/store/timing", Api.User(Near, 1)).StoreTimingByOrderId())["Data"];
+                var week = Json(db.Ready(new StoreController(), Seed.UserInfo(1, storeId: Near)).StoreTimingByOrderId());
                 Assert.Equal(Enumerable.Repeat(1, 7), week.Select(d => (int)d["OrderTypeId"]));
             }
         }

@@ -15,8 +15,11 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Controllers;
 using System.Web.Http.Hosting;
+using System.Web.Http.Results;
+using BriveVex.Models;
 using BriveVex.Filters;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace BriveVex.Tests
 {
@@ -133,16 +136,15 @@ namespace BriveVex.Tests
         }
 
         /// <summary>
-        /// Prepares a controller as Web API does: the UserInfo query naming the caller, an anonymous
-        /// principal, and the resources filter run before the action.
+        /// Prepares a controller in a new request as Web API does: the UserInfo query naming the
+        /// caller (Seed's when none is given), an anonymous principal, and the resources filter run
+        /// before the action.
         /// </summary>
-        public T Controller<T>(T controller, HttpMethod method, string pathAndQuery, object userInfo = null) where T : ApiController
+        public T Ready<T>(T controller, object userInfo = null) where T : ApiController
         {
-            var url = "http://localhost/" + pathAndQuery;
-            if (userInfo != null)
-                url += (url.Contains("?") ? "&" : "?") + "UserInfo=" + Uri.EscapeDataString(JsonConvert.SerializeObject(userInfo));
+            NewRequest();
             var config = new HttpConfiguration();
-            controller.Request = new HttpRequestMessage(method, url);
+            controller.Request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/api?UserInfo=" + Uri.EscapeDataString(JsonConvert.SerializeObject(userInfo ?? Seed.UserInfo())));
             controller.Request.Properties[HttpPropertyKeys.HttpConfigurationKey] = config;
             controller.Configuration = config;
             controller.ControllerContext = new HttpControllerContext { Configuration = config, Request = controller.Request, Controller = controller };
@@ -150,6 +152,13 @@ namespace BriveVex.Tests
             new SetResourcesFilter().OnActionExecuting(new HttpActionContext { ControllerContext = controller.ControllerContext });
             return controller;
         }
+
+        /// <summary>
+        /// An action's answer, and its data as JSON.
+        /// </summary>
+        public static HttpResponseModel Answer(IHttpActionResult result) => ((OkNegotiatedContentResult<HttpResponseModel>)result).Content;
+
+        public static JToken Json(IHttpActionResult result) => JToken.FromObject(Answer(result).Data);
 
         public void Dispose()
         {

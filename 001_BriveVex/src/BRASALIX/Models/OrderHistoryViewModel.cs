@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using BriveVex;
 using BriveVex.Models;
-using BRASALIX.Web.Utility;
 
 namespace BRASALIX.Models
 {
