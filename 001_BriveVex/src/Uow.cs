@@ -21,7 +21,7 @@ namespace BriveVex
         private readonly string dbEntryName = "SQLCache";
         /// <summary>
         /// Shared by every Uow in the process, so each distinct Redis config string gets one
-        /// CacheManagerProvider, not one per request. Plain List with no locking.
+        /// CacheManagerProvider, not one per request. GetCacheManager locks it.
         /// </summary>
         private static List<CacheManagerProvider> cacheManagerList = new List<CacheManagerProvider>();
         /// <summary>
@@ -211,20 +211,15 @@ namespace BriveVex
                 }
             }
 
-            // These fallbacks run after the config loop and fill in types it left out. The test is
-            // a substring match on the type name. Any registered type whose name contains the word
-            // counts. For example, StoreGlobal or StoreTerritory contains "Store", and
-            // ProductPrice contains "Product".
-            if (this.Repositories.Where(s => s.Key.Name.Contains("Store")).Count() == 0)
+            // These fallbacks run after the config loop and fill in types it left out.
+            if (this.Repositories.Where(s => s.Key == typeof(Store)).Count() == 0)
             {
                 this.Repositories.Add(typeof(Store), new StoreRepository(new SqlDependancyCacheProvider(dbEntryName, "P_Cache_StoreData"), DbContext));
                 // Loads every store through the newly added repository. The list is only kept in
                 // this local.
                 storeList = this.RepoOf<Store>().GetAll().ToList();
             }
-            // Registering ProductPrice, ProductTax, ProductUnavailable or ProductCalorie from
-            // config also satisfies this check, so Product itself is then not added.
-            if (this.Repositories.Where(s => s.Key.Name.Contains("Product")).Count() == 0)
+            if (this.Repositories.Where(s => s.Key == typeof(Product)).Count() == 0)
             {
                 this.Repositories.Add(typeof(Product), new ProductRepository(new SqlDependancyCacheProvider(dbEntryName, "P_Cache_ProductData"), DbContext));
             }
@@ -271,13 +266,16 @@ namespace BriveVex
         /// </summary>
         private CacheManagerProvider GetCacheManager(string redisConfig)
         {
-            var cacheManagerExists = cacheManagerList.Where(c => c.redisConfig == redisConfig).FirstOrDefault();
-            if (cacheManagerExists == null)
+            lock (cacheManagerList)
             {
-                cacheManagerExists = new CacheManagerProvider(redisConfig, 10);
-                cacheManagerList.Add(cacheManagerExists);
+                var cacheManagerExists = cacheManagerList.Where(c => c.redisConfig == redisConfig).FirstOrDefault();
+                if (cacheManagerExists == null)
+                {
+                    cacheManagerExists = new CacheManagerProvider(redisConfig, 10);
+                    cacheManagerList.Add(cacheManagerExists);
+                }
+                return cacheManagerExists;
             }
-            return cacheManagerExists;
         }
 
         public IEnumerable<Guid> GetStoresByLocation(double lat, double lng, int radius, string FranID)

@@ -86,8 +86,10 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Menu.Seed(db);
+                db.Execute("UPDATE Products SET tags = tags || '|UpSell:3,2' WHERE plu = 200");
                 var model = (UpSellViewModel)Menu.Call(db, new ShoppingCartController(), c => c.UpSell()).Data;
-                Assert.Equal(new[] { 101, 500, 600 }, new[] { model.Range1, model.Range2, model.Range3 }.Select(r => ((OrderItemViewModel)r.Single()).Plu));
+                Assert.Equal(new[] { 101, 500, 600, 101 }, new[] { model.Range1, model.Range2, model.Range3 }.SelectMany(r => r).Select(i => ((OrderItemViewModel)i).Plu));
+                Assert.Equal(200, ((OrderItemViewModel)model.Range3[1]).SPPlu);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Data.Entity;
 using System.Linq;
 using BRASALIX.Models;
@@ -57,6 +58,26 @@ namespace BriveVex.Tests
                 var store = Uow.Instance.RepoOf<Store>().GetById("300");
                 Assert.Equal(new object[] { id, 40.74, 3 }, new object[] { store.id, store.Addresses.Single().Location.Lat, store.StoreOrderTypeHours.Count });
                 Assert.Equal(Seed.FranchiseId, Uow.Instance.RepoOf<Franchise>().GetById("bRIVEvEX").id);
+            }
+        }
+
+        [Fact]
+        public void StoreAndProductRepositoriesAreRegisteredWhenTheCacheSectionLeavesThemOut()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                Uow.brasalixCacheSection = new NameValueCollection { { "ProductCalorie", "SDC" } };
+                try
+                {
+                    var uow = new Uow();
+                    Assert.Equal(Seed.StoreId, uow.RepoOf<Store>().GetById("100").id);
+                    Assert.NotNull(uow.Repo<IProductDataRepository<Product>>());
+                }
+                finally
+                {
+                    Uow.brasalixCacheSection = null;
+                }
             }
         }
 

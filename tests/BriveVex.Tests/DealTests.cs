@@ -27,13 +27,15 @@ namespace BriveVex.Tests
             }
         }
 
-        [Fact]
-        public void SlotWithChildPlusIsRead()
+        [Theory]
+        [InlineData("101-300:301")]
+        [InlineData("999|101-300:301")]
+        public void SlotWithChildPlusIsRead(string defaultItems)
         {
             using (var db = new TestDb())
             {
                 Menu.Seed(db);
-                db.Execute("UPDATE SmartCoupons SET default_items = '101-300:301' WHERE id = 3");
+                db.Execute("UPDATE SmartCoupons SET default_items = @p0 WHERE id = 3", defaultItems);
                 var deal = (DealBuilderViewModel)Menu.Call(db, new DealBuilderController(), c => c.Get(3)).Data;
                 Assert.Equal(new[] { 300, 301 }, deal.Items.Single().ChildItems);
             }

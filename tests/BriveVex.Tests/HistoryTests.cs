@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BRASALIX.Models;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using Web.Utility;
@@ -14,8 +15,8 @@ namespace BriveVex.Tests
 
         /// <summary>
         /// Cola (501, now 2.50) and Garlic Bread (502, now 4.00) at the store; the user's orders 1
-        /// (January, 2 colas at 1.99) and 2 (February, favourite), order 3 at another store of the
-        /// franchise and order 4 of another user.
+        /// (January, 2 colas at 1.99) and 2 (February, favourite, the bread with an option 599 that
+        /// is no longer sold), order 3 at another store of the franchise and order 4 of another user.
         /// </summary>
         static TestDb Orders()
         {
@@ -25,6 +26,7 @@ namespace BriveVex.Tests
             db.Execute("INSERT INTO ProductPrices (storeId, plu, active_on, created_on, active, priceLevel, price) VALUES (@p0, 501, '2020-01-01', '2020-01-01', 1, 1, 2.50), (@p0, 502, '2020-01-01', '2020-01-01', 1, 1, 4.00)", Seed.StoreId);
             db.Execute("INSERT INTO OrderHistories (id, StoreId, CustomerId, OrderTypeId, SalesDate, IsFavorite, FavoriteName) VALUES (1, @p0, @p2, 2, '2026-01-01', NULL, NULL), (2, @p0, @p2, 2, '2026-02-01', 1, 'Usual'), (3, @p1, @p2, 2, '2026-03-01', NULL, NULL), (4, @p0, @p3, 2, '2026-04-01', NULL, NULL)", Seed.StoreId, OtherStoreId, Seed.UserId, Guid.NewGuid());
             db.Execute("INSERT INTO OrderHistoryItems (id, ProductPLU, Quantity, SoldPrice, OrderHistory_id) VALUES (@p0, 501, 2, 1.99, 1), (@p1, 502, 1, 3.50, 2), (@p2, 501, 1, 1.99, 3)", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+            db.Execute("INSERT INTO OrderHistoryItems (id, ParentItemId, ProductPLU, Quantity, SoldPrice, OrderHistory_id) SELECT @p0, id, 599, 1, 0.50, 2 FROM OrderHistoryItems WHERE ProductPLU = 502", Guid.NewGuid());
             return db;
         }
 
@@ -37,6 +39,7 @@ namespace BriveVex.Tests
                 Assert.Equal(new long[] { 3, 2, 1 }, vm.HistoryOrders.Select(o => o.Order.id));
                 var item = vm.HistoryOrders[2].OrderItems.Single();
                 Assert.Equal(new object[] { 501, 2, 1.99m }, new object[] { item.Plu, item.Qty, item.SoldPrice });
+                Assert.Equal(new[] { 502, 502 }, new[] { vm.HistoryOrders[1].Items.Single().Plu, new OrderHistoryViewModel(vm.HistoryOrders[1].Order).Items.Single().Plu });
                 Assert.Equal(2, vm.HistoryFavoriteOrders.Single().Order.id);
             }
         }

@@ -55,6 +55,19 @@ namespace BriveVex.Tests
             }
         }
 
+        [Fact]
+        public void SaladOfferedInBasesOnlyStartsOnItsFirstBase()
+        {
+            using (var db = new TestDb())
+            {
+                Menus(db);
+                db.Execute("INSERT INTO StoreNavigationMenus (storeId, ApplicationName, Name, MenuName, LinkUrl, DisplayOrder, IsActive) VALUES (@p0, 'BriveVex', 'Salad Bar', 'MainMenu', '/menu?name=Salad', 4, 1)", store);
+                db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, Category, prodType, SubCategory, tags) VALUES (@p0, 401, '2026-01-01', '2026-01-01', 1, 1, 'Chef Salad', 'Salad', 'S', NULL, 'Categories:Salad'), (@p0, 402, '2026-01-01', '2026-01-01', 1, 1, 'Salad', 'Salad', 'P', 'Greens', 'Categories:Salad,SP')", store);
+                var item = Json(db.Ready(new StoreMenuController(), Seed.UserInfo(storeId: store)).ItemByCategory("Salad Bar"))["List"][0]["Items"].Single();
+                Assert.Equal("Chef Salad 402", item["Name"] + " " + item["Plu"]);
+            }
+        }
+
         [Theory]
         [InlineData("topmenu", "/home")]
         [InlineData("sitemenu", "/about")]

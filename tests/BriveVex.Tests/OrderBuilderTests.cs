@@ -20,12 +20,27 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Menu.Seed(db);
+                // the category has no sauces to hide
+                db.Execute("UPDATE Products SET tags = tags || '|HideToppings:Sauces' WHERE plu = 101");
                 var model = Build(db);
                 Assert.Equal(new object[] { 200, ToppingInstruction.Whole, ToppingInstruction.None }, new object[] { model.SPPlu, model.MeatToppings.Single().Inst, model.VeggieToppings.Single().Inst });
                 var sizes = (List<SelectListItem>)Menu.Call(db, new OrderBuilderController(), c => c.Sizes("Pizza", "Hand Tossed")).Data;
                 var specialtySizes = (ItemSizesModel)Menu.Call(db, new OrderBuilderController(), c => c.SPSizes("Pizza,SP", "Hand Tossed", null, "Pepperoni Lovers")).Data;
                 Assert.Equal(new[] { "100", "101", "101" }, sizes.Concat(specialtySizes.SizeSelection).Select(s => s.Value));
                 Assert.Equal(16m, Menu.Call(db, new OrderBuilderController(), c => c.Prices(200, 101)).Data);
+            }
+        }
+
+        [Fact]
+        public void ItemWithoutSubCategoryOffersTheCategorysSides()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, Category, prodType, tags) VALUES (@p0, 102, '2000-01-01', '2000-01-01', 1, 1, 'Flatbread', 'Pizza', 'P', 'Categories:Pizza'),"
+                    + " (@p0, 400, '2000-01-01', '2000-01-01', 1, 1, 'Ranch Crust', 'Pizza', NULL, 'Categories:Pizza,hotdipping'), (@p0, 401, '2000-01-01', '2000-01-01', 1, 1, 'Side Salad', 'Pizza', NULL, 'Categories:Pizza,Side')", Seed.MasterStoreId);
+                var model = (OrderBuilderViewModel)Menu.Call(db, new OrderBuilderController(), c => c.Index("Pizza", 102, null, null)).Data;
+                Assert.Equal(new[] { 400, 401 }, new[] { model.CrustToppers.Single().Plu, model.Sides.Single().Plu });
             }
         }
 

@@ -128,9 +128,8 @@ namespace BriveVex.Models
             this.CouponPrice = cpn.coupon_price;
             this.Items = new List<DealItem>();
             this.OrderItems = new List<CartItem>();
-            // Index into Items kept in step with the loop over items. It advances even when
-            // AddDealItem adds nothing, so indexes can drift past the end; the bounds check before
-            // BasePlu covers that.
+            // Index into Items of the entry being read. It follows Items, so an entry for which
+            // AddDealItem adds nothing sets nothing; the bounds checks cover that.
             int dealItemCounnt = 0;
             Dictionary<string, string> items = new Dictionary<string, string>();
             string pType = string.Empty;
@@ -193,13 +192,13 @@ namespace BriveVex.Models
                             bool IsInt = int.TryParse(splitStr[1].ToString(), out outInt);
                             // A numeric suffix is the SP PLU. "SP" means the base PLU also serves
                             // as the SP PLU. Any other text leaves SPPlu at 0.
-                            if (IsInt) { this.Items[dealItemCounnt].SPPlu = outInt; }
-                            else if (splitStr[1].ToString() == "SP") { this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr); }
+                            if (IsInt && dealItemCounnt < this.Items.Count) { this.Items[dealItemCounnt].SPPlu = outInt; }
+                            else if (splitStr[1].ToString() == "SP" && dealItemCounnt < this.Items.Count) { this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr); }
                         }
                         else
                         {
                             baseStr = splitStr[0].Split('*')[0];
-                            this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr);
+                            if (dealItemCounnt < this.Items.Count) { this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr); }
                             cItems = splitStr[1].Split(':').Select(m => int.Parse(m)).ToList();
                         }
                     }
@@ -215,7 +214,7 @@ namespace BriveVex.Models
                         this.Items[dealItemCounnt].BasePlu = int.Parse(baseStr);
                         this.Items[dealItemCounnt].ChildItems = cItems;
                     }
-                    dealItemCounnt++;
+                    dealItemCounnt = this.Items.Count;
                 }
             }
             dealItemCounnt = 0;

@@ -24,9 +24,7 @@ namespace BriveVex.Models
         {
         }
         /// <summary>
-        /// storeId must be a Guid string, or the Guid constructor throws. Active products are kept
-        /// only when no cached list exists under "MenuCategory_" plus the store id, so GetCategory
-        /// fails on a cache hit because ActiveProducts stays null.
+        /// storeId must be a Guid string, or the Guid constructor throws.
         /// </summary>
         public MenuViewModel(IQueryable<Product> _ActiveProducts, string storeId)
         {
@@ -35,10 +33,7 @@ namespace BriveVex.Models
 
             var model = cache.Get(cacheKey) as List<MenuCategory>;
 
-            if (model == null)
-            {
-                this.ActiveProducts = _ActiveProducts;
-            }
+            this.ActiveProducts = _ActiveProducts;
 
             this.StoreId = new Guid(storeId);
         }

@@ -502,10 +502,8 @@ namespace BriveVex.Models
             {
                 available = productList.Where(p => p.Categories.Contains(this.SubCategory) && p.Categories.Contains(ProductCategory.Side.ToString())).OrderBy(p => p.online_sort);
             }
-            // When the sub-category has no sides, the category-wide sides are used. If SubCategory
-            // is null, available still holds the crust-topper query at this point, so the fallback
-            // runs only when that query is empty.
-            if (!available.Any() && !string.IsNullOrEmpty(this.Category))
+            // When there is no sub-category, or it has no sides, the category-wide sides are used.
+            if ((this.SubCategory == null || !available.Any()) && !string.IsNullOrEmpty(this.Category))
             {
                 available = prodList.Where(p => p.Categories.Contains(this.Category) && p.Categories.Contains(ProductCategory.Side.ToString())).OrderBy(p => p.online_sort);
             }
@@ -629,29 +627,29 @@ namespace BriveVex.Models
                 {
                     if (group == "Veggie")
                     { 
-                        VeggieToppings = VeggieToppings.Where(s => s.Inst != ToppingInstruction.None).ToList(); 
+                        VeggieToppings = VeggieToppings?.Where(s => s.Inst != ToppingInstruction.None).ToList(); 
                     }
                     if (group == "Meat")
                     {
-                        MeatToppings = MeatToppings.Where(s => s.Inst != ToppingInstruction.None).ToList();
+                        MeatToppings = MeatToppings?.Where(s => s.Inst != ToppingInstruction.None).ToList();
                     }
                     if (group == "Sauces")
                     {
-                        Sauces = Sauces.Where(s => s.Inst != ToppingInstruction.None).ToList();
-                        Sauces = Sauces.Where(s => s.Plu>0).ToList();
+                        Sauces = Sauces?.Where(s => s.Inst != ToppingInstruction.None).ToList();
+                        Sauces = Sauces?.Where(s => s.Plu>0).ToList();
                     }
                     if (group == "SauceTopping")
                     {
-                        SauceToppings = SauceToppings.Where(s => s.Inst != ToppingInstruction.None).ToList();
+                        SauceToppings = SauceToppings?.Where(s => s.Inst != ToppingInstruction.None).ToList();
                     }
                     if (group == "Cheese")
                     {
-                        Cheeses = Cheeses.Where(s => s.Inst != ToppingInstruction.None).ToList();
-                        Cheeses = Cheeses.Where(s =>s.Plu>0).ToList();
+                        Cheeses = Cheeses?.Where(s => s.Inst != ToppingInstruction.None).ToList();
+                        Cheeses = Cheeses?.Where(s =>s.Plu>0).ToList();
                     }
                     if (group == "CheeseTopping")
                     {
-                        CheeseToppings = CheeseToppings.Where(s => s.Inst != ToppingInstruction.None).ToList();
+                        CheeseToppings = CheeseToppings?.Where(s => s.Inst != ToppingInstruction.None).ToList();
                     }
                 }
             }
@@ -1028,27 +1026,27 @@ namespace BriveVex.Models
                 {
                     foreach (var t in MeatToppings.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        lefttwork.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in VeggieToppings.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        lefttwork.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in CrustToppers.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        lefttwork.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in Sauces.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        lefttwork.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in Cheeses.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        lefttwork.Items.Add(new CartItem(t.Plu));
                     }
                 }
 

@@ -82,7 +82,7 @@ namespace BriveVex.Models
                 {
                     this.Plu = int.Parse(preselect.Value);
                 }
-                else if (category == "Salad")
+                else if (category == "Salad" && SizeSelection.Any())
                 {
                     this.Plu = int.Parse(this.SizeSelection[0].Value);
                 }
@@ -90,7 +90,7 @@ namespace BriveVex.Models
                 {
                     this.Plu = int.Parse(this.BaseSelection[0].Value);
                 }
-                calCount = ProductCalorieModel.GetCalorieCount(prodList.Where(s => s.plu == this.Plu).FirstOrDefault(), StoreID.Value, null, true);
+                calCount = ProductCalorieModel.GetCalorieCount(prodList.Where(s => s.plu == this.Plu).FirstOrDefault(), StoreID, null, true);
             }
 
             // Base and SubItem Pricing 
@@ -120,7 +120,7 @@ namespace BriveVex.Models
                     var subs = prodList.SingleOrDefault(pp => pp.plu == sPlu);
                     SubItems.Add(new CartItem(sPlu) { Product = subs });
                     Product SubSpecialtyProduct = prodList.Where(s => s.plu == SPPlu).FirstOrDefault();
-                    calCount = calCount + ProductCalorieModel.GetCalorieCount(subs, StoreID.Value, SubSpecialtyProduct, true);
+                    calCount = calCount + ProductCalorieModel.GetCalorieCount(subs, StoreID, SubSpecialtyProduct, true);
                 }
             }
             // Populate Properties

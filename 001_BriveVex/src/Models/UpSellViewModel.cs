@@ -128,9 +128,7 @@ namespace BriveVex.Models
             {
                 if (spItem.prodType != null && spItem.prodType.StartsWith("S") && spItem.prodType != "SC" && spItem.prodType != "SB" && spItem.prodType != "ST")
                 {
-                    // Unlike groups 1 and 2, this passes Category twice instead of Category and
-                    // name.
-                    var itm = new SpecialtyOrderItemViewModel(spItem.Category, spItem.Category, ActiveProducts,
+                    var itm = new SpecialtyOrderItemViewModel(spItem.Category, spItem.name, ActiveProducts,
                         CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId);
                     if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
                     {

@@ -50,10 +50,10 @@ namespace BRASALIX.Models
 
                         if (prod != null)
                         {
-                            // Requires ActiveProducts to be supplied; when the constructor default
-                            // of null is left in place, this throws. Items whose product is no
-                            // longer active are dropped together with all their children.
-                            if (ActiveProducts.Any(p => p.plu == prod.plu))
+                            // Without ActiveProducts (the constructor default of null) every item
+                            // is kept. Items whose product is no longer active are dropped
+                            // together with all their children.
+                            if (ActiveProducts == null || ActiveProducts.Any(p => p.plu == prod.plu))
                             {
                                 var i = new CartItem { Plu = c.ProductPLU, Qty = c.Quantity, SoldPrice = c.SoldPrice, Product = prod };
                                 items.Add(i);
@@ -61,10 +61,9 @@ namespace BRASALIX.Models
                                 foreach (var co in Order.Items.Where(o => o.ParentItemId == c.id).OrderBy(o => o.ProductPLU))
                                 {
                                     prod = Uow.Instance.Repo<IProductDataRepository<Product>>().GetByStoreAndPlu(store, co.ProductPLU).SingleOrDefault();
-                                    // Unlike the top level, prod is not null-checked here. A child
-                                    // PLU with no product at this store throws, which sends the
-                                    // whole list to the fallback pass.
-                                    if (ActiveProducts.Any(p => p.plu == prod.plu))
+                                    // A child PLU with no product at this store is dropped, as at
+                                    // the top level.
+                                    if (prod != null && (ActiveProducts == null || ActiveProducts.Any(p => p.plu == prod.plu)))
                                     {
                                         var ic = new CartItem { Plu = co.ProductPLU, Qty = co.Quantity, SoldPrice = co.SoldPrice, Product = prod };
                                         i.Items.Add(ic);
@@ -102,7 +101,7 @@ namespace BRASALIX.Models
 
                         if (prod != null)
                         {
-                            if (ActiveProducts.Any(p => p.plu == prod.plu))
+                            if (ActiveProducts == null || ActiveProducts.Any(p => p.plu == prod.plu))
                             {
                                 var i = new CartItem { Plu = c.ProductPLU, Qty = c.Quantity, SoldPrice = c.SoldPrice, Product = prod };
                                 items.Add(i);
@@ -110,7 +109,7 @@ namespace BRASALIX.Models
                                 foreach (var co in Order.Items.Where(o => o.ParentItemId == c.id).OrderBy(o => o.ProductPLU))
                                 {
                                     prod = Uow.Instance.Repo<IProductDataRepository<Product>>().GetByStoreAndPlu(store, co.ProductPLU).FirstOrDefault();
-                                    if (ActiveProducts.Any(p => p.plu == prod.plu))
+                                    if (prod != null && (ActiveProducts == null || ActiveProducts.Any(p => p.plu == prod.plu)))
                                     {
                                         var ic = new CartItem { Plu = co.ProductPLU, Qty = co.Quantity, SoldPrice = co.SoldPrice, Product = prod };
                                         i.Items.Add(ic);
