@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -43,7 +44,7 @@ namespace BRASALIX.Utility.Payment
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                amount = amount.ToString().Replace(".", ""),
+                amount = (amount * 100).ToString("0", CultureInfo.InvariantCulture),
                 acquired = acquired,
                 currency = "USD",
                 store = store,
@@ -90,7 +91,7 @@ namespace BRASALIX.Utility.Payment
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                amount = amount.ToString().Replace(".", ""),
+                amount = (amount * 100).ToString("0", CultureInfo.InvariantCulture),
                 acquired = acquired_,
                 currency = "USD",
                 store = store,
@@ -119,7 +120,7 @@ namespace BRASALIX.Utility.Payment
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                amount = amount.ToString().Replace(".", ""),
+                amount = (amount * 100).ToString("0", CultureInfo.InvariantCulture),
                 acquired = acquired_,
                 currency = "USD",
                 store = store,
@@ -331,11 +332,12 @@ namespace BRASALIX.Utility.Payment
             var response = new GiftTransactionResponse();
 
             var acquired_ = acquired;
-            // Sends source and target cards with the same entry mode. No amount is set, so amount
-            // is left out of the JSON.
+            // Sends source and target cards with the same entry mode. A zero amount is left out
+            // of the JSON.
             var requestAR = new ArcherRequest
             {
                 domain = domain,
+                amount = amount == 0 ? null : (amount * 100).ToString("0", CultureInfo.InvariantCulture),
                 acquired = acquired_,
                 store = store,
                 fromsva = GiftCardNumber,
@@ -449,33 +451,33 @@ namespace BRASALIX.Utility.Payment
                 strTest += "Txn Id 1" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(swiped, accquired.PropertyType), null);
-                // Decimal literal with no scale, so the amount is sent as "2500".
-                var response = svc.Load(GiftCardNumber, 2500, swiped);
+                // Sent in cents, so the amount is sent as "2500".
+                var response = svc.Load(GiftCardNumber, 25, swiped);
                 strTest += "Order Id - " + response.TransactionId + Environment.NewLine + "Request" + response.RawRequest + Environment.NewLine + "Response" + response.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 2" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(manual, accquired.PropertyType), null);
-                var response1 = svc.Load(GiftCardNumber, 1000, manual);
+                var response1 = svc.Load(GiftCardNumber, 10, manual);
                 strTest += "Order Id - " + response1.TransactionId + Environment.NewLine + "Request" + response1.RawRequest + Environment.NewLine + "Response : " + response1.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 3" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(swiped, accquired.PropertyType), null);
-                var response2 = svc.Charge(GiftCardNumber, PIN, swiped, 500, "USD");
+                var response2 = svc.Charge(GiftCardNumber, PIN, swiped, 5, "USD");
                 strTest += "Order Id - " + response2.TransactionId + Environment.NewLine + "Request" + response2.RawRequest + Environment.NewLine + "Response : " + response2.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 4" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(manual, accquired.PropertyType), null);
-                var response3 = svc.Charge(GiftCardNumber, PIN, manual, 4000, "USD");
+                var response3 = svc.Charge(GiftCardNumber, PIN, manual, 40, "USD");
                 strTest += "Order Id - " + response3.TransactionId + Environment.NewLine + "Request" + response3.RawRequest + Environment.NewLine + "Response : " + response3.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 5" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(swiped, accquired.PropertyType), null);
-                var activateSwipe = svc.Activate(GiftCardNumber1, 5000, swiped);
+                var activateSwipe = svc.Activate(GiftCardNumber1, 50, swiped);
                 strTest += "Order Id - " + activateSwipe.TransactionId + Environment.NewLine + "Request" + activateSwipe.RawRequest + Environment.NewLine + "Response : " + activateSwipe.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 6" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(manual, accquired.PropertyType), null);
-                var ActivateManual = svc.Activate(GiftCardNumber1, 5000, manual);
+                var ActivateManual = svc.Activate(GiftCardNumber1, 50, manual);
                 strTest += "Order Id - " + ActivateManual.TransactionId + Environment.NewLine + "Request : " + ActivateManual.RawRequest + Environment.NewLine + "Response : " + ActivateManual.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 7" + Environment.NewLine;
                 accquired.SetValue(svc,
@@ -491,7 +493,7 @@ namespace BRASALIX.Utility.Payment
                 strTest += "Txn Id 9" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(swiped, accquired.PropertyType), null);
-                var loadSwipe = svc.Load(GiftCardNumber1, 5000, swiped);
+                var loadSwipe = svc.Load(GiftCardNumber1, 50, swiped);
                 strTest += "Order Id - " + loadSwipe.TransactionId + Environment.NewLine + "Request : " + loadSwipe.RawRequest + Environment.NewLine + "Response : " + loadSwipe.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 10" + Environment.NewLine;
@@ -513,13 +515,13 @@ namespace BRASALIX.Utility.Payment
                 strTest += "Txn Id 13" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(manual, accquired.PropertyType), null);
-                var charge1 = svc.Charge(GiftCardNumber1, PIN1, manual, 1000, "USD");
+                var charge1 = svc.Charge(GiftCardNumber1, PIN1, manual, 10, "USD");
                 strTest += "Order Id - " + charge1.TransactionId + Environment.NewLine + "Request : " + charge1.RawRequest + Environment.NewLine + "Response : " + charge1.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 14" + Environment.NewLine;
                 accquired.SetValue(svc,
                 Convert.ChangeType(swiped, accquired.PropertyType), null);
-                var loadSwipe2 = svc.Load(GiftCardNumber, 2000, swiped);
+                var loadSwipe2 = svc.Load(GiftCardNumber, 20, swiped);
                 strTest += "Order Id - " + loadSwipe2.TransactionId + Environment.NewLine + "Request : " + loadSwipe2.RawRequest + Environment.NewLine + "Response : " + loadSwipe2.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 15" + Environment.NewLine;
@@ -597,8 +599,8 @@ namespace BRASALIX.Utility.Payment
                             GetProperty("acquired").
                             PropertyType), null);
 
-                // Convert.ToDecimal(101) has no scale, so the amount is sent as "101".
-                var response = svc.Charge(GiftCardNumber, PIN, swiped, Convert.ToDecimal(101), "USD");
+                // Sent in cents, so the amount is sent as "101".
+                var response = svc.Charge(GiftCardNumber, PIN, swiped, Convert.ToDecimal(1.01), "USD");
                 strTest += "Order Id - " + response.TransactionId + Environment.NewLine + "Request :" + response.RawRequest + Environment.NewLine + "Response :" + response.RawResponse + Environment.NewLine;
 
                 strTest += "Date / Time of last transaction: " + DateTime.Now.AddHours(-9).ToString() + Environment.NewLine;

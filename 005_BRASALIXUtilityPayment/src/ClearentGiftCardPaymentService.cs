@@ -117,7 +117,7 @@ namespace BRASALIX.Utility.Payment
                             RawResponse = result,
                             RawRequest = request,
                             RawRequestDateTime = rqstDtTm,
-                            RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created)
+                            RawResponseDateTime = DateTime.Now
                         };
 
                         return errorResponse;
@@ -128,8 +128,8 @@ namespace BRASALIX.Utility.Payment
                 {
                     TransactionResponse errorResponse = new TransactionResponse()
                     {
-                        ErrorCode = status.Payload.Error.ResultCode,
-                        Error = status.Payload.Error.ErrorMessage,
+                        ErrorCode = status.Payload.Transaction.ResultCode,
+                        Error = status.Payload.Transaction.DisplayMessage,
                         RawResponse = result,
                         RawRequest = request,
                         RawRequestDateTime = rqstDtTm,

@@ -107,9 +107,8 @@ namespace BRASALIX.Utility.Payment
                 HpsGiftCardService service = new HpsGiftCardService(config);
                 HpsGiftCardResponse response = service.AddValue(amount, "usd", c);
 
-                // .Value throws when the SDK returns no balance; that exception is caught below
-                // and reported as an error even though the load may have gone through.
-                giftTransactionResponse.BalanceAmount = response.BalanceAmount.Value;
+                // A missing balance is reported as 0; the load itself went through.
+                giftTransactionResponse.BalanceAmount = response.BalanceAmount ?? 0;
 
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
                 giftTransactionResponse.AuthorizationCode = response.AuthorizationCode;
@@ -256,11 +255,16 @@ namespace BRASALIX.Utility.Payment
                 HpsGiftCardService service = new HpsGiftCardService(config);
 
                 bool result;
-                int transactionID;
+                long transactionID;
 
-                // When parsing fails transactionID is 0 and the void is still sent with 0; the
-                // result flag is not checked.
-                result = Int32.TryParse(priorTransactionID, out transactionID);
+                // An id that is not a number is not sent; the call fails instead.
+                result = Int64.TryParse(priorTransactionID, out transactionID);
+                if (!result)
+                {
+                    giftTransactionResponse.ErrorText = "Error: Invalid transaction id " + priorTransactionID;
+                    giftTransactionResponse.Status = ResponseStatus.Error;
+                    return giftTransactionResponse;
+                }
 
                 DateTime rqstPrefService = DateTime.Now;
                 HpsGiftCardResponse response = service.VoidTransaction(transactionID);
@@ -326,8 +330,8 @@ namespace BRASALIX.Utility.Payment
         }
 
         /// <summary>
-        /// Activates a card with an opening amount in "usd". A missing balance in the reply throws
-        /// on .Value and is reported as an error.
+        /// Activates a card with an opening amount in "usd". A missing balance in the reply is
+        /// reported as 0.
         /// </summary>
         public GiftTransactionResponse Activate(string giftCardNumber, decimal amount, string secretKey)
         {
@@ -350,7 +354,7 @@ namespace BRASALIX.Utility.Payment
                 DateTime rqstPrefService = DateTime.Now;
                 HpsGiftCardResponse response = service.Activate(amount, "usd", c);
 
-                giftTransactionResponse.BalanceAmount = response.BalanceAmount.Value;
+                giftTransactionResponse.BalanceAmount = response.BalanceAmount ?? 0;
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
                 giftTransactionResponse.AuthorizationCode = response.AuthorizationCode;
                 giftTransactionResponse.ResponseText = response.Notes;

@@ -52,7 +52,8 @@ namespace BRASALIX.Utility.Payment
 
         /// <summary>
         /// Runs a credit pre-authorisation. When the processor approves but the CVV or address
-        /// check fails, the hold is voided at once and the result carries an Error and no TranInfo.
+        /// check fails, the hold is voided at once and the result carries an Error and no TranInfo;
+        /// a void the processor rejects is written to the trace with its record number.
         /// Callers must treat a non-null Error as a decline even after an approval.
         /// </summary>
         public CreditCardResponse CreditCardPreAuth(string invoiceNo, string acctNo, string ccv, string expDate, decimal amount, string zip, string address, bool checkStore = false)
@@ -112,6 +113,8 @@ namespace BRASALIX.Utility.Payment
                             AuthCode = response.TranResponse.AuthCode,
                             ProcessData = response.TranResponse.ProcessData,
                         }));
+                        if (resultReverse.Error != null)
+                            System.Diagnostics.Trace.TraceError("CreditCardPreAuthReverse Failed: " + resultReverse.Error + ", InvoiceNo: " + transaction.InvoiceNo + ", RecordNo: " + response.TranResponse.RecordNo);
                         return result;
                     }
                 }
@@ -129,6 +132,8 @@ namespace BRASALIX.Utility.Payment
                             AuthCode = response.TranResponse.AuthCode,
                             ProcessData = response.TranResponse.ProcessData,
                         }));
+                    if (resultReverse.Error != null)
+                        System.Diagnostics.Trace.TraceError("CreditCardPreAuthReverse Failed: " + resultReverse.Error + ", InvoiceNo: " + transaction.InvoiceNo + ", RecordNo: " + response.TranResponse.RecordNo);
                     return result;
                 }
 
@@ -147,6 +152,8 @@ namespace BRASALIX.Utility.Payment
                         AuthCode = response.TranResponse.AuthCode,
                         ProcessData = response.TranResponse.ProcessData,
                     }));
+                    if (resultReverse.Error != null)
+                        System.Diagnostics.Trace.TraceError("CreditCardPreAuthReverse Failed: " + resultReverse.Error + ", InvoiceNo: " + transaction.InvoiceNo + ", RecordNo: " + response.TranResponse.RecordNo);
                 }
                 else if (string.IsNullOrEmpty(response.TranResponse.CVVResult) || response.TranResponse.CVVResult.ToString().Equals("N") || response.TranResponse.CVVResult.ToString().Equals("P"))
                 {
@@ -160,6 +167,8 @@ namespace BRASALIX.Utility.Payment
                         AuthCode = response.TranResponse.AuthCode,
                         ProcessData = response.TranResponse.ProcessData,
                     }));
+                    if (resultReverse.Error != null)
+                        System.Diagnostics.Trace.TraceError("CreditCardPreAuthReverse Failed: " + resultReverse.Error + ", InvoiceNo: " + transaction.InvoiceNo + ", RecordNo: " + response.TranResponse.RecordNo);
                 }
                 else
                 {
@@ -223,8 +232,8 @@ namespace BRASALIX.Utility.Payment
 
         /// <summary>
         /// Voids a credit sale. recordNo is sent as both the invoice and the record number, and the
-        /// stored AuthCode becomes RefNo, so addtionalRecordData must deserialize to a non-null
-        /// TranInfo. An empty result Error means approved.
+        /// stored AuthCode, when addtionalRecordData is given, becomes RefNo. An empty result Error
+        /// means approved.
         /// </summary>
         public CreditCardResponse CreditCardVoidSale(string recordNo, decimal amount, string addtionalRecordData = null)
         {
@@ -240,7 +249,7 @@ namespace BRASALIX.Utility.Payment
             transaction.TranType = TransType.Credit;
             transaction.TranCode = TransCode.VoidSaleByRecordNo;
             transaction.InvoiceNo = recordNo;
-            transaction.RefNo = tranInfo.AuthCode;
+            transaction.RefNo = tranInfo?.AuthCode;
             transaction.Memo = "PTPOS Version 10.10.01.26";
             transaction.Amount = new Amount { Authorize = amount, Purchase = amount };
             transaction.Frequency = "OneTime";

@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using BRASALIX.Utility.Payment;
 using SecureSubmit;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static BriveVex.Tests.TestDb;
 
@@ -69,6 +74,37 @@ namespace BriveVex.Tests
                 var balance = new HeartlandGiftCardPaymentService().GetBalance(card, null, "sk").BalanceAmount;
                 Assert.Equal(checksSoldLockedBalance, db.Scalar("SELECT (SELECT COUNT(*) FROM Checks) || '|' || IsSold || '|' || IsLocked FROM GiftCards WHERE Id = 1") + "|" + balance);
             }
+        }
+
+        /// <summary>
+        /// The amount Archer's service was sent for one call, answered by a listener on a free port.
+        /// </summary>
+        static string ArcherAmount(Func<ArcherGiftCardPaymentService, GiftTransactionResponse> call)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            listener.BeginGetContext(r => { var c = listener.EndGetContext(r); c.Response.OutputStream.Write(new byte[] { (byte)'{', (byte)'}' }, 0, 2); c.Response.Close(); }, null);
+            try { return (string)JObject.Parse(call(new ArcherGiftCardPaymentService { url = url }).RawRequest)["amount"]; }
+            finally { listener.Close(); }
+        }
+
+        [Fact]
+        public void ArcherIsSentAmountsInCents()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("2500", ArcherAmount(s => s.Load("7002000000000021", 25, "")));
+                Assert.Equal("1250", ArcherAmount(s => s.Charge("7002000000000021", "", "", 12.5m, "USD")));
+                Assert.Equal("500", ArcherAmount(s => s.Transfer("7002000000000021", "7002000000000022", 5, "")));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

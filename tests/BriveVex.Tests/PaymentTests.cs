@@ -63,6 +63,15 @@ namespace BriveVex.Tests
         }
 
         [Fact]
+        public void MercuryVoidsASaleWithoutItsRecordData()
+        {
+            DSICLientX.Approve = true;
+            var mercury = new Mercury();
+            var auth = mercury.CreditCardPreAuth("1", "4111111111111111", "123", "1230", 25, null, null);
+            Assert.Null(mercury.CreditCardVoidSale(auth.RecordNo, 25).Error);
+        }
+
+        [Fact]
         public void SplitPaymentsOnOneCardAreChargedOnce()
         {
             using (var db = new TestDb())
