@@ -1,7 +1,10 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using BriveVex.Controllers;
 using BriveVex.Models;
 using BRASALIX.Models;
+using Web.Utility;
 using Xunit;
 using static BriveVex.Tests.TestDb;
 
@@ -32,6 +35,19 @@ namespace BriveVex.Tests
                 Assert.Equal(status == 200 ? 1L : 0L, db.Scalar("SELECT COUNT(*) FROM Addresses WHERE UserId = @p0", Seed.UserId));
                 Assert.Equal(located, db.Scalar("SELECT COUNT(*) FROM Addresses a JOIN AddressGeoDatas g ON g.AddressId = a.id WHERE a.UserId = @p0", Seed.UserId));
             }
+        }
+
+        [Fact]
+        public void GeocodingReadsDotDecimalsInACommaDecimalCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(-73.25, GeoLocation.Parse("40.5,-73.25").Lng);
+                Assert.Equal(-74, Math.Round(GeoService.ResolveAddress("9 Canal St, New York, NY 10002").Value.Lng));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -32,8 +32,9 @@ namespace System
                             {
                                 // The result c is not used; the raw source value is what gets
                                 // assigned, so the two property types must already be
-                                // assignment-compatible.
-                                var c = Convert.ChangeType(otherValue, meField.PropertyType);
+                                // assignment-compatible. A nullable target is checked against its
+                                // underlying type.
+                                var c = Convert.ChangeType(otherValue, Nullable.GetUnderlyingType(meField.PropertyType) ?? meField.PropertyType);
                                 meField.SetValue(me, otherValue, null);
                             }
                         }

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 
 namespace Web.Utility
@@ -84,7 +85,7 @@ namespace Web.Utility
                     var bestMatch = serviceResponse.candidates.Where(s => s.score == 100).FirstOrDefault();
                     // ArcGIS reports x as longitude and y as latitude, so they are swapped into
                     // "lat,lng" order.
-                    if (bestMatch != null) return GeoLocation.Parse(bestMatch.location.y + "," + bestMatch.location.x);
+                    if (bestMatch != null) return GeoLocation.Parse(bestMatch.location.y.ToString(CultureInfo.InvariantCulture) + "," + bestMatch.location.x.ToString(CultureInfo.InvariantCulture));
                 }
                 Trace.TraceError("No Location Found from Arcgis GeoService for Address " + query);
                 return null;

@@ -36,9 +36,9 @@ namespace Web.Utility
             }
             catch (FormatException)
             {
-                // Invalid input returns this message text instead of throwing, and callers receive
-                // it as if it were decoded data.
-                return "Error: The provided string is not a valid Base64 string."; // Handle invalid Base64 input
+                // Invalid input returns null instead of throwing, so callers can tell it from
+                // decoded data.
+                return null; // Handle invalid Base64 input
             }
         }
 

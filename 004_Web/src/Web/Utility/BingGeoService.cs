@@ -67,8 +67,8 @@ namespace Web.Utility
                         }
                     }
                     var point = location.Elements(ns + "Point").First();
-                    // Values are joined with a comma and re-split by GeoLocation.Parse. This
-                    // relies on the current culture not writing commas into the numbers.
+                    // Values are joined with a comma and re-split by GeoLocation.Parse, which reads
+                    // them with a dot decimal whatever the culture.
                     return GeoLocation.Parse(point.Element(ns + "Latitude").Value + "," + point.Element(ns + "Longitude").Value);
                 }
                 else

@@ -14,11 +14,11 @@ namespace Web.Utility
         }
         public static GeoLocation Parse(string latlng)
         {
-            // Null or empty input gives (0,0) rather than null. Malformed or culture-mismatched
-            // numbers throw.
+            // Null or empty input gives (0,0) rather than null. Numbers are read with a dot
+            // decimal whatever the culture; malformed numbers throw.
             if (string.IsNullOrEmpty(latlng)) return new GeoLocation(0, 0);
             var delimited = latlng.Split(',');
-            return new GeoLocation { Lat = double.Parse(delimited[0]), Lng = double.Parse(delimited[1]) };
+            return new GeoLocation { Lat = double.Parse(delimited[0], System.Globalization.CultureInfo.InvariantCulture), Lng = double.Parse(delimited[1], System.Globalization.CultureInfo.InvariantCulture) };
         }
         public override string ToString()
         {

@@ -6,9 +6,9 @@ namespace Web.Utility
     {
         public static GeoLocation? ResolveAddress(string query, bool forDelivery = false)
         {
-            // ", , ," is the query produced when every address part is blank; such a query is not
-            // sent to any service.
-            if (query.Trim() == ", , ,") return null;
+            // ",,," is the query the multi-part overload builds when every address part is blank;
+            // such a query is not sent to any service.
+            if (query.Trim() == ",,,") return null;
 
             // ArcGIS is tried first and Bing only when it finds nothing. Google and Navteq are not
             // part of this chain.

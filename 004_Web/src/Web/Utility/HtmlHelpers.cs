@@ -181,10 +181,8 @@ namespace Web.Utility
                             }
                         }
                     }
-                    // Loading a language that is already present throws on Add. The catch then
-                    // stops, so the remaining languages are silently not loaded. Only the neutral
-                    // entry is replaced.
-                    if (lang != "") this.Add(name + "_" + lang, sd);
+                    // A language that is already present is replaced, as the neutral entry is.
+                    if (lang != "") this[name + "_" + lang] = sd;
                     else
                     {
                         if (this.Where(s => s.Key == name).Count() > 0)
@@ -195,9 +193,10 @@ namespace Web.Utility
             }
             catch (Exception ex)
             {
-                // Errors are swallowed, so a missing file leaves later lookups falling back to ids
-                // or throwing KeyNotFoundException.
+                // A missing file stops the load here and is written to the trace; later lookups
+                // fall back to ids or throw KeyNotFoundException.
                 var message = ex.Message;
+                System.Diagnostics.Trace.TraceError(message);
                 return;
             }
         }
