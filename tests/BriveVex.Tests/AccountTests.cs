@@ -41,6 +41,7 @@ namespace BriveVex.Tests
                 var id = await Register(db);
                 Assert.Equal("Bob", db.Scalar("SELECT FirstName FROM UserProfiles WHERE id = @p0 AND EmailConfirmed = 0", id));
                 Assert.Equal(404, Answer(await db.Ready(new AccountController()).Register(new RegisterViewModel { Email = "bob@example.com", Password = "x" })).StatusCode);
+                Assert.Equal(404, Answer(await db.Ready(new AccountController()).Register(new RegisterViewModel { Email = "amy@example.com", Password = "x" })).StatusCode);
             }
         }
 
@@ -51,7 +52,9 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var id = await Register(db);
-                Assert.Equal(200, Answer(db.Ready(new AccountController()).RegisterConfirmation(ShortGuid.Encode(id.ToString()))).StatusCode);
+                db.Ready(new AccountController()).RegisterConfirmation(ShortGuid.Encode(id.ToString()));
+                Assert.Equal(false, db.Scalar("SELECT EmailConfirmed FROM UserProfiles WHERE id = @p0", id));
+                Assert.Equal(200, Answer(db.Ready(new AccountController()).RegisterConfirmation((string)db.Scalar("SELECT PasswordResetToken FROM AspNetUsers"))).StatusCode);
                 Assert.Equal(true, db.Scalar("SELECT EmailConfirmed FROM UserProfiles WHERE id = @p0", id));
             }
         }
@@ -121,8 +124,12 @@ namespace BriveVex.Tests
             {
                 Seed.Franchise(db);
                 var id = await Register(db);
+                Assert.Equal(404, Answer(await db.Ready(new AccountController()).EditProfile(new UserProfile { id = id, FranchiseId = Seed.FranchiseId, Email = "amy@example.com" })).StatusCode);
+                Assert.Equal(404, Answer(await db.Ready(new AccountController()).EditProfile(new UserProfile { FranchiseId = Seed.FranchiseId, FirstName = "Amy" })).StatusCode);
+                Assert.Equal("bob@example.com", db.Scalar("SELECT group_concat(UserName) FROM AspNetUsers"));
                 var user = new UserProfile { id = id, FranchiseId = Seed.FranchiseId, FirstName = "Bobby", Email = "bob@example.com", Phone = new Phone { AreaCode = "212", Number = "555-0101" }, Address = new Address { Street = "5 Penn Plaza", City = "New York", State = "NY", Zip = "10001", Country = "US" } };
-                Assert.Equal(200, Answer(await db.Ready(new AccountController()).EditProfile(user)).StatusCode);
+                var token = (string)Get((await SignIn(db, "Secret1!")).Data, "Accesstoken");
+                Assert.Equal(200, Answer(await db.Ready(new AccountController(), Seed.UserInfo(token: token)).EditProfile(user)).StatusCode);
                 Assert.Equal("Bobby 555-0101 5 Penn Plaza", db.Scalar("SELECT u.FirstName || ' ' || p.Number || ' ' || a.Street FROM UserProfiles u JOIN Phones p ON p.id = u.PhoneDefault AND p.UserId = u.id JOIN Addresses a ON a.id = u.AddressDefault AND a.UserId = u.id"));
             }
         }
@@ -135,10 +142,17 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Seed.Franchise(db);
-                var id = hasPassword ? await Register(db) : Guid.NewGuid();
+                var id = await Register(db);
+                var info = Seed.UserInfo(token: TokenManager.GenerateToken("bob@example.com", id.ToString()));
                 if (!hasPassword)
-                    await UserManager.Instance.CreateAsync(new ApplicationUser { Id = id.ToString(), UserName = "bob@example.com" });
-                var result = Answer(await db.Ready(new AccountController()).ChangePassword(id.ToString(), new ChangePasswordViewModel { OldPassword = "Secret1!", NewPassword = "NewPass2" }));
+                {
+                    db.Execute("UPDATE AspNetUsers SET PasswordHash = NULL");
+                    Assert.Equal(400, Answer(await db.Ready(new AccountController()).ChangePassword(id.ToString(), new ChangePasswordViewModel { NewPassword = "NewPass2" })).StatusCode);
+                    var controller = db.Ready(new AccountController(), info);
+                    controller.Validate(new ChangePasswordViewModel());
+                    Assert.Equal(404, Answer(await controller.ChangePassword(id.ToString(), new ChangePasswordViewModel())).StatusCode);
+                }
+                var result = Answer(await db.Ready(new AccountController(), info).ChangePassword(id.ToString(), new ChangePasswordViewModel { OldPassword = "Secret1!", NewPassword = "NewPass2" }));
                 Assert.Equal("Your password has been changed.", result.Data);
                 db.NewRequest();
                 Assert.NotNull(await UserManager.Instance.FindAsync("bob@example.com", "NewPass2"));
@@ -146,10 +160,11 @@ namespace BriveVex.Tests
         }
 
         [Theory]
-        [InlineData("Reset3!", false, 200)]
-        [InlineData("Other4!", false, 404)]
-        [InlineData("Reset3!", true, 404)]
-        public async Task ResetPasswordTokenSetsANewPassword(string confirm, bool expired, int status)
+        [InlineData("Reset3!", "Reset3!", false, 200)]
+        [InlineData("Reset3!", "Other4!", false, 404)]
+        [InlineData("Reset3!", "Reset3!", true, 404)]
+        [InlineData("abc", "abc", false, 404)]
+        public async Task ResetPasswordTokenSetsANewPassword(string password, string confirm, bool expired, int status)
         {
             using (var db = new TestDb())
             {
@@ -159,8 +174,8 @@ namespace BriveVex.Tests
                 if (expired)
                     db.Execute("UPDATE AspNetUsers SET PasswordResetTokenExpirationDate = @p0", DateTime.UtcNow.AddHours(-1));
                 var token = (string)db.Scalar("SELECT PasswordResetToken FROM AspNetUsers");
-                Assert.Equal(status, Answer(await db.Ready(new AccountController()).PostResetPassword(token, null, "Reset3!", confirm)).StatusCode);
-                Assert.Equal(status, (await SignIn(db, "Reset3!")).StatusCode);
+                Assert.Equal(status, Answer(await db.Ready(new AccountController()).PostResetPassword(token, null, password, confirm)).StatusCode);
+                Assert.Equal(status, (await SignIn(db, password)).StatusCode);
             }
         }
 

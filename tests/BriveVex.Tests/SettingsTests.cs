@@ -47,6 +47,7 @@ namespace BriveVex.Tests
             {
                 var settings = ((OkNegotiatedContentResult<List<FranchiseSetting>>)new SettingsController().SetAppSetting()).Content;
                 Assert.Equal("BriveVex", settings.Single(s => s.SettingKey == "BrandName").SettingValue);
+                Assert.DoesNotContain(settings, s => s.SettingKey == "TokenSecret" || s.SettingKey == "ArcGisMapApiKey");
             }
         }
 

@@ -158,7 +158,7 @@ namespace BriveVex.Controllers
                         return Ok(Response.OnNotFound("Account already exists for this email,"));
                     var userProfile =
                         await CreateAccountAsync(model.Email, model.Password, model.FirstName, model.LastName);
-                    return Ok(Response.OnSuccess(userProfile));
+                    return Ok(userProfile == null ? Response.OnNotFound("Account could not be created.") : Response.OnSuccess(userProfile));
                 }
                 else
                 {
@@ -182,7 +182,8 @@ namespace BriveVex.Controllers
         {
             try
             {
-                var userProfile = Uow.Instance.RepoOf<UserProfile>().GetById(ShortGuid.Decode(token));
+                var identityUser = token == null ? null : new ApplicationDbContext().Users.SingleOrDefault(u => u.PasswordResetToken == token);
+                var userProfile = identityUser == null ? null : Uow.Instance.RepoOf<UserProfile>().GetById(Guid.Parse(identityUser.Id));
 
                 if (userProfile != null)
                 {
@@ -239,7 +240,9 @@ namespace BriveVex.Controllers
                     var Response = this.Response;
                     if (ModelState.IsValid)
                     {
-                        IdentityResult result = await UserManager.Instance.AddPasswordAsync(userId, model.NewPassword);
+                        IdentityResult result = Common.GetUserProfileByToken(AccessToken)?.id == new Guid(userId)
+                            ? await UserManager.Instance.AddPasswordAsync(userId, model.NewPassword)
+                            : new IdentityResult("UserId not found.");
 
                         if (result.Succeeded)
                         {
@@ -260,7 +263,7 @@ namespace BriveVex.Controllers
                         var msg = string.Join("; ",
                     ModelState.Values.SelectMany(x => x.Errors).Select(x => x.ErrorMessage));
                         Response.Error = msg ?? "";
-                        Response.StatusCode = (int)HttpStatusCode.OK;
+                        Response.StatusCode = (int)HttpStatusCode.NotFound;
                         return Ok(Response);
                     }
 
@@ -287,7 +290,7 @@ namespace BriveVex.Controllers
             var user = await UserManager.Instance.FindByNameAsync(email);
             if (user == null)
             {
-                user = new ApplicationUser { UserName = email };
+                user = new ApplicationUser { UserName = email, PasswordResetToken = ShortGuid.NewGuid() };
                 var result = string.IsNullOrEmpty(password) ? await UserManager.Instance.CreateAsync(user) : await UserManager.Instance.CreateAsync(user, password);
                 if (result.Succeeded)
                 {
@@ -308,7 +311,7 @@ namespace BriveVex.Controllers
 
                         await new UserMailer()
                             .AccountEmail(EmailTemplate.AccountConfirmation, userProfile.FullName, userProfile.Email,
-                                ShortGuid.Encode(user.Id))
+                                user.PasswordResetToken)
                             .SendAsync();
                         
                     }
@@ -359,6 +362,10 @@ namespace BriveVex.Controllers
                         user.Phone.Number = null;
                         ModelState.AddModelError("Phone.Number", "Number Field is required");
                     }
+                }
+                if (user.id != Guid.Empty && Common.GetUserProfileByToken(AccessToken)?.id != user.id)
+                {
+                    ModelState.AddModelError("id", "Account not found.");
                 }
                 var identityUser = await UserManager.Instance.FindByIdAsync(user.id);
                 if (identityUser != null && !identityUser.UserName.Equals(user.Email))
@@ -463,7 +470,7 @@ namespace BriveVex.Controllers
                         }
                     }
 
-                    return Ok(Response.OnSuccess(user));
+                    return Ok(user == null ? Response.OnNotFound("Account could not be created.") : Response.OnSuccess(user));
                 }
                 else
                 {
@@ -588,7 +595,11 @@ namespace BriveVex.Controllers
                     {
                         await UserManager.Instance.RemovePasswordAsync(user.Id);
 
-                        await UserManager.Instance.AddPasswordAsync(user.Id, NewPassword);
+                        var result = await UserManager.Instance.AddPasswordAsync(user.Id, NewPassword);
+                        if (!result.Succeeded)
+                        {
+                            return Ok(Response.OnNotFound(string.Join("; ", result.Errors)));
+                        }
                         var users = UserManager.Instance.FindById(user.Id);
                         users.PasswordResetTokenExpirationDate = DateTime.UtcNow;
                         users.PasswordResetToken = null;

@@ -30,7 +30,8 @@ namespace BriveVex.Controllers
         {
             NameValueCollection AppSettings = ConfigurationManager.GetSection("appSettings") as NameValueCollection;
             List<FranchiseSetting> franchiseSettings = new List<FranchiseSetting>();
-            foreach (string item in AppSettings.AllKeys)
+            // Signing secrets and API keys stay on the server.
+            foreach (string item in AppSettings.AllKeys.Where(key => !key.EndsWith("Secret") && !key.EndsWith("Key")))
             {
                 var setting = new FranchiseSetting
                 {
