@@ -40,6 +40,8 @@ namespace BRASALIX.Models
                             data = GetFromDBByUserId(Id);
                             Cache.Set(key, data, 10, true);
                         }
+                        else
+                            data = Cache.Get(key) as T;
                     }
                 }
 

@@ -48,6 +48,8 @@ namespace BRASALIX.Models
                             data = list.AsQueryable();
                             Cache.Set(key, data, 1440, true);
                         }
+                        else
+                            data = Cache.Get(key) as IQueryable<T>;
                     }
                 }
                 return data;

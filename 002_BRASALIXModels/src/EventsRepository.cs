@@ -46,6 +46,8 @@ namespace BRASALIX.Models
                             Cache.Set(key, itemToCache, 1440, true);
 
                         }
+                        else
+                            item = Cache.Get(key) as List<Events>;
                     }
                 }
                 // The placeholder has no ProductCategory, so a list holding only it is returned as
@@ -88,6 +90,8 @@ namespace BRASALIX.Models
                                 Cache.Set(key, item, 1440, true);
 
                         }
+                        else
+                            item = Cache.Get(key) as Events;
                     }
                 }
                 // The placeholder has ID 0, so it is reported as null.

@@ -46,6 +46,8 @@ namespace BRASALIX.Models
                                 // 1440 minutes is one day.
                                 Cache.Set(key, item, 1440, true);
                             }
+                            else
+                                item = Cache.Get(key) as Franchise;
                         }
                     }
                     return item;
@@ -79,6 +81,8 @@ namespace BRASALIX.Models
                                 item = itemToCache;
                                 Cache.Set(key, item, 1440, true);
                             }
+                            else
+                                item = Cache.Get(key) as Franchise;
                         }
                     }
                     return item;
@@ -112,6 +116,8 @@ namespace BRASALIX.Models
                                 item = itemToCache;
                                 Cache.Set(key, item, 1440, true);
                             }
+                            else
+                                item = Cache.Get(key) as List<Franchise>;
                         }
                     }
                     return item.AsQueryable();

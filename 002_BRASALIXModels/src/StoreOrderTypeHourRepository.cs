@@ -41,6 +41,8 @@ namespace BRASALIX.Models
                             // for the day.
                             Cache.Set(key, itemToCache, 1440, true);
                         }
+                        else
+                            item = Cache.Get(key) as List<StoreOrderTypeHour>;
                         
                     }
                     

@@ -53,6 +53,8 @@ namespace BRASALIX.Models
                                 // result from the database is also passed to Set.
                                 Cache.Set(cachekeyname, entityFromCache, 1440, true);
                             }
+                            else
+                                entityFromCache = Cache.Get(cachekeyname) as Store;
                         }
                     }
                     return entityFromCache;
@@ -102,6 +104,8 @@ namespace BRASALIX.Models
                                 entityFromCache = entityFromDB;
                                 Cache.Set(cachekeyname, entityFromCache, 1440, true);
                             }
+                            else
+                                entityFromCache = Cache.Get(cachekeyname) as Store;
                         }
                     }
                     return entityFromCache;
@@ -304,6 +308,7 @@ namespace BRASALIX.Models
                     // of addresses.
                     if (addresses.Count > 0)
                     {
+                        store.Addresses = new List<Address>();
                         foreach (var address in addresses[0])
                         {
                             // Each address is copied into a new object, and its location is copied
@@ -340,9 +345,6 @@ namespace BRASALIX.Models
                                     Lng = address.Location.Lng
                                 };
                             }
-                            // The list is created again on every pass, so only the address copied
-                            // last stays on the store.
-                            store.Addresses = new List<Address>();
                             store.Addresses.Add(storeAddress);
                         }
                     }
@@ -471,6 +473,8 @@ namespace BRASALIX.Models
                                 entityFromCache = entityForCache;
                                 Cache.Set(cachekeyname, entityFromCache, 1440, true);
                             }
+                            else
+                                entityFromCache = Cache.Get(cachekeyname) as List<Store>;
                         }
                     }
                     return entityFromCache.AsQueryable();

@@ -41,6 +41,8 @@ namespace BRASALIX.Models
                             }
                             Cache.Set(key, itemToCache, 1440, true);
                         }                     
+                        else
+                            item = Cache.Get(key) as List<StoreSpecialHour>;
                     }
                 }
                 return item.ToList().AsQueryable();

@@ -86,9 +86,11 @@ namespace BriveVex.Tests
             {
                 Stores(db);
                 db.Execute("INSERT INTO UserProfiles (id, FranchiseId, Email, StoreDefault) VALUES (@p0, @p1, 'ann@example.com', @p2)", Seed.UserId, Seed.FranchiseId, Seed.StoreId);
+                db.Execute("INSERT INTO Addresses (StoreId, Type, Street, Zip, NotActive, LastUpdatedOn, IsDefaultAddress) VALUES (@p0, 'Store', '2 Side St', '10002', 0, '2026-01-01 00:00:00', 0)", Near);
                 var token = TokenManager.GenerateToken("ann@example.com", Seed.UserId.ToString());
                 var data = Json(db.Ready(new StoreController(), Seed.UserInfo(token: token)).SelectStoreById(Near.ToString()));
                 Assert.Equal(new object[] { "2101", 21 }, new object[] { (string)data["List"][0]["StoreNumber"], data["StoreHours"].Count() });
+                Assert.Equal(new[] { "1 Main St", "2 Side St" }, data["List"][0]["Addresses"].Select(a => (string)a["Street"]));
                 Assert.Equal(Near, db.Scalar("SELECT StoreDefault FROM UserProfiles"));
             }
         }
