@@ -12,9 +12,9 @@ namespace BriveVex.Tests
     /// </summary>
     public class AddressTests
     {
-        static int AddAddress(TestDb db, string zip)
+        static int AddAddress(TestDb db, string zip, Guid? userId = null)
         {
-            db.Execute("INSERT INTO Addresses (UserId, Type, Street, City, State, Zip, Country, NotActive, LastUpdatedOn, IsDefaultAddress) VALUES (@p0, 'Home', '9 Canal St', 'New York', 'NY', @p1, 'US', 0, '2026-01-01 00:00:00', 0)", Seed.UserId, zip);
+            db.Execute("INSERT INTO Addresses (UserId, Type, Street, City, State, Zip, Country, NotActive, LastUpdatedOn, IsDefaultAddress) VALUES (@p0, 'Home', '9 Canal St', 'New York', 'NY', @p1, 'US', 0, '2026-01-01 00:00:00', 0)", userId ?? Seed.UserId, zip);
             return Convert.ToInt32(db.Scalar("SELECT MAX(id) FROM Addresses"));
         }
 
@@ -47,6 +47,25 @@ namespace BriveVex.Tests
                 Assert.Equal(new[] { kept }, ((System.Collections.Generic.List<Address>)Answer(db.Ready(new AddressController()).Get(Seed.UserId)).Data).ConvertAll(a => a.id));
                 Assert.Equal(kept, ((Address)Answer(db.Ready(new AddressController()).Get(kept)).Data).id);
                 Assert.Equal(404, Answer(db.Ready(new AddressController()).Get(999)).StatusCode);
+            }
+        }
+
+        [Fact]
+        public void AnotherUsersAddressIsNotFound()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                var other = Guid.NewGuid();
+                var mine = AddAddress(db, "10001");
+                var theirs = AddAddress(db, "10002", other);
+                Assert.Equal(200, Answer(db.Ready(new AddressController()).Post(new Address { id = mine, Type = "Home", Street = "5 Grand St", City = "New York", State = "NY", Zip = "10002" })).StatusCode);
+                Assert.Equal(404, Answer(db.Ready(new AddressController()).Post(new Address { id = theirs, Type = "Home", Street = "5 Grand St", City = "New York", State = "NY", Zip = "10002" })).StatusCode);
+                Assert.Equal(404, Answer(db.Ready(new AddressController()).Get(theirs)).StatusCode);
+                Assert.Empty((System.Collections.Generic.List<Address>)Answer(db.Ready(new AddressController()).Get(other)).Data);
+                Assert.Equal(404, Answer(db.Ready(new AddressController(), Seed.UserInfo(1)).Select(theirs, true)).StatusCode);
+                Assert.Equal(false, Answer(db.Ready(new AddressController()).Delete(theirs)).Data);
+                Assert.Equal(other + "|9 Canal St|0", db.Scalar("SELECT UserId || '|' || Street || '|' || NotActive FROM Addresses WHERE id = @p0", theirs));
             }
         }
 

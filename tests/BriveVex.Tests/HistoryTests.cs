@@ -24,7 +24,7 @@ namespace BriveVex.Tests
             db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, Category, tags) VALUES (@p0, 501, '2020-01-01', '2020-01-01', 1, 1, 'Cola', 'Drinks', 'Categories:Drinks'), (@p0, 502, '2020-01-01', '2020-01-01', 1, 1, 'Garlic Bread', 'Sides', 'Categories:Sides')", Seed.StoreId);
             db.Execute("INSERT INTO ProductPrices (storeId, plu, active_on, created_on, active, priceLevel, price) VALUES (@p0, 501, '2020-01-01', '2020-01-01', 1, 1, 2.50), (@p0, 502, '2020-01-01', '2020-01-01', 1, 1, 4.00)", Seed.StoreId);
             db.Execute("INSERT INTO OrderHistories (id, StoreId, CustomerId, OrderTypeId, SalesDate, IsFavorite, FavoriteName) VALUES (1, @p0, @p2, 2, '2026-01-01', NULL, NULL), (2, @p0, @p2, 2, '2026-02-01', 1, 'Usual'), (3, @p1, @p2, 2, '2026-03-01', NULL, NULL), (4, @p0, @p3, 2, '2026-04-01', NULL, NULL)", Seed.StoreId, OtherStoreId, Seed.UserId, Guid.NewGuid());
-            db.Execute("INSERT INTO OrderHistoryItems (id, ProductPLU, Quantity, SoldPrice, OrderHistory_id) VALUES (@p0, 501, 2, 1.99, 1), (@p1, 502, 1, 3.50, 2), (@p2, 501, 1, 1.99, 3)", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+            db.Execute("INSERT INTO OrderHistoryItems (id, ProductPLU, Quantity, SoldPrice, OrderHistory_id) VALUES (@p0, 501, 2, 1.99, 1), (@p1, 502, 1, 3.50, 2), (@p2, 501, 1, 1.99, 3), (@p3, 502, 1, 3.50, 4)", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
             return db;
         }
 
@@ -53,6 +53,8 @@ namespace BriveVex.Tests
                 Assert.Equal(200, Answer(c.DelFavorite(1)).StatusCode);
                 Assert.Equal("0||0", db.Scalar("SELECT IsFavorite || '|' || FavoriteName || '|' || IsFavoriteDefault FROM OrderHistories WHERE id = 1"));
                 Assert.Equal(404, Answer(c.DelFavorite(99)).StatusCode);
+                Assert.Equal(new[] { 404, 404, 404 }, new[] { c.AddFavorite("Theirs", 4), c.SetFavoriteDefault(4), c.DelFavorite(4) }.Select(r => Answer(r).StatusCode));
+                Assert.Equal(1L, db.Scalar("SELECT COUNT(*) FROM OrderHistories WHERE id = 4 AND IsFavorite IS NULL AND FavoriteName IS NULL AND IsFavoriteDefault = 0"));
             }
         }
 
@@ -69,13 +71,14 @@ namespace BriveVex.Tests
         }
 
         [Theory]
-        [InlineData(3, "")]
-        [InlineData(1, "55555555-5555-5555-5555-555555555555")]
-        public void ReOrderRefusesAnotherStoresOrder(int id, string store)
+        [InlineData(3, "", "Please Select You Store")]
+        [InlineData(1, "55555555-5555-5555-5555-555555555555", "Please Select You Store")]
+        [InlineData(4, "", "Order not Found")]
+        public void ReOrderRefusesAnotherStoresOrAnotherUsersOrder(int id, string store, string error)
         {
             using (var db = Orders())
             {
-                Assert.Equal("Please Select You Store", Answer(db.Ready(new HistoryController()).ReOrder(id, store)).Error);
+                Assert.Equal(error, Answer(db.Ready(new HistoryController()).ReOrder(id, store)).Error);
                 Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM Carts"));
             }
         }

@@ -27,6 +27,9 @@ namespace BriveVex.Controllers
                 
                 if (ModelState.IsValid)
                 {
+                    if (addressid != 0 && Uow.Instance.RepoOf<Address>().GetById(addressid)?.UserId != CurrentUser.id)
+                        return Ok(Response.OnNotFound("Address Not Found"));
+
                     address.UserId = CurrentUser.id;
                     GeoCoder.GeoCode(address, false);
 
@@ -72,7 +75,7 @@ namespace BriveVex.Controllers
                 Address address = Uow.Instance.RepoOf<Address>()
                     .GetById(id);
 
-                if (address != null)
+                if (address != null && address.UserId == CurrentUser.id)
                 {
                     address.NotActive = true;
                     Uow.Instance.RepoOf<Address>().Update(address, true);
@@ -94,7 +97,7 @@ namespace BriveVex.Controllers
             try
             {
                 var allAddresses = Uow.Instance.RepoOf<Address>()
-                   .GetAll().Where(a => a.UserId == userid && a.NotActive==false).ToList();
+                   .GetAll().Where(a => a.UserId == userid && userid == CurrentUser.id && a.NotActive==false).ToList();
 
                 return Ok(Response.OnSuccess(allAddresses.ToList()));
                 
@@ -114,7 +117,7 @@ namespace BriveVex.Controllers
                 Address address = Uow.Instance.RepoOf<Address>()
                    .GetById(id);
 
-                if(address != null)
+                if(address != null && address.UserId == CurrentUser.id)
                 return Ok(Response.OnSuccess(address));
                 else return Ok(Response.OnNotFound("Address Not Found"));
             }
@@ -131,6 +134,9 @@ namespace BriveVex.Controllers
             try
             {
                 AddressViewModel VM = new AddressViewModel();
+
+                if (id > 0 && Uow.Instance.RepoOf<Address>().GetById(id)?.UserId != CurrentUser.id)
+                    return Ok(Response.OnNotFound("Address Not Found"));
 
                 if (id > 0 && CurrentUser.AddressDefault != id)
                 {

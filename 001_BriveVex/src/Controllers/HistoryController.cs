@@ -37,7 +37,7 @@ namespace BriveVex.Controllers
                 OrderHistory OH = Uow.Instance.RepoOf<OrderHistory>()
                     .GetById(orderId);
 
-                if (OH != null)
+                if (OH != null && OH.CustomerId == CurrentUser.id)
                 {
                     OH.IsFavorite = true;
                     OH.FavoriteName = Name;
@@ -62,7 +62,7 @@ namespace BriveVex.Controllers
                 var SBOR = Uow.Instance.RepoOf<OrderHistory>().GetAll()
                     .Where(o => o.id == id).FirstOrDefault();
 
-                if (SBOR != null)
+                if (SBOR != null && SBOR.CustomerId == CurrentUser.id)
                 {
                     SBOR.IsFavoriteDefault = true;
                     Uow.Instance.RepoOf<OrderHistory>().Update(SBOR, false);
@@ -87,7 +87,7 @@ namespace BriveVex.Controllers
                 OrderHistory OH = Uow.Instance.RepoOf<OrderHistory>()
                     .GetById(id);
 
-                if (OH != null)
+                if (OH != null && OH.CustomerId == CurrentUser.id)
                 {
                     OH.IsFavorite = false;
                     OH.FavoriteName = "";
@@ -114,7 +114,7 @@ namespace BriveVex.Controllers
                 var SBOR = Uow.Instance.RepoOf<OrderHistory>()
                     .Get(o => o.id == id, null, "").FirstOrDefault();
 
-                if (SBOR != null)
+                if (SBOR != null && SBOR.CustomerId == CurrentUser.id)
                 {
 
                     Guid StoreIdForThisReorder = SBOR.StoreId;
