@@ -80,6 +80,18 @@ namespace BriveVex.Tests
         }
 
         [Fact]
+        public void AStoreWhoseAddressHasNoLocationIsAnsweredAndSelected()
+        {
+            using (var db = new TestDb())
+            {
+                Seed.Franchise(db);
+                db.Execute("DELETE FROM AddressGeoDatas WHERE AddressId IN (SELECT id FROM Addresses WHERE StoreId = @p0)", Seed.StoreId);
+                var c = db.Ready(new StoreController());
+                Assert.Equal(new[] { 200, 200 }, new[] { c.StoreById("100"), c.SelectStoreById("100") }.Select(r => Answer(r).StatusCode));
+            }
+        }
+
+        [Fact]
         public void SelectStoreAnswersTheStoreAndItsWeekAndSavesItForASignedInUser()
         {
             using (var db = new TestDb())

@@ -315,8 +315,8 @@ namespace BriveVex.Controllers
                         FVNote = Store.FV_History,
                         geoLocation = new
                         {
-                            lng = Store.Address.Location != null ? Store.Address.Location.Lng : Store.Address.Location.Lng,
-                            lat = Store.Address.Location != null ? Store.Address.Location.Lat : Store.Address.Location.Lat
+                            lng = Store.Address.Location != null ? Store.Address.Location.Lng : 0,
+                            lat = Store.Address.Location != null ? Store.Address.Location.Lat : 0
                         },
                         storehours = storehoursToday,
                         Delivery = true,
@@ -364,8 +364,8 @@ namespace BriveVex.Controllers
                         Address = Store.Address.FullAddressMinusStreet2.Trim(),
                         geoLocation = new
                         {
-                            lng = Store.Address.Location != null ? Store.Address.Location.Lng : Store.Address.Location.Lng,
-                            lat = Store.Address.Location != null ? Store.Address.Location.Lat : Store.Address.Location.Lat
+                            lng = Store.Address.Location != null ? Store.Address.Location.Lng : 0,
+                            lat = Store.Address.Location != null ? Store.Address.Location.Lat : 0
                         },
                         storehours = storehoursToday,
                         FVNote = Store.FV_History,
