@@ -26,7 +26,7 @@ namespace BriveVex.Tests
             db.Execute("INSERT INTO ProductPrices (storeId, plu, active_on, created_on, active, priceLevel, price) VALUES (@p0, 501, '2020-01-01', '2020-01-01', 1, 1, 2.50), (@p0, 502, '2020-01-01', '2020-01-01', 1, 1, 4.00)", Seed.StoreId);
             db.Execute("INSERT INTO OrderHistories (id, StoreId, CustomerId, OrderTypeId, SalesDate, IsFavorite, FavoriteName) VALUES (1, @p0, @p2, 2, '2026-01-01', NULL, NULL), (2, @p0, @p2, 2, '2026-02-01', 1, 'Usual'), (3, @p1, @p2, 2, '2026-03-01', NULL, NULL), (4, @p0, @p3, 2, '2026-04-01', NULL, NULL)", Seed.StoreId, OtherStoreId, Seed.UserId, Guid.NewGuid());
             db.Execute("INSERT INTO OrderHistoryItems (id, ProductPLU, Quantity, SoldPrice, OrderHistory_id) VALUES (@p0, 501, 2, 1.99, 1), (@p1, 502, 1, 3.50, 2), (@p2, 501, 1, 1.99, 3), (@p3, 502, 1, 3.50, 4)", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-            db.Execute("INSERT INTO OrderHistoryItems (id, ParentItemId, ProductPLU, Quantity, SoldPrice, OrderHistory_id) SELECT @p0, id, 599, 1, 0.50, 2 FROM OrderHistoryItems WHERE ProductPLU = 502", Guid.NewGuid());
+            db.Execute("INSERT INTO OrderHistoryItems (id, ParentItemId, ProductPLU, Quantity, SoldPrice, OrderHistory_id) SELECT @p0, id, 599, 1, 0.50, 2 FROM OrderHistoryItems WHERE ProductPLU = 502 AND OrderHistory_id = 2", Guid.NewGuid());
             return db;
         }
 
