@@ -1,15 +1,23 @@
 using System;
 using System.Configuration;
+using System.Web;
 
 namespace BRASALIX.Models
 {
     /// <summary>
     /// Settings read from the appSettings section of Web.config under the same names.
-    /// MasterStoreID is set from the request's franchise.
+    /// MasterStoreID is set from the request's franchise and kept with that request; outside a
+    /// request, or before the request sets it, the last value set is read.
     /// </summary>
     public static class AppSettings
     {
-        public static Guid MasterStoreID { get; set; }
+        private static Guid masterStoreID;
+
+        public static Guid MasterStoreID
+        {
+            get { return HttpContext.Current != null && HttpContext.Current.Items.Contains("MasterStoreID") ? (Guid)HttpContext.Current.Items["MasterStoreID"] : masterStoreID; }
+            set { if (HttpContext.Current != null) HttpContext.Current.Items["MasterStoreID"] = value; masterStoreID = value; }
+        }
 
         public static string BrandName { get { return Get("BrandName"); } }
         public static string GCStoreNumber { get { return Get("GCStoreNumber"); } }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Web.Http;
 using System.Web.Mvc;
+using BRASALIX.Models;
 using BRASALIX.Models.Common;
 using BriveVex.Controllers;
 using BriveVex.Controllers.Base;
@@ -104,6 +105,50 @@ namespace BriveVex.Tests
                 Assert.Equal("5 ONCE1", cart.TableNumber + " " + cart.Coupons.Single().SingleUseCode);
                 Assert.Equal(200, Menu.Call(db, new ShoppingCartController(), c => c.EmptyCart()).StatusCode);
                 Assert.Equal("0|1|" + Seed.UserId, db.Scalar("SELECT (SELECT COUNT(*) FROM Carts) || '|' || IsRedeem || '|' || CustomerId FROM OneTimeUsePromoCodes"));
+            }
+        }
+
+        [Fact]
+        public void DineInChecksOutOnlyAtATable()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Ready(new ShoppingCartController(), Seed.UserInfo(4)).AddSpecialty(200, 101);
+                var cart = (ShoppingCart)Answer(db.Ready(new ShoppingCartController(), Seed.UserInfo(4)).Get()).Data;
+                Assert.False(new CartViewModel(cart, null).CanCheckOut);
+                cart.TableNumber = "5";
+                Assert.True(new CartViewModel(cart, null).CanCheckOut);
+            }
+        }
+
+        [Fact]
+        public void LineIsTaxedWithoutAnOrderTypeAndNamedWithOneHalf()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Execute("INSERT INTO FranchiseResources (FranchiseId, ResourceKey, ResourceValue) VALUES (@p0, 'BuildYourOwn', 'Build Your Own')", Seed.FranchiseId);
+                db.Ready(new ShoppingCartController());
+                AppSettings.MasterStoreID = Seed.MasterStoreId;
+                var item = new CartItem(100);
+                item.SetStore(Seed.StoreId, true);
+                Assert.Equal(0.08m, item.TaxRate1);
+                var half = new CartItem(817) { Items = { new CartItem(200, 200) { Product = new Product { name = "Pepperoni Lovers" } } } };
+                Assert.Equal("Pizza Pepperoni Lovers/Build Your Own", new CartItem(101) { Product = new Product { name = "Pizza" }, Items = { half } }.Name);
+            }
+        }
+
+        [Fact]
+        public void CaloriesAreTheStoresFranchises()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                var other = Guid.NewGuid();
+                Seed.Store(db, other, "900", "Elsewhere", 41.0, -74.0);
+                db.Execute("INSERT INTO Franchises (id, brandname, Active) VALUES (@p0, 'Other', 1); UPDATE Stores SET FranchiseId = @p0 WHERE id = @p1; INSERT INTO ProductCalories (FranchiseId, PosUPC, CalorieTag) VALUES (@p2, 'CP', 'Pizza|Hand Tossed|Large|280|560')", Guid.NewGuid(), other, Seed.FranchiseId);
+                Assert.Equal(new[] { 1, 0 }, new[] { Seed.StoreId, other }.Select(s => ProductCalorieModel.GetAllCalories(s).Count));
             }
         }
 

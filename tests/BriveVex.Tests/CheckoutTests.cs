@@ -112,6 +112,13 @@ namespace BriveVex.Tests
             }
         }
 
+        [Fact]
+        public void CheckoutErrorMailComesFromTheFirstOrdersAddress()
+        {
+            using (new TestDb())
+                Assert.Equal("orders1@localhost", new BriveVex.Mailers.UserMailer().ExceptionEmail("dev@example.com", "Checkout", "Error").From.Address);
+        }
+
         [Theory]
         [InlineData(0, 2, "Cart can't be empty")]
         [InlineData(1, 1, "Delivery must satisfy Min Order amount")]

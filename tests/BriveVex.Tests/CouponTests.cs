@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using BRASALIX.Models;
 using BriveVex.Controllers;
@@ -19,6 +20,25 @@ namespace BriveVex.Tests
                 Assert.Equal(new object[] { -1.6m, 1.15m }, new object[] { cart.Discount, cart.Tax });
                 cart = Menu.Cart(db, new ShoppingCartController(), c => c.RemoveCoupon(cart.Coupons.Single().Id.ToString()));
                 Assert.Equal(new object[] { 0, 16m, 1.28m }, new object[] { cart.Coupons.Count, cart.Total - cart.Tax, cart.Tax });
+            }
+        }
+
+        [Fact]
+        public void RemovingACouponWithCopiesKeepsTheOtherCoupons()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                Menu.Call(db, new ShoppingCartController(), c => c.AddSpecialty(200, 101));
+                Menu.Call(db, new ShoppingCartController(), c => c.Redeem("FIVEOFF"));
+                var cart = Menu.Cart(db, new ShoppingCartController(), c => c.Redeem("TENOFF"));
+                var tenOff = cart.Coupons.Single(c => c.PromoCode == "TENOFF");
+                // two copies, as a multi-use coupon gets them
+                cart.Coupons.AddRange(new[] { tenOff.Copy(), tenOff.Copy() });
+                cart.Coupons.ForEach(c => c.Id = c.Id == Guid.Empty ? Guid.NewGuid() : c.Id);
+                cart.Save();
+                cart = Menu.Cart(db, new ShoppingCartController(), c => c.RemoveCoupon(tenOff.Id.ToString()));
+                Assert.Equal(new[] { "FIVEOFF" }, cart.Coupons.Select(c => c.PromoCode));
             }
         }
 

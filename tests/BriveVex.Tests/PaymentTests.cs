@@ -1,5 +1,6 @@
 using System;
 using BriveVex.Models;
+using BRASALIX.Models;
 using BRASALIX.Utility.Payment;
 using DSICLIENTXLib;
 using SecureSubmit;
@@ -71,6 +72,47 @@ namespace BriveVex.Tests
                 Shop.Cart(db);
                 Shop.CheckOut(db, Shop.Order(Shop.Card(10), Shop.Card(15)));
                 Assert.Equal("7:25:0", Medias(db));
+            }
+        }
+
+        [Fact]
+        public void TwoGiftCardsEachRecordTheirOwnCharge()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                Assert.Equal(200, Shop.CheckOut(db, Shop.Order(Gift("7001000000000005", 10), Gift("7001000000000006", 15))).StatusCode);
+                Assert.Equal("2:10:0005 2:15:0006", db.Scalar("SELECT group_concat(MediaId || ':' || Amount || ':' || AcctLastFourDigit, ' ') FROM (SELECT * FROM CheckMedias ORDER BY Amount)"));
+                Assert.Equal(new[] { 20m, 15m }, new[] { Balance("7001000000000005"), Balance("7001000000000006") });
+            }
+        }
+
+        [Fact]
+        public void GiftCardBoughtWithFoodCompletesAnOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Product(db, 5001, "_eGiftCard", 0, "Issue");
+                Shop.Cart(db);
+                ShoppingCart.GetCart(new UserProfile { id = Seed.UserId, FranchiseId = Seed.FranchiseId, StoreDefault = Seed.StoreId, OrderTypeId = 2 }).AddToCart(new CartItem(5001) { SoldPrice = 25, Modifier = "E-Gift Card 7002000000000001" });
+                Assert.Equal(200, Shop.CheckOut(db, Shop.Order(Shop.Card())).StatusCode);
+                Assert.Equal("7:50:0", Medias(db));
+            }
+        }
+
+        [Fact]
+        public void PaymentThatThrowsStoresNoOrder()
+        {
+            using (var db = new TestDb())
+            {
+                Shop.Rows(db);
+                Shop.Cart(db);
+                var card = Shop.Card();
+                card.SelectedCardNo = "1";
+                Assert.Equal("General Error", Shop.CheckOut(db, Shop.Order(card)).Error);
+                Assert.Equal(0L, Shop.Count(db, "Checks"));
             }
         }
 

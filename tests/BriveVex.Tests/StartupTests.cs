@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using System.Security.Claims;
 using BriveVex.Controllers;
 using BriveVex.Models;
@@ -26,6 +27,12 @@ namespace BriveVex.Tests
                 db.Ready(new OrderController(), new { Franchise = second });
                 Assert.Equal("Hi there", ResourceManager.Instance["Resource"]["Welcome"]);
             }
+        }
+
+        [Fact]
+        public void RequestWithoutUserInfoNamesNoCaller()
+        {
+            Assert.Null(Common.GetUserInfoFromRequest(new HttpRequestMessage(HttpMethod.Get, "http://localhost/api/ShoppingCart")));
         }
 
         [Fact]

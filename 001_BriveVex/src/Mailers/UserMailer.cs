@@ -17,9 +17,8 @@ namespace BriveVex.Mailers
         //This is for the From Address for all email.
         static int FromAddressCount = AppSettings.EmailAddressCount; //number of email addresses in your rotation
         /// <summary>
-        /// Format string with a {0} slot for the rotation number. Most mails fill it through
-        /// string.Format, and the account, employment, contact and catering mails always use
-        /// address 1.
+        /// Format string with a {0} slot for the rotation number. Every mail fills it through
+        /// string.Format: the order and gift-card mails by rotation, the others with address 1.
         /// </summary>
         static string FromAddress =  AppSettings.FromAddress;  //get from new config         
         public UserMailer()
@@ -340,7 +339,7 @@ namespace BriveVex.Mailers
         {
             return Populate(x =>
             {
-                x.From = new MailAddress(FromAddress);
+                x.From = new MailAddress(string.Format(FromAddress, "1"));
                 x.ViewName = " ";
                 // This list is comma-separated, unlike the semicolon lists used elsewhere, and
                 // invalid entries are skipped.

@@ -32,7 +32,7 @@ namespace BriveVex.Models
         public static int GetCalorieCount(int plu, Guid StoreId, int SPPlu)
         {
             var prods = GetActiveProducts(StoreId);
-            var category = prods.Where(s => s.plu == SPPlu).FirstOrDefault().SubCategory;
+            var category = prods.Where(s => s.plu == SPPlu).FirstOrDefault()?.SubCategory;
             var prodSP = prods.Where(p => p.plu == SPPlu).FirstOrDefault();
             return GetCalorieCount(prods.Where(p => p.plu == plu).FirstOrDefault(), StoreId, prodSP, true);
         }
@@ -167,16 +167,16 @@ namespace BriveVex.Models
             {
                 oldProductCalorie = new List<ProductCalorie>().AsQueryable();
             }
-            // The cache is rebuilt only when this franchise has rows not in the last loaded set;
-            // the result stays shared with other franchises.
+            // The cache is rebuilt when this franchise's rows differ from the last loaded set; the
+            // result stays shared with other franchises.
             var difference = franchisecalorie.Except(oldProductCalorie);
-            if (difference.Count() > 0)
+            if (difference.Count() > 0 || oldProductCalorie.Except(franchisecalorie).Count() > 0)
             {
                 lock (ProductCalorieModel.lockObject)
                 {
-                    // The list is replaced before it is filled, so a reader outside the lock can
-                    // see it part-built.
-                    calorieList = new List<Calorie>();
+                    // The new list is filled first and then replaces the shared one, so a reader
+                    // outside the lock never sees it part-built.
+                    var list = new List<Calorie>();
                     try
                     {
 
@@ -188,7 +188,7 @@ namespace BriveVex.Models
                                 var tagD = tag.Split(new char[] { '|' });
                                 try
                                 {
-                                    calorieList.Add(new Calorie()
+                                    list.Add(new Calorie()
                                     {
                                         POSUPC = pc.PosUPC,
                                         Category = tagD[0].ToString(),
@@ -204,6 +204,7 @@ namespace BriveVex.Models
                                 }
                             }
                         }
+                        calorieList = list;
                         // Stores the query rather than its results, so the next comparison
                         // evaluates it again.
                         oldProductCalorie = franchisecalorie;

@@ -135,7 +135,7 @@ namespace BriveVex.Models
                 if (yourOwn != null)
                 {
                     CartItem yourSp = yourOwn.Items.Find(i => i.SPPlu > 0);
-                    CartItem noSp = noLimit.Items.Find(i => i.SPPlu > 0);
+                    CartItem noSp = noLimit?.Items.Find(i => i.SPPlu > 0);
                     if (yourSp == null && noSp == null)
                         _name += " " + ResourceManager.Instance["Resource"]["BuildYourOwn"];
                     else
@@ -327,7 +327,7 @@ namespace BriveVex.Models
             var productTax = Uow.Instance.Repo<IProductDataRepository<ProductTax>>().GetByStoreAndPlu(store, itemPlu).FirstOrDefault();
             // The tax table for the given order type is preferred; otherwise the store's first tax
             // table is used.
-            var taxRate = Uow.Instance.Repo<IStoreDataRepository<TaxRate>>().GetByStore(store1, true, true).Where(t => t.OrderTypeId == OrderTypeId.Value).FirstOrDefault();
+            var taxRate = Uow.Instance.Repo<IStoreDataRepository<TaxRate>>().GetByStore(store1, true, true).Where(t => t.OrderTypeId == OrderTypeId).FirstOrDefault();
             if (taxRate == null)
                 taxRate = Uow.Instance.Repo<IStoreDataRepository<TaxRate>>().GetByStore(store1, true, true).FirstOrDefault();
             if (productTax != null && taxRate != null)

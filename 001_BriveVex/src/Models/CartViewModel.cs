@@ -31,10 +31,11 @@ namespace BriveVex.Models
                 try
                 {                   
                     // Needs a non-empty item list, no service time warning and the minimum met.
-                    // Order type 1 also needs a non-empty address sector.
+                    // Order type 1 also needs a non-empty address sector, and order type 4 a table
+                    // number.
                     return (Cart.Items != null && Cart.Items.Any() && Cart.ServiceTimeWarning == null && Cart.MinOrderIsMet) && 
                     (Cart.OrderTypeId > 1 || (Cart.OrderTypeId == 1 && Cart.ToAddress.Sector != ""))
-                    && (Cart.OrderTypeId > 0 || (Cart.OrderTypeId == 4 && !string.IsNullOrEmpty(Cart.TableNumber)));
+                    && ((Cart.OrderTypeId > 0 && Cart.OrderTypeId != 4) || (Cart.OrderTypeId == 4 && !string.IsNullOrEmpty(Cart.TableNumber)));
                 }
                 catch (Exception)
                 {

@@ -68,8 +68,8 @@ namespace BriveVex.Models
         }
 
         /// <summary>
-        /// Reads JSON from the "UserInfo" query parameter. Null values in the JSON leave the
-        /// matching properties untouched.
+        /// Reads JSON from the "UserInfo" query parameter, or null when the parameter is missing.
+        /// Null values in the JSON leave the matching properties untouched.
         /// </summary>
         public static UserInfo GetUserInfoFromRequest(HttpRequestMessage request)
         {
@@ -78,7 +78,10 @@ namespace BriveVex.Models
             var userInfo = queryString.Where(s => s.Key == "UserInfo").FirstOrDefault();
             JsonSerializerSettings jsonSetting = new JsonSerializerSettings();
             jsonSetting.NullValueHandling = NullValueHandling.Ignore;
-            result = JsonConvert.DeserializeObject<UserInfo>(userInfo.Value, jsonSetting);
+            if (userInfo.Value != null)
+            {
+                result = JsonConvert.DeserializeObject<UserInfo>(userInfo.Value, jsonSetting);
+            }
             return result;
         }
 

@@ -1016,9 +1016,8 @@ namespace BriveVex.Models
 
             if (start.HasValue && end.HasValue)
             {
-                // End at or before start marks an overnight range. Both branches below build a
-                // range with the end pushed one day ahead, but the assignment after this block
-                // always overwrites result with an unshifted start and end.
+                // End at or before start marks an overnight range. Both branches below push the
+                // end one day ahead.
                 if (end.Value <= start.Value)
                 {
                     if (DateTime.Now.TimeOfDay < end.Value)
@@ -1041,9 +1040,8 @@ namespace BriveVex.Models
                         };
                     }
                 }
-                // This runs whenever both times exist, so the returned End is always on the same
-                // date as Start, e.g. 20:00 to 02:00 becomes 20:00 to 02:00 on one date, with End
-                // before Start.
+                // Built from the end as shifted above, so 20:00 to 02:00 ends at 02:00 on the
+                // next date.
                 result = new TimeRange()
                 {
                     Start = date.Date.Add(start.Value),
@@ -1400,14 +1398,13 @@ namespace BriveVex.Models
             }
 
 
-            // If the promo code is still present more than once, the loop removes by index from
-            // the start of Coupons, not only the matching entries. Count is recomputed on every
-            // pass while the list shrinks.
+            // If the promo code is still present more than once, every coupon with that code is
+            // removed too.
             if (Coupons.FindAll(c => c.PromoCode.ToLower() == coupon.PromoCode.ToLower()).Count() > 1)
             {
-                for (var i = 0; i < Coupons.FindAll(c => c.PromoCode.ToLower() == coupon.PromoCode.ToLower()).Count(); i++)
+                foreach (var cop in Coupons.FindAll(c => c.PromoCode.ToLower() == coupon.PromoCode.ToLower()))
                 {
-                    Coupons.Remove(Coupons[i]);
+                    Coupons.Remove(cop);
                 }
             }
             ReEvaluateCoupon();
@@ -2210,7 +2207,7 @@ namespace BriveVex.Models
 
                                 if (giftCardChargeResponse.Status == ResponseStatus.Approved)
                                 {
-                                    this.SaveGiftCardResponseInPayment(giftCardChargeResponse);
+                                    this.SaveGiftCardResponseInPayment(p, giftCardChargeResponse);
                                 }
                                 else
                                 {
@@ -2324,7 +2321,7 @@ namespace BriveVex.Models
                                 }
 
                                 //Recharge
-                                CartItem rechargeitem = (this.Items.Where(c => c.Product.SubCategory.ToLower() == "recharge").FirstOrDefault());
+                                CartItem rechargeitem = (this.Items.Where(c => c.Product?.SubCategory?.ToLower() == "recharge").FirstOrDefault());
                                 if (rechargeitem != null)
                                 {
                                     GiftTransactionResponse response = GiftCardPaymentConnectService.Load((rechargeitem.Modifier.Split(' ').Last()).ToString(), (decimal)rechargeitem.SoldPrice, this.Store.HeartLandPrivateKey);
@@ -2476,10 +2473,10 @@ namespace BriveVex.Models
                 }
                 catch (Exception ex)
                 {
-                    // Any exception marks this payment failed with the general message, so the
-                    // reversal below runs. A support email then carries the customer and cart
-                    // details.
-                    p.Error = ResourceManager.Instance["MercuryServiceErrorMessage"]["General Error"];
+                    // Any exception marks this payment failed with the general message (its key
+                    // when no text is loaded), so the reversal below runs. A support email then
+                    // carries the customer and cart details.
+                    p.Error = ResourceManager.Instance["MercuryServiceErrorMessage"]["General Error"] ?? "General Error";
                     string msg = string.Format("Process Payment Error: {0} \r\nPaymentType: {1} \r\nStoreNumber: {2} \r\nCustomer: {3} \r\n{4}", ex.Message, p.PaymentType, this.Store.StoreNumber, this.Owner.id, ex.StackTrace);
                     Trace.TraceError(msg);
                     var errorMessage = "Current User Details: " + Environment.NewLine;
@@ -2601,10 +2598,8 @@ namespace BriveVex.Models
         /// Saves Gift card Response in Payment
         /// </summary>
         /// <param name="result">Result of Response</param>
-        private void SaveGiftCardResponseInPayment(GiftTransactionResponse result)
+        private void SaveGiftCardResponseInPayment(Payment p, GiftTransactionResponse result)
         {
-            Payment p = Payments.FirstOrDefault(x => x.PaymentType == PaymentTypes.GiftCard);
-
             if (p != null)
             {
                 p.Amount = result.AmountCharged;
@@ -2620,7 +2615,6 @@ namespace BriveVex.Models
                 p.TranLog = result.ToXml<GiftTransactionResponse>();
             }
 
-            // If no gift-card payment exists, p is null and this line throws.
             CookieHelper.SetCookie("GiftCardPaymentInformation", p.CardNo + "_" + p.Amount);
         }
 

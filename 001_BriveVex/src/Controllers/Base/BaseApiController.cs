@@ -78,10 +78,10 @@ namespace BriveVex.Controllers.Base
                             // When the stored profile belongs to another franchise, it is moved to
                             // the request's franchise and its default store is cleared, because
                             // that store may not belong to this franchise.
-                            if (_currentUser.FranchiseId != Franchise.id)
+                            if (_currentUser.FranchiseId != theFranchise.id)
                             {
                                 _currentUser.StoreDefault = null;
-                                _currentUser.FranchiseId = Franchise.id;
+                                _currentUser.FranchiseId = theFranchise.id;
                             }
                         }
                     }
@@ -114,10 +114,10 @@ namespace BriveVex.Controllers.Base
         {
             get
             {
-                // The user info is re-read from the request on every call. A missing or empty
-                // token gives string.Empty, never null.
+                // The user info is re-read from the request on every call. A missing user info or
+                // a missing or empty token gives string.Empty, never null.
                 userInfo = Common.GetUserInfoFromRequest(Request);
-                if (!string.IsNullOrEmpty(userInfo.Token))
+                if (userInfo != null && !string.IsNullOrEmpty(userInfo.Token))
                     return userInfo.Token;
                 return string.Empty;
             }
@@ -151,7 +151,7 @@ namespace BriveVex.Controllers.Base
 
                 if (franchise != null)
                 {
-                    // This writes MasterStoreID into a process-wide setting on every read. It
+                    // This writes MasterStoreID into the request's setting on every read. It
                     // throws if the franchise has no MasterStoreId.
                     AppSettings.MasterStoreID = franchise.MasterStoreId.Value;
                 }
@@ -191,12 +191,13 @@ namespace BriveVex.Controllers.Base
         }
 
         /// <summary>
-        /// Rebuilds the shared Navigation singleton for the given store. A null store returns the
-        /// instance unchanged. Any exception is only traced, so the caller may get partly filled
-        /// menus.
+        /// Rebuilds the shared Navigation singleton for the given store, one request at a time. A
+        /// null store returns the instance unchanged. Any exception is only traced, so the caller
+        /// may get partly filled menus.
         /// </summary>
         protected Navigation GetStoreNavigation(Guid? store)
         {
+            lock (Navigation.Instance)
             try
             {
                 _instance = Navigation.Instance;
