@@ -71,27 +71,52 @@ namespace BriveVex.Tests
             }
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void LockedGiftCardsAreReleasedWhenTheOrderFails(bool noIssueProduct)
+        {
+            using (var db = new TestDb())
+            {
+                Rows(db);
+                if (noIssueProduct)
+                    db.Execute("DELETE FROM Products WHERE plu = 5001");
+                // without guest details a guest's order fails
+                var order = noIssueProduct ? Guest(Shop.Order(Shop.Card())) : Shop.Order(Shop.Card());
+                order.GiftViewModel = new GiftViewModel { Amount = 25, Quantity = 1, SoldPrice = 25 };
+                Assert.Equal(noIssueProduct ? 404 : 400, Answer(db.Ready(new OrderController()).GiftCard(order, "", "").Result).StatusCode);
+                Assert.Equal("0|0", db.Scalar("SELECT IsLocked || '|' || IsSold FROM GiftCards WHERE Id = 1"));
+            }
+        }
+
         [Fact]
         public void MerchPageListsTheEventsItems()
         {
             using (var db = new TestDb())
             {
                 Rows(db);
-                var merch = Json(db.Ready(new OrderController()).Merch("fair"))["Cart"]["Merch"];
+                db.Execute("UPDATE Stores SET RequireCVV = 0 WHERE id = @p0", Seed.StoreId);
+                var cart = Json(db.Ready(new OrderController(), Seed.UserInfo(storeId: Seed.MasterStoreId)).Merch("fair"))["Cart"];
+                var merch = cart["Merch"];
                 Assert.Equal("Shirt 6001 20 M,L; Cap 6003 15 ; 07/04/2026", string.Join("; ", merch["MerchItems"].Select(i => i["Description"] + " " + i["Plu"] + " " + i["Price"] + " " + string.Join(",", i["SizeSelection"].Select(s => s["Text"])))) + "; " + merch["EventDates"][1]["Text"]);
+                // the gift-card store's card settings, not those of the caller's store
+                Assert.False((bool)cart["Payments"][0]["IsCVV"]);
             }
         }
 
-        [Fact]
-        public void MerchOrderAnswersTheCardsDecline()
+        [Theory]
+        [InlineData(false, "declined", "0|")]
+        [InlineData(true, "", "1|40")]
+        public void MerchOrderIsChargedTheStoredPricesOnlyWithAnApprovedCard(bool approve, string error, string checksAmount)
         {
             using (var db = new TestDb())
             {
                 Rows(db);
+                HpsStandIn.Approve = approve;
                 var order = Guest(Shop.Order(Shop.Card()));
-                order.Merch = new BRASALIX.Models.MerchViewModel { EventId = 1, EventDate = "07/04/2026", MerchItems = new List<BRASALIX.Models.MerchItem> { new BRASALIX.Models.MerchItem { Plu = 6001, Qty = 2, Price = 20 } } };
-                Assert.Contains("declined", Answer(db.Ready(new OrderController()).Merch(order, "", "").Result).Error);
-                Assert.Equal(0L, Shop.Count(db, "Checks"));
+                order.Merch = new BRASALIX.Models.MerchViewModel { EventId = 1, EventDate = "07/04/2026", MerchItems = new List<BRASALIX.Models.MerchItem> { new BRASALIX.Models.MerchItem { Plu = 6001, Qty = 2, Price = 1 } } };
+                Assert.Contains(error, Answer(db.Ready(new OrderController()).Merch(order, "", "").Result).Error ?? "");
+                Assert.Equal(checksAmount, db.Scalar("SELECT COUNT(*) || '|' || IFNULL(MAX(Amount), '') FROM Checks"));
             }
         }
 

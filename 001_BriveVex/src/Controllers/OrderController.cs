@@ -16,6 +16,8 @@ namespace BriveVex.Controllers
 {
     public class OrderController : BriveVex.Controllers.Base.BaseApiController
     {
+        private static readonly object giftCardLock = new object();
+
         [Route("api/Order/GiftCard")]
         [HttpGet]
         public IHttpActionResult GiftCard(string access_token)
@@ -117,9 +119,9 @@ namespace BriveVex.Controllers
         [HttpPost]
         public async Task<IHttpActionResult> GiftCard(CompleteOrderViewModel OrderViewModel, string access_token, string FirebaseToken, bool EmailClubOptIn = false, bool PromotionOptIn = false, bool IsGiftCard = false, short ChoiceId = 1)
         {
+            List<GiftCards> lstCodes = new List<GiftCards>();
             try
             {
-                List<GiftCards> lstCodes = new List<GiftCards>();
 
 
                 if (ChoiceId == 1)
@@ -127,14 +129,17 @@ namespace BriveVex.Controllers
                     var GiftAmount = OrderViewModel.GiftViewModel.Amount;
                     var Quantity = OrderViewModel.GiftViewModel.Quantity;
 
-                    lstCodes = Uow.Instance.RepoOf<GiftCards>().Get(null).Where(w => w.IsSold == false && w.IsLocked != true).OrderBy(o => o.Id).Take(Quantity).ToList();
-                    foreach (var lc in lstCodes)
+                    lock (giftCardLock)
                     {
-                        lc.IsLocked = true;
-                        Uow.Instance.RepoOf<GiftCards>().Update(lc, false);
-                    }
+                        lstCodes = Uow.Instance.RepoOf<GiftCards>().Get(null).Where(w => w.IsSold == false && w.IsLocked != true).OrderBy(o => o.Id).Take(Quantity).ToList();
+                        foreach (var lc in lstCodes)
+                        {
+                            lc.IsLocked = true;
+                            Uow.Instance.RepoOf<GiftCards>().Update(lc, false);
+                        }
 
-                    Uow.Instance.Commit();
+                        Uow.Instance.Commit();
+                    }
 
                     if (lstCodes.Count() == 0)
                     {
@@ -165,7 +170,7 @@ namespace BriveVex.Controllers
 
                     var PluDetail = Uow.Instance.Repo<IProductDataRepository<Product>>().GetByStore(Store, true, true).Where(p => p.online_active == true && p.Category == ProductCategory._eGiftCard.ToString() && p.SubCategory == "Issue").OrderBy(p => p.plu).FirstOrDefault();
 
-                    if (PluDetail == null) { return Ok(Response.OnNotFound("No product found.")); }
+                    if (PluDetail == null) { ReleaseGiftCards(lstCodes); return Ok(Response.OnNotFound("No product found.")); }
                     plu = PluDetail.plu;
                 }
                 else
@@ -279,7 +284,8 @@ namespace BriveVex.Controllers
 
                     return Ok(Response.OnSuccess(data));
                 }
-                else if (theCart.Payments.Any(p => p.Error != null)) {
+                ReleaseGiftCards(lstCodes);
+                if (theCart.Payments.Any(p => p.Error != null)) {
                     string ResponseMessage = string.Join(", ", theCart.Payments.Select(s => s.Error).ToList());
                     return Ok(Response.OnFailure(ResponseMessage));
                 }
@@ -288,7 +294,17 @@ namespace BriveVex.Controllers
             }
             catch (Exception ex)
             {
+                ReleaseGiftCards(lstCodes);
                 return Ok(Response.OnFailure(ex.Message));
+            }
+        }
+
+        private void ReleaseGiftCards(List<GiftCards> giftCards)
+        {
+            foreach (var lc in giftCards)
+            {
+                lc.IsLocked = false;
+                Uow.Instance.RepoOf<GiftCards>().Update(lc, true);
             }
         }
 
@@ -376,8 +392,8 @@ namespace BriveVex.Controllers
                     bool require_cvv = true;
                     bool require_zip = true;
 
-                    if (Store.RequireCVV.HasValue) require_cvv = CurrentStore.RequireCVV.Value;
-                    if (Store.RequireZip.HasValue) require_zip = CurrentStore.RequireZip.Value;
+                    if (Store.RequireCVV.HasValue) require_cvv = Store.RequireCVV.Value;
+                    if (Store.RequireZip.HasValue) require_zip = Store.RequireZip.Value;
 
                     theCart.Payments.Add(new Models.Payment()
                     {
@@ -447,6 +463,7 @@ namespace BriveVex.Controllers
             foreach (var item in merch.MerchItems.Where(s => s.Qty > 0))
             {
                 var cpItem = new CartItem(item.Plu);
+                item.Price = Uow.Instance.RepoOf<ProductPrice>().Get().Where(w => w.plu == item.Plu && w.storeId == Store.id && w.active == true).Select(s => s.price).FirstOrDefault();
                 cpItem.SoldPrice = item.Qty * item.Price;
                 cpItem.Qty = item.Qty;
                 cpItem.DefaultPrice = item.Price;
@@ -947,6 +964,10 @@ namespace BriveVex.Controllers
         [HttpGet]
         public IHttpActionResult CheckGiftCardSendMailer(int orderid)
         {
+            if (!Uow.Instance.RepoOf<Check>().Get(o => o.id == orderid && o.CustomerId == CurrentUser.id).Any())
+            {
+                return Ok();
+            }
 
          var data =   Uow.Instance.RepoOf<GiftCards>().Get().Where(w => w.IsSold == false && w.IsLocked != true).OrderBy(o => o.Id).Take(1).ToList();
 
