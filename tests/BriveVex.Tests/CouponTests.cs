@@ -72,6 +72,20 @@ namespace BriveVex.Tests
         }
 
         [Fact]
+        public void AutoOrderChildCouponAddsItsDefaultSpecialty()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Execute("INSERT INTO SmartCoupons (storeId, plu, active_on, created_on, coupon_type_id, promocode, coupon_start_date, coupon_end_date, coupon_price, percentage, available_online, DELVRY, CARRYO, DINEIN, sunday, monday, tuesday, wednesday, thursday, friday, saturday, allowed_with_other_offer, ParentCouponId, AutoOrder, default_items)"
+                    + " VALUES (@p0, 9005, '2000-01-01', '2000-01-01', 11, 'FREEPIE', '2000-01-01', '2099-01-01', 0, 0, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, '101-200')", Seed.StoreId);
+                Menu.Call(db, new ShoppingCartController(), c => c.AddSpecialty(0, 500));
+                var cart = Menu.Cart(db, new ShoppingCartController(), c => c.Redeem("TENOFF"));
+                Assert.Equal(new[] { "101:200", "500:0" }, cart.Items.Select(i => i.Plu + ":" + i.SPPlu));
+            }
+        }
+
+        [Fact]
         public void RequiredPlusGateTheDiscount()
         {
             using (var db = new TestDb())

@@ -28,6 +28,35 @@ namespace BriveVex.Tests
         }
 
         [Fact]
+        public void SavedSlotKeepsItsSpecialtySelected()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Execute("UPDATE SmartCoupons SET default_items = '101-200|500' WHERE id = 3");
+                Menu.Call(db, new DealBuilderController(), c => c.Get(3));
+                var slot = (OrderBuilderViewModel)Menu.Call(db, new DealBuilderController(), c => c.UpdateDealItem(3, 1, null)).Data;
+                var deal = (DealBuilderViewModel)Menu.Call(db, new DealBuilderController(), c => c.SaveDealitemAndReturn(slot, true)).Data;
+                Assert.Equal("200", deal.Items[0].SpecialtySelection.Single(s => s.Selected).Value);
+            }
+        }
+
+        [Fact]
+        public void SlotTakesARequiredPizzaOutsideItsCrustChoices()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Execute("UPDATE SmartCoupons SET required_plu_list1 = '100,101' WHERE id = 3");
+                Menu.Call(db, new DealBuilderController(), c => c.Get(3));
+                Assert.Equal(200, Menu.Call(db, new DealBuilderController(), c => c.changeSpecialty("Pizza", 100, 0, 1)).StatusCode);
+                var slot = (OrderBuilderViewModel)Menu.Call(db, new DealBuilderController(), c => c.UpdateDealItem(3, 1, null)).Data;
+                var deal = (DealBuilderViewModel)Menu.Call(db, new DealBuilderController(), c => c.SaveDealitemAndReturn(slot, true)).Data;
+                Assert.Equal(100, deal.OrderItems[0].Plu);
+            }
+        }
+
+        [Fact]
         public void SlotWithChildPlusIsRead()
         {
             using (var db = new TestDb())

@@ -5,6 +5,7 @@ using System.Web.Http.Results;
 using BRASALIX.Models.EntityModel;
 using BriveVex.Controllers;
 using BriveVex.Models;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BriveVex.Tests
@@ -55,11 +56,29 @@ namespace BriveVex.Tests
         }
 
         [Fact]
+        public void FormAsReadIsEditedAndSavedAgainWithoutCopiesOfItsControlsOrHeader()
+        {
+            var c = new FormDesignerController();
+            using (var db = Form(c))
+            {
+                var form = JToken.FromObject(Content<ScreenViewModel>(c.GetFormScreen(1).Result)).ToObject<ScreenViewModel>();
+                db.NewRequest();
+                c.EditFormDesigner(1, form).Wait();
+                db.NewRequest();
+                form.Header.Id = 0;
+                c.SaveForm(form).Wait();
+                Assert.Equal("2|2|1:1,1:2,2:1,2:2", db.Scalar("SELECT (SELECT COUNT(*) FROM FormControls) || '|' || (SELECT COUNT(*) FROM FormScreenHeaders) || '|' || (SELECT group_concat(HeaderId || ':' || ControlId) FROM (SELECT * FROM FormScreenBodies ORDER BY HeaderId, ControlId))"));
+            }
+        }
+
+        [Fact]
         public void FormIsEditedAndDeleted()
         {
             var c = new FormDesignerController();
             using (var db = Form(c))
             {
+                Assert.IsType<BadRequestResult>(c.EditFormDesigner(1, new ScreenViewModel { Header = new FormScreenHeader { ControlId = 2 } }).Result);
+                Assert.Equal(2L, db.Scalar("SELECT COUNT(*) FROM FormScreenBodies"));
                 c.EditFormDesigner(1, new ScreenViewModel { Header = new FormScreenHeader { ControlId = 2 }, Body = new List<FormScreenBody> { new FormScreenBody { ControlId = 2, Text = "Only" } } }).Wait();
                 Assert.Equal("2|Only", db.Scalar("SELECT h.ControlId || '|' || group_concat(b.Text) FROM FormScreenHeaders h JOIN FormScreenBodies b ON b.HeaderId = h.Id"));
                 db.NewRequest();

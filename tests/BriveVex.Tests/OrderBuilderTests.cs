@@ -76,11 +76,27 @@ namespace BriveVex.Tests
             using (var db = new TestDb())
             {
                 Menu.Seed(db);
+                db.Execute("UPDATE SmartCoupons SET default_items = '101-200|500' WHERE id = 3");
                 Menu.Call(db, new DealBuilderController(), c => c.Get(3));
                 var model = Build(db);
                 model.DealItemId = 1;
                 var cart = Menu.Cart(db, new OrderBuilderController(), c => c.Index(model, true));
                 Assert.Equal(new[] { 200, 200 }, new[] { cart.CurrentDeal.OrderItems[0].SPPlu, cart.Items.Single().SPPlu });
+                Assert.Equal("200", cart.CurrentDeal.Items[0].SpecialtySelection.Single(s => s.Selected).Value);
+            }
+        }
+
+        [Fact]
+        public void InDealModeARequiredPizzaOutsideTheSlotsCrustChoicesFillsIt()
+        {
+            using (var db = new TestDb())
+            {
+                Menu.Seed(db);
+                db.Execute("UPDATE SmartCoupons SET required_plu_list1 = '100,101' WHERE id = 3");
+                Menu.Call(db, new DealBuilderController(), c => c.Get(3));
+                var model = (OrderBuilderViewModel)Menu.Call(db, new OrderBuilderController(), c => c.Index("Pizza", 100, null, null)).Data;
+                model.DealItemId = 1;
+                Assert.Equal(100, Menu.Cart(db, new OrderBuilderController(), c => c.Index(model, true)).CurrentDeal.OrderItems[0].Plu);
             }
         }
     }

@@ -172,19 +172,24 @@ namespace BriveVex.Controllers
                                 }
                                 // When the slot offers no specialties and has no specialty PLU,
                                 // the subcategory option is matched by base PLU. Otherwise it is
-                                // matched by the specialty PLU when one is set.
-                                // FirstOrDefault().Selected throws if no option matches.
+                                // matched by the specialty PLU when one is set. When no option
+                                // matches, none is selected.
+                                System.Web.Mvc.SelectListItem selectedSubCat = null;
                                 if (selectedDealItem.SPPlu == 0 && (selectedDealItem.SpecialtySelection == null || selectedDealItem.SpecialtySelection.Count() == 0))
                                 {
-                                    selectedDealItem.SubCategorySelection.Where(p => p.Value == item.Plu.ToString()).FirstOrDefault().Selected = true;
+                                    selectedSubCat = selectedDealItem.SubCategorySelection.Where(p => p.Value == item.Plu.ToString()).FirstOrDefault();
                                 }
                                 else if (item.SPPlu > 0)
                                 {
-                                    selectedDealItem.SubCategorySelection.Where(p => p.Value == item.SPPlu.ToString()).FirstOrDefault().Selected = true;
+                                    selectedSubCat = selectedDealItem.SubCategorySelection.Where(p => p.Value == item.SPPlu.ToString()).FirstOrDefault();
                                 }
                                 else
                                 {
-                                    selectedDealItem.SubCategorySelection.Where(p => p.Value == item.Plu.ToString()).FirstOrDefault().Selected = true;
+                                    selectedSubCat = selectedDealItem.SubCategorySelection.Where(p => p.Value == item.Plu.ToString()).FirstOrDefault();
+                                }
+                                if (selectedSubCat != null)
+                                {
+                                    selectedSubCat.Selected = true;
                                 }
                                 selectedDealItem.SubCategorySelection = selectedDealItem.SubCategorySelection;
                             }
@@ -303,7 +308,10 @@ namespace BriveVex.Controllers
                                     selectedDealItem.SpecialtySelection.Where(p => p.Selected == true).FirstOrDefault().Selected = false;
                                 }
                                 var selected = selectedDealItem.SpecialtySelection.Where(p => p.Value == cartItem.SPPlu.ToString()).FirstOrDefault();
-                                selected = selectedDealItem.SpecialtySelection.Where(p => p.Value == cartItem.Plu.ToString()).FirstOrDefault();
+                                if (selected == null)
+                                {
+                                    selected = selectedDealItem.SpecialtySelection.Where(p => p.Value == cartItem.Plu.ToString()).FirstOrDefault();
+                                }
                                 if (selected != null)
                                 {
                                     selected.Selected = true;
@@ -315,11 +323,16 @@ namespace BriveVex.Controllers
                         {
                             if (selectedDealItem.SubCategorySelection.Count() > 0)
                             {
-                                // This throws when no subcategory option is currently selected, or
-                                // when none matches the item's PLU. The exception becomes a
-                                // failure response.
-                                selectedDealItem.SubCategorySelection.Where(p => p.Selected == true).FirstOrDefault().Selected = false;
-                                selectedDealItem.SubCategorySelection.Where(p => p.Value == cartItem.Plu.ToString()).FirstOrDefault().Selected = true;
+                                var defaultSubCat = selectedDealItem.SubCategorySelection.Where(p => p.Selected == true).FirstOrDefault();
+                                if (defaultSubCat != null)
+                                {
+                                    defaultSubCat.Selected = false;
+                                }
+                                var selectedSubCat = selectedDealItem.SubCategorySelection.Where(p => p.Value == cartItem.Plu.ToString()).FirstOrDefault();
+                                if (selectedSubCat != null)
+                                {
+                                    selectedSubCat.Selected = true;
+                                }
                                 selectedDealItem.SubCategorySelection = selectedDealItem.SubCategorySelection;
                             }
                         }

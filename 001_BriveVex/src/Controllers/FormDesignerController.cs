@@ -138,6 +138,7 @@ namespace BriveVex.Controllers
                 {
                     if(viewmodel.Header != null)
                     {
+                        viewmodel.Header.Control = null;
                         Uow.Instance.RepoOf<FormScreenHeader>().Add(viewmodel.Header, ImmediatedCommit: true);
                     }
                     if(viewmodel.Body != null)
@@ -146,6 +147,8 @@ namespace BriveVex.Controllers
                         {
                             item.HeaderId = viewmodel.Header.Id;
                             item.Text = item.Text ?? "";
+                            item.Control = null;
+                            item.ScreenHeader = null;
                             Uow.Instance.RepoOf<FormScreenBody>().Add(item, ImmediatedCommit: true);
                         }
                     }
@@ -211,6 +214,10 @@ namespace BriveVex.Controllers
         [HttpPost]
         public async System.Threading.Tasks.Task<IHttpActionResult> EditFormDesigner(int HeaderId, ScreenViewModel viewmodel)
         {
+            if (viewmodel == null || viewmodel.Header == null || viewmodel.Body == null)
+            {
+                return BadRequest();
+            }
             FormScreenHeader GetHeader = Uow.Instance.RepoOf<FormScreenHeader>().GetById(HeaderId);
             if (GetHeader != null)
             {
@@ -227,6 +234,8 @@ namespace BriveVex.Controllers
                 {
                     item.HeaderId = viewmodel.Header.Id;
                     item.Text = item.Text ?? "";
+                    item.Control = null;
+                    item.ScreenHeader = null;
                     Uow.Instance.RepoOf<FormScreenBody>().Add(item, ImmediatedCommit: true);
                 }
 

@@ -118,7 +118,8 @@ namespace BriveVex.Controllers
                                 dealItem.SpecialtySelection.Where(p => p.Selected).FirstOrDefault().Selected = false;
                             }
                             var selectedItem = dealItem.SpecialtySelection.Where(p => p.Value == newItem.SPPlu.ToString()).FirstOrDefault();
-                            selectedItem = dealItem.SpecialtySelection.Where(p => p.Value == newItem.Plu.ToString()).FirstOrDefault();
+                            if (selectedItem == null)
+                                selectedItem = dealItem.SpecialtySelection.Where(p => p.Value == newItem.Plu.ToString()).FirstOrDefault();
                             if (selectedItem != null)
                                 selectedItem.Selected = true;
                             dealItem.SpecialtySelection = dealItem.SpecialtySelection;
@@ -126,8 +127,13 @@ namespace BriveVex.Controllers
                         if (dealItem.SubCategorySelection != null && dealItem.SubCategorySelection.Count() > 0)
                         {
 
-                            dealItem.SubCategorySelection.Where(p => p.Selected).FirstOrDefault().Selected = false;
-                            dealItem.SubCategorySelection.Where(p => p.Value == newItem.Plu.ToString()).FirstOrDefault().Selected = true;
+                            if (dealItem.SubCategorySelection.Where(p => p.Selected).FirstOrDefault() != null)
+                            {
+                                dealItem.SubCategorySelection.Where(p => p.Selected).FirstOrDefault().Selected = false;
+                            }
+                            var selectedSubCategory = dealItem.SubCategorySelection.Where(p => p.Value == newItem.Plu.ToString()).FirstOrDefault();
+                            if (selectedSubCategory != null)
+                                selectedSubCategory.Selected = true;
 
                             dealItem.SubCategorySelection = dealItem.SubCategorySelection;
                         }

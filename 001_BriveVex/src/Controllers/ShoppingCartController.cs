@@ -647,7 +647,7 @@ namespace BriveVex.Controllers
                 }
 
 
-                var dealItem1 = new CartItem();
+                CartItem dealItem1 = null;
 
                 if (specialtyID > 0)
                 {
