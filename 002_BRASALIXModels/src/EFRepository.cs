@@ -256,6 +256,7 @@ namespace BRASALIX.Models
                 current.Field = propertyInfo.Name;
                 current.Operator = FilterOperations.Eq;
                 current.Value = keyValues[i].ToString();
+                i++;
             }
 
             return filter;

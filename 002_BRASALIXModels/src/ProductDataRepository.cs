@@ -158,12 +158,13 @@ namespace BRASALIX.Models
             if (followMaster)
             {
                 Guid storeMaster = StoreMasterId(storeId);
-                // Unlike the product walk, storeId is never reassigned here, so only the
-                // masterStore check or a master equal to the original store ends the loop.
+                // As in the product walk, the loop ends at the masterStore or at a store that is
+                // its own master.
                 while (storeMaster != storeId)
                 {
                     storeList.AddRange(rst.Where(p => p.storeId == storeMaster).ToList()
                         .Where(p => !storeList.Exists(s => s.plu == p.plu && s.priceLevel == p.priceLevel)).ToList());
+                    storeId = storeMaster;
                     if (storeMaster == masterStore) break;
                     storeMaster = StoreMasterId(storeMaster);
                 }

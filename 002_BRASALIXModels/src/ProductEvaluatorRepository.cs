@@ -31,6 +31,7 @@ namespace BRASALIX.Models
                         data.Where(p => p.storeId == storeMaster).ToList()
                             .Where(p => storeList.Exists(s => s.plu == p.plu && s.EvalLevel == p.EvalLevel) == false)
                             .ToList());
+                    storeId = storeMaster;
 
                     // Stops at the configured master store, so the walk up the chain ends even
                     // when that store's own master is a different id.

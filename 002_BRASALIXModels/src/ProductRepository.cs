@@ -55,8 +55,7 @@ namespace BRASALIX.Models
             // Always asks the base for master-store fallback and online-active rows, whatever the
             // caller passed.
             var result = base.GetFromDBByStoreId(storeId, true, true);
-            if (Cache != null)
-                result = includeOnlineActive ? result.Where(p => p.online_active == true) : result;
+            result = includeOnlineActive ? result.Where(p => p.online_active == true) : result;
 
             return result
                 .OrderBy(p => p.plu)

@@ -14,7 +14,7 @@ namespace BRASALIX.Models
 
         /// <summary>
         /// Overwrites a stored check from a live check: header fields are copied and items are
-        /// replaced.
+        /// replaced, except for a check of status 1 or 9.
         /// </summary>
         public void UpdateInHistory(RP_Check entity, Check check, bool ImmediatedCommit = false)
         {
@@ -38,7 +38,7 @@ namespace BRASALIX.Models
             entity.IPAddress = check.IPAddress;
             // Records one more modification than the live check reports.
             entity.ModifiedCount = check.ModifiedCount + 1;
-            if(check.StatusId == 1 && check.StatusId == 9)
+            if(check.StatusId == 1 || check.StatusId == 9)
                 isModifiedItem = false;
             // Pushes the new scalar values into the tracked entry before the items are changed.
             entry.CurrentValues.SetValues(entity);
@@ -71,9 +71,13 @@ namespace BRASALIX.Models
                 if (ImmediatedCommit)
                     DbContext.SaveChanges();
             }
-            // The in-memory id moves to NewId only after any save.
-            if(entity.NewId.HasValue)
+            // The in-memory id moves to NewId only when no change of the entity is left to save,
+            // and after it has left the context, which cannot change the key of an entity it tracks.
+            if(entity.NewId.HasValue && entry.State == EntityState.Unchanged)
+            {
+                entry.State = EntityState.Detached;
                 entity.id = entity.NewId.Value;
+            }
         }
     }
 }

@@ -122,7 +122,7 @@ namespace BRASALIX.Models
             }
 
 
-            return GetFromDBByStoreId(this.Store.id, followMaster, IncludeOnlineActive);
+            return GetFromDBByStoreId(store.id, followMaster, IncludeOnlineActive);
         }
 
         /// <summary>
@@ -141,7 +141,6 @@ namespace BRASALIX.Models
 
         public override void Update(T entity, bool ImmediatedCommit = false)
         {
-            entity.created_on = DateTime.Now;
             base.Update(entity, ImmediatedCommit);
         }
 
@@ -149,10 +148,13 @@ namespace BRASALIX.Models
         {
             var masterId = StoreMasterId(storeId);
 
-            var result = DbSet.Where(prop => prop.storeId == storeId)
+            // With followMaster the master store's rows follow the store's own, so the store's
+            // row comes first where both have one.
+            var result = DbSet.Where(prop => prop.storeId == storeId || (followMaster && prop.storeId == masterId))
                          .Where(p => p.active_on <= DateTime.Now)       //active now
                          .Where(p => p.deactived_on == null ||          //not deactivated
-                                     p.deactived_on > DateTime.Now);    //or will be deactivated in the future
+                                     p.deactived_on > DateTime.Now)     //or will be deactivated in the future
+                         .OrderBy(p => p.storeId == storeId ? 0 : 1);
 
             return result;
         }

@@ -133,8 +133,8 @@ namespace BRASALIX.Models.Filter
         /// <typeparam name="T">the type of the input parameter of the result lambda expression</typeparam>
         public Expression<Func<T, bool>> ToExpression<T>()
         {
-            // An empty or missing group yields null. Callers must not pass that to Where, which
-            // throws ArgumentNullException on a null predicate.
+            // An empty or missing group, or one whose fields are all unknown, yields null. Callers
+            // must not pass that to Where, which throws ArgumentNullException on a null predicate.
             if (this.Filters == null || this.Filters.Count == 0)
                 return null;
 
@@ -149,6 +149,8 @@ namespace BRASALIX.Models.Filter
                     exp.Add(filter.ToExpression<T>());
                 else
                     exp.Add(filter.ItemToExpression<T>());
+                // A test on a field the entity lacks gives null and is skipped.
+                exp.Remove(null);
 
 
                 if (exp.Count > 1)
@@ -165,6 +167,8 @@ namespace BRASALIX.Models.Filter
                             lambda = lambda.And(temp);
                         exp.Remove(temp);
                     }
+                    // The combined predicate is kept for the filters that follow.
+                    exp.Add(lambda);
                 }
                 else
                 {
@@ -186,7 +190,7 @@ namespace BRASALIX.Models.Filter
             // Entity Framework cannot translate until they are expanded.
             if (this.Filters == null || this.Filters.Count == 0)
                 return inputQuery.AsExpandable();
-            return inputQuery.AsExpandable().Where(ToExpression<T>());
+            return inputQuery.AsExpandable().Where(ToExpression<T>() ?? (o => true));
         }
     }
 }

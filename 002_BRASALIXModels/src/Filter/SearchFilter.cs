@@ -141,7 +141,10 @@ namespace BRASALIX.Models.Filter
                 // combination.
                 if (temp != null)
                 {
-                    if (this.Logic == LogicalOperations.OR)
+                    // A node whose own field is not found starts from its first child.
+                    if (func == null)
+                        func = temp;
+                    else if (this.Logic == LogicalOperations.OR)
                         func = func.Or(temp);
                     else
                         func = func.And(temp);
@@ -159,7 +162,7 @@ namespace BRASALIX.Models.Filter
         {
             // AsExpandable lets Entity Framework translate the invocations that LinqKit's And/Or
             // produce.
-            return inputQuery.AsExpandable().Where(this.ToExpression<T>());
+            return inputQuery.AsExpandable().Where(this.ToExpression<T>() ?? (o => true));
         }
     }
 }
