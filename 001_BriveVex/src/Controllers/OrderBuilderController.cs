@@ -127,9 +127,10 @@ namespace BriveVex.Controllers
                         if (dealItem.SubCategorySelection != null && dealItem.SubCategorySelection.Count() > 0)
                         {
 
-                            if (dealItem.SubCategorySelection.Where(p => p.Selected).FirstOrDefault() != null)
+                            var defaultSubCategory = dealItem.SubCategorySelection.Where(p => p.Selected).FirstOrDefault();
+                            if (defaultSubCategory != null)
                             {
-                                dealItem.SubCategorySelection.Where(p => p.Selected).FirstOrDefault().Selected = false;
+                                defaultSubCategory.Selected = false;
                             }
                             var selectedSubCategory = dealItem.SubCategorySelection.Where(p => p.Value == newItem.Plu.ToString()).FirstOrDefault();
                             if (selectedSubCategory != null)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 
 namespace BRASALIX.Models.Filter
 {
@@ -52,12 +51,7 @@ namespace BRASALIX.Models.Filter
                         // Any dir other than "asc" sorts descending. Each sort after the first
                         // orders the rows that tie on the ones before it.
                         if (_sort != Sorts[0])
-                        {
-                            var o = Expression.Parameter(typeof(T), "o");
-                            var property = Expression.PropertyOrField(o, _sort.field);
-                            results = results.Provider.CreateQuery<T>(Expression.Call(typeof(Queryable), _sort.dir == "asc" ? "ThenBy" : "ThenByDescending",
-                                new[] { typeof(T), property.Type }, results.Expression, Expression.Quote(Expression.Lambda(property, o))));
-                        }
+                            results = results.ThenByProperty(_sort.field, _sort.dir != "asc");
                         else if (_sort.dir == "asc")
                             results = results.OrderByProperty(_sort.field);
                         else

@@ -18,6 +18,14 @@ namespace BRASALIX.Models.Filter
             return OrderBy(source, propertyName, "OrderByDescending");
         }
 
+        /// <summary>
+        /// Orders, within the order already given, by a property given by name.
+        /// </summary>
+        public static IQueryable<T> ThenByProperty<T>(this IQueryable<T> source, string propertyName, bool descending)
+        {
+            return OrderBy(source, propertyName, descending ? "ThenByDescending" : "ThenBy");
+        }
+
         private static IQueryable<T> OrderBy<T>(IQueryable<T> source, string propertyName, string method)
         {
             var parameter = Expression.Parameter(typeof(T), "o");
