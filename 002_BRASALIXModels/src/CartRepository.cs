@@ -41,6 +41,8 @@ namespace BRASALIX.Models
                                 }
                                 Cache.Set(key, data, 10, true);
                             }
+                            else
+                                data = Cache.Get(key) as Cart;
                         }
                     }
                     // An empty Data value means no cart, so the caller gets null for both

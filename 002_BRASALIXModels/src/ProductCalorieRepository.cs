@@ -33,6 +33,8 @@ namespace BRASALIX.Models
                                 data = result.ToList();
                                 Cache.Set(key, data, 1440, true);
                             }
+                            else
+                                data = Cache.Get(key) as List<ProductCalorie>;
                         }
                     }
                     return data.AsQueryable();

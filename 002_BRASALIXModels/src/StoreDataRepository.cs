@@ -59,6 +59,8 @@ namespace BRASALIX.Models
                                 Cache.Set(key, value, 1440, true);
 
                             }
+                            else
+                                value = Cache.Get(key) as List<T>;
                         }
                     }
 
@@ -108,6 +110,8 @@ namespace BRASALIX.Models
                                 Cache.Set(key, value, 1440, true); // Cache for 24 hours
 
                             }
+                            else
+                                value = Cache.Get(key) as List<T>;
                         }
                     }
 

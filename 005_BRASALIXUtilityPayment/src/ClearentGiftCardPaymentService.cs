@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using System.Collections;
 using System.Xml.Linq;
 using System.Net;
+using System.Globalization;
 
 namespace BRASALIX.Utility.Payment
 {
@@ -51,8 +52,8 @@ namespace BRASALIX.Utility.Payment
                 ClearentRequest clearentRequest = new ClearentRequest()
                 {
                     type = tranType.ToString(),
-                    amount = string.Format("{0:0.00}", amount),
-                    servicefee = string.Format("{0:0.00}", serviceFee),
+                    amount = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", amount),
+                    servicefee = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", serviceFee),
                     softwaretype = "Ixbeno-OLO",
                     softwaretypeversion = "1.1",
                     billing = new billing
@@ -71,7 +72,7 @@ namespace BRASALIX.Utility.Payment
                 // serialisation.
                 if(tranType == TranType.sale.ToString())
                 {
-                    clearentRequest.tipamount = string.Format("{0:0.00}", tip);
+                    clearentRequest.tipamount = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", tip);
                 }
 
                 request = JsonConvert.SerializeObject(clearentRequest);
@@ -227,7 +228,7 @@ namespace BRASALIX.Utility.Payment
             ClearentRequest clearentRequest = new ClearentRequest()
             {
                 authorizationcode = transactionId,
-                amount = string.Format("{0:0.00}", amount),
+                amount = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", amount),
                 softwaretype = "Ixbeno-OLO",
                 softwaretypeversion = "1.1",
                 type = "REFUND"

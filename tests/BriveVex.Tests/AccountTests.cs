@@ -129,6 +129,10 @@ namespace BriveVex.Tests
                 Assert.Equal("bob@example.com", db.Scalar("SELECT group_concat(UserName) FROM AspNetUsers"));
                 var user = new UserProfile { id = id, FranchiseId = Seed.FranchiseId, FirstName = "Bobby", Email = "bob@example.com", Phone = new Phone { AreaCode = "212", Number = "555-0101" }, Address = new Address { Street = "5 Penn Plaza", City = "New York", State = "NY", Zip = "10001", Country = "US" } };
                 var token = (string)Get((await SignIn(db, "Secret1!")).Data, "Accesstoken");
+                db.Execute("INSERT INTO Addresses (UserId, Type, Street, City, State, Zip, Country, NotActive, LastUpdatedOn, IsDefaultAddress) VALUES (@p0, 'Home', '9 Elm St', 'New York', 'NY', '10001', 'US', 0, '2026-01-01 00:00:00', 0)", Guid.NewGuid());
+                var theirs = new UserProfile { id = id, FranchiseId = Seed.FranchiseId, Email = "bob@example.com", Address = new Address { id = Convert.ToInt32(db.Scalar("SELECT MAX(id) FROM Addresses")), Street = "5 Penn Plaza", City = "New York", State = "NY", Zip = "10001", Country = "US" } };
+                Assert.Equal(404, Answer(await db.Ready(new AccountController(), Seed.UserInfo(token: token)).EditProfile(theirs)).StatusCode);
+                Assert.Equal("9 Elm St", db.Scalar("SELECT Street FROM Addresses WHERE id = (SELECT MAX(id) FROM Addresses)"));
                 Assert.Equal(200, Answer(await db.Ready(new AccountController(), Seed.UserInfo(token: token)).EditProfile(user)).StatusCode);
                 Assert.Equal("Bobby 555-0101 5 Penn Plaza", db.Scalar("SELECT u.FirstName || ' ' || p.Number || ' ' || a.Street FROM UserProfiles u JOIN Phones p ON p.id = u.PhoneDefault AND p.UserId = u.id JOIN Addresses a ON a.id = u.AddressDefault AND a.UserId = u.id"));
             }
@@ -176,6 +180,8 @@ namespace BriveVex.Tests
                 var token = (string)db.Scalar("SELECT PasswordResetToken FROM AspNetUsers");
                 Assert.Equal(status, Answer(await db.Ready(new AccountController()).PostResetPassword(token, null, password, confirm)).StatusCode);
                 Assert.Equal(status, (await SignIn(db, password)).StatusCode);
+                if (status == 404)
+                    Assert.Equal(200, (await SignIn(db, "Secret1!")).StatusCode);
             }
         }
 

@@ -88,6 +88,7 @@ namespace BriveVex.Tests
             {
                 Menu.Seed(db);
                 db.Execute("UPDATE Products SET tags = tags || '|UpSell:3,2' WHERE plu = 200");
+                db.Execute("INSERT INTO Products (storeId, plu, active_on, created_on, active, online_active, name, Category, prodType, Size, tags) VALUES (@p0, 201, '2000-01-01', '2000-01-01', 1, 1, 'Pepperoni Lovers', 'Pizza', 'SP', 'Medium-12\"', 'Categories:Pizza,Specialty')", Tests.Seed.MasterStoreId);
                 var model = (UpSellViewModel)Menu.Call(db, new ShoppingCartController(), c => c.UpSell()).Data;
                 Assert.Equal(new[] { 101, 500, 600, 101 }, new[] { model.Range1, model.Range2, model.Range3 }.SelectMany(r => r).Select(i => ((OrderItemViewModel)i).Plu));
                 Assert.Equal(200, ((OrderItemViewModel)model.Range3[1]).SPPlu);

@@ -367,6 +367,14 @@ namespace BriveVex.Controllers
                 {
                     ModelState.AddModelError("id", "Account not found.");
                 }
+                if (user.Address != null && user.Address.id != 0 && Uow.Instance.RepoOf<Address>().GetById(user.Address.id)?.UserId != user.id)
+                {
+                    ModelState.AddModelError("Address.id", "Address Not Found");
+                }
+                if (user.Phone != null && user.Phone.id != 0 && Uow.Instance.RepoOf<Phone>().GetById(user.Phone.id)?.UserId != user.id)
+                {
+                    ModelState.AddModelError("Phone.id", "Phone Not Found");
+                }
                 var identityUser = await UserManager.Instance.FindByIdAsync(user.id);
                 if (identityUser != null && !identityUser.UserName.Equals(user.Email))
                 {
@@ -598,6 +606,10 @@ namespace BriveVex.Controllers
                         var result = await UserManager.Instance.AddPasswordAsync(user.Id, NewPassword);
                         if (!result.Succeeded)
                         {
+                            // The old password is put back, so a refused new one leaves the account as it was.
+                            var oldUser = UserManager.Instance.FindById(user.Id);
+                            oldUser.PasswordHash = user.PasswordHash;
+                            await UserManager.Instance.UpdateAsync(oldUser);
                             return Ok(Response.OnNotFound(string.Join("; ", result.Errors)));
                         }
                         var users = UserManager.Instance.FindById(user.Id);

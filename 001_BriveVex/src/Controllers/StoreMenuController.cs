@@ -26,9 +26,12 @@ namespace BriveVex.Controllers
                 // Calling GetStoreNavigation first prepares the store's navigation state before
                 // the menu is built.
                 Guid storeId = CurrentStore.id;
-                GetStoreNavigation(CurrentStore.id);
                 List<MenuCategory> Categoryslist = new List<MenuCategory>();
-                Categoryslist = new MenuViewModel().GetAllMenuCategoriesByStore(storeId);
+                lock (Navigation.Instance)
+                {
+                    GetStoreNavigation(CurrentStore.id);
+                    Categoryslist = new MenuViewModel().GetAllMenuCategoriesByStore(storeId);
+                }
                 object cartDetail = new
                 {
                     List = Categoryslist
@@ -57,10 +60,13 @@ namespace BriveVex.Controllers
                 int OrderTypeId = CurrentUser.OrderTypeId; 
                 Guid StoreId = CurrentStore.id; 
                 List<MenuCategory> Categoryslist = new List<MenuCategory>();
-                GetStoreNavigation(StoreId);
                 // Items are filtered to the current user's order type, using the store's active
                 // products.
-                Categoryslist = new MenuViewModel(ActiveProducts, StoreId.ToString()).GetCategory(category, OrderTypeId);
+                lock (Navigation.Instance)
+                {
+                    GetStoreNavigation(StoreId);
+                    Categoryslist = new MenuViewModel(ActiveProducts, StoreId.ToString()).GetCategory(category, OrderTypeId);
+                }
 
                 object cartDetail = new
                 {
@@ -85,9 +91,12 @@ namespace BriveVex.Controllers
                 // With no current store, Guid.Empty is passed to navigation. The top and site
                 // menus do not depend on a store.
                 Guid StoreId = CurrentStore == null ? Guid.Empty : CurrentStore.id;
-                GetStoreNavigation(StoreId);
                 List<MenuCategory> Categoryslist = new List<MenuCategory>();
-                Categoryslist = new MenuViewModel().GetTopMenus();
+                lock (Navigation.Instance)
+                {
+                    GetStoreNavigation(StoreId);
+                    Categoryslist = new MenuViewModel().GetTopMenus();
+                }
   
                 object cartDetail = new
                 {
@@ -109,9 +118,12 @@ namespace BriveVex.Controllers
             try
             {
                 Guid StoreId = CurrentStore == null ? Guid.Empty : CurrentStore.id;
-                GetStoreNavigation(StoreId);
                 List<MenuCategory> Categoryslist = new List<MenuCategory>();
-                Categoryslist = new MenuViewModel().GetSiteMenus();
+                lock (Navigation.Instance)
+                {
+                    GetStoreNavigation(StoreId);
+                    Categoryslist = new MenuViewModel().GetSiteMenus();
+                }
 
                 object cartDetail = new
                 {

@@ -49,14 +49,13 @@ namespace BriveVex.Models
 
                 {
                     var itm = new SpecialtyOrderItemViewModel(spItem.Category, spItem.name, ActiveProducts, CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId);
-                    // Narrowing runs only when more than one size is offered. A single-size item
-                    // keeps its built name, and its description and picture are not copied from
-                    // the product.
-                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
+                    // Narrowing runs only when more than one size is offered and one of them is
+                    // this product's plu. Any other item keeps its built name, and its description
+                    // and picture are not copied from the product.
+                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1 && itm.SizeSelection.Any(r => r.Value == spItem.plu.ToString()))
                     {
                         // This keeps only the size whose value equals this product's plu, so the
-                        // group shows the marked size. If no size matches, the list is left empty
-                        // and the [0] access on the next line throws.
+                        // group shows the marked size.
                         itm.SizeSelection.RemoveAll(r => r.Value != spItem.plu.ToString());
                         itm.Plu = int.Parse(itm.SizeSelection[0].Value);
                         itm.Name = itm.SizeSelection[0].Text;
@@ -74,7 +73,7 @@ namespace BriveVex.Models
                 {
                      var itm = new OrderItemViewModel(spItem.Category, spItem.SubCategory, ActiveProducts, CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId); 
 
-                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
+                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1 && itm.SizeSelection.Any(r => r.Value == spItem.plu.ToString()))
                     {
                         itm.SizeSelection.RemoveAll(r => r.Value != spItem.plu.ToString());
                         itm.Plu = int.Parse(itm.SizeSelection[0].Value);
@@ -93,7 +92,7 @@ namespace BriveVex.Models
                 if (spItem.prodType != null && spItem.prodType.StartsWith("S") && spItem.prodType != "SC" && spItem.prodType != "SB" && spItem.prodType != "ST")
                 {
                     var itm = new SpecialtyOrderItemViewModel(spItem.Category, spItem.name, ActiveProducts, CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId);
-                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
+                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1 && itm.SizeSelection.Any(r => r.Value == spItem.plu.ToString()))
                     {
                         itm.SizeSelection.RemoveAll(r => r.Value != spItem.plu.ToString());
                         itm.Plu = int.Parse(itm.SizeSelection[0].Value);
@@ -109,7 +108,7 @@ namespace BriveVex.Models
                 {
                     var itm = new OrderItemViewModel(spItem.Category, spItem.SubCategory, ActiveProducts, CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId);
 
-                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
+                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1 && itm.SizeSelection.Any(r => r.Value == spItem.plu.ToString()))
                     {
                         itm.SizeSelection.RemoveAll(r => r.Value != spItem.plu.ToString());
                         itm.Plu = int.Parse(itm.SizeSelection[0].Value);
@@ -130,7 +129,7 @@ namespace BriveVex.Models
                 {
                     var itm = new SpecialtyOrderItemViewModel(spItem.Category, spItem.name, ActiveProducts,
                         CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId);
-                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
+                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1 && itm.SizeSelection.Any(r => r.Value == spItem.plu.ToString()))
                     {
                         itm.SizeSelection.RemoveAll(r => r.Value != spItem.plu.ToString());
                         itm.Plu = int.Parse(itm.SizeSelection[0].Value);
@@ -148,7 +147,7 @@ namespace BriveVex.Models
                 {
                     var itm = new OrderItemViewModel(spItem.Category, spItem.SubCategory, ActiveProducts, CurrentUser.StoreDefault.Value, CurrentUser.OrderTypeId);
 
-                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1)
+                    if (itm.SizeSelection != null && itm.SizeSelection.Count() > 1 && itm.SizeSelection.Any(r => r.Value == spItem.plu.ToString()))
                     {
                         itm.SizeSelection.RemoveAll(r => r.Value != spItem.plu.ToString());
                         itm.Plu = int.Parse(itm.SizeSelection[0].Value);
