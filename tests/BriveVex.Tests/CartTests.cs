@@ -3,7 +3,6 @@ using System.Linq;
 using System.Web.Http;
 using System.Web.Mvc;
 using BRASALIX.Models;
-using BRASALIX.Models.Common;
 using BriveVex.Controllers;
 using BriveVex.Controllers.Base;
 using BriveVex.Models;
@@ -183,8 +182,8 @@ namespace BriveVex.Tests
                 var day = DateTime.Today.AddDays(1);
                 db.Execute("INSERT INTO StoreTimeSlotValues (StoreId, OrderTypeId, BlockSlotTime, BlockSlotTimeEnd, BlockSlotTimeMinutes) VALUES (@p0, 2, @p1, @p2, 15)", Seed.StoreId, day.AddHours(13), day.AddHours(13.25));
                 foreach (var t in new[] { Tuple.Create(12.5, (string)null), Tuple.Create(13.1, "ServiceTimeSlotIsFull"), Tuple.Create(8.0, "StoreClosed") })
-                    Assert.Equal(t.Item2, ((ae<ShoppingCartController.DatetimeList, ShoppingCart>)Menu.Call(db, new ShoppingCartController(), c => c.ServiceTime(1, null, day.AddHours(t.Item1).ToString())).Data).Item1.Error);
-                var model = (ae<ShoppingCartController.DatetimeList, ShoppingCart>)Menu.Call(db, new ShoppingCartController(), c => c.ServiceTime()).Data;
+                    Assert.Equal(t.Item2, ((Tuple<ShoppingCartController.DatetimeList, ShoppingCart>)Menu.Call(db, new ShoppingCartController(), c => c.ServiceTime(1, null, day.AddHours(t.Item1).ToString())).Data).Item1.Error);
+                var model = (Tuple<ShoppingCartController.DatetimeList, ShoppingCart>)Menu.Call(db, new ShoppingCartController(), c => c.ServiceTime()).Data;
                 Assert.Equal(day.AddHours(12.5), model.Item2.IntendedServiceTime);
                 // the chosen day's times start at opening plus the service time
                 Assert.Equal(TimeSpan.FromHours(10.25), Convert.ToDateTime(((SelectList)model.Item1.TimeLIst).First().Value).TimeOfDay);

@@ -1,7 +1,6 @@
 using BriveVex.Models;
 using BRASALIX.Models;
 using BRASALIX.Models.EntityModel.EmailMarketing;
-using BRASALIX.Models.Common;
 using BRASALIX.Utility;
 using System;
 using System.Collections.Generic;
@@ -517,7 +516,7 @@ namespace BriveVex.Controllers
 
                 list.Error = error;
                 list.IsOrderexceed = isExceed;
-                var theModel = new ae<DatetimeList, ShoppingCart>(list, theCart);
+                var theModel = new Tuple<DatetimeList, ShoppingCart>(list, theCart);
                 return Ok(Response.OnSuccess(theModel));
 
 
@@ -560,13 +559,13 @@ namespace BriveVex.Controllers
                     }
 
 
-                    var vmmodel = new ae<DatetimeList, ShoppingCart>(list, theCart);
+                    var vmmodel = new Tuple<DatetimeList, ShoppingCart>(list, theCart);
                     return Ok(Response.OnSuccess(vmmodel));
                 }
 
 
                 theCart.Save();
-                var model = new ae<DatetimeList, ShoppingCart>(list, theCart);
+                var model = new Tuple<DatetimeList, ShoppingCart>(list, theCart);
                 return Ok(Response.OnSuccess(model));
 
 
