@@ -59,15 +59,15 @@ namespace BriveVex.Controllers
         {
             try
             {
-                var SBOR = Uow.Instance.RepoOf<OrderHistory>().GetAll()
+                var order = Uow.Instance.RepoOf<OrderHistory>().GetAll()
                     .Where(o => o.id == id).FirstOrDefault();
 
-                if (SBOR != null && SBOR.CustomerId == CurrentUser.id)
+                if (order != null && order.CustomerId == CurrentUser.id)
                 {
-                    SBOR.IsFavoriteDefault = true;
-                    Uow.Instance.RepoOf<OrderHistory>().Update(SBOR, false);
+                    order.IsFavoriteDefault = true;
+                    Uow.Instance.RepoOf<OrderHistory>().Update(order, false);
                     Uow.Instance.Commit();
-                    return Ok(Response.OnSuccess(SBOR));
+                    return Ok(Response.OnSuccess(order));
                 }
                 else
                     return Ok(Response.OnNotFound("Order Not Found"));
@@ -111,13 +111,13 @@ namespace BriveVex.Controllers
         {
             try
             {
-                var SBOR = Uow.Instance.RepoOf<OrderHistory>()
+                var order = Uow.Instance.RepoOf<OrderHistory>()
                     .Get(o => o.id == id, null, "").FirstOrDefault();
 
-                if (SBOR != null && SBOR.CustomerId == CurrentUser.id)
+                if (order != null && order.CustomerId == CurrentUser.id)
                 {
 
-                    Guid StoreIdForThisReorder = SBOR.StoreId;
+                    Guid StoreIdForThisReorder = order.StoreId;
                     if (!string.IsNullOrEmpty(store))
                     {
                         StoreIdForThisReorder = Guid.Parse(store);
@@ -129,20 +129,20 @@ namespace BriveVex.Controllers
                     }
 
                     if (ordertypeid == 0)
-                        ordertypeid = Convert.ToInt32(SBOR.OrderTypeId);
+                        ordertypeid = Convert.ToInt32(order.OrderTypeId);
 
                     if(CurrentUser.OrderTypeId!=ordertypeid)
                     {
                         CurrentUser.OrderTypeId = (int)ordertypeid;
                         SaveIfAuthUser(CurrentUser);
                     }
-                    var vm = new OrderHistoryViewModel(SBOR, ActiveProducts);
+                    var vm = new OrderHistoryViewModel(order, ActiveProducts);
                     foreach (var item in vm.OrderItems)
                     {
                         if (item != null && item.Plu!=814)
                         {
-                            var fnd = 0;
-                            var rnd = 0;
+                            var leftPlu = 0;
+                            var rightPlu = 0;
                             foreach (var subItem in item.TotalItems)
                             {
                                 
@@ -176,7 +176,7 @@ namespace BriveVex.Controllers
                                      (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
                                                 if (prod != null)
                                                 {
-                                                    lsubItem.SPPlu = fnd = prod.plu;
+                                                    lsubItem.SPPlu = leftPlu = prod.plu;
                                                 }
                                         }
                                     }
@@ -189,20 +189,20 @@ namespace BriveVex.Controllers
                                      (p.prodType != null && p.prodType.StartsWith("S") && p.prodType != "SC" && p.prodType != "SB" && p.prodType != "ST")).FirstOrDefault();
                                                 if (prod != null)
                                                 {
-                                                    rsubItem.SPPlu = rnd = prod.plu;
+                                                    rsubItem.SPPlu = rightPlu = prod.plu;
                                                 }
                                         }
                                     }
                                 }
                             }
-                            item.SetStore(SBOR.StoreId, false);
+                            item.SetStore(order.StoreId, false);
                             var pizzaVm = new OrderBuilderViewModel(item.Category, ActiveProducts, item, true);
-                            if (rnd != 0 && fnd != 0 && rnd == fnd)
+                            if (rightPlu != 0 && leftPlu != 0 && rightPlu == leftPlu)
                             {
                                 
-                                    pizzaVm.SPPlu = fnd;
-                                    pizzaVm.LSPPlu = fnd;
-                                    pizzaVm.RSPPlu = rnd;
+                                    pizzaVm.SPPlu = leftPlu;
+                                    pizzaVm.LSPPlu = leftPlu;
+                                    pizzaVm.RSPPlu = rightPlu;
                                 
                             }
                             var cartItem = pizzaVm.ToItem(CurrentUser.StoreDefault.Value);

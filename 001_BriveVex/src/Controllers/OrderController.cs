@@ -443,9 +443,9 @@ namespace BriveVex.Controllers
             {
                 OrderViewModel.GuestInfo.UserId = Guid.NewGuid();
             }
-            var mreve = Uow.Instance.Repo<EventsRepository>().GetByFranchise(Franchise.id).Where(w => w.ID == merch.EventId && w.franchiseid == Franchise.id).FirstOrDefault();
+            var merchEvent = Uow.Instance.Repo<EventsRepository>().GetByFranchise(Franchise.id).Where(w => w.ID == merch.EventId && w.franchiseid == Franchise.id).FirstOrDefault();
 
-            var IsCharged = mreve.ChargeCreditCard.HasValue ? mreve.ChargeCreditCard.Value : false;
+            var IsCharged = merchEvent.ChargeCreditCard.HasValue ? merchEvent.ChargeCreditCard.Value : false;
 
 
 
@@ -453,7 +453,7 @@ namespace BriveVex.Controllers
             var userProfile = Common.GetUserProfileByToken(access_token);
             if (userProfile != null) { CurrentUser = userProfile; }
             else { CurrentUser.id = OrderViewModel.GuestInfo.UserId; }
-            CurrentUser.OrderTypeId = mreve.OrderTypeId;
+            CurrentUser.OrderTypeId = merchEvent.OrderTypeId;
             CurrentUser.StoreDefault = Store.id;
 
             decimal Amount = merch.TotalAmount;
@@ -471,34 +471,34 @@ namespace BriveVex.Controllers
                 theCart.AddToCart(cpItem);
             }
 
-            if (mreve.EventDatePlu != null)
+            if (merchEvent.EventDatePlu != null)
             {
-                var cpItem = new CartItem((int)mreve.EventDatePlu);
-                cpItem.Modifier = mreve.EventDateDes + DateTime.Parse(merch.EventDate).ToString("MM-dd-yy");
+                var cpItem = new CartItem((int)merchEvent.EventDatePlu);
+                cpItem.Modifier = merchEvent.EventDateDes + DateTime.Parse(merch.EventDate).ToString("MM-dd-yy");
                 cpItem.Qty = 1;
                 cpItem.SetStore(theCart.Store.id, false, null);
                 theCart.AddToCart(cpItem);
             }
 
-            if (mreve.EventTimePlu != null)
+            if (merchEvent.EventTimePlu != null)
             {
-                var cpItem = new CartItem((int)mreve.EventTimePlu);
-                cpItem.Modifier = mreve.EventTimeDes + DateTime.Parse(merch.EventTime).ToString("hh:mm tt");
+                var cpItem = new CartItem((int)merchEvent.EventTimePlu);
+                cpItem.Modifier = merchEvent.EventTimeDes + DateTime.Parse(merch.EventTime).ToString("hh:mm tt");
                 cpItem.Qty = 1;
                 cpItem.SetStore(theCart.Store.id, false, null);
                 theCart.AddToCart(cpItem);
             }
 
-            if (mreve.OrderTypeId == 1)
+            if (merchEvent.OrderTypeId == 1)
             {
-                theCart.DeliveryPlu = (int)mreve.DeliveryPlu;
+                theCart.DeliveryPlu = (int)merchEvent.DeliveryPlu;
 
                 Address address = merch.ShippingAddress;
                 address.Country = "US";
                 address.Type = "Home";
                 Uow.Instance.RepoOf<Address>().Add(address, true);
                 theCart.Owner.AddressDefault = address.id;
-                theCart.Owner.OrderTypeId = mreve.OrderTypeId;
+                theCart.Owner.OrderTypeId = merchEvent.OrderTypeId;
             }
 
             theCart.Save();

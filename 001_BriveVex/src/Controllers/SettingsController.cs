@@ -389,11 +389,11 @@ namespace BriveVex.Controllers
                     return Ok(Response.OnSuccess(OrderStatus));
                 }
 
-                var OrderStatus0 = new
+                var notFoundStatus = new
                 {
                     status = false
                 };
-                return Ok(Response.OnSuccess(OrderStatus0));
+                return Ok(Response.OnSuccess(notFoundStatus));
             }
             catch (Exception ex)
             {

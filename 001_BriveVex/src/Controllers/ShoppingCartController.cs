@@ -646,7 +646,7 @@ namespace BriveVex.Controllers
                 }
 
 
-                CartItem dealItem1 = null;
+                CartItem cartItem = null;
 
                 if (specialtyID > 0)
                 {
@@ -658,27 +658,27 @@ namespace BriveVex.Controllers
                 }
 
 
-                if (dealItem1 == null)
+                if (cartItem == null)
                 {
                     if (specialtyID > 0 && crustID == 0)
                     {
-                        dealItem1 = new CartItem(specialtyID);
+                        cartItem = new CartItem(specialtyID);
                     }
                     if (specialtyID > 0 && crustID > 0)
                     {
-                        dealItem1 = new CartItem(crustID, specialtyID);
+                        cartItem = new CartItem(crustID, specialtyID);
                     }
 
 
                 }
-                if (dealItem1 != null)
+                if (cartItem != null)
                 {
-                    dealItem1.SetStore(CurrentUser.StoreDefault.Value);
+                    cartItem.SetStore(CurrentUser.StoreDefault.Value);
                 }
 
 
 
-                var dealItem = new OrderBuilderViewModel(childCouponDefaultnewSPItems, ActiveProducts, dealItem1, false);
+                var dealItem = new OrderBuilderViewModel(childCouponDefaultnewSPItems, ActiveProducts, cartItem, false);
                 if (dealItem != null)
                 {
                     if (dealItem.Category.Contains("Wing"))
@@ -705,15 +705,15 @@ namespace BriveVex.Controllers
         }
         private void SetChildCoupons(List<SmartCoupon> coupons, List<SmartCoupon> firstChildCoupons)
         {
-            var lasetChildCoupons = new List<SmartCoupon>();
+            var childCoupons = new List<SmartCoupon>();
             foreach (var item in firstChildCoupons)
             {
                 coupons.Add(item);
-                lasetChildCoupons.AddRange(ActiveCoupons.Where(p => p.ParentCouponId == item.id && p.deactived_on == null).ToList());
+                childCoupons.AddRange(ActiveCoupons.Where(p => p.ParentCouponId == item.id && p.deactived_on == null).ToList());
             }
-            if (lasetChildCoupons.Count > 0)
+            if (childCoupons.Count > 0)
             {
-                SetChildCoupons(coupons, lasetChildCoupons);
+                SetChildCoupons(coupons, childCoupons);
             }
         }
 
@@ -730,15 +730,15 @@ namespace BriveVex.Controllers
 
             if (isId)
             {
-                var Coupon1 = Uow.Instance.RepoOf<SmartCoupon>().Get(s => s.id == pId).FirstOrDefault();
+                var couponById = Uow.Instance.RepoOf<SmartCoupon>().Get(s => s.id == pId).FirstOrDefault();
 
-                if (Coupon1 == null)
+                if (couponById == null)
                 {
                     return Ok(Response.OnNotFound("We're very sorry, but the Coupon cannot be found, either offer is expired or not valid anymore"));
 
                 }
 
-                return Ok(Response.OnSuccess(Coupon1));
+                return Ok(Response.OnSuccess(couponById));
 
             }
             var Coupon = Uow.Instance.RepoOf<SmartCoupon>().Get(s => s.promocode.ToUpper() == PromoId.ToUpper() && CurrentStore.id == s.storeId).FirstOrDefault();
@@ -897,8 +897,8 @@ namespace BriveVex.Controllers
             var closedTimeList = new List<DateTime>();
 
             var serverTime = DateTimeHelper.ServerToLocalTime(DateTime.Now, theCart.Store.TimeZone);
-            bool isToday = date.Date != DateTime.Now.Date;
-            var OpenNow = theCart.GetStoreHour(CurrentUser.OrderTypeId, date, isToday);
+            bool isFuture = date.Date != DateTime.Now.Date;
+            var OpenNow = theCart.GetStoreHour(CurrentUser.OrderTypeId, date, isFuture);
             DateTime cutOffTime = date.Add(TimeSpan.FromDays(1));
             if (OpenNow != null)
             {

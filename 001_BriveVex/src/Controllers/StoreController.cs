@@ -436,10 +436,10 @@ namespace BriveVex.Controllers
 
                 // Weekly hours for the user's current order type, grouped by order type. Only the
                 // first group is returned.
-                var StoretimingId = Store.GetStoreHourWeeklyOrderTypeHours().Where(s => s.OrderTypeId == CurrentUser.OrderTypeId).GroupBy(s => s.OrderType).Distinct().ToList();
+                var storeTimings = Store.GetStoreHourWeeklyOrderTypeHours().Where(s => s.OrderTypeId == CurrentUser.OrderTypeId).GroupBy(s => s.OrderType).Distinct().ToList();
 
 
-                return Ok(Response.OnSuccess(StoretimingId.FirstOrDefault()));
+                return Ok(Response.OnSuccess(storeTimings.FirstOrDefault()));
 
             }
             catch (Exception ex)

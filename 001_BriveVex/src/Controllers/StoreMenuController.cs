@@ -32,11 +32,11 @@ namespace BriveVex.Controllers
                     GetStoreNavigation(CurrentStore.id);
                     Categoryslist = new MenuViewModel().GetAllMenuCategoriesByStore(storeId);
                 }
-                object cartDetail = new
+                object menuList = new
                 {
                     List = Categoryslist
                 };
-                return Ok(Response.OnSuccess(cartDetail));
+                return Ok(Response.OnSuccess(menuList));
             }
             catch (Exception ex)
             {
@@ -68,11 +68,11 @@ namespace BriveVex.Controllers
                     Categoryslist = new MenuViewModel(ActiveProducts, StoreId.ToString()).GetCategory(category, OrderTypeId);
                 }
 
-                object cartDetail = new
+                object menuList = new
                 {
                     List = Categoryslist
                 };
-                return Ok(Response.OnSuccess(cartDetail));
+                return Ok(Response.OnSuccess(menuList));
             }
             catch (Exception ex)
             {
@@ -98,11 +98,11 @@ namespace BriveVex.Controllers
                     Categoryslist = new MenuViewModel().GetTopMenus();
                 }
   
-                object cartDetail = new
+                object menuList = new
                 {
                     List = Categoryslist
                 };
-                return Ok(Response.OnSuccess(cartDetail));
+                return Ok(Response.OnSuccess(menuList));
             }
             catch (Exception ex)
             {
@@ -125,11 +125,11 @@ namespace BriveVex.Controllers
                     Categoryslist = new MenuViewModel().GetSiteMenus();
                 }
 
-                object cartDetail = new
+                object menuList = new
                 {
                     List = Categoryslist
                 };
-                return Ok(Response.OnSuccess(cartDetail));
+                return Ok(Response.OnSuccess(menuList));
             }
             catch (Exception ex)
             {

@@ -447,9 +447,9 @@ namespace BriveVex.Controllers.Base
             Dictionary<string, StringDictionary> resource = new Dictionary<string, StringDictionary>();
 
             int? onlineCreditprocessorId = 0;
-            var spot = Uow.Instance.RepoOf<Store>().GetById(StoreId);
-            if (spot != null)
-                onlineCreditprocessorId = spot.OnlineCreditProcessorId.GetValueOrDefault();
+            var store = Uow.Instance.RepoOf<Store>().GetById(StoreId);
+            if (store != null)
+                onlineCreditprocessorId = store.OnlineCreditProcessorId.GetValueOrDefault();
 
             if (onlineCreditprocessorId == 1)
             {
