@@ -15,9 +15,7 @@ namespace BriveVex.Controllers
         {
             try
             {
-                HistoryViewModel VM = null;
-
-                VM = new HistoryViewModel(CurrentUser.id, CurrentUser.StoreDefault.Value, Franchise.id, ActiveProducts);
+                var VM = new HistoryViewModel(CurrentUser.id, CurrentUser.StoreDefault.Value, Franchise.id, ActiveProducts);
 
 
                 return Ok(Response.OnSuccess(VM));
@@ -129,11 +127,11 @@ namespace BriveVex.Controllers
                     }
 
                     if (ordertypeid == 0)
-                        ordertypeid = Convert.ToInt32(order.OrderTypeId);
+                        ordertypeid = order.OrderTypeId;
 
                     if(CurrentUser.OrderTypeId!=ordertypeid)
                     {
-                        CurrentUser.OrderTypeId = (int)ordertypeid;
+                        CurrentUser.OrderTypeId = ordertypeid;
                         SaveIfAuthUser(CurrentUser);
                     }
                     var vm = new OrderHistoryViewModel(order, ActiveProducts);

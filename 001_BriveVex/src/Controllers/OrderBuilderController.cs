@@ -232,7 +232,6 @@ namespace BriveVex.Controllers
                     {
                         model.SPPlu = model.LSPPlu;
                     }
-                    var sections = model.BuilderSections;
                     return Ok(Response.OnSuccess(model));
                 }
                 else

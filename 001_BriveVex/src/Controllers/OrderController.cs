@@ -26,8 +26,6 @@ namespace BriveVex.Controllers
             try
             {
 
-                var model = new object();
-
 
                 Store Store = null;
                 var lstCodes = Uow.Instance.RepoOf<GiftCards>().Get(null).Where(w => w.IsSold == false).ToList();
@@ -70,7 +68,6 @@ namespace BriveVex.Controllers
                     return Ok(Response.OnFailure(PaymentToken.Error));
                 }
 
-                string token = PaymentToken.HeartLandToken; ;
 
 
                 List<UserPaymentToken> lstPaymentToken = GetUserPaymentToken();
@@ -126,7 +123,6 @@ namespace BriveVex.Controllers
 
                 if (ChoiceId == 1)
                 {
-                    var GiftAmount = OrderViewModel.GiftViewModel.Amount;
                     var Quantity = OrderViewModel.GiftViewModel.Quantity;
 
                     lock (giftCardLock)
@@ -196,7 +192,7 @@ namespace BriveVex.Controllers
                         cartItem.Modifier = "E-Gift Card " + citem.CardNumber;
                         cartItem.SoldPrice = OrderViewModel.GiftViewModel.Amount;
                         cartItem.Qty = 1;
-                        cartItem.DefaultPrice = Convert.ToDecimal(OrderViewModel.GiftViewModel.Amount);
+                        cartItem.DefaultPrice = OrderViewModel.GiftViewModel.Amount;
                         theCart.AddToCart(cartItem);
                     }
                 }
@@ -204,9 +200,9 @@ namespace BriveVex.Controllers
                 {
                     CartItem cartItem = new CartItem(plu);
                     cartItem.Modifier = "Gift Card Recharge " + OrderViewModel.GiftViewModel.CardNumber;
-                    cartItem.SoldPrice = Convert.ToDecimal(OrderViewModel.GiftViewModel.Amount);
+                    cartItem.SoldPrice = OrderViewModel.GiftViewModel.Amount;
                     cartItem.Qty = OrderViewModel.GiftViewModel.Quantity;
-                    cartItem.DefaultPrice = Convert.ToDecimal(OrderViewModel.GiftViewModel.Amount); 
+                    cartItem.DefaultPrice = OrderViewModel.GiftViewModel.Amount; 
                     theCart.AddToCart(cartItem);
                 }
 
@@ -265,7 +261,7 @@ namespace BriveVex.Controllers
 
                     if (lstOrder.Medias is List<CheckMedia> && lstOrder.Medias != null)
                     {
-                        model.Medias = (lstOrder.Medias as List<CheckMedia>).ToList();
+                        model.Medias = lstOrder.Medias.ToList();
                         if (model.Medias.Count > 0)
                         {
                             model.Medias.FirstOrDefault().MediaType = Uow.Instance.RepoOf<MediaType>().GetById(lstOrder.Medias.FirstOrDefault().MediaId);
@@ -321,7 +317,6 @@ namespace BriveVex.Controllers
                     return Ok(Response.OnFailure("Sorry Invalid Id For Event"));
                 }
 
-                var eve_string = id;
                 string category = string.Empty;
                 var OrderType = 2;
 
@@ -329,8 +324,7 @@ namespace BriveVex.Controllers
                 var ev = Uow.Instance.Repo<EventsRepository>().GetByEventName(new System.Guid(Ids), id);
                 if (ev == null)
                 {
-                    string str = "NoEventExists";
-                    return Ok(Response.OnFailure(str));
+                    return Ok(Response.OnFailure("NoEventExists"));
                 }
                 else
                 {
@@ -357,7 +351,7 @@ namespace BriveVex.Controllers
                     var merch = new MerchViewModel(Store, id);
                     ev = merch.Event;
                     var SId = Store.id;
-                    OrderType = (int)ev.OrderTypeId;
+                    OrderType = ev.OrderTypeId;
 
 
                     UserProfile CurrentUser = new UserProfile();
@@ -408,7 +402,7 @@ namespace BriveVex.Controllers
                     theCart.Merch = merch;
                     if (merch.OrderTypeId == 1)
                     {
-                        theCart.DeliveryPlu = (int)merch.DeliveryPlu;
+                        theCart.DeliveryPlu = merch.DeliveryPlu;
                     }
 
                     var data = new
@@ -455,8 +449,6 @@ namespace BriveVex.Controllers
             else { CurrentUser.id = OrderViewModel.GuestInfo.UserId; }
             CurrentUser.OrderTypeId = merchEvent.OrderTypeId;
             CurrentUser.StoreDefault = Store.id;
-
-            decimal Amount = merch.TotalAmount;
 
           
             var theCart = new BriveVex.Models.ShoppingCart(CurrentUser);
@@ -549,7 +541,7 @@ namespace BriveVex.Controllers
 
                     if (lstOrder.Medias is List<CheckMedia> && lstOrder.Medias != null)
                     {
-                        model.Medias = (lstOrder.Medias as List<CheckMedia>).ToList();
+                        model.Medias = lstOrder.Medias.ToList();
                         if (model.Medias.Count > 0)
                         {
                             model.Medias.FirstOrDefault().MediaType = Uow.Instance.RepoOf<MediaType>().GetById(lstOrder.Medias.FirstOrDefault().MediaId);
@@ -677,8 +669,7 @@ namespace BriveVex.Controllers
                 Guid storeId = new Guid(storeIdString);
 
                 var theCart = BriveVex.Models.ShoppingCart.GetCart(CurrentUser);
-                string message = "";
-                message = PreCheck(CurrentUser);
+                PreCheck(CurrentUser);
 
                 if (CurrentUser.OrderTypeId == 1)
                 {
@@ -800,7 +791,7 @@ namespace BriveVex.Controllers
                     var serviceTimeWarning = theCart.ServiceTimeWarning;
                     if (serviceTimeWarning != null)
                     {
-                        ModelState.AddModelError("IntendedServiceTime", ((Dictionary<string, StringDictionary>)ResourceManager.Instance)["Resource"][serviceTimeWarning]);
+                        ModelState.AddModelError("IntendedServiceTime", ResourceManager.Instance["Resource"][serviceTimeWarning]);
                     }
                     if (theCart.Items.Any() == false)
                     {
@@ -843,7 +834,7 @@ namespace BriveVex.Controllers
 
                         if (lstOrder.Medias is List<CheckMedia> && lstOrder.Medias != null)
                         {
-                            model.Medias = (lstOrder.Medias as List<CheckMedia>).ToList();
+                            model.Medias = lstOrder.Medias.ToList();
                             if (model.Medias.Count > 0)
                             {
                                 model.Medias.FirstOrDefault().MediaType = Uow.Instance.RepoOf<MediaType>().GetById(lstOrder.Medias.FirstOrDefault().MediaId);
@@ -1258,14 +1249,14 @@ namespace BriveVex.Controllers
                             var dstore = dstores.First();
                             if (CurrentUser.StoreDefault != dstore)
                             {
-                                message = ((Dictionary<string, StringDictionary>)ResourceManager.Instance)["Resource"]["NoStoreFoundMessage"];
+                                message = ResourceManager.Instance["Resource"]["NoStoreFoundMessage"];
                             }
                         }
                         else
                         {
                             CookieHelper.SetCookie("OrderType", "1");
 
-                            message = ((Dictionary<string, StringDictionary>)ResourceManager.Instance)["Resource"]["NoStoreFoundMessage"];
+                            message = ResourceManager.Instance["Resource"]["NoStoreFoundMessage"];
                         }
                     }
                 }
@@ -1278,8 +1269,7 @@ namespace BriveVex.Controllers
         private bool IsMaxOrderExceed(DateTime filterTime, BriveVex.Models.ShoppingCart theCart)
         {
 
-            DateTime time = DateTime.Now;
-            time = filterTime;
+            DateTime time = filterTime;
 
             var sotHours = Uow.Instance.RepoOf<StoreOrderTypeHour>().Get(s => s.OrderTypeId == theCart.OrderTypeId && s.StoreId == theCart.Store.id).FirstOrDefault();
             if (sotHours != null)
@@ -1359,7 +1349,6 @@ namespace BriveVex.Controllers
 
         public CheckOutVM ManagePaymentType(Store  store = null, string AllowTip = "none")
         {
-            string AllowTips = AllowTip;
             var now = new DateTime(DateTime.Now.Year, 1, 1);
             List<object> expMMList = new List<object>();
 
@@ -1367,24 +1356,20 @@ namespace BriveVex.Controllers
             {
                 expMMList.Add(new { id = now.AddMonths(i).ToString("MM") });
             }
-            var CardExpMM = expMMList;
 
             List<object> expYYList = new List<object>();
             for (int i = 0; i < 10; i++)
             {
                 expYYList.Add(new { id = now.AddYears(i).ToString("yy"), text = now.AddYears(i).ToString("yyyy") });
             }
-            var checkOutVM = new CheckOutVM
+            return new CheckOutVM
             {
                 PaymentTypes = BuildSelectLists(store),
                 CardExpYY = expYYList,
-                CardExpMM = CardExpMM,
-                AllowTIp = AllowTips == "block" ? true : false,
+                CardExpMM = expMMList,
+                AllowTIp = AllowTip == "block" ? true : false,
 
             };
-
-
-            return checkOutVM;
         }
 
 
@@ -1406,8 +1391,6 @@ namespace BriveVex.Controllers
             }
             else if (theCart.PaymentMethod == "Clearent")
             {
-                bool required_avs = theCart.Store.CCServiceFee > 0;
-
                 if (String.IsNullOrEmpty(theCart.Store.ClearentPublicKey) || String.IsNullOrEmpty(theCart.Store.ClearentPrivateKey))
                 {
                     returnObj.Error = "Clearent Configuration Error";

@@ -138,8 +138,6 @@ namespace BriveVex.Controllers
                 }
                 PromoCode = PromoCode.ToUpper();
                 var item = ActiveProducts.FirstOrDefault(x => x.Categories.Contains(ProductCategory.Specialty.ToString()));
-                bool isStreetCaesarChoiceItemPresent = false;
-                var streetCaesarSaladItem = string.Empty;
                 var cartitem = theCart.Items.Where(x => x.Category.Contains(ProductCategory.Specialty.ToString())).FirstOrDefault();
                 List<SmartCoupon> coupons = new List<SmartCoupon>();
                 bool hasParentCoupon = false;
@@ -353,7 +351,6 @@ namespace BriveVex.Controllers
                 theCart.ReEvaluateCoupon(null, 0);
                 theCart.Save();
                 CartViewModel model = new CartViewModel(theCart, PromoCode);
-                int count = ModelState.Values.SelectMany(v => v.Errors).Count();
 
                 if (DealId > 0)
                 {
@@ -485,10 +482,7 @@ namespace BriveVex.Controllers
             try
             {
                 var serverTime = DateTimeHelper.ServerToLocalTime(DateTime.Now, theCart.Store.TimeZone);
-                bool isExceed = false;
-
-
-                isExceed = IsMaxOrderExceed(serverTime);
+                bool isExceed = IsMaxOrderExceed(serverTime);
                 if (isExceed)
                 {
                     isExceed = true;
@@ -511,8 +505,7 @@ namespace BriveVex.Controllers
 
 
                 }
-                var list = new DatetimeList();
-                list = buildList();
+                var list = buildList();
 
                 list.Error = error;
                 list.IsOrderexceed = isExceed;
@@ -541,8 +534,7 @@ namespace BriveVex.Controllers
                 }
                 else
                 {
-                    var dt = Convert.ToDateTime(IntendedServiceTime);
-                    theCart.IntendedServiceTime = dt;
+                    theCart.IntendedServiceTime = Convert.ToDateTime(IntendedServiceTime);
 
                 }
                 theCart.ReValidateCoupons();
@@ -686,7 +678,6 @@ namespace BriveVex.Controllers
                         dealItem.SPPlu = null;
                     }
                     var newItem = dealItem.ToItem(CurrentUser.StoreDefault.Value);
-                    var itemId = dealItem.ItemId;
                     if (dealItem.ItemId != Guid.Empty)
                     {
                         theCart.Update(newItem, CurrentStore.MaxCoupons);
@@ -810,8 +801,7 @@ namespace BriveVex.Controllers
 
                 if (!ModelState.IsValid)
                 {
-                    string error = string.Join(" | ", ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage));
-                    errorMessage = error;
+                    errorMessage = string.Join(" | ", ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage));
                     var resource = Uow.Instance.RepoOf<FranchiseResource>().GetAll().Where(s => s.ResourceKey.Equals(errorMessage)).AsNoTracking().FirstOrDefault();
                     if (resource != null)
                     {
@@ -967,8 +957,7 @@ namespace BriveVex.Controllers
         }
         public bool IsMaxOrderExceed(DateTime filterTime)
         {
-            DateTime startime = DateTime.Now;
-            startime = filterTime;
+            DateTime startime = filterTime;
             var store_order_type_time = Uow.Instance.RepoOf<BRASALIX.Models.StoreOrderTypeHour>().Get(s =>
                         s.OrderTypeId == this.theCart.OrderTypeId &&
                         s.StoreId == this.theCart.Store.id).FirstOrDefault();

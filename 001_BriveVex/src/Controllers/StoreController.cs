@@ -156,7 +156,7 @@ namespace BriveVex.Controllers
                             // purposes.
                             if (timeRang.TimeRange.End.Subtract(timeRang.TimeRange.Start).TotalMinutes < 60) { hrs = "Closed"; }
                             else { hrs = DateTimeHelper.ServerToLocalTime(timeRang.TimeRange.Start, Store.TimeZone).ToString("hh:mm tt") + "-" + DateTimeHelper.ServerToLocalTime(timeRang.TimeRange.End, Store.TimeZone).ToString("hh:mm tt"); }
-                            ValidateServiceTime(Store, (int)item.OrderTypeId, out stot);
+                            ValidateServiceTime(Store, item.OrderTypeId, out stot);
                             listOtTypes.Add(
                                 new
                                 {
@@ -407,7 +407,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                List<object> orderTypelist = new List<object>();
                 List<OrderType> orderTypes = new List<OrderType>();
                 Store Store = Uow.Instance.RepoOf<Store>().GetById(StoreId);
 
@@ -431,7 +430,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                List<object> StoreInfolist = new List<object>();
                 Store Store = Uow.Instance.RepoOf<Store>().GetById(CurrentStore.id);
 
                 // Weekly hours for the user's current order type, grouped by order type. Only the

@@ -30,8 +30,7 @@ namespace BriveVex.Controllers.Base
         {
             get
             {
-                var res = new HttpResponseModel();
-                return res;
+                return new HttpResponseModel();
             }
         }
 
@@ -58,9 +57,7 @@ namespace BriveVex.Controllers.Base
 
                     if (userInfo.OrderTypeId > 0)
                         _currentUser.OrderTypeId = userInfo.OrderTypeId;
-                    var storeId = userInfo.StoreId;
                     _currentUser.StoreDefault = userInfo.StoreId;
-                    var franchise = userInfo.Franchise;
                     _currentUser.FranchiseId = userInfo.Franchise;
                     // Reading Franchise here goes through CurrentUser.FranchiseId, which was just
                     // set from the request. The getter also sets AppSettings.MasterStoreID as a
@@ -140,13 +137,11 @@ namespace BriveVex.Controllers.Base
         {
             get
             {
-                // The cast throws when CurrentUser.FranchiseId is null.
-                var id = (Guid)CurrentUser.FranchiseId;
+                var id = CurrentUser.FranchiseId;
                 var franchise = Uow.Instance.RepoOf<Franchise>().GetById(id);
                 if (franchise == null)
                 {
-                    var ID = id;
-                    franchise = Uow.Instance.RepoOf<Franchise>().GetById(ID);
+                    franchise = Uow.Instance.RepoOf<Franchise>().GetById(id);
                 }
 
                 if (franchise != null)
