@@ -94,7 +94,7 @@ namespace BriveVex.Controllers
                 var stres = Uow.Instance.GetStoresByAddress(id.Value, 0, CurrentUser.FranchiseId.ToString());
                 if (stres.Contains(Storeid.Value))
                 {
-                    User.OrderTypeId = 1;
+                    User.OrderTypeId = (int)OrderTypes.Delivery;
                 }
                 else
                 {
@@ -413,7 +413,7 @@ namespace BriveVex.Controllers
                             }
                             user.PhoneDefault = user.Phone.id;
                         }
-                        if(user.Address == null && theCart.OrderTypeId == 1 && theCart.ToAddress != null)
+                        if(user.Address == null && theCart.OrderTypeId == (int)OrderTypes.Delivery && theCart.ToAddress != null)
                         {
                             user.Address = theCart.ToAddress;
                         }
@@ -459,7 +459,7 @@ namespace BriveVex.Controllers
                             var newUser = await CreateAccountAsync(user.Email, null, user.FirstName, user.LastName);
                             if (!(newUser is null))
                             {
-                                if (theCart.OrderTypeId == 1 && theCart.ToAddress != null)
+                                if (theCart.OrderTypeId == (int)OrderTypes.Delivery && theCart.ToAddress != null)
                                 {
                                     newUser.Address = AddressMapper(theCart.ToAddress, newUser);
                                 }

@@ -33,7 +33,7 @@ namespace BriveVex.Controllers
                     address.UserId = CurrentUser.id;
                     GeoCoder.GeoCode(address, false);
 
-                    if (address.Location == null && CurrentUser.OrderTypeId == 1)
+                    if (address.Location == null && CurrentUser.OrderTypeId == (int)OrderTypes.Delivery)
                     {
                        return Ok(Response.OnNotFound(ResourceManager.Instance["Resource"]["NonDeliverableAddressError"]));
                     }
@@ -44,7 +44,7 @@ namespace BriveVex.Controllers
                         Uow.Instance.RepoOf<Address>().Update(address, true);
                     if (addressid == 0)
                     {
-                        CurrentUser.OrderTypeId = 1;
+                        CurrentUser.OrderTypeId = (int)OrderTypes.Delivery;
                         CurrentUser.AddressDefault = address.id;
                         CurrentUser.IsNewStore = true;
                         SaveIfAuthUser(CurrentUser);
@@ -144,7 +144,7 @@ namespace BriveVex.Controllers
                     SaveIfAuthUser(CurrentUser);
                 }
 
-                if (CurrentUser.OrderTypeId != 0 || CurrentUser.OrderTypeId == 1)
+                if (CurrentUser.OrderTypeId != 0 || CurrentUser.OrderTypeId == (int)OrderTypes.Delivery)
                 {
                     if (id == 0)
                     {
@@ -199,7 +199,7 @@ namespace BriveVex.Controllers
                             }
 
                             CookieHelper.ClearCookie("OrderType");
-                            CurrentUser.OrderTypeId = 1;
+                            CurrentUser.OrderTypeId = (int)OrderTypes.Delivery;
                             CurrentUser.IsNewStore = true;
                             SaveIfAuthUser(CurrentUser);
                             theCart.ReEvaluateCoupon();

@@ -26,7 +26,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
 
 
                 var theItem = new CartItem();
@@ -66,7 +65,6 @@ namespace BriveVex.Controllers
                 model.SidesLimit = model.SidesLimit * theItem.Qty;
 
                 return Ok(Response.OnSuccess(model));
-                #endregion
             }
             catch (Exception ex)
             {
@@ -83,7 +81,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
                 // Wing orders never carry a specialty plu, even when the client sends one.
                 if (order.Category.Contains("Wing"))
                 {
@@ -145,7 +142,6 @@ namespace BriveVex.Controllers
                 else
                     theCart.AddToCart(newItem, dealBuilder, CurrentStore.MaxCoupons);
                 return Ok(Response.OnSuccess(theCart));
-                #endregion
             }
             catch (Exception ex)
             {
@@ -164,7 +160,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
                 // ToItem is used here only to read the item Id and requested quantity from the
                 // posted model.
                 var orderItem = orderModel.ToItem(CurrentStore.id);
@@ -200,7 +195,6 @@ namespace BriveVex.Controllers
                     theCart.Update(theItem, 0);
                 }
                 return Ok(Response.OnSuccess(theCart));
-                #endregion
             }
             catch (Exception ex)
             {
@@ -219,7 +213,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
                 var orderItem = theCart.Items.SingleOrDefault(i => i.Id == id);
                 OrderBuilderViewModel model = null;
                 if (orderItem != null)
@@ -238,7 +231,6 @@ namespace BriveVex.Controllers
                 {
                     return Ok(Response.OnNotFound("Item Not Found"));
                 }
-                #endregion
             }
             catch (Exception ex)
             {
@@ -256,7 +248,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
                 var ctgories = category.Split(',');
                 // Because && binds tighter than ||, CalzoneMenu products are included whatever
                 // their prodType. Other products need a prodType that starts with "P" and is
@@ -316,7 +307,6 @@ namespace BriveVex.Controllers
                 itemSizesModel.SizeSelection = sizeslist;
                 itemSizesModel.Size = res != null ? res.Value : sizeslist.Count > 0 ? sizeslist.FirstOrDefault().Value : "";
                 return Ok(Response.OnSuccess(itemSizesModel));
-                #endregion
 
             }
             catch (Exception ex)
@@ -336,7 +326,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
                 var ctgories = category.Split(',');
                 IQueryable<Product> products = ActiveProducts.Where(p => p.prodType != null
                 && p.prodType.StartsWith("P")
@@ -376,7 +365,6 @@ namespace BriveVex.Controllers
                     .ToList();
                 }
                 return Ok(Response.OnSuccess(sizeslist));
-                #endregion
             }
             catch (Exception ex)
             {
@@ -395,7 +383,6 @@ namespace BriveVex.Controllers
         {
             try
             {
-                #region BODY
                 var theItem = new CartItem();
                 // A basePlu of 0 prices id alone, and an id of 0 with a positive basePlu prices
                 // basePlu alone. Only when both are positive are they combined. If both are 0,
@@ -417,7 +404,6 @@ namespace BriveVex.Controllers
                 var subTotal = theItem.SubTotal;
                 return Ok(Response.OnSuccess(subTotal));
 
-                #endregion
             }
             catch (Exception ex)
             {

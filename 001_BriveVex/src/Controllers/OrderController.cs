@@ -206,7 +206,7 @@ namespace BriveVex.Controllers
                     theCart.AddToCart(cartItem);
                 }
 
-                if(ChoiceId == 1 && theCart.OrderTypeId == 1)
+                if(ChoiceId == 1 && theCart.OrderTypeId == (int)OrderTypes.Delivery)
                 {
                     var CartItemService = new CartItem(1146, theCart.Store.id);
                     if (theCart.Store != null)
@@ -400,7 +400,7 @@ namespace BriveVex.Controllers
                     var checkOutVM = ManagePaymentType(Store, "none");
                     theCart.GuestInfo.PromotionOptIn = true;
                     theCart.Merch = merch;
-                    if (merch.OrderTypeId == 1)
+                    if (merch.OrderTypeId == (int)OrderTypes.Delivery)
                     {
                         theCart.DeliveryPlu = merch.DeliveryPlu;
                     }
@@ -481,7 +481,7 @@ namespace BriveVex.Controllers
                 theCart.AddToCart(cpItem);
             }
 
-            if (merchEvent.OrderTypeId == 1)
+            if (merchEvent.OrderTypeId == (int)OrderTypes.Delivery)
             {
                 theCart.DeliveryPlu = (int)merchEvent.DeliveryPlu;
 
@@ -671,7 +671,7 @@ namespace BriveVex.Controllers
                 var theCart = BriveVex.Models.ShoppingCart.GetCart(CurrentUser);
                 PreCheck(CurrentUser);
 
-                if (CurrentUser.OrderTypeId == 1)
+                if (CurrentUser.OrderTypeId == (int)OrderTypes.Delivery)
                 {
                     if (CurrentUser.AddressDefault.HasValue == false)
                     {
@@ -798,7 +798,7 @@ namespace BriveVex.Controllers
                         ModelState.Clear();
                         ModelState.AddModelError(string.Empty, "Cart can't be empty");
                     }
-                    else if (CurrentUser.OrderTypeId == 1 && !theCart.MinOrderIsMet)
+                    else if (CurrentUser.OrderTypeId == (int)OrderTypes.Delivery && !theCart.MinOrderIsMet)
                     {
                         ModelState.Clear();
                         ModelState.AddModelError(string.Empty, "Delivery must satisfy Min Order amount: " + theCart.MinOrder.ToString("c"));
@@ -1229,7 +1229,7 @@ namespace BriveVex.Controllers
         {
             string message = "";
 
-            if (CurrentUser.OrderTypeId == 1)
+            if (CurrentUser.OrderTypeId == (int)OrderTypes.Delivery)
             {   // delivery
                 if (CurrentUser.AddressDefault.HasValue)
                 {
@@ -1334,7 +1334,7 @@ namespace BriveVex.Controllers
 
             if (chk == true && !theCart.OverOnlineCashLimit)
             {
-                if (theCart.OrderTypeId == 1)
+                if (theCart.OrderTypeId == (int)OrderTypes.Delivery)
                 {
                     options.Add(new { id = PaymentTypes.Cash, text = "Cash on Delivery" });
                 }

@@ -282,7 +282,7 @@ namespace BriveVex.Controllers
                    .Where(u => u.DriverID == PosNumber)
                    .Where(S => S.StatusId == 1 || S.StatusId == 3)
                    .Where(s => s.RouteTime != null)
-                   .Where(S => S.OrderTypeId == 1).Include(S => S.Medias).Include(x => x.Items).Include(x => x.Address).Include(x => x.Customer).OrderByDescending(S => S.id).ToList();
+                   .Where(S => S.OrderTypeId == (int)OrderTypes.Delivery).Include(S => S.Medias).Include(x => x.Items).Include(x => x.Address).Include(x => x.Customer).OrderByDescending(S => S.id).ToList();
 
                     List<DriverOrderInfo> AcceptedOrders = new List<DriverOrderInfo>();
                     List<DriverOrderInfo> DeliveryOrders = new List<DriverOrderInfo>();

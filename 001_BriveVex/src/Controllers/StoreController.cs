@@ -80,7 +80,7 @@ namespace BriveVex.Controllers
             }
             
             // Order type 1 gets its own warning key. Every other type reports the store as closed.
-            if (OrderTypeId == 1) { ServiceTimeWarning = "DeliveryNotAvailable"; }
+            if (OrderTypeId == (int)OrderTypes.Delivery) { ServiceTimeWarning = "DeliveryNotAvailable"; }
             else { ServiceTimeWarning = "StoreClosed"; }
 
             // A reason recorded on the last hours checked (possibly the previous day's) replaces
