@@ -130,21 +130,21 @@ namespace BriveVex.Models
                 // Lines with PLU 817 and 818 items are named from their first sub-items that have
                 // a specialty PLU, falling back to the BuildYourOwn text. The name is cached once
                 // it is built.
-                var yourOwn = Items.Find(i => i.Plu == 817);
-                var noLimit = Items.Find(i => i.Plu == 818);
-                if (yourOwn != null)
+                var leftHalf = Items.Find(i => i.Plu == 817);
+                var rightHalf = Items.Find(i => i.Plu == 818);
+                if (leftHalf != null)
                 {
-                    CartItem yourSp = yourOwn.Items.Find(i => i.SPPlu > 0);
-                    CartItem noSp = noLimit?.Items.Find(i => i.SPPlu > 0);
-                    if (yourSp == null && noSp == null)
+                    CartItem leftSpecialty = leftHalf.Items.Find(i => i.SPPlu > 0);
+                    CartItem rightSpecialty = rightHalf?.Items.Find(i => i.SPPlu > 0);
+                    if (leftSpecialty == null && rightSpecialty == null)
                         _name += " " + ResourceManager.Instance["Resource"]["BuildYourOwn"];
                     else
                     {
-                        if (yourSp != null)
-                            _name += " " + yourSp.Name;
+                        if (leftSpecialty != null)
+                            _name += " " + leftSpecialty.Name;
                         else _name += " " + ResourceManager.Instance["Resource"]["BuildYourOwn"];
-                        if (noSp != null)
-                            _name += "/" + noSp.Name;
+                        if (rightSpecialty != null)
+                            _name += "/" + rightSpecialty.Name;
                         else _name += "/" + ResourceManager.Instance["Resource"]["BuildYourOwn"];
                     }
                 }
@@ -336,23 +336,23 @@ namespace BriveVex.Models
                 {
                     // ZoneRate is a comma-separated list of slot numbers "1" to "4". A slot is
                     // taxed only if it is listed and the product is taxable in that slot.
-                    var taxRates = ZoneRate.Split(',');
+                    var zoneSlots = ZoneRate.Split(',');
                     Tax1 = Tax2 = Tax3 = Tax4 = false;
-                    foreach (var T in taxRates)
+                    foreach (var slot in zoneSlots)
                     {
-                        if (T == "1" && productTax.taxRate1)
+                        if (slot == "1" && productTax.taxRate1)
                         {
                             Tax1 = true;
                         }
-                        if (T == "2" && productTax.taxRate2)
+                        if (slot == "2" && productTax.taxRate2)
                         {
                             Tax2 = true;
                         }
-                        if (T == "3" && productTax.taxRate3)
+                        if (slot == "3" && productTax.taxRate3)
                         {
                             Tax3 = true;
                         }
-                        if (T == "4" && productTax.taxRate4)
+                        if (slot == "4" && productTax.taxRate4)
                         {
                             Tax4 = true;
                         }
@@ -443,26 +443,26 @@ namespace BriveVex.Models
             }
             else
             {
-                var yourOwn = Items.Find(i => i.Plu == 817);
-                var noLimit = Items.Find(i => i.Plu == 818);
+                var leftHalf = Items.Find(i => i.Plu == 817);
+                var rightHalf = Items.Find(i => i.Plu == 818);
 
-                if (yourOwn != null && noLimit != null)
+                if (leftHalf != null && rightHalf != null)
                 {
                     // The parent's allowance is copied down so each half applies it on its own.
                     if (FreeToppings > 0)
                     {
-                        yourOwn.FreeToppings = FreeToppings;
-                        noLimit.FreeToppings = FreeToppings;
+                        leftHalf.FreeToppings = FreeToppings;
+                        rightHalf.FreeToppings = FreeToppings;
                     }
-                    decimal yourSubTotal = yourOwn.CalculateSubTotal();
-                    decimal noSubTotal = noLimit.CalculateSubTotal();
+                    decimal leftSubTotal = leftHalf.CalculateSubTotal();
+                    decimal rightSubTotal = rightHalf.CalculateSubTotal();
                     // Half-and-half price is either the average of the two halves or the larger
                     // one. For example, halves of 10.00 and 12.00 give 11.00 with
                     // priceGreatestHalfAvg and 12.00 without it.
                     if (storeGlobal.priceGreatestHalfAvg)
-                        subTotal += (yourSubTotal + noSubTotal) / 2;
+                        subTotal += (leftSubTotal + rightSubTotal) / 2;
                     else
-                        subTotal += Math.Max(yourSubTotal, noSubTotal);
+                        subTotal += Math.Max(leftSubTotal, rightSubTotal);
                     // Every item, including both halves, also adds its own UnitPrice times Qty.
                     foreach (CartItem item in Items)
                     {

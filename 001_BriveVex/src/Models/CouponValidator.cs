@@ -99,9 +99,9 @@ namespace BriveVex.Models
         /// <param name="cart"></param>
         public static void CalcalateDiscount(this Coupon coupon, ShoppingCart cart)
         {
-            // Discounts are stored as negative amounts. N flips the positive value the helpers
+            // Discounts are stored as negative amounts. sign flips the positive value the helpers
             // compute.
-            int N = -1;
+            int sign = -1;
             // Only items already tagged with this coupon by AddValidItems count toward the
             // discounted base.
             decimal validPLUSubTotal =
@@ -109,9 +109,9 @@ namespace BriveVex.Models
             if (coupon.SC.coupon_type_id == 1)
             {
                 if (coupon.SC.percentage.GetValueOrDefault())
-                    coupon.Discount = N * GetDiscountByPercentage(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByPercentage(coupon, validPLUSubTotal);
                 else
-                    coupon.Discount = N * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
             }
             else if (coupon.SC.coupon_type_id == 2)
             {
@@ -124,11 +124,11 @@ namespace BriveVex.Models
                     var secondItem = cart.Items.Where(i => i.CouponId == coupon.Id).LastOrDefault();
                     if (firstItem.SubTotal >= secondItem.SubTotal)
                     {
-                        coupon.Discount = N * (secondItem.SubTotal - coupon.SC.coupon_price) ;
+                        coupon.Discount = sign * (secondItem.SubTotal - coupon.SC.coupon_price) ;
                     }
                     else
                     {
-                        coupon.Discount = N * (firstItem.SubTotal - coupon.SC.coupon_price);
+                        coupon.Discount = sign * (firstItem.SubTotal - coupon.SC.coupon_price);
                     }
                 }
                 else if (cart.Items.Where(i => i.CouponId == coupon.Id).Sum(i => i.Qty) == 2)
@@ -136,7 +136,7 @@ namespace BriveVex.Models
                     // multiple quantity of the same PLU is in the cart
                     var cartItem = cart.Items.Where(i => i.CouponId == coupon.Id).FirstOrDefault();
                     coupon.Discount =
-                        N * ((cartItem.SubTotal / 2) - coupon.SC.coupon_price);
+                        sign * ((cartItem.SubTotal / 2) - coupon.SC.coupon_price);
                 }
             }
             else if (coupon.SC.coupon_type_id == 3)
@@ -147,9 +147,9 @@ namespace BriveVex.Models
                     .FirstOrDefault();
                 validPLUSubTotal = validPLUItem.SoldPrice.Value;
                 if (coupon.SC.percentage.GetValueOrDefault())
-                    coupon.Discount = N * GetDiscountByPercentage(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByPercentage(coupon, validPLUSubTotal);
                 else
-                    coupon.Discount = N * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
             }
             else if (coupon.SC.coupon_type_id == 10)
             {
@@ -159,16 +159,16 @@ namespace BriveVex.Models
                     .FirstOrDefault();
                 validPLUSubTotal = validPLUItem.DefaultPrice;
                 if (coupon.SC.percentage.GetValueOrDefault())
-                    coupon.Discount = N * GetDiscountByPercentage(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByPercentage(coupon, validPLUSubTotal);
                 else
-                    coupon.Discount = N * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
             }
             else
             {
                 if (coupon.SC.percentage.GetValueOrDefault())
-                    coupon.Discount = N * GetDiscountByPercentage(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByPercentage(coupon, validPLUSubTotal);
                 else
-                    coupon.Discount = N * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
+                    coupon.Discount = sign * GetDiscountByFixedAmount(coupon, validPLUSubTotal);
             }
         }
 
@@ -445,7 +445,7 @@ namespace BriveVex.Models
 
             // Looks for the fixed PLUs, or 47 when not yet tagged. A match lets type 7 pass its
             // spend test for pay-at-store stores.
-            var foundCoff = (cart.Items.Where(x => x.Plu == 24 || x.Plu == 25 || x.Plu == 26 || x.Plu == 37 ||
+            var freeOfferItem = (cart.Items.Where(x => x.Plu == 24 || x.Plu == 25 || x.Plu == 26 || x.Plu == 37 ||
                                                    (x.Plu == 47 && x.CouponId == null)).FirstOrDefault());
 
             var isPayAtStore = cart.Store.Payment_Password == "paams" ? true : false;
@@ -584,7 +584,7 @@ namespace BriveVex.Models
             }
             else if (validCoupon && coupon.SC.coupon_type_id == 7 &&
                      (cart.SubTotal - coupon.SC.maximum_discount >= coupon.SC.regular_price ||
-                      (isPayAtStore && foundCoff != null)))
+                      (isPayAtStore && freeOfferItem != null)))
             {
                 var validPLUSubTotal =
                     cart.Items.Where(i => i.CouponId != coupon.Id).Sum(i => i.SoldPrice) +
@@ -678,8 +678,8 @@ namespace BriveVex.Models
 
             // ValidateCouponTags re-sorts ascending by SoldPrice whenever it filters anything.
             // With ExcludeSpeciality or ExcludeBSD set, that order wins over HIGH2LOW.
-            var validSC = coupon.ValidateCouponTags(validItems.ToList());
-            var validCount = validSC.Sum(p => p.Qty);
+            var eligibleItems = coupon.ValidateCouponTags(validItems.ToList());
+            var validCount = eligibleItems.Sum(p => p.Qty);
             // Zero matching quantity gives the coupon's own hint if it has one, otherwise a
             // generic one. A short but non-zero quantity gives a quantity hint instead.
             if (validCount == 0)
@@ -704,7 +704,7 @@ namespace BriveVex.Models
 
             // On success the matching items are tagged here as a side effect, so later checks and
             // CalcalateDiscount see them by CouponId.
-            cart.AddValidItems(coupon, validSC, rangeQty);
+            cart.AddValidItems(coupon, eligibleItems, rangeQty);
             return true;
         }
 
@@ -763,9 +763,9 @@ namespace BriveVex.Models
                 }
             }
 
-            var validSC = coupon.ValidateCouponTags(validItems.ToList());
+            var eligibleItems = coupon.ValidateCouponTags(validItems.ToList());
 
-            var validCount = validSC.Sum(p => p.Qty);
+            var validCount = eligibleItems.Sum(p => p.Qty);
 
             // Fails when the matching quantity is short. The hint lists the product names for each
             // required PLU that resolves to a product in this store.
@@ -794,8 +794,8 @@ namespace BriveVex.Models
             // DefaultPrice-based discount in CalcalateDiscount.
             if (coupon.SC.coupon_type_id == 10)
             {
-                validSC = validSC.OrderBy(i => i.DefaultPrice).ToList();
-                var pepsaList = validSC.Where(i => i.Plu == 1143).OrderBy(i => i.DefaultPrice).ToList();
+                eligibleItems = eligibleItems.OrderBy(i => i.DefaultPrice).ToList();
+                var pepsaList = eligibleItems.Where(i => i.Plu == 1143).OrderBy(i => i.DefaultPrice).ToList();
                 // For type 10 with more than three of item 1143, the default-price ordered list is
                 // split in half and the halves are interleaved. Example: prices a<b<c<d give
                 // a,c,b,d. The first listQty slots then take items from both the low and the high
@@ -831,7 +831,7 @@ namespace BriveVex.Models
                 }
             }
 
-            cart.AddValidItems(coupon, validSC, listQty);
+            cart.AddValidItems(coupon, eligibleItems, listQty);
             return true;
         }
 

@@ -44,7 +44,7 @@ namespace BriveVex.Models
         {
             get
             {
-                var minOrder = QuotedServiceTime;
+                var quotedTime = QuotedServiceTime;
                 int quoteFrom = 0;
                 int quoteTo = 0;
                 quoteFrom = AppSettings.OrderLowerMinutes;
@@ -52,8 +52,8 @@ namespace BriveVex.Models
                 // The window is set around the quoted time. Example: quote 12:40 with a lower
                 // setting of 10 and an upper setting of 15 gives 12:30 to 12:55. The date shown is
                 // the quote's own date, even when the window crosses midnight.
-                var from = minOrder.AddMinutes(-quoteFrom).ToShortTimeString();
-                var to = minOrder.AddMinutes(quoteTo).ToShortTimeString();
+                var from = quotedTime.AddMinutes(-quoteFrom).ToShortTimeString();
+                var to = quotedTime.AddMinutes(quoteTo).ToShortTimeString();
                 return "(Your order window is " + from + " to " + to + " - " + QuotedServiceTime.ToShortDateString() + ")";
             }
         }
@@ -107,14 +107,14 @@ namespace BriveVex.Models
             get
             {
 
-                decimal gratuity = 0;
+                decimal serviceFee = 0;
                 if (Order.Medias != null && Order.Medias.Count() > 0)
                 {
                     var media = Order.Medias.FirstOrDefault();
                     // A media without a service fee counts as 0 instead of null.
-                    gratuity = media.ServiceFee.HasValue ? media.ServiceFee.Value : 0;
+                    serviceFee = media.ServiceFee.HasValue ? media.ServiceFee.Value : 0;
                 }
-                return gratuity;
+                return serviceFee;
             }
         }
 
@@ -166,7 +166,7 @@ namespace BriveVex.Models
                 // line, so repeated reads in a view repeat every query.
                 var store = Uow.Instance.RepoOf<Store>().GetById(Order.StoreId);
                 List<CartItem> items = new List<CartItem>();
-                int pluCount = 0;
+                int currentPlu = 0;
                 try
                 {
                     // Lines nest at most three levels deep: parents have no ParentItemId, and each
@@ -177,7 +177,7 @@ namespace BriveVex.Models
                     {
                         // Only parent PLUs are recorded here, so the error text names the last
                         // top-level line reached, not a child or third-level line.
-                        pluCount = item.ProductPLU;
+                        currentPlu = item.ProductPLU;
                         // SingleOrDefault throws when a store has more than one product for a PLU.
                         // The catch block then rebuilds the whole list with FirstOrDefault, so
                         // duplicate products make the first match win instead of losing the line.
@@ -261,7 +261,7 @@ namespace BriveVex.Models
                             }
                         }
                     }
-                    string error = "Error for User " + Order.Customer.id.ToString() + " on Store " + Order.StoreId.ToString() + " on Order Id " + Order.id.ToString() + " PLU: " + pluCount.ToString() +
+                    string error = "Error for User " + Order.Customer.id.ToString() + " on Store " + Order.StoreId.ToString() + " on Order Id " + Order.id.ToString() + " PLU: " + currentPlu.ToString() +
                                     Environment.NewLine + ex.Message + Environment.NewLine +
                                     "Application Name: " + ex.Source + Environment.NewLine +
                                     "Source Method: " + Environment.NewLine +
@@ -293,7 +293,7 @@ namespace BriveVex.Models
                 List<Coupon> coupons = new List<Coupon>();
                 Coupon coupon = new Coupon();
                 List<CartItem> couponItems = null;
-                int pluCount = 0;
+                int currentPlu = 0;
                 try
                 {
 
@@ -330,9 +330,9 @@ namespace BriveVex.Models
 
                         foreach (var childItem in Order.Items.Where(o => o.CouponItemId == item.id).OrderBy(o => o.ProductPLU))
                         {
-                            // pluCount is set only for coupon lines, so an error in a coupon's own
+                            // currentPlu is set only for coupon lines, so an error in a coupon's own
                             // product lookup reports the PLU of an earlier coupon line, or 0.
-                            pluCount = childItem.ProductPLU;
+                            currentPlu = childItem.ProductPLU;
                             var childProduct = Uow.Instance.Repo<IProductDataRepository<Product>>().GetByStoreAndPlu(store, childItem.ProductPLU).SingleOrDefault();
                             CartItem childCartItem = new CartItem
                             {
@@ -354,7 +354,7 @@ namespace BriveVex.Models
                 {
                     // This catch does not rebuild anything, so the caller gets the coupons
                     // finished before the failure, possibly none.
-                    string error = "Error for User " + Order.Customer.id.ToString() + " on Store " + Order.StoreId.ToString() + " PLU: " + pluCount.ToString() +
+                    string error = "Error for User " + Order.Customer.id.ToString() + " on Store " + Order.StoreId.ToString() + " PLU: " + currentPlu.ToString() +
                                     Environment.NewLine + ex.Message + Environment.NewLine +
                                     "Application Name: " + ex.Source + Environment.NewLine +
                                     "Source Method: " + Environment.NewLine +
@@ -374,7 +374,7 @@ namespace BriveVex.Models
             {
                 var store = Uow.Instance.RepoOf<Store>().GetById(Order.StoreId);
                 List<CartItem> items = new List<CartItem>();
-                int pluCount = 0;
+                int currentPlu = 0;
                 try
                 {
                     // Coupon headers (CouponId) and coupon lines (CouponItemId) are left out here
@@ -382,7 +382,7 @@ namespace BriveVex.Models
                     // included under their parent.
                     foreach (var item in Order.Items.Where(o => !o.ParentItemId.HasValue && !o.CouponItemId.HasValue && !o.CouponId.HasValue).OrderBy(o => o.ProductPLU))
                     {
-                        pluCount = item.ProductPLU;
+                        currentPlu = item.ProductPLU;
                         var product = Uow.Instance.Repo<IProductDataRepository<Product>>().GetByStoreAndPlu(store, item.ProductPLU).SingleOrDefault();
                         CartItem parentItem = new CartItem
                         {
@@ -463,7 +463,7 @@ namespace BriveVex.Models
                     }
                     // Unlike the other two error messages, this one also adds ex.ToString(), which
                     // includes inner exceptions, so it needs no check on the message text.
-                    string error = "Error for User " + Order.Customer.id.ToString() + " on Store " + Order.StoreId.ToString() + " OrderId: " + Order.id.ToString() + " PLU: " + pluCount.ToString() +
+                    string error = "Error for User " + Order.Customer.id.ToString() + " on Store " + Order.StoreId.ToString() + " OrderId: " + Order.id.ToString() + " PLU: " + currentPlu.ToString() +
                                     Environment.NewLine + ex.Message + Environment.NewLine +
                                     "Application Name: " + ex.Source + Environment.NewLine +
                                     "Source Method: " + Environment.NewLine +

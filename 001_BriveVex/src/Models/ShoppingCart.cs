@@ -1329,8 +1329,8 @@ namespace BriveVex.Models
                     {
                         this.Coupons.Remove(cop);
                     }
-                    var cps = Items.Where(it => it.CouponId == cop.Id);
-                    foreach (CartItem it in cps)
+                    var linkedItems = Items.Where(it => it.CouponId == cop.Id);
+                    foreach (CartItem it in linkedItems)
                     {
                         it.CouponId = null;
                     }
@@ -1386,13 +1386,13 @@ namespace BriveVex.Models
                 }
                 if (cop != null)
                 {
-                    CartItem cps = Items.FirstOrDefault(it => it.CouponId == cop.Id);
+                    CartItem linkedItem = Items.FirstOrDefault(it => it.CouponId == cop.Id);
 
-                    while (cps != null)
+                    while (linkedItem != null)
                     {
-                        Items.Remove(cps);
+                        Items.Remove(linkedItem);
 
-                        cps = Items.FirstOrDefault(it => it.CouponId == cop.Id);
+                        linkedItem = Items.FirstOrDefault(it => it.CouponId == cop.Id);
                     }
                 }
             }
