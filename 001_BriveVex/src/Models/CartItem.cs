@@ -314,10 +314,7 @@ namespace BriveVex.Models
             // tax flags and rates below are still refreshed.
             if (!SoldPrice.HasValue)
             {
-                var s1 = Uow.Instance.Repo<IProductDataRepository<ProductPrice>>();
-                var s2 = s1.GetByStoreAndPlu(store, itemPlu);
-                var s3 = s2.SingleOrDefault(p => p.priceLevel == priceLevel);
-                var productPrice = s3;
+                var productPrice = Uow.Instance.Repo<IProductDataRepository<ProductPrice>>().GetByStoreAndPlu(store, itemPlu).SingleOrDefault(p => p.priceLevel == priceLevel);
                 if (productPrice == null)
                     return;
 

@@ -90,7 +90,6 @@ namespace BriveVex.Models
         {
             var repo = Uow.Instance.Repo<IStoreDataRepository<SmartCoupon>>();
             var store = Uow.Instance.RepoOf<Store>().GetById(storeId);
-            var smartCoupons = repo.GetByStore(store, true, true);
             // The first match is an exact, case-insensitive promo code among coupons available
             // online.
             SC = repo.GetByStore(store, true, true).Where(c => c.available_online == true).FirstOrDefault(c => c.promocode != null && c.promocode.ToUpper() == PromoCode.ToUpper());

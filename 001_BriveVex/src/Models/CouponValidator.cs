@@ -635,7 +635,7 @@ namespace BriveVex.Models
                 validItems = coupon.ValidateCouponTags(validItems);
 
                 // A non-numeric CouponType12MinQty makes int.Parse throw.
-                if (validItems.Count() < int.Parse(string.IsNullOrEmpty(coupon.SC.CouponType12MinQty?.ToString()) ? "0" : coupon.SC.CouponType12MinQty))
+                if (validItems.Count() < int.Parse(string.IsNullOrEmpty(coupon.SC.CouponType12MinQty) ? "0" : coupon.SC.CouponType12MinQty))
                 {
                     validCoupon = false;
                 }
@@ -731,11 +731,10 @@ namespace BriveVex.Models
         private static List<CartItem> OrderPluRangeCheck(this ShoppingCart cart, Coupon coupon, int? rangePluLow,
             int? rangePluHigh)
         {
-            var validItems = cart.Items.Where(p => (p.Plu >= rangePluLow.Value && p.Plu <= rangePluHigh.Value) ||
+            return cart.Items.Where(p => (p.Plu >= rangePluLow.Value && p.Plu <= rangePluHigh.Value) ||
                                                     (p.SpecialtyItem != null &&
                                                     p.SpecialtyItem.Plu >= rangePluLow.Value &&
                                                     p.SpecialtyItem.Plu <= rangePluHigh.Value)).ToList();
-            return validItems;
         }
 
         private static bool OrderHasRequiredPluListCheck(this ShoppingCart cart, Coupon coupon, string listPlus,

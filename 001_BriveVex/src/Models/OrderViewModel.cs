@@ -45,10 +45,8 @@ namespace BriveVex.Models
             get
             {
                 var quotedTime = QuotedServiceTime;
-                int quoteFrom = 0;
-                int quoteTo = 0;
-                quoteFrom = AppSettings.OrderLowerMinutes;
-                quoteTo = AppSettings.OrderUpperMinutes;
+                int quoteFrom = AppSettings.OrderLowerMinutes;
+                int quoteTo = AppSettings.OrderUpperMinutes;
                 // The window is set around the quoted time. Example: quote 12:40 with a lower
                 // setting of 10 and an upper setting of 15 gives 12:30 to 12:55. The date shown is
                 // the quote's own date, even when the window crosses midnight.

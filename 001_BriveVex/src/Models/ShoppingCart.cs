@@ -883,8 +883,7 @@ namespace BriveVex.Models
                 // type, not from the orderTypeId argument; only the special-hour lookups below
                 // filter by orderTypeId.
                 var hour = GetStoreHourByDate(storeOrderType, date);
-                StoreSpecialHour shour = null;
-                shour = Uow.Instance.RepoOf<StoreSpecialHour>().GetAll().Where(s => s.storeId == Store.id && s.Date.Date == date.Date && s.OrderTypeId == orderTypeId).FirstOrDefault();
+                StoreSpecialHour shour = Uow.Instance.RepoOf<StoreSpecialHour>().GetAll().Where(s => s.storeId == Store.id && s.Date.Date == date.Date && s.OrderTypeId == orderTypeId).FirstOrDefault();
                 if (hour != null)
                 {
                     // A weekly range whose start and end fall on different dates crosses midnight.
@@ -2324,7 +2323,7 @@ namespace BriveVex.Models
                                 CartItem rechargeitem = (this.Items.Where(c => c.Product?.SubCategory?.ToLower() == "recharge").FirstOrDefault());
                                 if (rechargeitem != null)
                                 {
-                                    GiftTransactionResponse response = GiftCardPaymentConnectService.Load((rechargeitem.Modifier.Split(' ').Last()).ToString(), (decimal)rechargeitem.SoldPrice, this.Store.HeartLandPrivateKey);
+                                    GiftTransactionResponse response = GiftCardPaymentConnectService.Load(rechargeitem.Modifier.Split(' ').Last(), (decimal)rechargeitem.SoldPrice, this.Store.HeartLandPrivateKey);
 
                                     SaveCCLog(p, response.ToXml<GiftTransactionResponse>(), response.RawResponse,
                                         response.RawRequest, response.RawRequestDateTime,
@@ -2403,7 +2402,6 @@ namespace BriveVex.Models
                             }
 
 
-                            var resource = this.Store.PaymentMethod;
                             if (transactionAuthResponse != null && string.IsNullOrEmpty(transactionAuthResponse.ErrorCode))
                                 transactionAuthResponse.ErrorCode = "";
 
@@ -2681,7 +2679,7 @@ namespace BriveVex.Models
                 }
 
 
-                // lineNo marks progress for the error log; the values are labels, not source
+                // lineNo marks progress through the method; the values are labels, not source
                 // positions.
                 lineNo = 862;
 
@@ -2705,7 +2703,7 @@ namespace BriveVex.Models
                                 item.Items.Add(ci);
                         }
                     }
-                    item.SetStore((Guid)order.StoreId);
+                    item.SetStore(order.StoreId);
 
                     lineNo = 871;
                     this.AddOrderItem(item, order, null);
@@ -2926,8 +2924,6 @@ namespace BriveVex.Models
             }
             catch (Exception ex)
             {
-                string msg = "Error After Line Number " + lineNo.ToString() + System.Environment.NewLine;
-
                 Trace.TraceError(ex.ToString());
                 throw ex;
             }
@@ -2969,9 +2965,9 @@ namespace BriveVex.Models
                     }
                 }
 
-                existingStats.AverageDollarsWithPromo = (existingStats.DollarsWithPromo != null && existingStats.OrdersWithPromo != null ? ((decimal?)(existingStats.DollarsWithPromo / (decimal)existingStats.OrdersWithPromo)) : null);
+                existingStats.AverageDollarsWithPromo = (existingStats.DollarsWithPromo != null && existingStats.OrdersWithPromo != null ? (existingStats.DollarsWithPromo / (decimal)existingStats.OrdersWithPromo) : null);
                 existingStats.AverageDollarsWithoutPromo = existingStats.DollarsWithoutPromo != null && existingStats.OrdersWithoutPromo != null ?
-                    ((decimal?)(existingStats.DollarsWithoutPromo / ((decimal)existingStats.OrdersWithoutPromo))) : null;
+                    (existingStats.DollarsWithoutPromo / ((decimal)existingStats.OrdersWithoutPromo)) : null;
 
                 Uow.Instance.RepoOf<UserStat>().Update(existingStats,true);
             }
@@ -3031,7 +3027,7 @@ namespace BriveVex.Models
             // check total is not counted twice.
             if (!parentId.HasValue) // main items only
             {
-                checkItem.SoldPrice = (decimal)item.SubTotal;
+                checkItem.SoldPrice = item.SubTotal;
             }
             checkItem.Tax1 = item.Tax1;
             checkItem.Tax2 = item.Tax2;
