@@ -1,5 +1,6 @@
 using System.Linq;
 using System;
+using BRASALIX.Models;
 
 namespace BriveVex.Models
 {
@@ -34,7 +35,7 @@ namespace BriveVex.Models
                     // Order type 1 also needs a non-empty address sector, and order type 4 a table
                     // number.
                     return (Cart.Items != null && Cart.Items.Any() && Cart.ServiceTimeWarning == null && Cart.MinOrderIsMet) && 
-                    (Cart.OrderTypeId > 1 || (Cart.OrderTypeId == 1 && Cart.ToAddress.Sector != ""))
+                    (Cart.OrderTypeId > 1 || (Cart.OrderTypeId == (int)OrderTypes.Delivery && Cart.ToAddress.Sector != ""))
                     && ((Cart.OrderTypeId > 0 && Cart.OrderTypeId != 4) || (Cart.OrderTypeId == 4 && !string.IsNullOrEmpty(Cart.TableNumber)));
                 }
                 catch (Exception)

@@ -313,7 +313,7 @@ namespace BriveVex.Models
                 return null;
             }
 
-            if ((cart.OrderTypeId == 1 && !coupon.SC.DELVRY.GetValueOrDefault()) ||
+            if ((cart.OrderTypeId == (int)OrderTypes.Delivery && !coupon.SC.DELVRY.GetValueOrDefault()) ||
                 (cart.OrderTypeId == 2 && !coupon.SC.CARRYO.GetValueOrDefault()) ||
                 (cart.OrderTypeId == 4 && !coupon.SC.DINEIN.GetValueOrDefault()))
             {
@@ -394,7 +394,7 @@ namespace BriveVex.Models
             // such as a missing OrderType, skips this check.
             try
             {
-                if ((cart.OrderTypeId == 1 && (coupon.DELVRY.HasValue && !coupon.DELVRY.Value)) ||
+                if ((cart.OrderTypeId == (int)OrderTypes.Delivery && (coupon.DELVRY.HasValue && !coupon.DELVRY.Value)) ||
                     (cart.OrderTypeId == 2 && (coupon.CARRYO.HasValue && !coupon.CARRYO.Value)) ||
                     (cart.OrderTypeId == 4 && coupon.DINEIN.HasValue && !coupon.DINEIN.Value))
                 {
@@ -458,7 +458,7 @@ namespace BriveVex.Models
             coupon.Discount = null;
             // Failures here collect hints and clear validCoupon instead of returning, so later
             // checks still add their own hints.
-            if ((cart.OrderTypeId == 1 && !coupon.SC.DELVRY.GetValueOrDefault()) ||
+            if ((cart.OrderTypeId == (int)OrderTypes.Delivery && !coupon.SC.DELVRY.GetValueOrDefault()) ||
                 (cart.OrderTypeId == 2 && !coupon.SC.CARRYO.GetValueOrDefault()) ||
                 (cart.OrderTypeId == 4 && !coupon.SC.DINEIN.GetValueOrDefault()))
             {

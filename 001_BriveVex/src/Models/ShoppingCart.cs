@@ -810,7 +810,7 @@ namespace BriveVex.Models
             {
                 // Delivery orders (type 1) get a delivery line built once from DeliveryPlu and
                 // cached. Other order types have no delivery charge.
-                if (this.OrderTypeId == 1 /*Delivery */)
+                if (this.OrderTypeId == (int)OrderTypes.Delivery)
                 {
                     if (_deliveryCharge == null)
                     {
@@ -1529,7 +1529,7 @@ namespace BriveVex.Models
                     }
                 }
             }
-            if (OrderTypeId == 1 /*Delivery*/)
+            if (OrderTypeId == (int)OrderTypes.Delivery)
             {
                 this.ServiceTimeWarning = "DeliveryNotAvailable";
             }
@@ -1956,7 +1956,7 @@ namespace BriveVex.Models
                     EmailValidated = false,
                 };
 
-                if (this.OrderTypeId == 1/*delivery*/)
+                if (this.OrderTypeId == (int)OrderTypes.Delivery)
                 {
                     // Delivery guests need a default address on the owner profile; when there is
                     // none, ToAddress is null and this throws.
@@ -2802,7 +2802,7 @@ namespace BriveVex.Models
                             TranInfo = p.TranInfo,
                             TranLog = p.TranLog,
                             Amount = p.Amount,
-                            MediaId = 2,
+                            MediaId = (int)CardTypes.GiftCard,
                             AcctLastFourDigit = p.CardNo,
                             Gratuity = p.Tip
                         });
@@ -3186,7 +3186,7 @@ namespace BriveVex.Models
                     // A delivery zone with its own tax rate overrides the order type's rate.
                     // Otherwise the order type's rate is used, or an empty string when there is no
                     // store.
-                    if (this.OrderTypeId == 1 /*Delivery */ && this.ToAddress != null)
+                    if (this.OrderTypeId == (int)OrderTypes.Delivery && this.ToAddress != null)
                     {
                         var territory = Uow.Instance.RepoOf<StoreTerritory>().GetAll().Where(s => s.StoreId == Store.id && s.Zone == ToAddress.Sector).FirstOrDefault();
                         if (territory != null)
