@@ -88,19 +88,19 @@ namespace BriveVex.Models
                 }
 
                 var calorieList = GetAllCalories(StoreId.Value);
-                string scale = "";
+                string subCategory = "";
                 // Item size is the default; products above plu 78 also match on their own
                 // sub-category.
                 string Size = prod.Size;
                 if (prod.plu > 78)
                 {
-                    scale = prod.SubCategory;
+                    subCategory = prod.SubCategory;
                 }
                 // With isSP, the companion product supplies both sub-category and size; otherwise
                 // it supplies only the size.
                 if (prodSP != null && isSP)
                 {
-                    scale = prodSP.SubCategory;
+                    subCategory = prodSP.SubCategory;
                     Size = prodSP.Size;
 
                 }
@@ -112,7 +112,7 @@ namespace BriveVex.Models
                 // Needs an exact category, sub-category and size match, and the product's PosUPC
                 // must appear inside the tag's POSUPC.
                 var c = calorieList.Where(s => prod.Categories.Any(k => k == s.Category)
-                && scale == s.SubCategory && s.Size == Size && s.POSUPC.Contains(prod.PosUPC)).FirstOrDefault();
+                && subCategory == s.SubCategory && s.Size == Size && s.POSUPC.Contains(prod.PosUPC)).FirstOrDefault();
                 if (c != null)
                 {
                     return c.CalorieCount;
@@ -159,9 +159,9 @@ namespace BriveVex.Models
         /// </summary>
         public static List<Calorie> GetAllCalories(Guid StoreId)
         {
-            var storeRefKey = Uow.Instance.RepoOf<Store>().GetById(StoreId).FranchiseId;
+            var franchiseId = Uow.Instance.RepoOf<Store>().GetById(StoreId).FranchiseId;
             var franchisecalorie = Uow.Instance.RepoOf<ProductCalorie>().GetAll()
-                .Where(c => c.FranchiseId == storeRefKey);
+                .Where(c => c.FranchiseId == franchiseId);
 
             if (oldProductCalorie == null)
             {

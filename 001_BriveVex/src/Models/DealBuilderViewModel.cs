@@ -118,7 +118,7 @@ namespace BriveVex.Models
             List<SmartCoupon> coupons = new List<SmartCoupon>();
             this.StoreId = StoreId;
             // The coupon with this id goes first, so coupons[0] below is the root. If no coupon
-            // matches, null is stored and line 121 throws.
+            // matches, null is stored and reading cpn below throws.
             coupons.Add(cpnList.Where(s => s.id == id).FirstOrDefault());
             this.getCoupons(id, coupons, cpnList);
             this.SmartCoupons = new List<SmartCoupon>();
@@ -130,7 +130,7 @@ namespace BriveVex.Models
             this.OrderItems = new List<CartItem>();
             // Index into Items of the entry being read. It follows Items, so an entry for which
             // AddDealItem adds nothing sets nothing; the bounds checks cover that.
-            int dealItemCounnt = 0;
+            int dealItemIndex = 0;
             Dictionary<string, string> items = new Dictionary<string, string>();
             string pType = string.Empty;
             // Once a child coupon has AutoOrder set, AO stays true for every later coupon in the
@@ -192,13 +192,13 @@ namespace BriveVex.Models
                             bool IsInt = int.TryParse(splitStr[1].ToString(), out outInt);
                             // A numeric suffix is the SP PLU. "SP" means the base PLU also serves
                             // as the SP PLU. Any other text leaves SPPlu at 0.
-                            if (IsInt && dealItemCounnt < this.Items.Count) { this.Items[dealItemCounnt].SPPlu = outInt; }
-                            else if (splitStr[1].ToString() == "SP" && dealItemCounnt < this.Items.Count) { this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr); }
+                            if (IsInt && dealItemIndex < this.Items.Count) { this.Items[dealItemIndex].SPPlu = outInt; }
+                            else if (splitStr[1].ToString() == "SP" && dealItemIndex < this.Items.Count) { this.Items[dealItemIndex].SPPlu = int.Parse(baseStr); }
                         }
                         else
                         {
                             baseStr = splitStr[0].Split('*')[0];
-                            if (dealItemCounnt < this.Items.Count) { this.Items[dealItemCounnt].SPPlu = int.Parse(baseStr); }
+                            if (dealItemIndex < this.Items.Count) { this.Items[dealItemIndex].SPPlu = int.Parse(baseStr); }
                             cItems = splitStr[1].Split(':').Select(m => int.Parse(m)).ToList();
                         }
                     }
@@ -209,15 +209,15 @@ namespace BriveVex.Models
                     }
                     // AddDealItem adds nothing when the PLU has no product, so this guards the
                     // index.
-                    if (dealItemCounnt < this.Items.Count)
+                    if (dealItemIndex < this.Items.Count)
                     {
-                        this.Items[dealItemCounnt].BasePlu = int.Parse(baseStr);
-                        this.Items[dealItemCounnt].ChildItems = cItems;
+                        this.Items[dealItemIndex].BasePlu = int.Parse(baseStr);
+                        this.Items[dealItemIndex].ChildItems = cItems;
                     }
-                    dealItemCounnt = this.Items.Count;
+                    dealItemIndex = this.Items.Count;
                 }
             }
-            dealItemCounnt = 0;
+            dealItemIndex = 0;
             foreach (DealItem dealItem in this.Items)
             {
                 CartItem itemCartItem = new CartItem();
@@ -227,17 +227,17 @@ namespace BriveVex.Models
                 dealItem.pluList = new List<string>().ToArray();
                 // The coupon has only the numbered properties required_plu_list1 to
                 // required_plu_list4, matched by position across all deal items.
-                if (dealItemCounnt < 4)
+                if (dealItemIndex < 4)
                 {
                     if (dealCoupon != null)
                     {
                         // Reflection reads required_plu_list{n}. The value is a comma-separated
                         // list of allowed PLUs.
                         if (dealCoupon.GetType().GetProperty(
-                            string.Format("required_plu_list{0}", (dealItemCounnt + 1))).GetValue(dealCoupon) != null)
+                            string.Format("required_plu_list{0}", (dealItemIndex + 1))).GetValue(dealCoupon) != null)
                         {
                             dealItem.pluList = dealCoupon.GetType()
-                            .GetProperty(string.Format("required_plu_list{0}", (dealItemCounnt + 1)))
+                            .GetProperty(string.Format("required_plu_list{0}", (dealItemIndex + 1)))
                             .GetValue(dealCoupon).ToString().Split(',');
                         }
                     }
@@ -270,7 +270,7 @@ namespace BriveVex.Models
                     itemCartItem = new CartItem(dealItem.BasePlu, dealItem.SPPlu);
                     itemCartItem.SetStore(this.StoreId);
                     product = prodList.FirstOrDefault(p => p.plu == dealItem.SPPlu);
-                    OrderBuilderViewModel model = new OrderBuilderViewModel(this.Items[dealItemCounnt].Category, prodList.AsQueryable(), itemCartItem, true);
+                    OrderBuilderViewModel model = new OrderBuilderViewModel(this.Items[dealItemIndex].Category, prodList.AsQueryable(), itemCartItem, true);
                     if (model != null)
                     {
                         if (model.SpecialtySelection != null && model.SpecialtySelection.Any())
@@ -337,14 +337,14 @@ namespace BriveVex.Models
                 itemCartItem.DealItemId = dealItem.DealItemId;
                 if (itemCartItem.Category == ProductCategory.Beverage.ToString())
                 {
-                    this.Items[dealItemCounnt].ImageUrl = "/Content/" + AppSettings.BrandName + "/img/NoThanks.png";
+                    this.Items[dealItemIndex].ImageUrl = "/Content/" + AppSettings.BrandName + "/img/NoThanks.png";
                 }
                 else
                 {
-                    this.Items[dealItemCounnt].ImageUrl = AppSettings.ImageStoreUrl + "builder_" + itemCartItem.Category.Trim() + ".png";
+                    this.Items[dealItemIndex].ImageUrl = AppSettings.ImageStoreUrl + "builder_" + itemCartItem.Category.Trim() + ".png";
                 }
                 this.OrderItems.Add(itemCartItem);
-                dealItemCounnt++;
+                dealItemIndex++;
             }
         }
 

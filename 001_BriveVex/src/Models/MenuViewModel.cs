@@ -106,15 +106,15 @@ namespace BriveVex.Models
             }
             var startIndex = SelectedMenu.LinkUrl.IndexOf("name=") != -1 ? SelectedMenu.LinkUrl.IndexOf("name=") + 5 : 0;
             string categoryName = SelectedMenu.LinkUrl.Substring(startIndex);
-            string cssClass = SelectedMenu.LinkUrl;
-            List<MenuCategory> count = new List<MenuCategory>();
+            string filter = SelectedMenu.LinkUrl;
+            List<MenuCategory> categories = new List<MenuCategory>();
             // Everything after the first '&' is kept as the filter string, so "Pizza&Category=Veg"
             // gives category "Pizza" and filter "Category=Veg".
             string[] arrSplit = categoryName.Split('&');
             if (arrSplit.Length > 1)
             {
                 categoryName = arrSplit[0];
-                cssClass = arrSplit[1];
+                filter = arrSplit[1];
             }
             MenuCategory menuCategory = new MenuCategory();
             // Specialty products have a type starting with "S", except SC, SB and ST. When any
@@ -147,16 +147,16 @@ namespace BriveVex.Models
             }
             // ExcludeCategory is checked first, because a plain "Category" test would also match
             // it. The value after the last '=' removes or keeps items by exact category match.
-            if (cssClass.Contains("ExcludeCategory"))
+            if (filter.Contains("ExcludeCategory"))
             {
-                string querySplit = cssClass.Split('&').Where(s => s.StartsWith("ExcludeCategory")).FirstOrDefault();
+                string querySplit = filter.Split('&').Where(s => s.StartsWith("ExcludeCategory")).FirstOrDefault();
                 if (!string.IsNullOrEmpty(querySplit))
                     querySplit = querySplit.Split('=').LastOrDefault();
                 menuCategory.Items = menuCategory.Items.Where(s => !s.Categories.Any(g => g == querySplit)).ToList();
             }
-            else if (cssClass.Contains("Category"))
+            else if (filter.Contains("Category"))
             {
-                string querySplit = cssClass.Split('&').Where(s => s.StartsWith("Category")).FirstOrDefault();
+                string querySplit = filter.Split('&').Where(s => s.StartsWith("Category")).FirstOrDefault();
                 if (!string.IsNullOrEmpty(querySplit))
                     querySplit = querySplit.Split('=').LastOrDefault();
                 menuCategory.Items = menuCategory.Items.Where(s => s.Categories.Any(g => g == querySplit)).ToList();
@@ -168,8 +168,8 @@ namespace BriveVex.Models
             menuCategory.ShowImagesOnMenu = SelectedMenu.ShowImagesOnMenu;
             // When items exist, the first item's category replaces the link's category name.
             if (menuCategory.Items.Count() > 0) menuCategory.Category = menuCategory.Items.FirstOrDefault().Category;
-            count.Add(menuCategory);
-            return count;
+            categories.Add(menuCategory);
+            return categories;
 
         }
         public List<MenuCategory> GetTopMenus()

@@ -156,10 +156,10 @@ namespace BriveVex.Models
                 }
                 this.Plu = item.Plu;
                 this.Qty = item.Qty;
-                var products = prodList.FirstOrDefault(i => i.plu == item.Plu);
-                if (products != null)
+                var product = prodList.FirstOrDefault(i => i.plu == item.Plu);
+                if (product != null)
                 {
-                    this.Size = products.Size;
+                    this.Size = product.Size;
                     if (!IsDealBuilder)
                     {
                         // For wings and salads outside the deal builder, Size holds the product
@@ -170,12 +170,12 @@ namespace BriveVex.Models
                             this.Size = this.Plu.ToString();
                         }
                     }
-                    if (!string.IsNullOrEmpty(products.SubCategory))
+                    if (!string.IsNullOrEmpty(product.SubCategory))
                     {
-                        this.SubCategory = products.SubCategory;
+                        this.SubCategory = product.SubCategory;
                     }
-                    this.SidesLimit = products.SidesLimit;
-                    this.ImageUrl = products.ImageUrl;
+                    this.SidesLimit = product.SidesLimit;
+                    this.ImageUrl = product.ImageUrl;
                     // Any child whose PLU is a product of type SP is taken as the specialty
                     // recipe. If several match, the last one sets SPPlu, but SpecialtyItem keeps
                     // the first.
@@ -194,7 +194,7 @@ namespace BriveVex.Models
                 }
                 // Calories start from the base product and the specialty's calories are added
                 // below. A null product is passed through when the PLU is not in this category.
-                Calorie = ProductCalorieModel.GetCalorieCount(products, item.StoreId, null, true);
+                Calorie = ProductCalorieModel.GetCalorieCount(product, item.StoreId, null, true);
 
                 if (item.SpecialtyItem != null)
                 {
@@ -692,36 +692,36 @@ namespace BriveVex.Models
         /// 20oz drink in the same sub-category. 2L drinks with no 20oz match follow with their own
         /// image. For other sizes, only drinks of the item's size are listed.
         /// </summary>
-        private List<Beverage> BuildBeverageList(IEnumerable<Product> ll, CartItem item = null)
+        private List<Beverage> BuildBeverageList(IEnumerable<Product> source, CartItem item = null)
         {
-            if (ll.Count() == 0)
+            if (source.Count() == 0)
                 return null;
 
             // item is dereferenced without a null check, so this needs a cart item whose product
             // has a size.
             if (item.Product == null)
             {
-                item.Product = ll.Where(s => s.plu == item.Plu).FirstOrDefault();
+                item.Product = source.Where(s => s.plu == item.Plu).FirstOrDefault();
             }
 
             var list = new List<Beverage>();
-            var sml = ll.Where(l => l.Size.ToLower() == "20oz".ToLower());
+            var sml = source.Where(l => l.Size.ToLower() == "20oz".ToLower());
             if (item.Product.Size.ToLower() == "2L".ToLower())
             {
-                ll = ll.Where(l => l.Size.ToLower() == "2L".ToLower());
-                list = sml.Join(ll, c => c.SubCategory, m => m.SubCategory,
+                source = source.Where(l => l.Size.ToLower() == "2L".ToLower());
+                list = sml.Join(source, c => c.SubCategory, m => m.SubCategory,
                                 (c, m) => new Beverage
                                 {
                                     Plu = m.plu,
                                     Name = m.name,
                                     ImageUrl = c.ImageUrl
                                 }).ToList();
-                list.AddRange(ll.Where(l => l.Size.ToLower() == item.Product.Size.ToLower()
+                list.AddRange(source.Where(l => l.Size.ToLower() == item.Product.Size.ToLower()
                                             && !list.Any(k => k.Plu.Equals(l.plu)))
                                            .Select(x => new Beverage { Plu = x.plu, ImageUrl = x.ImageUrl, Name = x.name }).ToList());
                 return list;
             }
-            return ll.Where(l => l.Size.ToLower() == item.Product.Size.ToLower()).Select(x => new Beverage
+            return source.Where(l => l.Size.ToLower() == item.Product.Size.ToLower()).Select(x => new Beverage
             {
                 Plu = x.plu,
                 ImageUrl = x.ImageUrl,
@@ -734,11 +734,11 @@ namespace BriveVex.Models
         /// instruction and double flag are rebuilt from the cart item: either per half or as a
         /// whole.
         /// </summary>
-        private List<Topping> BuildToppingList(IEnumerable<Product> ll, CartItem item = null, IEnumerable<Product> prodList = null)
+        private List<Topping> BuildToppingList(IEnumerable<Product> source, CartItem item = null, IEnumerable<Product> prodList = null)
         {
             CartItem LeftCombo = null;
             CartItem RightCombo = null;
-            if (ll.Count() == 0)
+            if (source.Count() == 0)
                 return null;
             var toppings = new List<Topping>();
             if (item != null && item.Items != null)
@@ -747,7 +747,7 @@ namespace BriveVex.Models
                 RightCombo = item.Items.Find(i => i.Plu == 818);
             }
 
-            ll.ToList().ForEach(t =>
+            source.ToList().ForEach(t =>
             {
                 // A topping with an OnlyForList is shown only if its name list contains the
                 // whole-pizza specialty's name. For a two-child item with no whole specialty, it
@@ -910,14 +910,14 @@ namespace BriveVex.Models
         /// Returns null without a cart item. Each side keeps the quantity from the cart item.
         /// Outside the deal builder, the first side is preselected when none is chosen.
         /// </summary>
-        private List<Topping> BuildSideList(IEnumerable<Product> ll, CartItem item = null)
+        private List<Topping> BuildSideList(IEnumerable<Product> source, CartItem item = null)
         {
             if (item == null)
                 return null;
 
             var toppings = new List<Topping>();
 
-            foreach (var t in ll)
+            foreach (var t in source)
             {
                 var topp = new Topping()
                 {
@@ -1005,20 +1005,20 @@ namespace BriveVex.Models
             {
                 var pleft = productRepo.GetByStore(store, true, true).SingleOrDefault(p => p.prodType == "P1");
                 var pright = productRepo.GetByStore(store, true, true).SingleOrDefault(p => p.prodType == "P2");
-                var lefttwork = new CartItem(pleft.plu);
-                var righttwork = new CartItem(pright.plu);
+                var leftHalf = new CartItem(pleft.plu);
+                var rightHalf = new CartItem(pright.plu);
 
-                item.Items.Add(lefttwork);
-                item.Items.Add(righttwork);
+                item.Items.Add(leftHalf);
+                item.Items.Add(rightHalf);
                 if (LSPPlu > 0)
                 {
                     // Same PLU rule as in ToItem: specialty PLU plus the half product's SPOffset
                     // plus the item product's SPOffset.
-                    lefttwork.Items.Add(new CartItem(LSPPlu.Value + pleft.SPOffset + product.SPOffset, LSPPlu.Value) { Qty = 1 });
+                    leftHalf.Items.Add(new CartItem(LSPPlu.Value + pleft.SPOffset + product.SPOffset, LSPPlu.Value) { Qty = 1 });
                 }
                 if (RSPPlu > 0)
                 {
-                    righttwork.Items.Add(new CartItem(RSPPlu.Value + pright.SPOffset + product.SPOffset, RSPPlu.Value) { Qty = 1 });
+                    rightHalf.Items.Add(new CartItem(RSPPlu.Value + pright.SPOffset + product.SPOffset, RSPPlu.Value) { Qty = 1 });
                 }
 
                 // An LSPPlu of -1 selects copying toppings of the left and whole sides.
@@ -1026,27 +1026,27 @@ namespace BriveVex.Models
                 {
                     foreach (var t in MeatToppings.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        lefttwork.Items.Add(new CartItem(t.Plu));
+                        leftHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in VeggieToppings.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        lefttwork.Items.Add(new CartItem(t.Plu));
+                        leftHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in CrustToppers.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        lefttwork.Items.Add(new CartItem(t.Plu));
+                        leftHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in Sauces.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        lefttwork.Items.Add(new CartItem(t.Plu));
+                        leftHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in Cheeses.Where(t => t.Inst == ToppingInstruction.Left || t.Inst == ToppingInstruction.Whole))
                     {
-                        lefttwork.Items.Add(new CartItem(t.Plu));
+                        leftHalf.Items.Add(new CartItem(t.Plu));
                     }
                 }
 
@@ -1054,27 +1054,27 @@ namespace BriveVex.Models
                 {
                     foreach (var t in MeatToppings.Where(t => t.Inst == ToppingInstruction.Right || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        rightHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in VeggieToppings.Where(t => t.Inst == ToppingInstruction.Right || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        rightHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in CrustToppers.Where(t => t.Inst == ToppingInstruction.Right || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        rightHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in Sauces.Where(t => t.Inst == ToppingInstruction.Right || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        rightHalf.Items.Add(new CartItem(t.Plu));
                     }
 
                     foreach (var t in Cheeses.Where(t => t.Inst == ToppingInstruction.Right || t.Inst == ToppingInstruction.Whole))
                     {
-                        righttwork.Items.Add(new CartItem(t.Plu));
+                        rightHalf.Items.Add(new CartItem(t.Plu));
                     }
                 }
             }
@@ -1127,11 +1127,11 @@ namespace BriveVex.Models
                 var pright = productRepo.GetByStore(store, true, true).SingleOrDefault(p => p.prodType == "P2");
                 var lspecial = default(Product);
                 var rspecial = default(Product);
-                var lefttwork = new CartItem(pleft.plu);
-                var righttwork = new CartItem(pright.plu);
+                var leftHalf = new CartItem(pleft.plu);
+                var rightHalf = new CartItem(pright.plu);
 
-                item.Items.Add(lefttwork);
-                item.Items.Add(righttwork);
+                item.Items.Add(leftHalf);
+                item.Items.Add(rightHalf);
                 // When a whole-pizza specialty is combined with a half-and-half layout and either
                 // half is unset, both halves take the whole specialty. This runs before the half
                 // children are built so both branches below see it.
@@ -1148,12 +1148,12 @@ namespace BriveVex.Models
                 // argument. For example, 300 + 1000 + 20 gives 1320.
                 if (LSPPlu > 0)
                 {
-                    lefttwork.Items.Add(new CartItem(LSPPlu.Value + pleft.SPOffset + product.SPOffset, LSPPlu.Value) { Qty = 1 });
+                    leftHalf.Items.Add(new CartItem(LSPPlu.Value + pleft.SPOffset + product.SPOffset, LSPPlu.Value) { Qty = 1 });
                     lspecial = productRepo.GetByStoreAndPlu(store, LSPPlu.Value).SingleOrDefault();
                 }
                 if (RSPPlu > 0)
                 {
-                    righttwork.Items.Add(new CartItem(RSPPlu.Value + pright.SPOffset + product.SPOffset, RSPPlu.Value) { Qty = 1 });
+                    rightHalf.Items.Add(new CartItem(RSPPlu.Value + pright.SPOffset + product.SPOffset, RSPPlu.Value) { Qty = 1 });
                     rspecial = productRepo.GetByStoreAndPlu(store, RSPPlu.Value).SingleOrDefault();
                 }
                 if (MeatToppings != null)
@@ -1161,15 +1161,15 @@ namespace BriveVex.Models
                     {
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         // A whole topping is added to both halves with the same quantity, so each
                         // half lists the full topping set on its own.
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
 
@@ -1178,13 +1178,13 @@ namespace BriveVex.Models
                     {
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
 
@@ -1193,13 +1193,13 @@ namespace BriveVex.Models
                     {
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
 
@@ -1208,13 +1208,13 @@ namespace BriveVex.Models
                     {
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
 
@@ -1224,13 +1224,13 @@ namespace BriveVex.Models
 
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
                 if (CheeseToppings != null)
@@ -1239,13 +1239,13 @@ namespace BriveVex.Models
 
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
                 if (SauceToppings != null)
@@ -1254,13 +1254,13 @@ namespace BriveVex.Models
 
                         //intructions - 1st bit => left, second => right, third => whole
                         if (t.Inst == ToppingInstruction.Left)
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Right)
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         if (t.Inst == ToppingInstruction.Whole)
                         {
-                            lefttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
-                            righttwork.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            leftHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
+                            rightHalf.Items.Add(new CartItem(t.Plu) { Qty = t.Double ? 2 : 1 });
                         }
                     }
                 // This reconciles the selected toppings with the left recipe. A selected recipe
@@ -1271,7 +1271,7 @@ namespace BriveVex.Models
                     foreach (var plu in lspecial.SubPlus)
                     {
                         {
-                            var lTopping = lefttwork.Items.FirstOrDefault(p => p.Plu == plu);
+                            var lTopping = leftHalf.Items.FirstOrDefault(p => p.Plu == plu);
                             if (lTopping == null)
                             {
                                 var p = productRepo.GetByStoreAndPlu(store, plu).FirstOrDefault();
@@ -1287,18 +1287,18 @@ namespace BriveVex.Models
                                     {
                                         if (Sauces == null || !Sauces.Any(c => c.Plu == plu))
                                         {
-                                            lefttwork.Items.Add(new CartItem(plu + prodModPlu) { IsRemoved = true, NoOffSet = prodModPlu, Category = p.Category });
+                                            leftHalf.Items.Add(new CartItem(plu + prodModPlu) { IsRemoved = true, NoOffSet = prodModPlu, Category = p.Category });
                                             // continue skips the RemovedPLUs entry, so each
                                             // missing ingredient is recorded exactly one way.
                                             continue;
                                         }
                                     }
                                 }
-                                if (lefttwork.RemovedPLUs == null)
+                                if (leftHalf.RemovedPLUs == null)
                                 {
-                                    lefttwork.RemovedPLUs = new List<int>();
+                                    leftHalf.RemovedPLUs = new List<int>();
                                 }
-                                lefttwork.RemovedPLUs.Add(plu);
+                                leftHalf.RemovedPLUs.Add(plu);
                             }
                             else if (lTopping.Qty > 1)
                             {
@@ -1306,7 +1306,7 @@ namespace BriveVex.Models
                             }
                             else
                             {
-                                lefttwork.Items.Remove(lTopping);
+                                leftHalf.Items.Remove(lTopping);
                             }
                         }
                     }
@@ -1316,7 +1316,7 @@ namespace BriveVex.Models
                     foreach (var plu in rspecial.SubPlus)
                     {
                         {
-                            var rTopping = righttwork.Items.FirstOrDefault(p => p.Plu == plu);
+                            var rTopping = rightHalf.Items.FirstOrDefault(p => p.Plu == plu);
                             if (rTopping == null)
                             {
                                 var p = productRepo.GetByStoreAndPlu(store, plu).FirstOrDefault();
@@ -1328,16 +1328,16 @@ namespace BriveVex.Models
                                     {
                                         if (Sauces == null || !Sauces.Any(c => c.Plu == plu))
                                         {
-                                            righttwork.Items.Add(new CartItem(plu + prodModPlu) { IsRemoved = true,NoOffSet= prodModPlu, Category = p.Category });
+                                            rightHalf.Items.Add(new CartItem(plu + prodModPlu) { IsRemoved = true,NoOffSet= prodModPlu, Category = p.Category });
                                             continue;
                                         }
                                     }
                                 }
-                                if (righttwork.RemovedPLUs == null)
+                                if (rightHalf.RemovedPLUs == null)
                                 {
-                                    righttwork.RemovedPLUs = new List<int>();
+                                    rightHalf.RemovedPLUs = new List<int>();
                                 }
-                                righttwork.RemovedPLUs.Add(plu);
+                                rightHalf.RemovedPLUs.Add(plu);
                             }
                             else if (rTopping.Qty > 1)
                             {
@@ -1345,7 +1345,7 @@ namespace BriveVex.Models
                             }
                             else
                             {
-                                righttwork.Items.Remove(rTopping);
+                                rightHalf.Items.Remove(rTopping);
                             }
 
                         }

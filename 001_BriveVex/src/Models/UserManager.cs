@@ -29,14 +29,14 @@ namespace BriveVex.Models
             {
                 // One manager per HTTP request, cached in HttpContext.Items. Outside a request
                 // HttpContext.Current is null and this throws.
-                UserManager NotificationsManager = (UserManager)HttpContext.Current.Items["UserManager"];
+                UserManager manager = (UserManager)HttpContext.Current.Items["UserManager"];
 
-                if (NotificationsManager == null)
+                if (manager == null)
                 {
-                    HttpContext.Current.Items["UserManager"] = NotificationsManager = new UserManager(new UserStore<ApplicationUser>(new ApplicationDbContext()));
+                    HttpContext.Current.Items["UserManager"] = manager = new UserManager(new UserStore<ApplicationUser>(new ApplicationDbContext()));
                 }
 
-                return NotificationsManager;
+                return manager;
             }
         }
 
