@@ -65,7 +65,7 @@ namespace BriveVex.Models
                     var split = section.Split('|');
                     // Only the exact value "RB" marks radio. Any non-empty fourth or fifth field
                     // turns on side selection or extra toppings.
-                    bs.Sections.Add(new BuilderItemSection { Type = split[0]?.ToString(), IsRadio = split[1]?.ToString() == "RB" ? true : false, Title = split[2]?.ToString(), ShowSideSelection = split.Count() > 3 && !string.IsNullOrEmpty(split[3]) ? true : false, ShowExtraTopping = split.Count() > 4 && !string.IsNullOrEmpty(split[4]) ? true : false });
+                    bs.Sections.Add(new BuilderItemSection { Type = split[0], IsRadio = split[1] == "RB" ? true : false, Title = split[2], ShowSideSelection = split.Count() > 3 && !string.IsNullOrEmpty(split[3]) ? true : false, ShowExtraTopping = split.Count() > 4 && !string.IsNullOrEmpty(split[4]) ? true : false });
                 }
 
                 return bs;

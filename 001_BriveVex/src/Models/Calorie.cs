@@ -32,7 +32,6 @@ namespace BriveVex.Models
         public static int GetCalorieCount(int plu, Guid StoreId, int SPPlu)
         {
             var prods = GetActiveProducts(StoreId);
-            var category = prods.Where(s => s.plu == SPPlu).FirstOrDefault()?.SubCategory;
             var prodSP = prods.Where(p => p.plu == SPPlu).FirstOrDefault();
             return GetCalorieCount(prods.Where(p => p.plu == plu).FirstOrDefault(), StoreId, prodSP, true);
         }
@@ -118,9 +117,8 @@ namespace BriveVex.Models
                     return c.CalorieCount;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string error = ex.ToString();
                 return 0;
             }
 
@@ -191,16 +189,15 @@ namespace BriveVex.Models
                                     list.Add(new Calorie()
                                     {
                                         POSUPC = pc.PosUPC,
-                                        Category = tagD[0].ToString(),
-                                        SubCategory = tagD[1].ToString(),
-                                        Size = tagD[2].ToString(),
+                                        Category = tagD[0],
+                                        SubCategory = tagD[1],
+                                        Size = tagD[2],
                                         CalorieCount = Convert.ToInt32(tagD[3]),
                                         DoubleCalorieCount = Convert.ToInt32(tagD[4])
                                     });
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    var error = ex;
                                 }
                             }
                         }
@@ -209,9 +206,8 @@ namespace BriveVex.Models
                         // evaluates it again.
                         oldProductCalorie = franchisecalorie;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var error = ex;
                     }
                 }
             }

@@ -45,8 +45,7 @@ namespace BriveVex.Models
             var headers = request.Headers;
             if (headers.Contains("Brand"))
             {
-                string brandIds = headers.GetValues("Brand").First().ToString();
-                result = brandIds;
+                result = headers.GetValues("Brand").First();
                 return result;
             }
             return result;
@@ -128,8 +127,7 @@ namespace BriveVex.Models
                 return null;
             }
             var UserId = new Guid(userId);
-            var UserProfile = Uow.Instance.RepoOf<UserProfile>().GetById(UserId);
-            return UserProfile;
+            return Uow.Instance.RepoOf<UserProfile>().GetById(UserId);
         }
 
         /// <summary>
@@ -138,8 +136,7 @@ namespace BriveVex.Models
         public static UserProfile GetUserProfileById(string UserId)
         {
             var Id = new Guid(UserId);
-            var UserProfile = Uow.Instance.RepoOf<UserProfile>().GetById(Id);
-            return UserProfile;
+            return Uow.Instance.RepoOf<UserProfile>().GetById(Id);
         }
     }
 }

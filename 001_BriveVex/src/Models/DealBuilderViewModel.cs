@@ -189,11 +189,11 @@ namespace BriveVex.Models
                         {
                             baseStr = splitStr[0].Split('*')[0];
                             int outInt = 0;
-                            bool IsInt = int.TryParse(splitStr[1].ToString(), out outInt);
+                            bool IsInt = int.TryParse(splitStr[1], out outInt);
                             // A numeric suffix is the SP PLU. "SP" means the base PLU also serves
                             // as the SP PLU. Any other text leaves SPPlu at 0.
                             if (IsInt && dealItemIndex < this.Items.Count) { this.Items[dealItemIndex].SPPlu = outInt; }
-                            else if (splitStr[1].ToString() == "SP" && dealItemIndex < this.Items.Count) { this.Items[dealItemIndex].SPPlu = int.Parse(baseStr); }
+                            else if (splitStr[1] == "SP" && dealItemIndex < this.Items.Count) { this.Items[dealItemIndex].SPPlu = int.Parse(baseStr); }
                         }
                         else
                         {
@@ -355,7 +355,7 @@ namespace BriveVex.Models
         private void AddDealItem(string plu, int qty, IEnumerable<Product> prodList, string couponId = "")
         {
             int proPlu = int.Parse(plu.Split('*')[0]);
-            string PType = plu.Split('*')[1].Split('~')[0].ToString();
+            string PType = plu.Split('*')[1].Split('~')[0];
             Product product = prodList.FirstOrDefault(p => p.plu == proPlu);
             if (product != null)
             {

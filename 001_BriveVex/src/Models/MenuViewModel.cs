@@ -90,9 +90,8 @@ namespace BriveVex.Models
             return MenuItems;
         }
 
-        public List<MenuCategory> GetCategory(string name, int OrdertypeId)
+        public List<MenuCategory> GetCategory(string name, int OrderTypeId)
         {
-            int OrderTypeId = OrdertypeId;
             // Hyphens in the route name become spaces so it matches the link's display text, for
             // example "Hot-Subs" matches "Hot Subs".
             name = name.Replace('-', ' ');

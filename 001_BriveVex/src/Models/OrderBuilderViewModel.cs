@@ -218,9 +218,7 @@ namespace BriveVex.Models
                             var c = item.Items.Find(it => it.IsRemoved && it.Plu == i.Plu + prodModPlu);
                             if (c == null)
                             {
-                                var getCombo = item.Items.Find(it => it.Plu == (i.Plu + prodModPlu));
-                                if (getCombo != null)
-                                    c = getCombo;
+                                c = item.Items.Find(it => it.Plu == (i.Plu + prodModPlu));
                             }
                             if (c != null)
                             {
@@ -273,9 +271,7 @@ namespace BriveVex.Models
                                         var c = leftCombo.Items.Find(it => it.IsRemoved && it.Plu == i.Plu + prodModPlu);
                                         if (c == null)
                                         {
-                                            var getCombo = leftCombo.Items.Find(it => it.Plu == (i.Plu + prodModPlu));
-                                            if (getCombo != null)
-                                                c = getCombo;
+                                            c = leftCombo.Items.Find(it => it.Plu == (i.Plu + prodModPlu));
                                         }
 
                                         if (c != null)
@@ -420,7 +416,7 @@ namespace BriveVex.Models
             this.SpecialtySelection = new List<SelectListItem>();
             if (category == "Pizza")
             {
-                this.SpecialtySelection.Add(new SelectListItem { Value = "0", Text = ((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["BuildYourOwn"] });
+                this.SpecialtySelection.Add(new SelectListItem { Value = "0", Text = Web.Utility.ResourceManager.Instance["Resource"]["BuildYourOwn"] });
             }
             // Specialty choices are S-type products other than SC, SB and ST, and only those with
             // nobuilder false. Duplicate names keep the first PLU.
@@ -455,10 +451,10 @@ namespace BriveVex.Models
 
             // "Regular" with value 0 is offered only if the resource text exists and there are at
             // least two real bake styles. Value 0 means no bake line is added to the cart.
-            if (!string.IsNullOrEmpty(((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["Regular"])
+            if (!string.IsNullOrEmpty(Web.Utility.ResourceManager.Instance["Resource"]["Regular"])
                 && this.BakeStyleSelection.Count() > 1)
             {
-                this.BakeStyleSelection.Insert(0, new SelectListItem { Value = "0", Text = ((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["Regular"] });
+                this.BakeStyleSelection.Insert(0, new SelectListItem { Value = "0", Text = Web.Utility.ResourceManager.Instance["Resource"]["Regular"] });
             }
 
             this.CutStyleSelection = new List<SelectListItem>();
@@ -479,7 +475,7 @@ namespace BriveVex.Models
             // "No cut" uses value 0, which ToItem treats as no cut line.
             if (this.CutStyleSelection.Count >= 1)
             {
-                this.CutStyleSelection.Insert(0, new SelectListItem { Value = "0", Text = ((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["NoCut"] });
+                this.CutStyleSelection.Insert(0, new SelectListItem { Value = "0", Text = Web.Utility.ResourceManager.Instance["Resource"]["NoCut"] });
             }
             available = prodList.Where(p => p.Categories.Contains(ProductCategory.Meat.ToString())).OrderBy(p => p.online_sort);
             MeatToppings = BuildToppingList(available, item, productList);
@@ -534,7 +530,7 @@ namespace BriveVex.Models
                 else
                     regularsauce.Inst = ToppingInstruction.None;
 
-                if (!string.IsNullOrEmpty(((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["Regular"]))
+                if (!string.IsNullOrEmpty(Web.Utility.ResourceManager.Instance["Resource"]["Regular"]))
                 {
                     this.Sauces.Insert(0, regularsauce);
                 }
@@ -571,7 +567,7 @@ namespace BriveVex.Models
                 else
                     regularcheese.Inst = ToppingInstruction.None;
 
-                if (!string.IsNullOrEmpty(((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["Regular"]))
+                if (!string.IsNullOrEmpty(Web.Utility.ResourceManager.Instance["Resource"]["Regular"]))
                 {
                     this.Cheeses.Insert(0, regularcheese);
                 }
@@ -813,7 +809,7 @@ namespace BriveVex.Models
                     }
                     if (topp.Calorie > 0)
                     {
-                        topp.CalorieText = "(" + topp.Calorie + ((Dictionary<string, StringDictionary>)Web.Utility.ResourceManager.Instance)["Resource"]["Calorie"] + ")";
+                        topp.CalorieText = "(" + topp.Calorie + Web.Utility.ResourceManager.Instance["Resource"]["Calorie"] + ")";
                     }
                 }
                 toppings.Add(topp);

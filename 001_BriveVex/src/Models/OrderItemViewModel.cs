@@ -110,9 +110,7 @@ namespace BriveVex.Models
                 item.SetStore(StoreID.Value, true, OrderTypeId);
                 // The price is the SubTotal of a cart item for the chosen plu, set for the store
                 // and order type.
-                var price = item.SubTotal;
-
-                this.Price = price;
+                this.Price = item.SubTotal;
 
 
                 int calorie = 0;

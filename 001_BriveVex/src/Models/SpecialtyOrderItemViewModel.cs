@@ -25,17 +25,14 @@ namespace BriveVex.Models
             if (SpecialtyProduct!=null)
             {
                 SPPlu = SpecialtyProduct.plu;
-                string ImagenUrl;
                 if (!string.IsNullOrEmpty(SpecialtyProduct.prodimg))
                 {
-                    ImagenUrl = AppSettings.ImageStoreUrl + SpecialtyProduct.prodimg;
+                    ImageUrl = AppSettings.ImageStoreUrl + SpecialtyProduct.prodimg;
                 }
                 else
                 {
-                    ImagenUrl = AppSettings.ImageStoreUrl + SpecialtyProduct.plu + ".jpg";
+                    ImageUrl = AppSettings.ImageStoreUrl + SpecialtyProduct.plu + ".jpg";
                 }
-                ImageUrl = ImagenUrl;
-                ImageUrl = ImagenUrl;
                 Description = SpecialtyProduct.online_description;
             }
 
@@ -114,9 +111,8 @@ namespace BriveVex.Models
             if (SpecialtyProduct != null && SpecialtyProduct.SubPlus != null)
             {
 
-                foreach (var c in SpecialtyProduct.SubPlus)
+                foreach (var sPlu in SpecialtyProduct.SubPlus)
                 {
-                    var sPlu = c;
                     var subs = prodList.SingleOrDefault(pp => pp.plu == sPlu);
                     SubItems.Add(new CartItem(sPlu) { Product = subs });
                     Product SubSpecialtyProduct = prodList.Where(s => s.plu == SPPlu).FirstOrDefault();
