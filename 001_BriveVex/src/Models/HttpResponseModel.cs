@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace BriveVex.Models
 {
     /// <summary>
@@ -16,7 +18,7 @@ namespace BriveVex.Models
         {
             HttpResponseModel model = new HttpResponseModel();
             model.Data = data;
-            model.StatusCode = 200;
+            model.StatusCode = (int)HttpStatusCode.OK;
             model.Error = null;
             return model;
         }
@@ -27,7 +29,7 @@ namespace BriveVex.Models
         {
             HttpResponseModel model = new HttpResponseModel();
             model.Data = null;
-            model.StatusCode = 400;
+            model.StatusCode = (int)HttpStatusCode.BadRequest;
             model.Error = Error;
             return model;
         }
@@ -38,7 +40,7 @@ namespace BriveVex.Models
         {
             HttpResponseModel model = new HttpResponseModel();
             model.Data = null;
-            model.StatusCode = 404;
+            model.StatusCode = (int)HttpStatusCode.NotFound;
             model.Error = Error;
             return model;
         }
