@@ -96,23 +96,23 @@ namespace BriveVex
 
             cardService.OperatorId = "9999";
 
-            string[] creditMerchantIdString = store.OnlineGiftMerchantId.Split('/');
+            string[] giftMerchantIdString = store.OnlineGiftMerchantId.Split('/');
 
-            cardService.MerchantId = creditMerchantIdString[0];
+            cardService.MerchantId = giftMerchantIdString[0];
 
-            if (creditMerchantIdString.Length > 1)
+            if (giftMerchantIdString.Length > 1)
             {
-                cardService.MerchantKey = creditMerchantIdString[1];
+                cardService.MerchantKey = giftMerchantIdString[1];
             }
 
             if (!String.IsNullOrEmpty(store.OnlineGiftLogin))
             {
-                string[] creditLoginString = store.OnlineGiftLogin.Split('/');
-                cardService.UserId = creditLoginString[0];
+                string[] giftLoginString = store.OnlineGiftLogin.Split('/');
+                cardService.UserId = giftLoginString[0];
 
-                if (creditLoginString.Length > 1)
+                if (giftLoginString.Length > 1)
                 {
-                    cardService.Password = creditLoginString[1];
+                    cardService.Password = giftLoginString[1];
                 }
             }
 

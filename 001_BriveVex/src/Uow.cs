@@ -268,13 +268,13 @@ namespace BriveVex
         {
             lock (cacheManagerList)
             {
-                var cacheManagerExists = cacheManagerList.Where(c => c.redisConfig == redisConfig).FirstOrDefault();
-                if (cacheManagerExists == null)
+                var cacheManager = cacheManagerList.Where(c => c.redisConfig == redisConfig).FirstOrDefault();
+                if (cacheManager == null)
                 {
-                    cacheManagerExists = new CacheManagerProvider(redisConfig, 10);
-                    cacheManagerList.Add(cacheManagerExists);
+                    cacheManager = new CacheManagerProvider(redisConfig, 10);
+                    cacheManagerList.Add(cacheManager);
                 }
-                return cacheManagerExists;
+                return cacheManager;
             }
         }
 

@@ -59,8 +59,7 @@ namespace BriveVex.Mailers
                 {
                     // A bad recipient aborts building the message. Other address lists here skip
                     // invalid entries silently instead.
-                    var ex = new Exception("Email Format not correct");
-                    throw ex;
+                    throw new Exception("Email Format not correct");
                 }
 
                 // Semicolon-separated list. Invalid entries are dropped, and a missing key adds no
@@ -111,8 +110,7 @@ namespace BriveVex.Mailers
                 }
                 else
                 {
-                    var ex = new Exception("Email Format not correct");
-                    throw ex;
+                    throw new Exception("Email Format not correct");
                 }
 
                 var email1 = ConfigurationManager.AppSettings["SupportEmailAddress"];

@@ -50,10 +50,7 @@ namespace BRASALIX.Models
         /// <summary>
         /// The total is recomputed on each read from the current quantities plus ServiceFee.
         /// </summary>
-        public decimal TotalAmount { get { decimal tot = 0;
-                tot = SubTotal + TotalTax + ServiceFee;
-                return tot;
-            } }
+        public decimal TotalAmount { get { return SubTotal + TotalTax + ServiceFee; } }
         public decimal TotalTax { get { decimal tax = 0;
                 // Items with zero or negative quantity add nothing; tax is per unit, so Qty 3 at
                 // 0.50 adds 1.50.
@@ -162,7 +159,7 @@ namespace BRASALIX.Models
                 if (productPrice != null)
                     price = productPrice.price;
                 // A one-unit cart item is built so that ItemTax gives the tax per unit.
-                CartItem itemVm = new CartItem((int)defaultPlu) { SoldPrice = price, Qty = 1, DefaultPrice = price };
+                CartItem itemVm = new CartItem(defaultPlu) { SoldPrice = price, Qty = 1, DefaultPrice = price };
                 itemVm.SetStore(store.id, true, OrderTypeId);
                 var merchItem = new MerchItem();
                 merchItem.SizeSelection = new List<SelectListItem>();
