@@ -30,11 +30,11 @@ namespace System
 
                             if (otherValue != null)
                             {
-                                // The result c is not used; the raw source value is what gets
+                                // The result is not used; the raw source value is what gets
                                 // assigned, so the two property types must already be
                                 // assignment-compatible. A nullable target is checked against its
                                 // underlying type.
-                                var c = Convert.ChangeType(otherValue, Nullable.GetUnderlyingType(meField.PropertyType) ?? meField.PropertyType);
+                                Convert.ChangeType(otherValue, Nullable.GetUnderlyingType(meField.PropertyType) ?? meField.PropertyType);
                                 meField.SetValue(me, otherValue, null);
                             }
                         }

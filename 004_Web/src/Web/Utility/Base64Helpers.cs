@@ -17,9 +17,7 @@ namespace Web.Utility
             }
 
             byte[] inputBytes = Encoding.UTF8.GetBytes(input);
-            string base64String = Convert.ToBase64String(inputBytes);
-
-            return base64String;
+            return Convert.ToBase64String(inputBytes);
         }
 
         public static string DecryptFromBase64(this string base64String)

@@ -195,8 +195,7 @@ namespace Web.Utility
             {
                 // A missing file stops the load here and is written to the trace; later lookups
                 // fall back to ids or throw KeyNotFoundException.
-                var message = ex.Message;
-                System.Diagnostics.Trace.TraceError(message);
+                System.Diagnostics.Trace.TraceError(ex.Message);
                 return;
             }
         }
