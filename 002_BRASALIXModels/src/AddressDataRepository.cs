@@ -23,7 +23,7 @@ namespace BRASALIX.Models
         public AddressDataRepository(ICacheProvider cache, DbContext dbContext) : base(cache, dbContext) { }
 
         /// <summary>
-        /// The int id is passed to GetFromDBByUserId, which matches it against the record's id.
+        /// The int id is passed to GetFromDBById, which matches it against the record's id.
         /// </summary>
         public override T GetById(int Id)
         {
@@ -37,7 +37,7 @@ namespace BRASALIX.Models
                     {
                         if (Cache.Get(key) == null)
                         {
-                            data = GetFromDBByUserId(Id);
+                            data = GetFromDBById(Id);
                             Cache.Set(key, data, 10, true);
                         }
                         else
@@ -48,7 +48,7 @@ namespace BRASALIX.Models
                 return data;
             }
             else
-                return GetFromDBByUserId(Id);
+                return GetFromDBById(Id);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace BRASALIX.Models
                 Cache.Set(key, entity, 10, true);
         }
 
-        protected virtual T GetFromDBByUserId(int Id)
+        protected virtual T GetFromDBById(int Id)
         {
             // Includes Location so the cached object carries it without needing a later lazy load.
             return DbSet.Include("Location").Where(s => s.id == Id).FirstOrDefault();

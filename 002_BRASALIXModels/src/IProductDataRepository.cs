@@ -13,7 +13,7 @@ namespace BRASALIX.Models
     public interface IProductDataRepository<T> where T : class, IStoreData, IProductData
     {
         #region For API
-        IQueryable<T> GetByStoreAndPlu(Guid storeId, int plu1);
+        IQueryable<T> GetByStoreAndPlu(Guid storeId, int plu);
 
         IQueryable<T> GetByStoreAndPluRange(Guid storeId, int plu1, int plu2, bool includeOnlineActive = true);
 

@@ -11,7 +11,7 @@ namespace BRASALIX.Models
     {
         public PhoneDataRepository(ICacheProvider cache, DbContext dbContext) : base(cache, dbContext) { }
 
-        protected override T GetFromDBByUserId(int Id)
+        protected override T GetFromDBById(int Id)
         {
             return DbSet.Where(s => s.id == Id).FirstOrDefault();
         }

@@ -95,7 +95,7 @@ namespace BRASALIX.Models
             // never sees future or expired rows.
             var rst = DbSet.Where(p => p.active_on <= DateTime.Now)
                         .Where(p => p.deactived_on == null || p.deactived_on >= DateTime.Now);
-            var storeList = rst.Where(p => p.storeId == storeId).ToList();
+            var productList = rst.Where(p => p.storeId == storeId).ToList();
             Guid masterStore = AppSettings.MasterStoreID;
 
             if (this != null && Store != null && Store.Franchise != null && Store.Franchise.MasterStoreId != null)
@@ -111,7 +111,7 @@ namespace BRASALIX.Models
                     // Each master contributes only PLUs not already collected, so the nearest
                     // store's record wins; with store S holding PLU 10 and its master holding PLUs
                     // 10 and 11, only 11 is added from the master.
-                    storeList.AddRange(rst.Where(p => p.storeId == storeMaster).ToList().Where(p => !storeList.Exists(s => s.plu == p.plu)).ToList());
+                    productList.AddRange(rst.Where(p => p.storeId == storeMaster).ToList().Where(p => !productList.Exists(s => s.plu == p.plu)).ToList());
                     storeId = storeMaster;
                     // The walk stops at the franchise master, or the app-wide master when there is
                     // none, even if that store has a master of its own.
@@ -121,7 +121,7 @@ namespace BRASALIX.Models
             }
             // The merged list is materialised, so the returned IQueryable runs in memory rather
             // than against the database.
-            return storeList.OrderBy(p => p.plu).AsQueryable();
+            return productList.OrderBy(p => p.plu).AsQueryable();
         }
 
         #endregion
@@ -149,7 +149,7 @@ namespace BRASALIX.Models
         {
             var rst = DbSet.Where(p => p.active_on <= DateTime.Now)
                         .Where(p => p.deactived_on == null || p.deactived_on >= DateTime.Now);
-            var storeList = rst.Where(p => p.storeId == storeId).ToList();
+            var priceList = rst.Where(p => p.storeId == storeId).ToList();
             Guid masterStore = AppSettings.MasterStoreID;
 
             if (this != null && Store != null && Store.Franchise != null && Store.Franchise.MasterStoreId != null)
@@ -162,8 +162,8 @@ namespace BRASALIX.Models
                 // its own master.
                 while (storeMaster != storeId)
                 {
-                    storeList.AddRange(rst.Where(p => p.storeId == storeMaster).ToList()
-                        .Where(p => !storeList.Exists(s => s.plu == p.plu && s.priceLevel == p.priceLevel)).ToList());
+                    priceList.AddRange(rst.Where(p => p.storeId == storeMaster).ToList()
+                        .Where(p => !priceList.Exists(s => s.plu == p.plu && s.priceLevel == p.priceLevel)).ToList());
                     storeId = storeMaster;
                     if (storeMaster == masterStore) break;
                     storeMaster = StoreMasterId(storeMaster);
@@ -172,9 +172,9 @@ namespace BRASALIX.Models
 
             // Do not store inactive product prices in master cache.
             if (Cache != null)
-                storeList = storeList.Where(p => p.active).ToList();
+                priceList = priceList.Where(p => p.active).ToList();
 
-            return storeList.OrderBy(p => p.plu).ThenBy(p => p.priceLevel).AsQueryable();
+            return priceList.OrderBy(p => p.plu).ThenBy(p => p.priceLevel).AsQueryable();
         }
 
         #endregion

@@ -21,15 +21,15 @@ namespace BRASALIX.Models
                             .Where(p => p.deactived_on == null || p.deactived_on >= DateTime.Now);
             // Rows found closer to the requested store win: an ancestor row is added only when no
             // row with the same plu and EvalLevel exists yet.
-            var storeList = data.Where(p => p.storeId == storeId).ToList();
+            var evaluatorList = data.Where(p => p.storeId == storeId).ToList();
             var storeMaster = StoreMasterId(storeId);
             if (followMaster)
             {
                 while (storeId != storeMaster)
                 {
-                    storeList.AddRange(
+                    evaluatorList.AddRange(
                         data.Where(p => p.storeId == storeMaster).ToList()
-                            .Where(p => storeList.Exists(s => s.plu == p.plu && s.EvalLevel == p.EvalLevel) == false)
+                            .Where(p => evaluatorList.Exists(s => s.plu == p.plu && s.EvalLevel == p.EvalLevel) == false)
                             .ToList());
                     storeId = storeMaster;
 
@@ -44,8 +44,8 @@ namespace BRASALIX.Models
             // The active filter is applied only when caching is on; without a cache, inactive rows
             // are returned too.
             if (Cache != null)
-                storeList = storeList.Where(p => p.active).ToList();
-            return storeList
+                evaluatorList = evaluatorList.Where(p => p.active).ToList();
+            return evaluatorList
                 .OrderBy(p => p.plu)
                 .ThenBy(p => p.EvalLevel)
                 .AsQueryable();

@@ -54,9 +54,9 @@ namespace BRASALIX.Models
                 }
                 if (check.Items != null)
                 {
-                    foreach (var item2 in check.Items)
+                    foreach (var checkItem in check.Items)
                     {
-                        var rpItem = _mapper.Map<CheckItem, RP_CheckItem>(item2);
+                        var rpItem = _mapper.Map<CheckItem, RP_CheckItem>(checkItem);
                         // New items are linked by the current id, before it is switched to NewId
                         // below.
                         rpItem.CheckId = entity.id;

@@ -22,19 +22,19 @@ namespace BRASALIX.Models
                 r.active_on <= DateTime.Now
                 && (r.deactived_on == null || (r.deactived_on != null && r.deactived_on > DateTime.Now))
                 && (r.storeId == storeId || r.storeId == AppSettings.MasterStoreID)).ToList();
-            var storeList = allGroups
+            var groupList = allGroups
                 .Where(r => r.storeId == storeId)
                 .ToList();
             // For the master store itself no merge is needed, since its rows are already in the
             // list.
             if (storeId != AppSettings.MasterStoreID)
-                storeList.AddRange(
+                groupList.AddRange(
                     allGroups
                         .Where(p => p.storeId == AppSettings.MasterStoreID
-                        && storeList.Exists(s => s.GroupNumber == p.GroupNumber) == false)
+                        && groupList.Exists(s => s.GroupNumber == p.GroupNumber) == false)
                         .ToList()
                     );
-            return storeList.AsQueryable();
+            return groupList.AsQueryable();
         }
     }
 }
