@@ -224,9 +224,7 @@ namespace BRASALIX.Models
             {
                 list.Add(propertyInfo.GetValue(entity, null));
             }
-            var keyValues = list.ToArray();
-
-            return keyValues;
+            return list.ToArray();
         }
 
         /// <summary>

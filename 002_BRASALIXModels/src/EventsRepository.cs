@@ -32,15 +32,13 @@ namespace BRASALIX.Models
                     {
                         if (Cache.Get(key) == null)
                         {
-                            var table = GetEventsFromDB(FranchiseId);
-                            var itemToCache = table.ToList();
+                            var itemToCache = GetEventsFromDB(FranchiseId).ToList();
                             item = itemToCache;
                             // A placeholder is stored when nothing matched, so the empty result
                             // stays cached for the day.
                             if (item.Count == 0)
                             {
-                                var products = new Events();
-                                itemToCache.Add(products);
+                                itemToCache.Add(new Events());
                             }
 
                             Cache.Set(key, itemToCache, 1440, true);
@@ -82,8 +80,7 @@ namespace BRASALIX.Models
                             // database.
                             if (itemToCache == null)
                             {
-                                var products = new Events();
-                                Cache.Set(key, products, 1440, true);
+                                Cache.Set(key, new Events(), 1440, true);
 
                             }
                             else

@@ -41,8 +41,7 @@ namespace BRASALIX.Models
                             // the entry while this one waited.
                             if (Cache.Get(key) == null)
                             {
-                                var itemToCache = base.GetById(Id);
-                                item = itemToCache;
+                                item = base.GetById(Id);
                                 // 1440 minutes is one day.
                                 Cache.Set(key, item, 1440, true);
                             }
@@ -77,8 +76,7 @@ namespace BRASALIX.Models
                         {
                             if (Cache.Get(key) == null)
                             {
-                                var itemToCache = GetBrandNameFromDB(brandName);
-                                item = itemToCache;
+                                item = GetBrandNameFromDB(brandName);
                                 Cache.Set(key, item, 1440, true);
                             }
                             else
@@ -111,9 +109,7 @@ namespace BRASALIX.Models
                             {
                                 // The list is materialised before caching so the cached value does
                                 // not depend on a live query or context.
-                                var table = GetAllFromDB();
-                                var itemToCache = table.ToList();
-                                item = itemToCache;
+                                item = GetAllFromDB().ToList();
                                 Cache.Set(key, item, 1440, true);
                             }
                             else

@@ -30,8 +30,7 @@ namespace BRASALIX.Models
                             // above expects on later reads.
                             if (Cache.Get(key) == null)
                             {
-                                var result = GetAllFromDB();
-                                data = result.ToList();
+                                data = GetAllFromDB().ToList();
                                 Cache.Set(key, data, 1440, true);
                             }
                             else

@@ -29,8 +29,7 @@ namespace BRASALIX.Models
                         {
                             if (Cache.Get(key) == null)
                             {
-                                var result = GetAllFromDB();
-                                data = result.ToList();
+                                data = GetAllFromDB().ToList();
                                 Cache.Set(key, data, 1440, true);
                             }
                             else

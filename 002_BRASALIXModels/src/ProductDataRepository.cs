@@ -71,7 +71,7 @@ namespace BRASALIX.Models
                 // A group master may be added more than once, which only repeats an entry in the
                 // Contains filter.
                 foreach (Guid grpMaster in grpMasterList)
-                    storeList.Add((Guid)grpMaster);
+                    storeList.Add(grpMaster);
             }
             // A null includeDeactived counts as false, so date filtering applies unless it is
             // explicitly true.

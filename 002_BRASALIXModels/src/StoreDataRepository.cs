@@ -52,10 +52,7 @@ namespace BRASALIX.Models
                         {
                             if (Cache.Get(key) == null)
                             {
-                                IQueryable<T> q = GetFromDBByStoreId(storeId, followMaster, IncludeOnlineActive);
-                                List<T> p = q.ToList();
-
-                                value = p;
+                                value = GetFromDBByStoreId(storeId, followMaster, IncludeOnlineActive).ToList();
                                 Cache.Set(key, value, 1440, true);
 
                             }
@@ -103,10 +100,7 @@ namespace BRASALIX.Models
                         {
                             if (Cache.Get(key) == null)
                             {
-                                IQueryable<T> q = GetFromDBByStoreId(store.id, followMaster, IncludeOnlineActive);
-                                List<T> p = q.ToList();
-
-                                value = p;
+                                value = GetFromDBByStoreId(store.id, followMaster, IncludeOnlineActive).ToList();
                                 Cache.Set(key, value, 1440, true); // Cache for 24 hours
 
                             }
@@ -154,13 +148,11 @@ namespace BRASALIX.Models
 
             // With followMaster the master store's rows follow the store's own, so the store's
             // row comes first where both have one.
-            var result = DbSet.Where(prop => prop.storeId == storeId || (followMaster && prop.storeId == masterId))
+            return DbSet.Where(prop => prop.storeId == storeId || (followMaster && prop.storeId == masterId))
                          .Where(p => p.active_on <= DateTime.Now)       //active now
                          .Where(p => p.deactived_on == null ||          //not deactivated
                                      p.deactived_on > DateTime.Now)     //or will be deactivated in the future
                          .OrderBy(p => p.storeId == storeId ? 0 : 1);
-
-            return result;
         }
         protected override IQueryable<T> GetAllFromDB()
         {

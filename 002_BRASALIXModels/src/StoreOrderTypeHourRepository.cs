@@ -29,11 +29,10 @@ namespace BRASALIX.Models
                         {
                             // OrderType and DeliveryProcessors are included before materialising,
                             // so the cached entities already carry them.
-                            var table = GetAllFromDB()
+                            var itemToCache = GetAllFromDB()
                             .Include(s => s.OrderType)
-                            .Include(s => s.DeliveryProcessors);
-
-                            var itemToCache = table.ToList();
+                            .Include(s => s.DeliveryProcessors)
+                            .ToList();
 
                             item = itemToCache;
 

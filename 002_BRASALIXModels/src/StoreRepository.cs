@@ -165,8 +165,7 @@ namespace BRASALIX.Models
                                             .Include(s => s.StoreSpecialHours.Select(o => o.Reason))
                                             .FirstOrDefault();
             // The loaded entity is copied into a new Store before it is returned and cached.
-            var store = TransformStore(dbStore);
-            return store;
+            return TransformStore(dbStore);
         }
 
         /// <summary>
@@ -465,12 +464,10 @@ namespace BRASALIX.Models
                             // when several callers miss at the same time.
                             if (Cache.Get(cachekeyname) == null)
                             {
-                                IQueryable<Store> entityFromDB = GetStoreWithNestedTables();
                                 // ToList reads the rows from the database now, so the cache holds
                                 // data rather than a query tied to the context. Queries on the
                                 // returned value then run in memory.
-                                List<Store> entityForCache = entityFromDB.ToList();
-                                entityFromCache = entityForCache;
+                                entityFromCache = GetStoreWithNestedTables().ToList();
                                 Cache.Set(cachekeyname, entityFromCache, 1440, true);
                             }
                             else

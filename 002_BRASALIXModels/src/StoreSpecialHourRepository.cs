@@ -29,15 +29,13 @@ namespace BRASALIX.Models
                     {
                         if(Cache.Get(key) == null)
                         {
-                            var table = GetFromDB();
-                            var itemToCache = table.ToList();
+                            var itemToCache = GetFromDB().ToList();
                             item = itemToCache;
                             // An empty window gets a placeholder so the empty result is cached
                             // rather than queried on every call.
                             if (item.Count == 0)
                             {
-                                var streams = new StoreSpecialHour();
-                                itemToCache.Add(streams);
+                                itemToCache.Add(new StoreSpecialHour());
                             }
                             Cache.Set(key, itemToCache, 1440, true);
                         }                     
