@@ -440,87 +440,87 @@ namespace BRASALIX.Utility.Payment
             var manual = "MANUAL";
             // A direct assignment would do the same. Reflection here only reaches the public
             // acquired property.
-            var accquired = svc.GetType().
+            var acquiredProperty = svc.GetType().
                             GetProperty("acquired");
-            accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+            acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
             var strTest = "";
             try
             {
                 strTest += "Date / Time of first transaction: " + DateTime.Now.AddHours(-9).ToString() + Environment.NewLine;
                 strTest += "Txn Id 1" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 // Sent in cents, so the amount is sent as "2500".
                 var response = svc.Load(GiftCardNumber, 25, swiped);
                 strTest += "Order Id - " + response.TransactionId + Environment.NewLine + "Request" + response.RawRequest + Environment.NewLine + "Response" + response.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 2" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
                 var response1 = svc.Load(GiftCardNumber, 10, manual);
                 strTest += "Order Id - " + response1.TransactionId + Environment.NewLine + "Request" + response1.RawRequest + Environment.NewLine + "Response : " + response1.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 3" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var response2 = svc.Charge(GiftCardNumber, PIN, swiped, 5, "USD");
                 strTest += "Order Id - " + response2.TransactionId + Environment.NewLine + "Request" + response2.RawRequest + Environment.NewLine + "Response : " + response2.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 4" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
                 var response3 = svc.Charge(GiftCardNumber, PIN, manual, 40, "USD");
                 strTest += "Order Id - " + response3.TransactionId + Environment.NewLine + "Request" + response3.RawRequest + Environment.NewLine + "Response : " + response3.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 5" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var activateSwipe = svc.Activate(GiftCardNumber1, 50, swiped);
                 strTest += "Order Id - " + activateSwipe.TransactionId + Environment.NewLine + "Request" + activateSwipe.RawRequest + Environment.NewLine + "Response : " + activateSwipe.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 6" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
                 var ActivateManual = svc.Activate(GiftCardNumber1, 50, manual);
                 strTest += "Order Id - " + ActivateManual.TransactionId + Environment.NewLine + "Request : " + ActivateManual.RawRequest + Environment.NewLine + "Response : " + ActivateManual.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 7" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var Deactivate = svc.Deactivate(GiftCardNumber1, swiped);
                 strTest += "Order Id - " + Deactivate.TransactionId + Environment.NewLine + "Request : " + Deactivate.RawRequest + Environment.NewLine + "Response : " + Deactivate.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 8" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
                 var Deactivate1 = svc.Deactivate(GiftCardNumber2, manual);
                 strTest += "Order Id - " + Deactivate1.TransactionId + Environment.NewLine + "Request : " + Deactivate1.RawRequest + Environment.NewLine + "Response : " + Deactivate1.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 9" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var loadSwipe = svc.Load(GiftCardNumber1, 50, swiped);
                 strTest += "Order Id - " + loadSwipe.TransactionId + Environment.NewLine + "Request : " + loadSwipe.RawRequest + Environment.NewLine + "Response : " + loadSwipe.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 10" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var BalanceSwipe = svc.GetBalance(GiftCardNumber, "", swiped);
                 strTest += "Order Id - " + BalanceSwipe.TransactionId + Environment.NewLine + "Request : " + BalanceSwipe.RawRequest + Environment.NewLine + "Response : " + BalanceSwipe.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 11" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var BalanceSwipe1 = svc.GetBalance(GiftCardNumber1, "", swiped);
                 strTest += "Order Id - " + BalanceSwipe1.TransactionId + Environment.NewLine + "Request : " + BalanceSwipe1.RawRequest + Environment.NewLine + "Response : " + BalanceSwipe1.RawResponse + Environment.NewLine;
                 strTest += "Txn Id 12" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
                 var BalanceManual = svc.GetBalance(GiftCardNumber2, "", manual);
                 strTest += "Order Id - " + BalanceManual.TransactionId + Environment.NewLine + "Request : " + BalanceManual.RawRequest + Environment.NewLine + "Response : " + BalanceManual.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 13" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(manual, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(manual, acquiredProperty.PropertyType), null);
                 var charge1 = svc.Charge(GiftCardNumber1, PIN1, manual, 10, "USD");
                 strTest += "Order Id - " + charge1.TransactionId + Environment.NewLine + "Request : " + charge1.RawRequest + Environment.NewLine + "Response : " + charge1.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 14" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var loadSwipe2 = svc.Load(GiftCardNumber, 20, swiped);
                 strTest += "Order Id - " + loadSwipe2.TransactionId + Environment.NewLine + "Request : " + loadSwipe2.RawRequest + Environment.NewLine + "Response : " + loadSwipe2.RawResponse + Environment.NewLine;
 
@@ -528,23 +528,23 @@ namespace BRASALIX.Utility.Payment
                 // Void needs a numeric order id. A missing id gives 0, and a non-numeric one makes
                 // long.Parse throw, which ends the run.
                 long OrderId = loadSwipe2.TransactionId == null ? 0 : long.Parse(loadSwipe2.TransactionId);
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var voidSwipe = svc.Void(OrderId, swiped);
                 strTest += "Order Id - " + voidSwipe.TransactionId + Environment.NewLine + "Request : " + voidSwipe.RawRequest + Environment.NewLine + "Response : " + voidSwipe.RawResponse + Environment.NewLine;
 
                 strTest += "Txn Id 16" + Environment.NewLine;
                 OrderId = charge1.TransactionId == null ? 0 : long.Parse(charge1.TransactionId);
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 var voidSwipe2 = svc.Void(OrderId, swiped);
                 strTest += "Order Id - " + voidSwipe2.TransactionId + Environment.NewLine + "Request : " + voidSwipe2.RawRequest + Environment.NewLine + "Response : " + voidSwipe2.RawResponse + Environment.NewLine;
 
                 strTest += "Date / Time of last transaction: " + DateTime.Now.AddHours(-9).ToString() + Environment.NewLine;
 
                 strTest += "Txn Id 17" + Environment.NewLine;
-                accquired.SetValue(svc,
-                Convert.ChangeType(swiped, accquired.PropertyType), null);
+                acquiredProperty.SetValue(svc,
+                Convert.ChangeType(swiped, acquiredProperty.PropertyType), null);
                 // Runs after the "last transaction" time line, so its time is not covered by the
                 // logged window. No amount is sent.
                 var TransferSwipe = svc.Transfer(GiftCardNumber1, GiftCardNumber, 0, "");

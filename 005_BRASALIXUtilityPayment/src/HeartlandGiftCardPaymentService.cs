@@ -49,7 +49,7 @@ namespace BRASALIX.Utility.Payment
                 HpsGiftCardService service = new HpsGiftCardService(config);
                 // Timestamp is taken just before the SDK call so RawRequestDateTime and
                 // RawResponseDateTime bracket only the remote round trip.
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 HpsGiftCardSale response = service.Sale(c, amount);
 
                 giftTransactionResponse.BalanceAmount = response.BalanceAmount;
@@ -70,7 +70,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.AmountCharged = amount;
 
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (System.Exception ex)
@@ -89,7 +89,7 @@ namespace BRASALIX.Utility.Payment
         public GiftTransactionResponse Load(string giftCardNumber, decimal amount, string secretKey)
         {
             GiftTransactionResponse giftTransactionResponse = new GiftTransactionResponse();
-            DateTime rqstPrefService = DateTime.Now;
+            DateTime requestDateTime = DateTime.Now;
 
             try
             {
@@ -120,14 +120,14 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.Status = ResponseStatus.Approved;
                 giftTransactionResponse.AmountCharged = amount;
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (System.Exception ex)
             {
                 giftTransactionResponse.ErrorText = "Error: " + ex.Message;
                 giftTransactionResponse.Status = ResponseStatus.Error;
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
 
@@ -160,7 +160,7 @@ namespace BRASALIX.Utility.Payment
 
                 HpsGiftCardService service = new HpsGiftCardService(config);
 
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 var response = service.GetBalance(c);
 
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
@@ -174,7 +174,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.ResponseText = response.ResponseText;
 
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (System.Exception ex)
@@ -207,7 +207,7 @@ namespace BRASALIX.Utility.Payment
                 config.SecretApiKey = secretKey;
 
                 HpsGiftCardService service = new HpsGiftCardService(config);
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 HpsGiftCardResponse response = service.Reverse(c, amount, "usd");
 
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
@@ -222,7 +222,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.Status = ResponseStatus.Approved;
 
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (HpsInvalidRequestException ex)
@@ -266,7 +266,7 @@ namespace BRASALIX.Utility.Payment
                     return giftTransactionResponse;
                 }
 
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 HpsGiftCardResponse response = service.VoidTransaction(transactionID);
 
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
@@ -278,7 +278,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.Status = ResponseStatus.Approved;
 
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (HpsInvalidRequestException ex)
@@ -305,7 +305,7 @@ namespace BRASALIX.Utility.Payment
 
                 HpsGiftCardService service = new HpsGiftCardService(config);
 
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 HpsGiftCardResponse response = service.VoidTransaction(TransactionId);
 
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
@@ -317,7 +317,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.Status = ResponseStatus.Approved;
 
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (HpsInvalidRequestException ex)
@@ -351,7 +351,7 @@ namespace BRASALIX.Utility.Payment
                 };
 
                 HpsGiftCardService service = new HpsGiftCardService(config);
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 HpsGiftCardResponse response = service.Activate(amount, "usd", c);
 
                 giftTransactionResponse.BalanceAmount = response.BalanceAmount ?? 0;
@@ -365,7 +365,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.Status = ResponseStatus.Approved;
                 giftTransactionResponse.AmountCharged = amount;
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (System.Exception ex)
@@ -390,7 +390,7 @@ namespace BRASALIX.Utility.Payment
 
                 HpsGiftCardService service = new HpsGiftCardService(config);
 
-                DateTime rqstPrefService = DateTime.Now;
+                DateTime requestDateTime = DateTime.Now;
                 HpsGiftCardResponse response = service.Reverse(TransactionId, amount, "usd");
 
                 giftTransactionResponse.TransactionId = response.TransactionId.ToString();
@@ -405,7 +405,7 @@ namespace BRASALIX.Utility.Payment
                 giftTransactionResponse.Status = ResponseStatus.Approved;
 
                 giftTransactionResponse.RawResponse = JsonConvert.SerializeObject(response);
-                giftTransactionResponse.RawRequestDateTime = rqstPrefService;
+                giftTransactionResponse.RawRequestDateTime = requestDateTime;
                 giftTransactionResponse.RawResponseDateTime = DateTime.Now;
             }
             catch (HpsInvalidRequestException ex)

@@ -82,9 +82,9 @@ namespace BRASALIX.Utility.Payment
 
                     // Puts the gateway's AVS text, when present, before the fixed apology, for
                     // example "Address mismatch. We are sorry,...".
-                    string rst = "";
+                    string errorPrefix = "";
                     if (!string.IsNullOrEmpty(response.AvsResultText))
-                        rst += response.AvsResultText + ". ";
+                        errorPrefix += response.AvsResultText + ". ";
 
                     return new TransactionResponse
                     {
@@ -93,7 +93,7 @@ namespace BRASALIX.Utility.Payment
                         RawResponse = Newtonsoft.Json.JsonConvert.SerializeObject(reverseResponse),
                         RawRequestDateTime =dtReq,
                         RawResponseDateTime = DateTime.Now,
-                        Error = rst + "We are sorry,your transaction has been reversed.Please verify and try later."
+                        Error = errorPrefix + "We are sorry,your transaction has been reversed.Please verify and try later."
 
                     };
                 }
@@ -110,9 +110,9 @@ namespace BRASALIX.Utility.Payment
                         HpsReversal reverseResponse =
                            creditService.Reverse(response.TransactionId, amount);
 
-                        string rst = "";
+                        string errorPrefix = "";
                         if (!string.IsNullOrEmpty(response.CvvResultText))
-                            rst += response.CvvResultText + ". ";
+                            errorPrefix += response.CvvResultText + ". ";
 
                         return new TransactionResponse
                         {
@@ -123,7 +123,7 @@ namespace BRASALIX.Utility.Payment
                             CvvResultText = reverseResponse.CvvResultText,
                             RawResponseDateTime = DateTime.Now,
                             RawRequestDateTime = dtReq,
-                            Error = rst + "We are sorry,your transaction has been reversed.Please verify and try later. Transaction Id =" + reverseResponse.TransactionId.ToString()
+                            Error = errorPrefix + "We are sorry,your transaction has been reversed.Please verify and try later. Transaction Id =" + reverseResponse.TransactionId.ToString()
 
                         };
                     }

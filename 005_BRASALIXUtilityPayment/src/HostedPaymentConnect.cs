@@ -257,7 +257,7 @@ namespace BRASALIX.Utility.Payment
         /// </summary>
         public string SendRequest(XDocument doc, bool isMobile)
         {
-            string outXML = "";
+            string output = "";
             try
             {
                 string result = new HttpSender().Send(doc.ToString(), this.ExpressXMLEndpoint, string.Empty);
@@ -272,19 +272,19 @@ namespace BRASALIX.Utility.Payment
                     string value = transactionSetupID.Value;
                     // The URL is always the mobile page on this host, whatever the value of
                     // isMobile.
-                    outXML = "https://certtransaction.hostedpayments.com/mobile/?TransactionSetupID=" + value;
+                    output = "https://certtransaction.hostedpayments.com/mobile/?TransactionSetupID=" + value;
                 }
                 else
                 {
                     XElement ExpressResponseMessage = xmlDoc.Root.Element(nameSpace + "Response").Element(nameSpace + "ExpressResponseMessage");
-                    outXML = ExpressResponseMessage.Value;
+                    output = ExpressResponseMessage.Value;
                 }
             }
             catch (Exception ex)
             {
-                outXML = ex.Message;
+                output = ex.Message;
             }
-            return outXML;
+            return output;
         }
 
         /// <summary>

@@ -179,10 +179,10 @@ namespace BRASALIX.Utility.Payment
                           AuthCode = response.TranResponse.AuthCode,
                           ProcessData = response.TranResponse.ProcessData,
                       });
-                    var xx = response.TranResponse.CardType.ToUpper();
+                    var cardType = response.TranResponse.CardType.ToUpper();
                     // Unrecognised card types default to Visa. For example "MC" (not "M/C") is
                     // reported as Visa.
-                    result.CardType = xx == "M/C" ? CardTypes.MasterCard : (xx == "VISA" ? CardTypes.Visa : (xx == "DCVR" ? CardTypes.Discover : xx == "AMEX" ? CardTypes.Amex : CardTypes.Visa));
+                    result.CardType = cardType == "M/C" ? CardTypes.MasterCard : (cardType == "VISA" ? CardTypes.Visa : (cardType == "DCVR" ? CardTypes.Discover : cardType == "AMEX" ? CardTypes.Amex : CardTypes.Visa));
                     result.RecordNo = response.TranResponse.RecordNo;
                 }
             }

@@ -80,22 +80,22 @@ namespace BRASALIX.Utility.Payment
 
                 var result = Request(token, password, tranType, url, request);
 
-                CTResponse status = JsonConvert.DeserializeObject<CTResponse>(result);
+                CTResponse ctResponse = JsonConvert.DeserializeObject<CTResponse>(result);
 
-                if (status.Payload.Error != null)
+                if (ctResponse.Payload.Error != null)
                 {
                     // Process error here    
                     try
                     {
-                        string resultCode = status.Payload.Error.ResultCode;
-                        string displayMessage = status.Payload.Error.ErrorMessage;
+                        string resultCode = ctResponse.Payload.Error.ResultCode;
+                        string displayMessage = ctResponse.Payload.Error.ErrorMessage;
 
                         // When the gateway returns a transaction alongside the error, its result
                         // code and display message replace the generic error text.
-                        if (status.Payload.Transaction != null)
+                        if (ctResponse.Payload.Transaction != null)
                         {
-                            resultCode = status.Payload.Transaction.ResultCode;
-                            displayMessage = status.Payload.Transaction.DisplayMessage;
+                            resultCode = ctResponse.Payload.Transaction.ResultCode;
+                            displayMessage = ctResponse.Payload.Transaction.DisplayMessage;
                         }
 
                         TransactionResponse errorResponse = new TransactionResponse()
@@ -105,7 +105,7 @@ namespace BRASALIX.Utility.Payment
                             RawResponse = result,
                             RawRequest = request,
                             RawRequestDateTime = rqstDtTm,
-                            RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created)
+                            RawResponseDateTime = Convert.ToDateTime(ctResponse.Payload.Transaction.Created)
                         };
                         return errorResponse;
                     }
@@ -113,8 +113,8 @@ namespace BRASALIX.Utility.Payment
                     {
                         TransactionResponse errorResponse = new TransactionResponse()
                         {
-                            ErrorCode = status.Payload.Error.ResultCode,
-                            Error = status.Payload.Error.ErrorMessage,
+                            ErrorCode = ctResponse.Payload.Error.ResultCode,
+                            Error = ctResponse.Payload.Error.ErrorMessage,
                             RawResponse = result,
                             RawRequest = request,
                             RawRequestDateTime = rqstDtTm,
@@ -125,16 +125,16 @@ namespace BRASALIX.Utility.Payment
                     }
                 }
 
-                if (status.Code == "402")
+                if (ctResponse.Code == "402")
                 {
                     TransactionResponse errorResponse = new TransactionResponse()
                     {
-                        ErrorCode = status.Payload.Transaction.ResultCode,
-                        Error = status.Payload.Transaction.DisplayMessage,
+                        ErrorCode = ctResponse.Payload.Transaction.ResultCode,
+                        Error = ctResponse.Payload.Transaction.DisplayMessage,
                         RawResponse = result,
                         RawRequest = request,
                         RawRequestDateTime = rqstDtTm,
-                        RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created)
+                        RawResponseDateTime = Convert.ToDateTime(ctResponse.Payload.Transaction.Created)
                     };
                     return errorResponse;
                 }
@@ -142,25 +142,25 @@ namespace BRASALIX.Utility.Payment
                 // Any AVS code other than X, Y, W, Z or U counts as an address failure: the
                 // just-created transaction is voided and an error is returned with the void's raw
                 // reply attached.
-                if (status.Payload.Transaction.AvsResultCode != "X" && status.Payload.Transaction.AvsResultCode != "Y" && status.Payload.Transaction.AvsResultCode != "W" && status.Payload.Transaction.AvsResultCode != "Z" && status.Payload.Transaction.AvsResultCode != "U")
+                if (ctResponse.Payload.Transaction.AvsResultCode != "X" && ctResponse.Payload.Transaction.AvsResultCode != "Y" && ctResponse.Payload.Transaction.AvsResultCode != "W" && ctResponse.Payload.Transaction.AvsResultCode != "Z" && ctResponse.Payload.Transaction.AvsResultCode != "U")
                 {
-                    string transID = status.Payload.Transaction.Id;
+                    string transID = ctResponse.Payload.Transaction.Id;
                     TransactionResponse returnValueVoid = PaymentVoid(transID, token);
 
                     TransactionResponse errorResponse = new TransactionResponse()
                     {
-                        ErrorCode = status.Payload.Transaction.AvsResultCode,
-                        Error = status.Payload.Transaction.AvsResultCode,
+                        ErrorCode = ctResponse.Payload.Transaction.AvsResultCode,
+                        Error = ctResponse.Payload.Transaction.AvsResultCode,
                         RawResponse = result,
                         VoidResponse = returnValueVoid.RawResponse,
                         RawRequest = request,
                         RawRequestDateTime = rqstDtTm,
-                        RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created)
+                        RawResponseDateTime = Convert.ToDateTime(ctResponse.Payload.Transaction.Created)
                     };
                     return errorResponse;
 
                 }
-                CTTransaction ct = status.Payload.Transaction;
+                CTTransaction ct = ctResponse.Payload.Transaction;
 
                 TransactionResponse returnValue = new TransactionResponse()
                 {
@@ -179,17 +179,17 @@ namespace BRASALIX.Utility.Payment
                     ResponseText = ct.Result,
                     InvoiceNumber = ct.Id,
                     MaskedCardNumber = ct.Card,
-                    IssuerTransactionId = status.ExchangeId,
+                    IssuerTransactionId = ctResponse.ExchangeId,
                     Error = null,
                     RawResponse = result,
                     RawRequest = request,
                     RawRequestDateTime = rqstDtTm,
-                    RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created),
+                    RawResponseDateTime = Convert.ToDateTime(ctResponse.Payload.Transaction.Created),
                     TokenValue = token
                 };
                 // A reusable token is returned only when the reply has a "token" link with a
                 // non-empty id.
-                var mToken = status.Links.Where(s => s.Rel == "token")?.FirstOrDefault();
+                var mToken = ctResponse.Links.Where(s => s.Rel == "token")?.FirstOrDefault();
 
                 if (mToken != null)
                 {
@@ -237,18 +237,18 @@ namespace BRASALIX.Utility.Payment
             var request = JsonConvert.SerializeObject(clearentRequest);
             DateTime rqstDtTm = DateTime.Now;
             var result = Request(token, clearentPrivateKey, TranType.refund.ToString(), url, request);
-            CTResponse status = JsonConvert.DeserializeObject<CTResponse>(result);
+            CTResponse ctResponse = JsonConvert.DeserializeObject<CTResponse>(result);
             // Read before the error check, so an error reply without a transaction still reaches
             // the error branch; ct is used only on success.
-            CTTransaction ct = status.Payload.Transaction;
+            CTTransaction ct = ctResponse.Payload.Transaction;
 
-            if (status.Payload.Error != null)
+            if (ctResponse.Payload.Error != null)
             {
 
                 TransactionResponse errorResponse = new TransactionResponse()
                 {
-                    ErrorCode = status.Payload.Error.ResultCode,
-                    Error = status.Payload.Error.ErrorMessage,
+                    ErrorCode = ctResponse.Payload.Error.ResultCode,
+                    Error = ctResponse.Payload.Error.ErrorMessage,
                     RawResponse = result,
                     RawRequest = request,
                     RawRequestDateTime = rqstDtTm,
@@ -274,12 +274,12 @@ namespace BRASALIX.Utility.Payment
                 ResponseText = ct.Result,
                 InvoiceNumber = ct.Id,
                 MaskedCardNumber = ct.Card,
-                IssuerTransactionId = status.ExchangeId,
+                IssuerTransactionId = ctResponse.ExchangeId,
                 Error = null,
                 RawResponse = result,
                 RawRequest = request,
                 RawRequestDateTime = rqstDtTm,
-                RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created)
+                RawResponseDateTime = Convert.ToDateTime(ctResponse.Payload.Transaction.Created)
             };
 
             return returnValue;
@@ -347,8 +347,8 @@ namespace BRASALIX.Utility.Payment
             var request = JsonConvert.SerializeObject(clearentVoid);
             DateTime rqstDtTm = DateTime.Now;
             var result = Request(token, clearentPrivateKey, "void", url, request);
-            CTResponse status = JsonConvert.DeserializeObject<CTResponse>(result);
-            CTTransaction ct = status.Payload.Transaction;
+            CTResponse ctResponse = JsonConvert.DeserializeObject<CTResponse>(result);
+            CTTransaction ct = ctResponse.Payload.Transaction;
 
             TransactionResponse returnValue = new TransactionResponse()
             {
@@ -367,12 +367,12 @@ namespace BRASALIX.Utility.Payment
                 ResponseText = ct.Result,
                 InvoiceNumber = ct.Id,
                 MaskedCardNumber = ct.Card,
-                IssuerTransactionId = status.ExchangeId,
+                IssuerTransactionId = ctResponse.ExchangeId,
                 Error = null,
                 RawResponse = result,
                 RawRequest = request,
                 RawRequestDateTime = rqstDtTm,
-                RawResponseDateTime = Convert.ToDateTime(status.Payload.Transaction.Created)
+                RawResponseDateTime = Convert.ToDateTime(ctResponse.Payload.Transaction.Created)
             };
 
             return returnValue;
