@@ -39,8 +39,6 @@ namespace BRASALIX.Utility.Payment
 
         public GiftTransactionResponse Activate(string giftCardNumber, decimal amount, string secretKey)
         {
-           var response = new GiftTransactionResponse();
-
             var requestAR = new ArcherRequest
             {
                 domain = domain,
@@ -65,8 +63,7 @@ namespace BRASALIX.Utility.Payment
             // Throws if resp is not JSON. Returns null for an empty body, and TransformResponse
             // then fails on the status check.
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         private static string ConvertJSON(ArcherRequest requestAR)
@@ -85,14 +82,11 @@ namespace BRASALIX.Utility.Payment
 
         public GiftTransactionResponse Load(string giftCardNumber, decimal amount, string secretKey)
         {
-            var response = new GiftTransactionResponse();
-
-            var acquired_ = acquired;
             var requestAR = new ArcherRequest
             {
                 domain = domain,
                 amount = (amount * 100).ToString("0", CultureInfo.InvariantCulture),
-                acquired = acquired_,
+                acquired = acquired,
                 currency = "USD",
                 store = store,
                 sva = giftCardNumber,
@@ -108,20 +102,16 @@ namespace BRASALIX.Utility.Payment
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         public GiftTransactionResponse Charge(string giftCardNumber, string pin, string secretKey, decimal amount, string currencyCode)
         {
-            var response = new GiftTransactionResponse();
-
-            var acquired_ = acquired;
             var requestAR = new ArcherRequest
             {
                 domain = domain,
                 amount = (amount * 100).ToString("0", CultureInfo.InvariantCulture),
-                acquired = acquired_,
+                acquired = acquired,
                 currency = "USD",
                 store = store,
                 sva = giftCardNumber,
@@ -142,24 +132,18 @@ namespace BRASALIX.Utility.Payment
             string url1 = url + "/redeem";
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
-            ArcherResponse ar = new ArcherResponse();
-
-            ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         public GiftTransactionResponse GetBalance(string giftCardNumber, string pin, string secretKey)
         {
-            var response = new GiftTransactionResponse();
-
-            var acquired_ = acquired;
             // No amount is set, so ConvertJSON leaves it out. Currency still defaults to "USD" and
             // is still sent.
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                acquired = acquired_,
+                acquired = acquired,
                 store = store,
                 sva = giftCardNumber,
                 terminal = "OLO-" + terminal,
@@ -174,8 +158,7 @@ namespace BRASALIX.Utility.Payment
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         public GiftTransactionResponse Reverse(string giftCardNumber, string pin, string secretKey, decimal amount)
@@ -187,14 +170,11 @@ namespace BRASALIX.Utility.Payment
 
         public GiftTransactionResponse Reverse(long TransactionId, decimal amount, string secretKey)
         {
-            var response = new GiftTransactionResponse();
-
-            var acquired_ = acquired;
             // The earlier order id goes in "reversal", and no card number is sent.
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                acquired = acquired_,
+                acquired = acquired,
                 store = store,
                 terminal = "OLO-" + terminal,
                 terminalorder = terminal + "-" + DateTime.Now.ToString("yyMMdd-hhmmss"),
@@ -209,9 +189,7 @@ namespace BRASALIX.Utility.Payment
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         /// <summary>
@@ -272,15 +250,12 @@ namespace BRASALIX.Utility.Payment
 
         public GiftTransactionResponse Void(long TransactionId, string secretKey)
         {
-            var response = new GiftTransactionResponse();
-
             // Same entry mode as every other operation. The id to void goes in "order", and no
             // card number is sent.
-            var acquired_ = this.acquired;
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                acquired = acquired_,
+                acquired = acquired,
                 store = store,
                 terminal = "OLO-" + terminal,
                 terminalorder = terminal + "-" + DateTime.Now.ToString("yyMMdd-hhmmss"),
@@ -295,19 +270,15 @@ namespace BRASALIX.Utility.Payment
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         public GiftTransactionResponse Deactivate(string giftCardNumber, string secretKey)
         {
-            var response = new GiftTransactionResponse();
-
-            var acquired_ = acquired;
             var requestAR = new ArcherRequest
             {
                 domain = domain,
-                acquired = acquired_,
+                acquired = acquired,
                 currency = "USD",
                 store = store,
                 sva = giftCardNumber,
@@ -323,27 +294,23 @@ namespace BRASALIX.Utility.Payment
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         public GiftTransactionResponse Transfer(string GiftCardNumber, string ToGiftCardNumber, decimal amount, string secretKey)
         {
-            var response = new GiftTransactionResponse();
-
-            var acquired_ = acquired;
             // Sends source and target cards with the same entry mode. A zero amount is left out
             // of the JSON.
             var requestAR = new ArcherRequest
             {
                 domain = domain,
                 amount = amount == 0 ? null : (amount * 100).ToString("0", CultureInfo.InvariantCulture),
-                acquired = acquired_,
+                acquired = acquired,
                 store = store,
                 fromsva = GiftCardNumber,
-                fromacquired = acquired_,
+                fromacquired = acquired,
                 tosva = ToGiftCardNumber,
-                toacquired = acquired_,
+                toacquired = acquired,
                 terminal = "OLO-" + terminal,
                 terminalorder = terminal + "-" + DateTime.Now.ToString("yyMMdd-hhmmss"),
                 terminalversion = terminalversion,
@@ -356,8 +323,7 @@ namespace BRASALIX.Utility.Payment
             DateTime dtRequest = DateTime.Now;
             var resp = Request(url1, request);
             ArcherResponse ar = JsonConvert.DeserializeObject<ArcherResponse>(resp);
-            response = TransformResponse(requestAR, resp, ar, dtRequest);
-            return response;
+            return TransformResponse(requestAR, resp, ar, dtRequest);
         }
 
         public ArcherGiftCardPaymentService()
@@ -367,8 +333,7 @@ namespace BRASALIX.Utility.Payment
 
         private string Request(string url, string request)
         {
-            var resp = SendRequest(url, request);
-            return resp;
+            return SendRequest(url, request);
         }
 
         private string SendRequest(string url, string body)
@@ -403,8 +368,7 @@ namespace BRASALIX.Utility.Payment
             // Blocks on the async calls with .Result, so a failure surfaces as an
             // AggregateException. The body is returned whatever the HTTP status, and error replies
             // are then parsed like any other.
-            var result = client.SendAsync(httpRequestMessage).Result.Content.ReadAsStringAsync();
-            return result.Result;
+            return client.SendAsync(httpRequestMessage).Result.Content.ReadAsStringAsync().Result;
         }
 
         /// <summary>
@@ -550,9 +514,8 @@ namespace BRASALIX.Utility.Payment
                 var TransferSwipe = svc.Transfer(GiftCardNumber1, GiftCardNumber, 0, "");
                 strTest += "Order Id - " + TransferSwipe.TransactionId + Environment.NewLine + "Request : " + TransferSwipe.RawRequest + Environment.NewLine + "Response : " + TransferSwipe.RawResponse + Environment.NewLine;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = ex.ToString();
             }
             Trace.Write(strTest);
         }
@@ -621,9 +584,8 @@ namespace BRASALIX.Utility.Payment
 
                 strTest += "Order Id - " + response1.TransactionId + Environment.NewLine + "Request " + response1.RawRequest + Environment.NewLine + "Response" + response1.RawResponse + Environment.NewLine;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = ex.ToString();
             }
             Console.WriteLine(strTest);
         }

@@ -32,7 +32,6 @@ namespace BRASALIX.Utility.Payment
             string request = "";
             try
             {
-                var clearentPrivateKey = password;
                 var tranType = TranType.auth.ToString();
 
                 if (charge)
@@ -51,7 +50,7 @@ namespace BRASALIX.Utility.Payment
 
                 ClearentRequest clearentRequest = new ClearentRequest()
                 {
-                    type = tranType.ToString(),
+                    type = tranType,
                     amount = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", amount),
                     servicefee = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", serviceFee),
                     softwaretype = "Ixbeno-OLO",
@@ -224,7 +223,6 @@ namespace BRASALIX.Utility.Payment
         /// </summary>
         public TransactionResponse PaymentRefund(decimal amount, string transactionId, string token)
         {
-            var clearentPrivateKey = password;
             ClearentRequest clearentRequest = new ClearentRequest()
             {
                 authorizationcode = transactionId,
@@ -236,7 +234,7 @@ namespace BRASALIX.Utility.Payment
 
             var request = JsonConvert.SerializeObject(clearentRequest);
             DateTime rqstDtTm = DateTime.Now;
-            var result = Request(token, clearentPrivateKey, TranType.refund.ToString(), url, request);
+            var result = Request(token, password, TranType.refund.ToString(), url, request);
             CTResponse ctResponse = JsonConvert.DeserializeObject<CTResponse>(result);
             // Read before the error check, so an error reply without a transaction still reaches
             // the error branch; ct is used only on success.
@@ -306,10 +304,7 @@ namespace BRASALIX.Utility.Payment
                 url = url + "/rest/v2/mobile/transactions/" + tranType;
             }
 
-            string result = SendRequest(token, clearentPrivateKey, url, request);
-
-
-            return result;
+            return SendRequest(token, clearentPrivateKey, url, request);
         }
 
         /// <summary>
@@ -327,9 +322,7 @@ namespace BRASALIX.Utility.Payment
             request.AddBody(body, ContentType.Json);
 
             var response = client.ExecuteAsync(request).Result;
-            var content = response.Content;
-
-            return content;
+            return response.Content;
         }
 
         /// <summary>
@@ -338,7 +331,6 @@ namespace BRASALIX.Utility.Payment
         /// </summary>
         public TransactionResponse PaymentVoid(string transactionId, string token)
         {
-            var clearentPrivateKey = password;
             ClearentVoidRequest clearentVoid = new ClearentVoidRequest()
             {
                 id = long.Parse(transactionId),
@@ -346,7 +338,7 @@ namespace BRASALIX.Utility.Payment
             };
             var request = JsonConvert.SerializeObject(clearentVoid);
             DateTime rqstDtTm = DateTime.Now;
-            var result = Request(token, clearentPrivateKey, "void", url, request);
+            var result = Request(token, password, "void", url, request);
             CTResponse ctResponse = JsonConvert.DeserializeObject<CTResponse>(result);
             CTTransaction ct = ctResponse.Payload.Transaction;
 

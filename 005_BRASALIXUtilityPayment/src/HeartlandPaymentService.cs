@@ -27,11 +27,10 @@ namespace BRASALIX.Utility.Payment
         {
             try
             {
-                var secretApiKey = password;
                 var config = new HpsServicesConfig
                 {
 
-                    SecretApiKey = secretApiKey,
+                    SecretApiKey = password,
                     DeveloperId = "YOUR_DEVELOPER_ID",
                     VersionNumber = "YOUR_VERSION_NUMBER"
                 };
@@ -282,12 +281,11 @@ namespace BRASALIX.Utility.Payment
         {
             try
             {
-                var secretApiKey = password;
                 var processorTxnId = Int64.Parse(tranid);
                 var config = new HpsServicesConfig
                 {
 
-                    SecretApiKey = secretApiKey,
+                    SecretApiKey = password,
                     DeveloperId = "YOUR_DEVELOPER_ID",
                     VersionNumber = "YOUR_VERSION_NUMBER"
                 };

@@ -101,7 +101,7 @@ namespace BRASALIX.Utility.Payment
                 {
                     // With checkStore set, a missing CVV result or one of "N" or "P" declines
                     // before the address checks run.
-                    if (string.IsNullOrEmpty(response.TranResponse.CVVResult) || response.TranResponse.CVVResult.ToString().Equals("N") || response.TranResponse.CVVResult.ToString().Equals("P"))
+                    if (string.IsNullOrEmpty(response.TranResponse.CVVResult) || response.TranResponse.CVVResult.Equals("N") || response.TranResponse.CVVResult.Equals("P"))
                     {
                         result.Error = "DECLINE-CV2 FAIL";
                         CreditCardResponse resultReverse = this.CreditCardPreAuthReverse(transaction.InvoiceNo,
@@ -155,7 +155,7 @@ namespace BRASALIX.Utility.Payment
                     if (resultReverse.Error != null)
                         System.Diagnostics.Trace.TraceError("CreditCardPreAuthReverse Failed: " + resultReverse.Error + ", InvoiceNo: " + transaction.InvoiceNo + ", RecordNo: " + response.TranResponse.RecordNo);
                 }
-                else if (string.IsNullOrEmpty(response.TranResponse.CVVResult) || response.TranResponse.CVVResult.ToString().Equals("N") || response.TranResponse.CVVResult.ToString().Equals("P"))
+                else if (string.IsNullOrEmpty(response.TranResponse.CVVResult) || response.TranResponse.CVVResult.Equals("N") || response.TranResponse.CVVResult.Equals("P"))
                 {
                     result.Error = "DECLINE-CV2 FAIL";
                     CreditCardResponse resultReverse = this.CreditCardPreAuthReverse(transaction.InvoiceNo,
@@ -200,7 +200,6 @@ namespace BRASALIX.Utility.Payment
         /// </summary>
         public CreditCardResponse CreditCardPreAuthReverse(string invoiceNo, decimal amount, string recordNo, string addtionalRecordData)
         {
-            TranInfo tranInfo = SerializerHelper.FromXml<TranInfo>(addtionalRecordData);
             Transaction transaction = new Transaction();
             transaction.MerchantID = this.MerchantId;
             transaction.OperatorID = this.OperatorId;
