@@ -74,7 +74,7 @@ namespace BRASALIX.Utility.Payment
         public string CSCResultCode { get; set; }
         
         /// <summary>
-        /// Lower-case name kept as is. Only the attribute controls the JSON key.
+        /// Only the attribute controls the JSON key.
         /// </summary>
         [Newtonsoft.Json.JsonProperty("service-fee")]
         public string servicefee { get; set; }
