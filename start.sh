@@ -4,7 +4,7 @@
 set -euo pipefail
 port=${1:-8080}
 root=$(cd "$(dirname "$0")" && pwd)
-web=$root/001_BriveVex
+web=$root/BriveVex
 run=$(mktemp -d)
 
 [ -f "$web/bin/BriveVex.dll" ] || dotnet build "$web/BriveVex.csproj"

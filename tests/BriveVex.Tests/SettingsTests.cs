@@ -56,7 +56,7 @@ namespace BriveVex.Tests
         /// </summary>
         class SiteRequest : SimpleWorkerRequest
         {
-            static readonly string Site = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_BriveVex"));
+            static readonly string Site = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../BriveVex"));
             public SiteRequest() : base("/", Site, "", "", new StringWriter()) { }
             public override string MapPath(string path) { return Site + path; }
         }
