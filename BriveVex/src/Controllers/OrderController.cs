@@ -4,7 +4,6 @@ using BRASALIX.Utility;
 using BRASALIX.Utility.Payment;
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Data.Entity;
 using System.Diagnostics;
 using System.Linq;

@@ -2,7 +2,6 @@ using BRASALIX.Models;
 using BRASALIX.Utility;
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Linq;
 using System.Web.Mvc;
 
